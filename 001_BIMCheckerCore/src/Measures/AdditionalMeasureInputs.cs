@@ -84,7 +84,7 @@ namespace BIMChecker.Core.Measures
             if(ok) ok=values.All(v=>Math.Abs(v!.Value-values[0]!.Value)<1e-9);
             // Even an exact value carries a reason that its legal meaning is unconfirmed, so it
             // stays a reference figure and not a pass.
-            var m=new Measurement { MeasureId=id,SubjectKey=subject.Key.ToString(),Value=ok?values[0]:null,Unit=unit,Quality=ok?MeasurementQuality.Exact:MeasurementQuality.Conflict,Source=MeasurementSource.MappedParameter,SnapshotId=snapshot,CalculatorId="explicit_additional_parameter",CalculatorVersion="1.0",Reasons=ok?new(){"LegalMeasurementSemanticsUnconfirmed"}:new(){"AdditionalParameterConflictOrInvalidUnit"} };
+            var m=new Measurement { MeasureId=id,SubjectKey=subject.Key.ToString(),Value=ok?values[0]:null,Unit=unit,Quality=ok?MeasurementQuality.Validated:MeasurementQuality.Conflicting,Source=MeasurementSource.MappedParameter,SnapshotId=snapshot,CalculatorId="explicit_additional_parameter",CalculatorVersion="1.0",Reasons=ok?new(){"LegalMeasurementSemanticsUnconfirmed"}:new(){"AdditionalParameterConflictOrInvalidUnit"} };
             // Evidence records whether the type fallback was used, letting a reader tell
             // instance-level from type-level data.
             m.SourceElementKeys.Add(subject.Key.ToString()); m.Evidence=new JObject { ["type_fallback"]=fallback,["note"]="명시 파라미터 참고값. 법정 범위·측정 의미 확인 전 적합 판정 보류." }; return m;

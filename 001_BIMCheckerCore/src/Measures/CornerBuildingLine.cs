@@ -145,7 +145,7 @@ public static class CornerBuildingLine {
    // Each polygon is clipped by the three edges of the cut-off triangle, so only the part inside
    // the triangle adds depth; if every vertex is removed, nothing is added.
    for(int i=0;i<3&&polygon.Count>0;i++){
-    var a=obstacle[i],b=obstacle[(i+1)%3]; double nx=-(b.Y-a.Y),ny=b.X-a.X;
+    var a=obstacle[i]; var b=obstacle[(i+1)%3]; double nx=-(b.Y-a.Y),ny=b.X-a.X;
     polygon=BuildingFootprint.ClipHalfPlane(polygon,nx,ny,-(nx*a.X+ny*a.Y));
    }
    foreach(var v in polygon)depth=System.Math.Max(depth,Signed(v)*cornerSide);

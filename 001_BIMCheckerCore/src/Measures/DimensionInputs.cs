@@ -122,7 +122,7 @@ namespace BIMChecker.Core.Measures
             var result = ProfileEditorService.Copy(chosen); result.SnapshotId = context.Model.SnapshotId;
             // Actual stair riser and tread values read from Revit are downgraded to Estimated
             // because finish and measuring line are unconfirmed.
-            if (result.Source == MeasurementSource.Revit && result.Quality == MeasurementQuality.Validated && ((request.MeasureId == "stair.riser_height" && result.CalculatorId == "Stairs.ActualRiserHeight") || (request.MeasureId == "stair.tread_depth" && result.CalculatorId == "Stairs.ActualTreadDepth"))) { result.Quality = MeasurementQuality.Estimated; result.Reasons.Add("StairFinishAndMeasurementLineUnconfirmed"); }
+            if (result.Source == MeasurementSource.BuiltIn && result.Quality == MeasurementQuality.Validated && ((request.MeasureId == "stair.riser_height" && result.CalculatorId == "Stairs.ActualRiserHeight") || (request.MeasureId == "stair.tread_depth" && result.CalculatorId == "Stairs.ActualTreadDepth"))) { result.Quality = MeasurementQuality.Estimated; result.Reasons.Add("StairFinishAndMeasurementLineUnconfirmed"); }
             return result;
         }
     }

@@ -49,7 +49,7 @@ namespace BIMChecker.Core.Measures
             // Confirmed quality needs both sides user-confirmed; one confirmed side still yields
             // an estimate.
             bool confirmed = wi.item.Source == MeasurementSource.UserConfirmed && hi.item.Source == MeasurementSource.UserConfirmed;
-            result.Quality = confirmed ? MeasurementQuality.Confirmed : MeasurementQuality.Estimated;
+            result.Quality = confirmed ? MeasurementQuality.Validated : MeasurementQuality.Estimated;
             if (confirmed) result.Source = MeasurementSource.UserConfirmed;
             result.Reasons = new List<string>();
             if (auto) result.Reasons.Add("GlassSizeFromNominalWindowSize");

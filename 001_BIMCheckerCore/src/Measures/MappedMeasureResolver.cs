@@ -140,8 +140,8 @@ namespace BIMChecker.Core.Measures
                 var measurement = new Measurement { MeasureId = definition.MeasureId, SubjectKey = subject, SnapshotId = context.Model.SnapshotId,
                     ParameterIdentity = ambiguous ? null : first0.SharedGuid ?? first0.BuiltIn ?? first0.Name, MappingVersion = context.Profile.Version,
                     CalculatorId = "mapped_parameter", CalculatorVersion = "1.0",
-                    Source = first0.SharedGuid != null ? MeasurementSource.SharedParameter : first0.BuiltIn != null ? MeasurementSource.BuiltInParameter : MeasurementSource.ParameterString,
-                    Quality = conflict ? MeasurementQuality.ConsistentOnly : MeasurementQuality.Validated, Value = text ? (double?)null : values[0], TextValue = text ? first0.Text : null, Unit = definition.CanonicalUnit,
+                    Source = first0.SharedGuid != null ? MeasurementSource.SharedParameter : first0.BuiltIn != null ? MeasurementSource.BuiltIn : MeasurementSource.MappedParameter,
+                    Quality = conflict ? MeasurementQuality.Conflicting : MeasurementQuality.Validated, Value = text ? (double?)null : values[0], TextValue = text ? first0.Text : null, Unit = definition.CanonicalUnit,
                     RawValue = first0.RawValue, RawUnit = first0.RawUnit, SourceElementKeys = { subject },
                     Evidence = new JObject { ["parameters"] = JArray.FromObject(samples) } };
                 if (conflict) measurement.Reasons.Add(ambiguous ? "AmbiguousParameter" : "ValueConflict");

@@ -213,8 +213,8 @@ namespace BIMChecker.Core.Measures
                 return Measurement.Missing(request.MeasureId, "project",
                     "CalculationError");
             var estimated = grossReference
-                || numerator.Quality != MeasurementQuality.Reference
-                || denominator.Quality != MeasurementQuality.Reference;
+                || numerator.Quality != MeasurementQuality.Validated
+                || denominator.Quality != MeasurementQuality.Validated;
             // The bounds pair opposite ends so the range is as wide as it can be. Example: a
             // numerator of 100 to 120 m2 over a site of 400 to 500 m2 gives 100/500 = 0.2 up to
             // 120/400 = 0.3.
@@ -239,7 +239,7 @@ namespace BIMChecker.Core.Measures
                 LowerBound = hasBounds ? low / upperDenominator : null,
                 UpperBound = hasBounds ? high / lowerDenominator : null,
                 Source = MeasurementSource.Relation,
-                Quality = estimated ? MeasurementQuality.Estimated : MeasurementQuality.Reference,
+                Quality = estimated ? MeasurementQuality.Estimated : MeasurementQuality.Validated,
                 CalculatorId = coverage ? "coverage_ratio" : "floor_area_ratio",
                 CalculatorVersion = "1.2",
                 Reasons = estimated ? new() { "EstimatedValue" } : new(),
@@ -271,7 +271,7 @@ namespace BIMChecker.Core.Measures
                 .Where(d => d.MeasureId == id).ToList();
             var usable = extracted?.FirstOrDefault(d => d.Reasons.Any()
                 && d.Quality != MeasurementQuality.Estimated
-                && d.Quality != MeasurementQuality.Reference);
+                && d.Quality != MeasurementQuality.Validated);
             if (usable is not null) return ProfileEditorService.Copy(usable);
             return DimensionValues.Automatic(request, c);
         }

@@ -32,14 +32,14 @@ namespace BIMChecker.Core.Measures
             // First() throws if the name is in neither ConditionFlags nor ParkingFlags, so each
             // flag listed below must exist in one of them.
             string FlagLabel(string parameter) => AdditionalMeasureInputs.ConditionFlags
-                .Where(f => f.Parameter == parameter).Select(f => f.Label)
-                .Concat(AdditionalMeasureInputs.ParkingFlags.Where(f => f.Flag == parameter)
-                    .Select(f => f.Label))
+                .Where(f => f.CurrentParameter == parameter).Select(f => f.DisplayName)
+                .Concat(AdditionalMeasureInputs.ParkingFlags.Where(f => f.CurrentParameter == parameter)
+                    .Select(f => f.DisplayName))
                 .First();
             // First() throws when the name is absent from Numbers, so a parameter renamed there
             // must be renamed here too.
             string NumberLabel(string parameter) => AdditionalMeasureInputs.Numbers
-                .First(s => s.Parameter == parameter).Label;
+                .First(s => s.CurrentParameter == parameter).DisplayName;
 
             // ① 소방관 진입창 —진입창 지정·표식·하단 높이는 인스턴스, 유리 크기·구성은 타입
             foreach (var parameter in new[] { "BIMChecker_IsFirefighterAccessWindow", "BIMChecker_FirefighterWindowOnGuardedBalcony" })
@@ -100,9 +100,9 @@ namespace BIMChecker.Core.Measures
 
             // ④ 대지·도로·건축선·일조 —대지경계선·모퉁이 도로·미달도로 기준선을 Revit 요소로 지정
             foreach (var signal in AdditionalMeasureInputs.ConditionFlags.Where(f =>
-                         f.Category == "Project"))
+                         f.ElementCategory == "Project"))
                 q("site_road", "Project", false, ModelParameterKind.YesNo,
-                    signal.Parameter, signal.Label);
+                    signal.CurrentParameter, signal.DisplayName);
             // Road and setback lengths are single project-wide values. Per-corner and per-line
             // references follow.
             foreach (var (key, label) in new[]

@@ -33,11 +33,11 @@ namespace BIMChecker.Core.Measures {
                 top < 0 || bottom <= 0 || double.IsInfinity(top / bottom)) return Missing(measureId, scopeKey, "CalculationError");
             // The result is Estimated if either side is anything other than Pass, such as
             // Estimated.
-            var estimated = numerator.Quality != MeasurementQuality.Pass || denominator.Quality != MeasurementQuality.Pass;
+            var estimated = numerator.Quality != MeasurementQuality.Validated || denominator.Quality != MeasurementQuality.Validated;
             // The value is a plain fraction: 120 m2 over 400 m2 gives 0.3, which means 30%.
             return new Measurement {
                 MeasureId = measureId, SubjectKey = scopeKey, ScopeKey = scopeKey, SnapshotId = snapshotId, Value = top / bottom, Unit = "ratio", Source = MeasurementSource.Relation,
-                Quality = estimated ? MeasurementQuality.Estimated : MeasurementQuality.Pass,
+                Quality = estimated ? MeasurementQuality.Estimated : MeasurementQuality.Validated,
                 Reasons = estimated ? new System.Collections.Generic.List<string> { "EstimatedValue" } : new System.Collections.Generic.List<string>(),
                 CalculatorId = "scoped_area_ratio", CalculatorVersion = "1.0",
                 SourceElementKeys = numerator.ElementKeys.Concat(denominator.ElementKeys).Distinct().ToList(),

@@ -77,7 +77,7 @@ namespace BIMChecker.Core.Measures {
             result.MeasureId = request.MeasureId; result.SubjectKey = subject; result.ScopeKey = subject;
             // Any model or snapshot diagnostic downgrades Pass to Estimated and adds
             // ScopeIncomplete.
-            if (context.Model.Diagnostics.Count > 0 || snapshot.Diagnostics.Count > 0) { if (result.Quality == MeasurementQuality.Pass) result.Quality = MeasurementQuality.Estimated; result.AddReason("ScopeIncomplete"); result.Diagnostics.AddRange(context.Model.Diagnostics.Concat(snapshot.Diagnostics).Distinct()); }
+            if (context.Model.Diagnostics.Count > 0 || snapshot.Diagnostics.Count > 0) { if (result.Quality == MeasurementQuality.Validated) result.Quality = MeasurementQuality.Estimated; result.AddReason("ScopeIncomplete"); result.Diagnostics.AddRange(context.Model.Diagnostics.Concat(snapshot.Diagnostics).Distinct()); }
             return result.ToMeasurement(context.Model.SnapshotId);
             SpatialResult Fail(string r, string t) => SpatialResult.Missing(request.MeasureId, subject, def.CalculatorId, def.CalculatorVersion, def.CanonicalUnit, r, t);
             Measurement Missing(string id, string sk, string r) => Measurement.Missing(id, sk, r);

@@ -206,7 +206,7 @@ namespace BIMChecker.Core.Relations
                 var scopes = new System.Collections.Generic.HashSet<string>(model.Spatial.Scopes
                     .Where(s => s.Confirmed && !string.IsNullOrWhiteSpace(s.Evidence))
                     .Select(s => ScopeResolver.Key(DocumentId, s.Kind, s.Id))) { "project" };
-                if (Completeness.Any(e => !scopes.Contains(e.ScopeKey) || !ProjectContext.DomainList.Any(d => d.Domain == e.Domain)
+                if (Completeness.Any(e => !scopes.Contains(e.ScopeKey) || !ProjectContext.DomainList.Any(d => d.Code == e.Domain)
                         || !Enum.IsDefined(typeof(CompletenessState), e.State) || string.IsNullOrWhiteSpace(e.Evidence)
                         || !new[] { "Rooms", "Doors", "Windows", "Walls", "Stairs", "Railings", "Parking",
                             "Sprinklers", "FireAlarmDevices", "GenericModel" }.Contains(e.Category))

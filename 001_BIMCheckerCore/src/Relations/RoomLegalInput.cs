@@ -120,7 +120,7 @@ namespace BIMChecker.Core.Relations
         public Measurement Measurement(RoomLegalInput row, string measure, ExtractModel model) => new()
         {
             MeasureId = measure, SubjectKey = row.RoomKey, Value = row.Value(measure), Unit = measure == "room.legal_ceiling_height" ? "m" : "number", RawValue = measure == "room.legal_ceiling_height" ? row.CeilingHeight : measure == "room.legal_daylight_ratio" ? row.DaylightPercent : row.VentilationPercent,
-            RawUnit = measure == "room.legal_ceiling_height" ? "m" : "%", Quality = row.Value(measure) is null ? MeasurementQuality.Missing : MeasurementQuality.Exact, Source = MeasurementSource.UserConfirmed,
+            RawUnit = measure == "room.legal_ceiling_height" ? "m" : "%", Quality = row.Value(measure) is null ? MeasurementQuality.Missing : MeasurementQuality.Validated, Source = MeasurementSource.UserConfirmed,
             SnapshotId = model.SnapshotId, SourceElementKeys = new List<string> { row.RoomKey }, Evidence = new JObject { ["source"] = "room_legal_inputs", ["reviewer"] = Reviewer,
             ["confirmed_at_utc"] = SavedAtUtc, ["reference"] = row.Evidence, ["fingerprint"] = Fingerprint,
             ["conversion"] = measure == "room.legal_ceiling_height" ? "m" : "percent / 100" }

@@ -1,6 +1,5 @@
 using BIMChecker.Core.Checkers;
 using BIMChecker.Core.Extract;
-using BIMChecker.Core.Input;
 using BIMChecker.Core.Licensing;
 using BIMChecker.Core.Results;
 using BIMChecker.Core.Rules;

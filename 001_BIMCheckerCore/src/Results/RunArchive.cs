@@ -139,12 +139,12 @@ namespace BIMChecker.Core.Results
                     // Duplicate keys in either run are checked first, so a mix like Fail then Pass
                     // under one key is Ambiguous, not Resolved.
                     RunChangeKind kind =
-                        oldList?.Count > 1 || newList?.Count > 1 ? RunChangeKind.Ambiguous :
-                        applicabilityLoss ? RunChangeKind.Ambiguous :
+                        oldList?.Count > 1 || newList?.Count > 1 ? RunChangeKind.NeedsReview :
+                        applicabilityLoss ? RunChangeKind.NeedsReview :
                         oldF && now != null && now.Status == DisplayStatus.Pass ? RunChangeKind.Resolved :
-                        oldF && now != null && now.Status == DisplayStatus.Fail ? RunChangeKind.Persisting :
-                        oldF && now != null ? RunChangeKind.Ambiguous :
-                        oldF ? RunChangeKind.SubjectMissing : RunChangeKind.New;
+                        oldF && now != null && now.Status == DisplayStatus.Fail ? RunChangeKind.PersistentFailure :
+                        oldF && now != null ? RunChangeKind.NeedsReview :
+                        oldF ? RunChangeKind.NoLongerObserved : RunChangeKind.NewFailure;
                     var target = now ?? old;
                     changes.Add(new RunChange
                     {

@@ -64,7 +64,7 @@ namespace BIMChecker.Core.Rules
             }
 
             var p = rule.Precondition;
-            if (p == null || !p.HasValues) return (unknown ? Applicability.Uncertain : Applicability.Applies, reasons);
+            if (p == null || !p.HasValues) return (unknown ? Applicability.Unknown : Applicability.Applies, reasons);
 
             // 미지원 키는 모르면서 적용대상으로 볼 근거가 아니다.
             foreach (var key in p.Properties())
@@ -169,7 +169,7 @@ namespace BIMChecker.Core.Rules
                 reasons.Add("raw_precondition:unstructured");
             }
 
-            return (unknown ? Applicability.Uncertain : Applicability.Applies, reasons);
+            return (unknown ? Applicability.Unknown : Applicability.Applies, reasons);
         }
 
         private static bool CheckRange(JObject p, string minKey, string maxKey, double? value, List<string> reasons, ref bool unknown, out bool mismatch)

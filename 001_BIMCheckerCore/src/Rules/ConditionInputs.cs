@@ -71,8 +71,8 @@ namespace BIMChecker.Core.Rules
         /// 지정에 딸린 치수 입력값은 조건값이 아니다.</summary>
         public static bool IsBoolean(string id) =>
             Definitions.Any(d => d.Id == id) ||
-            AdditionalMeasureInputs.ParkingFlags.Any(d => d.Id == id) ||
-            AdditionalMeasureInputs.ConditionFlags.Any(d => d.Id == id);
+            AdditionalMeasureInputs.ParkingFlags.Any(d => d.MeasureId == id) ||
+            AdditionalMeasureInputs.ConditionFlags.Any(d => d.MeasureId == id);
 
         /// <summary>
         /// Each table is tried in turn, and a missing entry gives a null label, so the search moves
@@ -80,8 +80,8 @@ namespace BIMChecker.Core.Rules
         /// </summary>
         public static string Label(string id) =>
             Definitions.FirstOrDefault(d => d.Id == id).Label ??
-            AdditionalMeasureInputs.ParkingFlags.FirstOrDefault(d => d.Id == id).Label ??
-            AdditionalMeasureInputs.ConditionFlags.FirstOrDefault(d => d.Id == id).Label ?? id;
+            AdditionalMeasureInputs.ParkingFlags.FirstOrDefault(d => d.MeasureId == id).DisplayName ??
+            AdditionalMeasureInputs.ConditionFlags.FirstOrDefault(d => d.MeasureId == id).DisplayName ?? id;
 
         /// <summary>선언되지 않은 조건값·입력값의 부재(Missing) 측정.</summary>
         internal static Measurement Undeclared(string id, string unit) => new Measurement
@@ -139,8 +139,8 @@ namespace BIMChecker.Core.Rules
             // ones are not added here as Missing, except for the Project flags below.
             foreach (var fact in element.ConditionFacts ?? new List<Measurement>())
             {
-                if (AdditionalMeasureInputs.ParkingFlags.Any(d => d.Id == fact.MeasureId)
-                    || AdditionalMeasureInputs.ConditionFlags.Any(d => d.Id == fact.MeasureId))
+                if (AdditionalMeasureInputs.ParkingFlags.Any(d => d.MeasureId == fact.MeasureId)
+                    || AdditionalMeasureInputs.ConditionFlags.Any(d => d.MeasureId == fact.MeasureId))
                 {
                     yield return fact;
                 }
@@ -151,11 +151,11 @@ namespace BIMChecker.Core.Rules
             if (element.Category == "Project")
             {
                 foreach (var definition in AdditionalMeasureInputs.ConditionFlags
-                    .Where(d => d.Category == "Project"
-                        && element.ConditionFacts?.Any(f => f.MeasureId == d.Id) != true))
+                    .Where(d => d.ElementCategory == "Project"
+                        && element.ConditionFacts?.Any(f => f.MeasureId == d.MeasureId) != true))
                     yield return new Measurement
                     {
-                        MeasureId = definition.Id,
+                        MeasureId = definition.MeasureId,
                         Unit = "number",
                         Quality = MeasurementQuality.Missing,
                         Reasons = { "ConditionNotDeclared" },

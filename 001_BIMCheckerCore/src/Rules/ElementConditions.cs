@@ -87,7 +87,7 @@ public static class ElementConditions
             samples.Add(value == null
                 ? JObject.FromObject(new { measure_id = measureId, reason = "EmptyValue" })
                 : JObject.FromObject(value));
-            if (value == null || value.Quality != MeasureQuality.Verified || value.Value == null ||
+            if (value == null || value.Quality != MeasurementQuality.Validated || value.Value == null ||
                 !UnitConverter.TryConvert(value.Value.Value, value.Unit, unit, out double actual) ||
                 !UnitConverter.IsFinite(actual)) return null;
             // Counts must be whole and non-negative; 2.5 ea gives unknown.

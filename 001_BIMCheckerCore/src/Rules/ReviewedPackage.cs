@@ -48,7 +48,7 @@ namespace BIMChecker.Core.Rules
         /// here, so they keep the selection from being empty.
         /// </summary>
         private static IEnumerable<RuleDefinition> Selected(RulePackage pkg, ProjectContext context)
-            => pkg.RulesAt(context.BaseDate, includeExperimental: true)
+            => pkg.RulesAt(context.BaseDate, preview: true)
                .Where(r => context.Domains.Count == 0 || context.Domains.Contains(r.Domain));
 
         /// <summary>Verify, classify exclusions, and explain a candidate as a complete unit.</summary>

@@ -13,7 +13,11 @@ namespace BIMChecker.Core.Licensing {
         /// <summary>Presented bearer token is unknown, expired, or its user no longer has a license.</summary>
         SessionExpired,
         Blocked,
-        ServerError
+        ServerError,
+        /// <summary>The add-in's licence server setting is not a usable address; nothing was sent.</summary>
+        Misconfigured,
+        /// <summary>The login call failed on this machine before any answer from the server.</summary>
+        Offline
     }
 
     /// <summary>Outcome of a license call: a live session on success, otherwise a user-facing failure.</summary>

@@ -51,7 +51,7 @@ public static class MitetraModelExport
         if (context.RoomScopes is not null && !context.RoomScopes.Apply(snapshot)) snapshot.Diagnostics.Add("저장된 ROOM 범위 재확인 필요");
         if (context.ReviewInputs is not null && !context.ReviewInputs.Apply(snapshot)) snapshot.Diagnostics.Add("저장된 검토 입력 재확인 필요");
         foreach (var category in context.CompleteCategories)
-            snapshot.Completeness.Entries.Add(new CompletenessEntry { Category = category, ScopeKey = "project", State = CompletenessState.Absent, Evidence = "저장된 프로젝트 설정의 사용자 범위 확인" });
+            snapshot.Completeness.Entries.Add(new CompletenessEntry { Category = category, ScopeKey = "project", State = CompletenessState.Complete, Evidence = "저장된 프로젝트 설정의 사용자 범위 확인" });
         var data = MitetraModelDatabase.Create(snapshot, context, document.CreationGUID.ToString());
         data.Manifest["export_context"] = JObject.FromObject(context);
         data.Profile = profile;

@@ -63,7 +63,7 @@ public static class MitetraReviewImport
         if (context.RoomScopes is not null && !context.RoomScopes.Apply(snapshot)) snapshot.Diagnostics.Add("ROOM 범위 재확인 필요");
         if (context.ReviewInputs is not null && !context.ReviewInputs.Apply(snapshot)) snapshot.Diagnostics.Add("검토 입력 재확인 필요");
         foreach (var category in context.CompleteCategories)
-            snapshot.Completeness.Entries.Add(new CompletenessEntry { Category = category, ScopeKey = "project", State = CompletenessState.Absent, Evidence = "저장된 프로젝트 설정의 사용자 범위 확인" });
+            snapshot.Completeness.Entries.Add(new CompletenessEntry { Category = category, ScopeKey = "project", State = CompletenessState.Complete, Evidence = "저장된 프로젝트 설정의 사용자 범위 확인" });
         var run = CheckEngine.Run(package, snapshot, context, new MappedMeasureResolver(), profile);
         run.Warnings.AddRange(reviewed.Warnings);
         // The run is archived to the user folder before the transaction, so it stays on disk even

@@ -5,7 +5,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using BIMChecker.Core.Checkers;
 using BIMChecker.Core.Extract;
-using BIMChecker.Core.Interop;
 using BIMChecker.Core.Relations;
 using BIMChecker.Core.Rules;
 using BIMChecker.Core.Results;
@@ -68,7 +67,7 @@ public class ReadinessCommand : IExternalCommand
             snapshot.Completeness.Entries.Add(new CompletenessEntry
             {
                 Category = category,
-                State = CompletenessState.Absent,
+                State = CompletenessState.Complete,
                 Evidence = "프로젝트 설정의 사용자 범위 확인"
             });
         }

@@ -8,8 +8,6 @@ using BIMChecker.Core.Measures;
 using BIMChecker.Core.Relations;
 using BIMChecker.Core.Rules;
 using BIMChecker.Core.Results;
-using BIMChecker.Core.Scope;
-using BIMChecker.Core.Validation;
 using BIMChecker.Revit.Extractor;
 using BIMChecker.Revit.Licensing;
 using BIMChecker.Revit.UI;
@@ -113,7 +111,7 @@ public class RunCheckCommand : IExternalCommand
                         return "모델 점검을 진행할 수 없습니다.\n" +
                             string.Join("\n", check.Errors);
                     return ReadinessCommand.BuildReport(app, check.Package,
-                        "");
+                        "", "");
                 });
             new System.Windows.Interop.WindowInteropHelper(dialog)
                 { Owner = app.MainWindowHandle };

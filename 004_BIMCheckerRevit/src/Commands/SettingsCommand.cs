@@ -2,7 +2,6 @@ using System;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using BIMChecker.Core.Interop;
 using BIMChecker.Core.Rules;
 using BIMChecker.Revit.Extractor;
 using BIMChecker.Revit.Mapping;

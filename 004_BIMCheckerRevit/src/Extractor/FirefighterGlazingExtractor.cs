@@ -44,15 +44,15 @@ internal static class FirefighterGlazingExtractor
             string prefix = "BIMChecker_GlassPane" + i;
             var kindParam = ReadSingle(prefix + "Kind");
             // A missing kind stays Other without an issue; only an unrecognised value is reported.
-            GlassPaneKind kind = GlassPaneKind.Other;
+            GlassPaneKind kind = GlassPaneKind.Unknown;
             if (kindParam != null)
             {
                 string? value = kindParam.StorageType == StorageType.String ? kindParam.AsString()?.Trim() : null;
                 kind = value == "Float" ? GlassPaneKind.Float
                      : value == "Tempered" ? GlassPaneKind.Tempered
                      : value == "HeatStrengthened" ? GlassPaneKind.HeatStrengthened
-                     : GlassPaneKind.Other;
-                if (kind == GlassPaneKind.Other) data.Issues.Add("UnknownGlassPaneKind:" + prefix);
+                     : GlassPaneKind.Unknown;
+                if (kind == GlassPaneKind.Unknown) data.Issues.Add("UnknownGlassPaneKind:" + prefix);
             }
             var filmParam = ReadSingle(prefix + "HasFilm");
             bool? hasFilm = null;

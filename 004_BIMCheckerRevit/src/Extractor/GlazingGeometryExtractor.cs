@@ -102,7 +102,7 @@ internal static class GlazingGeometryExtractor
         info.Dimensions.Add(new Measurement
         {
             MeasureId = measure, SubjectKey = info.Key.ToString(), Value = area, Unit = "m2",
-            Source = MeasurementSource.Geometry, Quality = MeasurementQuality.Calculated,
+            Source = MeasurementSource.Geometry, Quality = MeasurementQuality.Validated,
             CalculatorId = "Glazing.TriangleProjectionUnion.Reference", CalculatorVersion = "1.0", SnapshotId = snapshot,
             SourceElementKeys = { info.Key.ToString() },
             Evidence = new JObject

@@ -30,7 +30,7 @@ namespace BIMChecker.Revit.Extractor
                 {
                     MeasureId = id, SubjectKey = info.Key.ToString(), Value = value, Unit = unit,
                     RawValue = value, RawUnit = unit, Source = source,
-                    Quality = estimated ? MeasurementQuality.RevitDerived : MeasurementQuality.Measured,
+                    Quality = estimated ? MeasurementQuality.Estimated : MeasurementQuality.Validated,
                     CalculatorId = method, CalculatorVersion = "1.0", SnapshotId = snapshot,
                     SourceElementKeys = { info.Key.ToString() },
                     Evidence = new Newtonsoft.Json.Linq.JObject { ["method"] = method, ["estimated"] = estimated }
@@ -65,7 +65,7 @@ namespace BIMChecker.Revit.Extractor
                 if (parameter.Definition.GetDataType() != spec) return;
                 var target = unit == "m2" ? UnitTypeId.SquareMeters : unit == "m3" ? UnitTypeId.CubicMeters : UnitTypeId.Meters;
                 ProvideTypedValue(id, UnitUtils.ConvertFromInternalUnits(parameter.AsDouble(), target), unit,
-                    MeasurementSource.RevitParameter, bip.ToString(), estimated);
+                    MeasurementSource.BuiltIn, bip.ToString(), estimated);
             }
 
             void CaptureTrustedNumberFact(string id, string unit, double factor, params string[] names)
@@ -108,7 +108,7 @@ namespace BIMChecker.Revit.Extractor
                     info.Dimensions.Add(new Measurement
                     {
                         MeasureId = id, SubjectKey = info.Key.ToString(), Unit = unit, SnapshotId = snapshot,
-                        Quality = MeasurementQuality.Conflicted, Reasons = { "OpeningParameterConflictOrInvalidUnit" },
+                        Quality = MeasurementQuality.Conflicting, Reasons = { "OpeningParameterConflictOrInvalidUnit" },
                         Evidence = new Newtonsoft.Json.Linq.JObject
                         {
                             ["parameters"] = new Newtonsoft.Json.Linq.JArray(parameters.Select(p => p.Definition.Name))
@@ -116,7 +116,7 @@ namespace BIMChecker.Revit.Extractor
                     });
                     return;
                 }
-                ProvideTypedValue(id, values[0], unit, MeasurementSource.AgentInterpreted,
+                ProvideTypedValue(id, values[0], unit, MeasurementSource.MappedParameter,
                     string.Join(" / ", parameters.Select(p => p.Definition.Name)), true);
             }
 
@@ -143,8 +143,8 @@ namespace BIMChecker.Revit.Extractor
                 {
                     MeasureId = id, SubjectKey = info.Key.ToString(), SnapshotId = snapshot, Unit = "number",
                     Value = consistent ? parameters[0].AsInteger() : null,
-                    Quality = consistent ? MeasurementQuality.Measured : MeasurementQuality.Conflicted,
-                    Source = MeasurementSource.RevitParameter,
+                    Quality = consistent ? MeasurementQuality.Validated : MeasurementQuality.Conflicting,
+                    Source = MeasurementSource.BuiltIn,
                     ParameterIdentity = name
                 };
                 fact.SourceElementKeys.Add(info.Key.ToString());
@@ -235,8 +235,8 @@ namespace BIMChecker.Revit.Extractor
                         Value = finite ? propertyArea : null,
                         RawValue = finite ? areaParameter!.AsDouble() : null,
                         RawUnit = "revit_internal:area",
-                        Source = MeasurementSource.RevitBuiltInParameter,
-                        Quality = finite ? MeasurementQuality.RevitDerived : MeasurementQuality.Missing,
+                        Source = MeasurementSource.BuiltIn,
+                        Quality = finite ? MeasurementQuality.Estimated : MeasurementQuality.Missing,
                         CalculatorId = "Site.PropertyLine.Reference", CalculatorVersion = "1.0", SnapshotId = snapshot,
                         ParameterIdentity = "PROPERTY_AREA",
                         SourceElementKeys = lots.Select(x => new ElementKey { DocumentId = info.Key.DocumentId, UniqueId = x.UniqueId }.ToString()).ToList(),
@@ -310,9 +310,9 @@ namespace BIMChecker.Revit.Extractor
                     // records Conflicted with no value.
                     if (!conflict && toggles.Distinct().Count() == 1)
                         ProvideTypedValue($"{openingPrefix}is_openable", toggles[0] ? 1 : 0, "number",
-                            MeasurementSource.AgentInterpreted, "Declared opening flags", true);
+                            MeasurementSource.MappedParameter, "Declared opening flags", true);
                     else info.Dimensions.Add(new Measurement { MeasureId = $"{openingPrefix}is_openable", Unit = "number",
-                        Quality = MeasurementQuality.Conflicted, Reasons = { "OpeningFlagsConflict" } });
+                        Quality = MeasurementQuality.Conflicting, Reasons = { "OpeningFlagsConflict" } });
                 }
                 if (info is WindowInfo) CaptureTrustedNumberFact($"{openingPrefix}daylight_area", "m2", 1.0,
                     "BIMChecker_LegalDaylightArea", "유효채광면적", "유효 채광 면적");
@@ -336,14 +336,14 @@ namespace BIMChecker.Revit.Extractor
                 CaptureTrustedNumberFact("corridor.clear_width", "m", 1.0,
                     "BIMChecker_CorridorClearWidth", "복도 유효폭", "복도 유효 너비");
                 ProvideTypedValue("room.area", UnitUtils.ConvertFromInternalUnits(realRoom.Area, UnitTypeId.SquareMeters), "m2",
-                    MeasurementSource.RevitParameter, "Room.Area", false);
-                ProvideTypedValue("room.perimeter", ToMeters(realRoom.Perimeter), "m", MeasurementSource.RevitParameter, "Room.Perimeter", false);
+                    MeasurementSource.BuiltIn, "Room.Area", false);
+                ProvideTypedValue("room.perimeter", ToMeters(realRoom.Perimeter), "m", MeasurementSource.BuiltIn, "Room.Perimeter", false);
                 // Marked estimated because unbounded height is not a measured clear height.
-                ProvideTypedValue("room.height", ToMeters(realRoom.UnboundedHeight), "m", MeasurementSource.RevitParameter, "Room.UnboundedHeight", true);
+                ProvideTypedValue("room.height", ToMeters(realRoom.UnboundedHeight), "m", MeasurementSource.BuiltIn, "Room.UnboundedHeight", true);
                 // Volume is recorded only when positive, while area and perimeter go through and
                 // zero passes ProvideTypedValue.
                 if (realRoom.Volume > 0) ProvideTypedValue("room.volume", UnitUtils.ConvertFromInternalUnits(realRoom.Volume, UnitTypeId.CubicMeters), "m3",
-                    MeasurementSource.RevitParameter, "Room.Volume", false);
+                    MeasurementSource.BuiltIn, "Room.Volume", false);
             }
             if (info is DoorInfo realDoor)
             {
@@ -398,18 +398,18 @@ namespace BIMChecker.Revit.Extractor
                 CaptureTrustedYesNoFact("stair.special_purpose", "BIMChecker_IsSpecialPurposeStair");
                 CaptureTrustedYesNoFact("stair.indoor", "BIMChecker_IsIndoorStair");
                 if (realStair.Height > 0) ProvideTypedValue("stair.total_height", realStair.Height, "m",
-                    MeasurementSource.RevitParameter, "Stairs.DesiredStairHeight", true);
+                    MeasurementSource.BuiltIn, "Stairs.DesiredStairHeight", true);
                 CaptureTrustedNumberFact("stair.clear_width", "m", 1.0,
                     "BIMChecker_StairClearWidth", "계단 유효폭", "계단 유효 너비");
                 // Run width is a fallback used only when no declared clear width record exists; it
                 // is estimated because obstruction deduction is not applied.
                 if (!info.Dimensions.Any(x => x.MeasureId == "stair.clear_width") && realStair.RunWidth > 0)
                     ProvideTypedValue("stair.clear_width", realStair.RunWidth, "m",
-                        MeasurementSource.RevitParameter, "StairsRun.ActualRunWidth; obstruction deduction unconfirmed", true);
+                        MeasurementSource.BuiltIn, "StairsRun.ActualRunWidth; obstruction deduction unconfirmed", true);
                 if (realStair.RiserHeight > 0) ProvideTypedValue("stair.riser_height", realStair.RiserHeight, "m",
-                    MeasurementSource.RevitParameter, "Stairs.ActualRiserHeight", true);
+                    MeasurementSource.BuiltIn, "Stairs.ActualRiserHeight", true);
                 if (realStair.TreadDepth > 0) ProvideTypedValue("stair.tread_depth", realStair.TreadDepth, "m",
-                    MeasurementSource.RevitParameter, "Stairs.ActualTreadDepth", true);
+                    MeasurementSource.BuiltIn, "Stairs.ActualTreadDepth", true);
                 CaptureTrustedNumberFact("stair.headroom", "m", 1.0,
                     "BIMChecker_StairHeadroom", "계단 유효높이");
                 CaptureTrustedNumberFact("stair.landing_width", "m", 1.0,
@@ -430,7 +430,7 @@ namespace BIMChecker.Revit.Extractor
                     "BIMChecker_RailingHeight", "마감면 기준 난간 높이");
                 if (!info.Dimensions.Any(x => x.MeasureId == "railing.height") && realRailing.Height > 0)
                     ProvideTypedValue("railing.height", realRailing.Height, "m",
-                        MeasurementSource.RevitParameter, "Railing type height; finished floor datum unconfirmed", true);
+                        MeasurementSource.BuiltIn, "Railing type height; finished floor datum unconfirmed", true);
                 // Attaches the location note to every railing.height record, declared or derived,
                 // including Conflicted ones that may have no Evidence yet.
                 foreach (var measurement in info.Dimensions.Where(x => x.MeasureId == "railing.height"))
@@ -451,10 +451,10 @@ namespace BIMChecker.Revit.Extractor
                     "BIMChecker_ParkingStallLength", "주차구획 유효길이");
                 if (!info.Dimensions.Any(x => x.MeasureId == "parking.stall_width") && realParking.Width > 0)
                     ProvideTypedValue("parking.stall_width", realParking.Width, "m",
-                        MeasurementSource.RevitParameter, "Parking type width", true);
+                        MeasurementSource.BuiltIn, "Parking type width", true);
                 if (!info.Dimensions.Any(x => x.MeasureId == "parking.stall_length") && realParking.Length > 0)
                     ProvideTypedValue("parking.stall_length", realParking.Length, "m",
-                        MeasurementSource.RevitParameter, "Parking type length", true);
+                        MeasurementSource.BuiltIn, "Parking type length", true);
                 CaptureTrustedNumberFact("parking.clear_height", "m", 1.0,
                     "BIMChecker_ParkingClearHeight", "주차장 유효높이");
             }
@@ -474,8 +474,8 @@ namespace BIMChecker.Revit.Extractor
                 // record from the parameter path does not block it and stays alongside.
                 if (!info.Dimensions.Any(x => x.MeasureId == "wall.length" && x.Value.HasValue)
                     && wall.Location is LocationCurve wc)
-                    ProvideTypedValue("wall.length", ToMeters(wc.Curve.Length), "m", MeasurementSource.RevitBuiltInParameter, "LocationCurve.Length", false);
-                ProvideTypedValue("wall.thickness", ToMeters(wall.Width), "m", MeasurementSource.RevitParameter, "Wall.Width", false);
+                    ProvideTypedValue("wall.length", ToMeters(wc.Curve.Length), "m", MeasurementSource.BuiltIn, "LocationCurve.Length", false);
+                ProvideTypedValue("wall.thickness", ToMeters(wall.Width), "m", MeasurementSource.BuiltIn, "Wall.Width", false);
                 CaptureBuiltInParameter("wall.area", "m2", BuiltInParameter.HOST_AREA_COMPUTED, false);
                 CaptureBuiltInParameter("wall.volume", "m3", BuiltInParameter.HOST_VOLUME_COMPUTED, false);
             }
@@ -518,15 +518,15 @@ namespace BIMChecker.Revit.Extractor
             // Envelope spans are max minus min of triangulated face vertices, so curved faces are
             // approximated by their mesh and the values are marked estimated.
             ProvideTypedValue("geometry.envelope_width",
-                ToMeters(points.Max(p => p.X) - points.Min(p => p.X)), "m", MeasurementSource.RevitBuiltInParameter, "SolidMeshEnvelope.LocalX", true);
+                ToMeters(points.Max(p => p.X) - points.Min(p => p.X)), "m", MeasurementSource.BuiltIn, "SolidMeshEnvelope.LocalX", true);
             ProvideTypedValue("geometry.envelope_depth",
-                ToMeters(points.Max(p => p.Y) - points.Min(p => p.Y)), "m", MeasurementSource.RevitBuiltInParameter, "SolidMeshEnvelope.LocalY", true);
+                ToMeters(points.Max(p => p.Y) - points.Min(p => p.Y)), "m", MeasurementSource.BuiltIn, "SolidMeshEnvelope.LocalY", true);
             ProvideTypedValue("geometry.envelope_height",
-                ToMeters(points.Max(p => p.Z) - points.Min(p => p.Z)), "m", MeasurementSource.RevitBuiltInParameter, "SolidMeshEnvelope.LocalZ", true);
+                ToMeters(points.Max(p => p.Z) - points.Min(p => p.Z)), "m", MeasurementSource.BuiltIn, "SolidMeshEnvelope.LocalZ", true);
             ProvideTypedValue("geometry.surface_area", UnitUtils.ConvertFromInternalUnits(area, UnitTypeId.SquareMeters), "m2",
-                MeasurementSource.RevitBuiltInParameter, "SolidFaces.SumArea", true);
+                MeasurementSource.BuiltIn, "SolidFaces.SumArea", true);
             ProvideTypedValue("geometry.volume", UnitUtils.ConvertFromInternalUnits(volume, UnitTypeId.CubicMeters), "m3",
-                MeasurementSource.RevitBuiltInParameter, "Solids.SumVolume", true);
+                MeasurementSource.BuiltIn, "Solids.SumVolume", true);
         }
 
         /// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
 using BIMChecker.Core.Extract;
 using BIMChecker.Core.Measures;
 using BIMChecker.Core.Rules;

@@ -169,14 +169,14 @@ internal static class LicenseManager
         // the session was replaced meanwhile.
         var s = Current;
         var verdict = LicenseGate.Evaluate(s, System.DateTime.UtcNow);
-        if (verdict == LicenseGate.Verdict.RequireLogin)
+        if (verdict == LicenseGate.Verdict.LoginRequired)
         {
             message = LastNotice ?? "법규 검토를 실행하려면 로그인이 필요합니다. " +
                       "법규 설정 창의 오른쪽 위에서 로그인해 주세요.";
             return false;
         }
         // Any verdict other than RequireLogin or Proceed falls through to a blocking refresh.
-        if (verdict == LicenseGate.Verdict.Proceed) return true;
+        if (verdict == LicenseGate.Verdict.Verified) return true;
 
         // Refresh now. Bounded: server trouble must not freeze the Revit UI thread.
         var result = System.Threading.Tasks.Task.Run(() => Refresh(s!, System.TimeSpan.FromSeconds(8)))
@@ -189,7 +189,7 @@ internal static class LicenseManager
             message = result.Message;
             return false;
         }
-        if (verdict != LicenseGate.Verdict.Expired)
+        if (verdict != LicenseGate.Verdict.GraceExpired)
         {
             // Last confirmed state is still within its offline window.
             return true;

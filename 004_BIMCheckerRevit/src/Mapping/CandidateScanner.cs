@@ -83,7 +83,7 @@ namespace BIMChecker.Revit.Mapping
                         // through nestedHostType, so even nested links use the host's mapping to
                         // the review phase.
                         var linkedType = doc.GetElement(nestedHostType) as RevitLinkType;
-                        if (!LinkedPhaseSelection.TryMapPhase(linkedType?.GetPhaseMap(), phase.Id, ref linkedPhaseId)
+                        if (!LinkedPhaseSelection.TryMapPhase(linkedType?.GetPhaseMap(), phase.Id, out linkedPhaseId)
                             || linked.GetElement(linkedPhaseId) is not Phase linkedPhase)
                         { result.Diagnostics.Add("링크 공정 매핑 없음: " + linkPath); continue; }
                         // A document already on the current chain is a loop and is not visited

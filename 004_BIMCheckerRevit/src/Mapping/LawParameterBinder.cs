@@ -16,7 +16,7 @@ public static class LawParameterBinder
         ModelParameterKind.Length => SpecTypeId.Length,
         ModelParameterKind.Integer => SpecTypeId.Int.Integer,
         ModelParameterKind.Text => SpecTypeId.String.Text,
-        ModelParameterKind.ThermalTransmittance => SpecTypeId.HeatTransferCoefficient,
+        ModelParameterKind.HeatTransferCoefficient => SpecTypeId.HeatTransferCoefficient,
         ModelParameterKind.Area => SpecTypeId.Area,
         _ => SpecTypeId.Number,
     };

@@ -13,7 +13,7 @@ namespace BIMChecker.Revit.Mapping
         {
             // Precondition: the two runs must contain at least one real Fail to Pass change.
             // Otherwise nothing below is exercised.
-            var resolved = RunComparer.Compare(before, after).Where(c => c.Kind == RunChangeKind.ResolvedFailToPass).ToList();
+            var resolved = RunComparer.Compare(before, after).Where(c => c.Kind == RunChangeKind.Resolved).ToList();
             if (resolved.Count == 0) throw new InvalidOperationException("Fixture needs an actual Fail to Pass transition");
             var target = after.Results.First(r => r.RuleId == "TEST-DOOR-NOMINAL" && r.Status == DisplayStatus.Fail);
             var p = SyntheticSmokePackage.Create();
@@ -30,7 +30,7 @@ namespace BIMChecker.Revit.Mapping
             if (missingResult.Status != DisplayStatus.NoData) throw new InvalidOperationException($"Missing-data fixture produced {missingResult.Status}, expected NoData");
             var missingChange = RunComparer.Compare(after, missingRun).Single(c => c.RuleId == target.RuleId && c.SubjectKey == target.SubjectKey);
             // A Fail followed by NoData must stay StillNoData and never count as a fix.
-            if (missingChange.Kind != RunChangeKind.StillNoData) throw new InvalidOperationException("NoData was treated as resolved");
+            if (missingChange.Kind != RunChangeKind.NeedsReview) throw new InvalidOperationException("NoData was treated as resolved");
             var package2 = SyntheticSmokePackage.Create();
             package2.Rules.Single(r => r.RuleId == target.RuleId).Precondition = new JObject { ["sprinkler"] = true };
             // Copies through JSON so that turning the sprinkler off does not change the caller's
@@ -40,7 +40,7 @@ namespace BIMChecker.Revit.Mapping
             var notApplicable = RunComparer.Compare(after, notApplicableRun).Single(c => c.RuleId == target.RuleId && c.SubjectKey == target.SubjectKey);
             // A rule whose precondition fails must show as StillNoData with the not-applied note,
             // not as removed or resolved.
-            if (notApplicable.Kind != RunChangeKind.StillNoData || notApplicable.Note?.Contains("미적용") != true) throw new InvalidOperationException("NotApplicable was treated as removed or resolved");
+            if (notApplicable.Kind != RunChangeKind.NeedsReview || notApplicable.Note?.Contains("미적용") != true) throw new InvalidOperationException("NotApplicable was treated as removed or resolved");
             using (var tx = new Transaction(fixture, "TEST ONLY deleted comparison target"))
             { tx.Start(); fixture.Delete(new ElementId(target.ElementIds.Single())); tx.Commit(); }
             // Re-extracts after the deletion and uses the unmodified package, so only the missing
@@ -48,7 +48,7 @@ namespace BIMChecker.Revit.Mapping
             var deletedSnapshot = RevitExtractor.Extract(fixture, phase, package.Profiles[0]);
             var deletedRun = CheckEngine.Run(package, deletedSnapshot, context, new MappedMeasureResolver(null), package.Profiles[0]);
             var deleted = RunComparer.Compare(after, deletedRun).Single(c => c.RuleId == target.RuleId && c.SubjectKey == target.SubjectKey);
-            if (deleted.Kind != RunChangeKind.Deleted) throw new InvalidOperationException("Deletion was treated as resolved");
+            if (deleted.Kind != RunChangeKind.NoLongerObserved) throw new InvalidOperationException("Deletion was treated as resolved");
             var archivePath = new RunArchive { Run = deletedRun, Snapshot = deletedSnapshot, Context = context, Package = package }.Save(folder);
             return new JObject { ["test_only"] = true, ["resolved_count"] = resolved.Count, ["missing_kind"] = missingChange.Kind.ToString(), ["not_applicable_kind"] = notApplicable.Kind.ToString(), ["deleted_kind"] = deleted.Kind.ToString(), ["missing"] = JObject.FromObject(missingChange), ["not_applicable"] = JObject.FromObject(notApplicable), ["deleted"] = JObject.FromObject(deleted), ["deleted_archive"] = archivePath };
         }

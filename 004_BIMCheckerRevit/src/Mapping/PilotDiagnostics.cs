@@ -87,7 +87,7 @@ public static class PilotDiagnostics
         var path = Path.Combine(diagnosticDirectory, "TEST-ONLY-mapping-" + Guid.NewGuid().ToString("N") + ".json");
         var window = new MappingEditorWindow(package, profile, category => CandidateScanner.Scan(doc, category, phaseName));
         window.VerifyCandidateSaveForTest("room.area", "ROOM_AREA", path);
-        var reloaded = RulePackage.Load(path, allowTestProfiles: true);
+        var reloaded = RulePackage.Load(path, verifyChecksum: true);
         var editedProfile = reloaded.Profiles.Single(p => p.Name == profile.Name);
         var revised = RevitExtractor.Extract(doc, phaseName, editedProfile);
         var revisedRun = CheckEngine.Run(reloaded, revised, context, new MappedMeasureResolver(), editedProfile);
@@ -153,7 +153,7 @@ public static class PilotDiagnostics
         var intervalRooms = intervalRun.Results.Where(r => r.RuleId == "TEST-ROOM-AREA").ToList();
         // A bounded interval per room must replace point verdicts. All 14 rooms must come out
         // Unknown and carry BoundaryUncertain.
-        if (intervalRooms.Count != 14 || intervalRooms.Any(r => r.Status != DisplayStatus.Unknown || !r.ReasonCodes.Contains("BoundaryUncertain")))
+        if (intervalRooms.Count != 14 || intervalRooms.Any(r => r.Status != DisplayStatus.Warning || !r.ReasonCodes.Contains("BoundaryUncertain")))
             throw new InvalidOperationException("Synthetic interval did not withhold point verdicts");
         var intervalPath = new RunArchive { Run = intervalRun, Snapshot = snapshot, Context = context, Package = package }.Save(diagnosticDirectory);
         // Manual review must append to a saved result; engine Verdict remains Unknown.
@@ -174,7 +174,7 @@ public static class PilotDiagnostics
         // Exactly one record with two checklist lines must exist, and the archived verdict must
         // still read Unknown afterwards.
         if (manualWindow.SavedPath == null || records.Count != 1 || records[0].Checklist.Count != 2 ||
-            RunArchive.Load(manualPath).Run.Results.Single(r => r.RuleId == "TEST-MANUAL").Verdict != Verdict.Unknown)
+            RunArchive.Load(manualPath).Run.Results.Single(r => r.RuleId == "TEST-MANUAL").Verdict != Verdict.Undetermined)
             throw new InvalidOperationException("Manual review append did not preserve engine verdict");
         var pane = ResultsPane.Instance ?? throw new InvalidOperationException("Results pane missing");
         // Off-thread access now fails closed instead of entering Revit API code.

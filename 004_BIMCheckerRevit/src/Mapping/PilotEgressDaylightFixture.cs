@@ -167,15 +167,15 @@ internal static class PilotEgressDaylightFixture
                 // The context is copied through JSON each time, so later edits to the caller's
                 // context cannot change a run that has finished. Any Failed result stops the
                 // fixture.
-                var checkRun = CheckEngine.Run(package, model, ProjectContext.FromJson(p.ToJson()), new MappedMeasureResolver()); if (checkRun.Results.Any(r => r.ExecutionState == ExecutionState.Failed)) throw new InvalidOperationException("Execution error: " + string.Join("; ", checkRun.Results.Where(r => r.ExecutionState == ExecutionState.Failed).Select(r => r.RuleId+" "+r.Message))); return checkRun;
+                var checkRun = CheckEngine.Run(package, model, ProjectContext.FromJson(p.ToJson()), new MappedMeasureResolver()); if (checkRun.Results.Any(r => r.ExecutionState == ExecutionState.Error)) throw new InvalidOperationException("Execution error: " + string.Join("; ", checkRun.Results.Where(r => r.ExecutionState == ExecutionState.Error).Select(r => r.RuleId+" "+r.Message))); return checkRun;
             }
-            void Case(CheckRun run, string stage, string ruleId, Element? element, Applicability applicability, Verdict? provisional, double? measured, Verdict verdict = Verdict.Unknown)
+            void Case(CheckRun run, string stage, string ruleId, Element? element, Applicability applicability, Verdict? provisional, double? measured, Verdict verdict = Verdict.Undetermined)
             {
                 var result = run.Results.Single(r => r.RuleId == ruleId && (element == null || r.ElementIds.Contains(element.Id.Value)));
                 // A result passes only if applicability and verdict match; the provisional verdict
                 // is compared only when the rule applies with an Unknown verdict, and the
                 // measurement only when one is expected, within 0.00001.
-                bool pass = result.Applicability == applicability && result.Verdict == verdict && (applicability != Applicability.Applies || verdict != Verdict.Unknown || result.ProvisionalVerdict == provisional) && (measured == null || (result.Measurement?.Value is double d && Math.Abs(d-measured.Value) < 0.00001));
+                bool pass = result.Applicability == applicability && result.Verdict == verdict && (applicability != Applicability.Applies || verdict != Verdict.Undetermined || result.ProvisionalVerdict == provisional) && (measured == null || (result.Measurement?.Value is double d && Math.Abs(d-measured.Value) < 0.00001));
                 cases.Add(new JObject { ["stage"] = stage, ["rule_id"] = ruleId, ["element_id"] = element?.Id.Value,
                     ["expected_applicability"] = applicability.ToString(), ["expected_provisional"] = provisional?.ToString(),
                     ["expected_measured"] = measured, ["actual_applicability"] = result.Applicability.ToString(),
@@ -204,22 +204,22 @@ internal static class PilotEgressDaylightFixture
             // running directly from Level 1 to Level 2 in the API: Pass for two or more, Fail
             // otherwise.
             Case(apartment,"apartment","RULE-0034",level2px,Applicability.Applies,stairs>=2?Verdict.Pass:Verdict.Fail,stairs);
-            Case(apartment,"apartment","RULE-0034",level1,Applicability.NotApplicable,null,null);
-            Case(apartment,"apartment","RULE-0033",level2px,Applicability.NotApplicable,null,null);
+            Case(apartment,"apartment","RULE-0034",level1,Applicability.NotApplies,null,null);
+            Case(apartment,"apartment","RULE-0033",level2px,Applicability.NotApplies,null,null);
             Case(apartment,"apartment","RULE-0086",null,Applicability.Applies,low>=1.5?Verdict.Pass:Verdict.Fail,low);
             Case(apartment,"apartment","RULE-0185",null,Applicability.Applies,high>=1?Verdict.Pass:Verdict.Fail,high);
             Case(apartment,"apartment","RULE-0193",null,Applicability.Applies,Verdict.Pass,0.1);
-            Case(apartment,"apartment","RULE-0194",null,Applicability.Applies,null,null,Verdict.ManualReview);
-            Case(apartment,"apartment","RULE-0535",null,Applicability.Applies,null,null,Verdict.ManualReview);
+            Case(apartment,"apartment","RULE-0194",null,Applicability.Applies,null,null,Verdict.Manual);
+            Case(apartment,"apartment","RULE-0535",null,Applicability.Applies,null,null,Verdict.Manual);
             // Only Level 1 and Level 2 received declarations. Every other level must keep
             // RULE-0034 at Unknown, so the count must be the level count minus two.
             int unknownLevels=apartment.Results.Count(r=>r.RuleId=="RULE-0034"&&r.Applicability==Applicability.Unknown); if (unknownLevels!=levels.Count-2) throw new InvalidOperationException("Undeclared levels must stay unknown: "+unknownLevels);
             var house = ProjectContext.FromJson(project.ToJson()); house.BuildingUse="다가구주택"; var houseRun=Run(house);
             Case(houseRun,"multi-household house","RULE-0033",level2px,Applicability.Applies,stairs>=2?Verdict.Pass:Verdict.Fail,stairs);
-            Case(houseRun,"multi-household house","RULE-0034",level2px,Applicability.NotApplicable,null,null);
+            Case(houseRun,"multi-household house","RULE-0034",level2px,Applicability.NotApplies,null,null);
             var zone = ProjectContext.FromJson(project.ToJson()); zone.Zoning="일반상업지역"; var zoneRun=Run(zone);
-            Case(zoneRun,"commercial zone","RULE-0086",null,Applicability.NotApplicable,null,null);
-            Case(zoneRun,"commercial zone","RULE-0185",null,Applicability.NotApplicable,null,null);
+            Case(zoneRun,"commercial zone","RULE-0086",null,Applicability.NotApplies,null,null);
+            Case(zoneRun,"commercial zone","RULE-0185",null,Applicability.NotApplies,null,null);
             // With statuses left as stored draft, the engine must produce no results. This shows
             // the rules above ran only because of the in-memory override.
             var run = CheckEngine.Run(LoadPackage(false), model, project, new MappedMeasureResolver());

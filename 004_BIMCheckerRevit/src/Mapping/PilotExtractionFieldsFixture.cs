@@ -39,7 +39,7 @@ internal static class PilotExtractionFieldsFixture
                 RuleId = "TEST-ONLY-" + measure, MeasureId = measure, Status = "verified",
                 SourceType = "test", Operator = ">=", Threshold = 0.1, Unit = "m"
             });
-            var partial = RevitExtractor.ExtractForRules(document, context, package);
+            var partial = RevitExtractor.ExtractForRules(document, context, package, null);
             var a = CheckEngine.Run(package, full, context, new BuiltInMeasureResolver());
             var b = CheckEngine.Run(package, partial, context, new BuiltInMeasureResolver());
             // Both sides are sorted by subject key before the index-wise comparison, so differing

@@ -320,7 +320,7 @@ internal static class PilotHeldRulesFixture
                 // verdict is compared only when applicability is Determined and an expected value
                 // is given. A measurement counts as matching within 1e-7.
                 var pass = r.Applicability == applicability && r.Verdict != Verdict.Pass && r.Verdict != Verdict.Fail &&
-                    (applicability != Applicability.Determined || provisional is null || r.ProvisionalVerdict ==
+                    (applicability != Applicability.Applies || provisional is null || r.ProvisionalVerdict ==
                         provisional) && (measured is null || (r.Measurement?.Value is { } m &&
                         Math.Abs(m - measured.Value) < 1e-7)) && (reason is null || r.ReasonCodes.Contains(reason));
                 cases.Add(new JObject { ["rule_id"] = ruleId, ["element_id"] = element?.Id.Value,
@@ -334,40 +334,40 @@ internal static class PilotHeldRulesFixture
                 if (!pass) throw new InvalidOperationException("Held rule live case differs: " +
                     cases.Last!.ToString(Newtonsoft.Json.Formatting.None));
             }
-            Expect("RULE-0055", hosts[0], Applicability.Determined, Verdict.Pass, 0.25);
-            Expect("RULE-0056", hosts[0], Applicability.Determined, Verdict.Fail, 0.02);
-            Expect("RULE-0058", hosts[0], Applicability.Determined, Verdict.Pass, 0.75);
-            Expect("RULE-0059", hosts[0], Applicability.Determined, null, 0.006, "BoundaryUncertain");
-            Expect("RULE-0060", hosts[0], Applicability.Determined, null, 0.005, "BoundaryUncertain");
-            Expect("RULE-0061", hosts[0], Applicability.Determined, null, 1, "BoundaryUncertain");
-            Expect("RULE-0059", hosts[1], Applicability.Determined, Verdict.Fail, 0.008);
-            Expect("RULE-0060", hosts[1], Applicability.NotApplicable, null, null);
-            Expect("RULE-0061", hosts[1], Applicability.NotApplicable, null, null);
+            Expect("RULE-0055", hosts[0], Applicability.Applies, Verdict.Pass, 0.25);
+            Expect("RULE-0056", hosts[0], Applicability.Applies, Verdict.Fail, 0.02);
+            Expect("RULE-0058", hosts[0], Applicability.Applies, Verdict.Pass, 0.75);
+            Expect("RULE-0059", hosts[0], Applicability.Applies, null, 0.006, "BoundaryUncertain");
+            Expect("RULE-0060", hosts[0], Applicability.Applies, null, 0.005, "BoundaryUncertain");
+            Expect("RULE-0061", hosts[0], Applicability.Applies, null, 1, "BoundaryUncertain");
+            Expect("RULE-0059", hosts[1], Applicability.Applies, Verdict.Fail, 0.008);
+            Expect("RULE-0060", hosts[1], Applicability.NotApplies, null, null);
+            Expect("RULE-0061", hosts[1], Applicability.NotApplies, null, null);
             var finishFloor = UnitUtils.ConvertFromInternalUnits(
                 hosts[1].get_Parameter((BuiltInParameter)(-1001361)).AsDouble(), UnitTypeId.Meters);
             // The expected verdict for hosts[1] follows its read-back value against 0.8 m, since
             // that window's sill height is not set by this test.
-            Expect("RULE-0058", hosts[1], Applicability.Determined, finishFloor <= 0.8 ? Verdict.Pass : Verdict.Fail,
+            Expect("RULE-0058", hosts[1], Applicability.Applies, finishFloor <= 0.8 ? Verdict.Pass : Verdict.Fail,
                 finishFloor, "FinishedFloorDatumUnconfirmed");
-            Expect("RULE-0055", hosts[2], Applicability.NotApplicable, null, null);
-            Expect("RULE-0056", hosts[2], Applicability.NotApplicable, null, null);
-            Expect("RULE-0058", hosts[2], Applicability.NotApplicable, null, null);
-            Expect("RULE-0059", hosts[2], Applicability.NotApplicable, null, null);
-            Expect("RULE-0060", hosts[2], Applicability.NotApplicable, null, null);
-            Expect("RULE-0061", hosts[2], Applicability.NotApplicable, null, null);
+            Expect("RULE-0055", hosts[2], Applicability.NotApplies, null, null);
+            Expect("RULE-0056", hosts[2], Applicability.NotApplies, null, null);
+            Expect("RULE-0058", hosts[2], Applicability.NotApplies, null, null);
+            Expect("RULE-0059", hosts[2], Applicability.NotApplies, null, null);
+            Expect("RULE-0060", hosts[2], Applicability.NotApplies, null, null);
+            Expect("RULE-0061", hosts[2], Applicability.NotApplies, null, null);
             // RULE-0057 cases run only when the definitions or overlays include that rule.
             if (ruleIndex) {
                 // The glass is 0.95 m by 1.10 m, so the expected value is min(0.95 / 0.9, 1.1 / 1)
                 // = min(1.0556, 1.1) = 1.0556.
-                Expect("RULE-0057", hosts[0], Applicability.Determined, Verdict.Pass, Math.Min(0.95 / .9, 1.1 / 1));
+                Expect("RULE-0057", hosts[0], Applicability.Applies, Verdict.Pass, Math.Min(0.95 / .9, 1.1 / 1));
                 // hosts[1] has no glass size parameters, so the expected value comes from the
                 // nominal window width and height. Each is read from the instance first and then
                 // from its type.
                 var area = Math.Min(nominalMeters(hosts[1], BuiltInParameter.WINDOW_WIDTH) / .9,
                     nominalMeters(hosts[1], BuiltInParameter.WINDOW_HEIGHT) / 1.0);
-                Expect("RULE-0057", hosts[1], Applicability.Determined, area >= 1 ? Verdict.Pass : Verdict.Fail,
+                Expect("RULE-0057", hosts[1], Applicability.Applies, area >= 1 ? Verdict.Pass : Verdict.Fail,
                     area, "GlassSizeFromNominalWindowSize");
-                Expect("RULE-0057", hosts[2], Applicability.NotApplicable, null, null);
+                Expect("RULE-0057", hosts[2], Applicability.NotApplies, null, null);
             }
             // Rows for undeclared windows are collected to confirm they stay Unknown.
             var nonHostSkips = run.Results.Where(r => r.RuleId == "RULE-0055" && r.Applicability == Applicability.Unknown).ToList();
@@ -380,15 +380,15 @@ internal static class PilotHeldRulesFixture
             if (undeclared != model.Windows.Count - 3) throw new InvalidOperationException(
                 "Undeclared windows must remain unknown, not excluded");
 
-            Expect("RULE-0008", null, Applicability.Determined, Verdict.Pass, 6, null);
-            Expect("RULE-0013", null, Applicability.Determined, Verdict.Fail, 1.5, null);
-            Expect("RULE-0041", null, Applicability.NotApplicable, null, null);
-            Expect("RULE-0042", null, Applicability.Determined, Verdict.Pass, 1.6, null);
-            Expect("RULE-0082", null, Applicability.Determined, Verdict.Pass, 2.5, null);
-            Expect("RULE-0084", null, Applicability.Determined, Verdict.Fail, 1.2, null);
-            Expect("RULE-0147", floor, Applicability.Determined, Verdict.Pass, expectedFloorRatio, null);
+            Expect("RULE-0008", null, Applicability.Applies, Verdict.Pass, 6, null);
+            Expect("RULE-0013", null, Applicability.Applies, Verdict.Fail, 1.5, null);
+            Expect("RULE-0041", null, Applicability.NotApplies, null, null);
+            Expect("RULE-0042", null, Applicability.Applies, Verdict.Pass, 1.6, null);
+            Expect("RULE-0082", null, Applicability.Applies, Verdict.Pass, 2.5, null);
+            Expect("RULE-0084", null, Applicability.Applies, Verdict.Fail, 1.2, null);
+            Expect("RULE-0147", floor, Applicability.Applies, Verdict.Pass, expectedFloorRatio, null);
             if (parkingAvailable)
-                Expect("RULE-0324", floorControl!, Applicability.Determined, Verdict.Fail, 2.0, null);
+                Expect("RULE-0324", floorControl!, Applicability.Applies, Verdict.Fail, 2.0, null);
 
             var projectInput = model.ProjectQuantities;
             context.DimensionInputs.Add(new DimensionInput {
@@ -404,7 +404,7 @@ internal static class PilotHeldRulesFixture
             // The road width must now come from the confirmed input, not from the model parameter,
             // and must pass.
             if (confirmed.Verdict != Verdict.Pass || confirmed.Measurement?.Source !=
-                MeasurementSource.ConfirmedDimension) throw new InvalidOperationException(
+                MeasurementSource.UserConfirmed) throw new InvalidOperationException(
                 "Confirmed road width did not yield a verdict");
             // This transaction sits inside the group, so it is rolled back with the rest. The
             // model is extracted again afterwards because rule inputs are read from the extract,
@@ -420,7 +420,7 @@ internal static class PilotHeldRulesFixture
             var excludedContext = ProjectContext.FromJson(context.ToJson());
             var excludedRun = CheckEngine.Run(package, excludedExtract, excludedContext, new MappedMeasureResolver(null));
             var excluded = excludedRun.Results.Single(r => r.RuleId == "RULE-0008");
-            if (excluded.Applicability != Applicability.NotApplicable) throw new InvalidOperationException(
+            if (excluded.Applicability != Applicability.NotApplies) throw new InvalidOperationException(
                 "Dead-end road was not excluded: " + excluded.Applicability);
             // 저장된 draft 정의는 그대로는 어떤 판정도 만들지 않는다.
             var storedPackage = new RulePackage { PackageId = "TEST-ONLY-held14-stored" };

@@ -130,10 +130,10 @@ internal static class PilotIncrementalFixture
         // result down to Partial.
         incompleteRooms.Completeness.Entries.Add(new CompletenessEntry
         {
-            Category = "Rooms", Domain = "arch", Evidence = "TEST ONLY declaration", State = CompletenessState.Verified
+            Category = "Rooms", Domain = "arch", Evidence = "TEST ONLY declaration", State = CompletenessState.Complete
         });
         if (!incompleteRooms.RoomDiagnostics.Any(r => r.Code == "Unplaced")
-            || incompleteRooms.Completeness.Get("project", "Rooms", incompleteRooms, "arch") != CompletenessState.Partial)
+            || incompleteRooms.Completeness.Get("project", "Rooms", incompleteRooms, "arch") != CompletenessState.Incomplete)
         {
             throw new InvalidOperationException("Unplaced ROOM allowed a complete scope");
         }

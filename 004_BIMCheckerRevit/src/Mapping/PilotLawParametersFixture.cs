@@ -19,7 +19,7 @@ internal static class PilotLawParametersFixture
         if (!doc.Title.StartsWith("basic_sample2_fixture")) throw new InvalidOperationException("Isolated fixture required");
 
         var candidate = Path.Combine(folder, "TEST-ONLY-BIMChecker_SharedParameters.txt");
-        var groups = ModelParameterCatalog.Groups.Select(g => g.Group).ToList();
+        var groups = ModelParameterCatalog.Groups.Select(g => g.Id).ToList();
         using var group = new TransactionGroup(doc, "TEST ONLY law parameters");
         group.Start();
         try
@@ -59,10 +59,10 @@ internal static class PilotLawParametersFixture
                 var expectedType = parameter.Kind switch
                 {
                     ModelParameterKind.YesNo => SpecTypeId.Boolean.YesNo,
-                    ModelParameterKind.LengthMeters => SpecTypeId.Length,
-                    ModelParameterKind.IntegerCount => SpecTypeId.Int.Integer,
+                    ModelParameterKind.Length => SpecTypeId.Length,
+                    ModelParameterKind.Integer => SpecTypeId.Int.Integer,
                     ModelParameterKind.Text => SpecTypeId.String.Text,
-                    ModelParameterKind.UFactor => SpecTypeId.HeatTransferCoefficient,
+                    ModelParameterKind.HeatTransferCoefficient => SpecTypeId.HeatTransferCoefficient,
                     ModelParameterKind.Area => SpecTypeId.Area,
                     _ => SpecTypeId.Number
                 };

@@ -123,7 +123,7 @@ internal static class PilotLegalMeasuresFixture
             project = ProjectContext.FromJson(project.ToJson());
             var package = new RulePackage();
             package.Measures.Add(new MeasureDefinition { MeasureId = "room.legal_ceiling_height", Status = "verified", CanonicalUnit = "m", ValueType = "length", TargetCategory = "Rooms" });
-            var context = new EvaluationContext { Model = model, Project = project, Package = package, RoomLegalInputs = project.RoomLegalInputs.Resolve(model, ref resolveMessage) };
+            var context = new EvaluationContext { Model = model, Project = project, Package = package, RoomLegalInputs = project.RoomLegalInputs.Resolve(model, out resolveMessage) };
             var resolved = new MappedMeasureResolver().Resolve(new MeasureRequest { Subject = facts, MeasureId = "room.legal_ceiling_height" }, context);
             // Exact comparison; the user value has to pass through without any recomputation.
             if (resolved.Value != 2.95) throw new InvalidOperationException("Reopened user height did not win: " + resolved.Value);

@@ -119,14 +119,14 @@ internal static class PilotParameterIdentityFixture
             // The entrance flag is bound per instance (set to 1) and the automatic flag per type
             // (set to 0). Both instance and type ownership must therefore yield exact values.
             if (entrance?.Value != 1 || automatic?.Value != 0 ||
-                entrance.Quality != MeasurementQuality.Exact || automatic.Quality != MeasurementQuality.Exact) {
+                entrance.Quality != MeasurementQuality.Validated || automatic.Quality != MeasurementQuality.Validated) {
                 throw new InvalidOperationException("Typed instance/type YesNo applicability extraction failed");
             }
             var declaredWidth = subject.Dimensions.Single(m => m.MeasureId == "door.clear_width");
             // Expected width is frame clear width minus open-position intrusion: 0.8 m - 0.05 m =
             // 0.75 m. A missing value becomes -1 so the tolerance check fails instead of passing.
             if (declaredWidth.CalculatorId != "Door.FrameAndIntrusion.Reference" ||
-                declaredWidth.Quality != MeasurementQuality.Derived ||
+                declaredWidth.Quality != MeasurementQuality.Estimated ||
                 Math.Abs((declaredWidth.Value ?? -1) - 0.75) > 1e-8) {
                 throw new InvalidOperationException("Declared frame/intrusion door width arithmetic failed");
             }
@@ -141,7 +141,7 @@ internal static class PilotParameterIdentityFixture
             // The length measure is mapped to two GUIDs holding 1 m on the instance and 2 m on the
             // type, so it must resolve as a conflict. The unit measure is mapped as length, yet
             // its parameter holds an area. The text parameter is bound but never set.
-            if (valid.Quality != MeasurementQuality.Conflict || !valid.Reasons.Contains("ValueConflict") ||
+            if (valid.Quality != MeasurementQuality.Conflicting || !valid.Reasons.Contains("ValueConflict") ||
                 !unit.Reasons.Contains("UnitMismatch") || !empty.Reasons.Contains("EmptyValue")) {
                 throw new InvalidOperationException("Parameter conflict/unit/empty result mismatch");
             }
@@ -149,7 +149,7 @@ internal static class PilotParameterIdentityFixture
             // now resolve exactly to 1 m and report that GUID as its identity.
             profile.Maps.RemoveAll(m => m.SharedParamGuid == typeId.ToString());
             var exact = Resolve("test.identity.length");
-            if (exact.Quality != MeasurementQuality.Exact || exact.ParameterIdentity != instanceGuid.ToString() ||
+            if (exact.Quality != MeasurementQuality.Validated || exact.ParameterIdentity != instanceGuid.ToString() ||
                 Math.Abs((exact.Value ?? -1) - 1) > 1e-9) {
                 throw new InvalidOperationException("Explicit instance GUID failed");
             }

@@ -171,9 +171,9 @@ internal static class PilotParkingHeightFixture
                 {
                     var result = CheckEngine.Run(package, model, ProjectContext.FromJson(p.ToJson()),
                         new MappedMeasureResolver(null), null);
-                    if (result.Results.Any(r => r.ExecutionState == ExecutionState.ExecutionError))
+                    if (result.Results.Any(r => r.ExecutionState == ExecutionState.Error))
                         throw new InvalidOperationException("Execution error: " + string.Join("; ",
-                            result.Results.Where(r => r.ExecutionState == ExecutionState.ExecutionError)
+                            result.Results.Where(r => r.ExecutionState == ExecutionState.Error)
                                 .Select(r => r.Message)));
                     return result;
                 }
@@ -234,9 +234,9 @@ internal static class PilotParkingHeightFixture
                     Dimension(project, index, "parking.clear_height", index == 0 ? 2.0 : 2.3, "m");
                 }
                 var run2 = Run(project);
-                Verify(run2, "confirmed values", first, Applicability.Applies, Verdict.NonCompliant,
+                Verify(run2, "confirmed values", first, Applicability.Applies, Verdict.Fail,
                     null, 2.0);
-                Verify(run2, "confirmed values", second, Applicability.Applies, Verdict.Compliant,
+                Verify(run2, "confirmed values", second, Applicability.Applies, Verdict.Pass,
                     null, 2.3);
 
                 // Replaces the facility total of 20 with 8 on a clone, leaving the project context

@@ -36,7 +36,7 @@ internal static class PilotScopeFixture
             if (!model.Spatial.Scopes.Any(s => s.Id == floor))
             {
                 model.Spatial.Scopes.Add(new SpatialScope { Id = floor, Kind = "floor", ParentId = "TEST-ONLY-building", Confirmed = true, Evidence = "TEST ONLY: actual ROOM.Level, synthetic building" });
-                model.Completeness.Entries.Add(new CompletenessEntry { ScopeKey = ScopeResolver.Key(model.Project.DocumentId, "floor", floor), Category = "Rooms", State = CompletenessState.CompleteSubject, Evidence = "Synthetic ROOM count fixture only" });
+                model.Completeness.Entries.Add(new CompletenessEntry { ScopeKey = ScopeResolver.Key(model.Project.DocumentId, "floor", floor), Category = "Rooms", State = CompletenessState.Complete, Evidence = "Synthetic ROOM count fixture only" });
             }
             model.Spatial.Assignments.Add(new SpatialAssignment { ElementKey = room.Key.ToString(), ScopeId = floor, Confirmed = true, Evidence = "TEST ONLY: Revit ROOM.Level.UniqueId" });
         }
@@ -51,13 +51,13 @@ internal static class PilotScopeFixture
         {
             ExtractModel blocked = ProfileEditorService.Copy(model); blocked.Diagnostics = source.Diagnostics.ToList();
             CheckRun blockedRun = CheckEngine.Run(package, blocked, context, new BuiltInMeasureResolver());
-            if (blockedRun.Results.Count == 0 || blockedRun.Results.Any(r => r.Status != DisplayStatus.BLOCKED || !r.ReasonCodes.Contains("ScopeIncomplete"))) throw new InvalidOperationException("Actual extraction diagnostics did not block scope completeness");
+            if (blockedRun.Results.Count == 0 || blockedRun.Results.Any(r => r.Status != DisplayStatus.NoData || !r.ReasonCodes.Contains("ScopeIncomplete"))) throw new InvalidOperationException("Actual extraction diagnostics did not block scope completeness");
         }
         CheckRun run = CheckEngine.Run(package, model, context, new BuiltInMeasureResolver());
         // Reference counts come straight from the rooms. For example, 3 rooms on one level and 2
         // on another give two keys with counts 3 and 2, and the run must match that key for key.
         Dictionary<string, int> expected = model.Rooms.GroupBy(r => r.LevelKey!.ToString()).ToDictionary(g => ScopeResolver.Key(model.Project.DocumentId, "floor", g.Key), g => g.Count());
-        if (run.Results.Count != expected.Count || run.Results.Any(r => r.Status != DisplayStatus.OK || r.ScopeKey == null || !expected.TryGetValue(r.ScopeKey, out int n) || r.Measured != n)) throw new InvalidOperationException("Actual ROOM floor grouping differs from reference");
+        if (run.Results.Count != expected.Count || run.Results.Any(r => r.Status != DisplayStatus.Pass || r.ScopeKey == null || !expected.TryGetValue(r.ScopeKey, out int n) || r.Measured != n)) throw new InvalidOperationException("Actual ROOM floor grouping differs from reference");
         string runPath = new RunArchive { Run = run, Snapshot = model, Package = package, Context = context }.Save(folder);
         // The reloaded archive must still hold one assignment per room.
         if (RunArchive.Load(runPath).Snapshot.Spatial.Assignments.Count != model.Rooms.Count) throw new InvalidOperationException("Scope archive lost assignments");
@@ -79,7 +79,7 @@ internal static class PilotScopeFixture
         // measure, so the count runs per unit.
         MeasureDefinition duplexMeasure = duplexPackage.Measures[0]; duplexPackage.Rules[0].Scope = duplexMeasure.Scope = "unit";
         CheckRun duplexRun = CheckEngine.Run(duplexPackage, actualScoped, context, new BuiltInMeasureResolver());
-        if (duplexRun.Results.Count != 1 || duplexRun.Results[0].Measured != 2 || duplexRun.Results[0].Status != DisplayStatus.OK) throw new InvalidOperationException("Common ROOM leaked into duplex unit count");
+        if (duplexRun.Results.Count != 1 || duplexRun.Results[0].Measured != 2 || duplexRun.Results[0].Status != DisplayStatus.Pass) throw new InvalidOperationException("Common ROOM leaked into duplex unit count");
         string duplexRunPath = new RunArchive { Run = duplexRun, Snapshot = actualScoped, Package = duplexPackage, Context = new ProjectContext { RoomScopes = duplex } }.Save(folder);
         // A throwaway project receives the storage round trips so the user's document is never
         // written; finally closes it without saving.
@@ -102,12 +102,12 @@ internal static class PilotScopeFixture
         CheckRun savedRun = CheckEngine.Run(package, saved, settingsContext, new BuiltInMeasureResolver());
         // The floor counts from the saved settings must add up to the total room count, so no room
         // is dropped or counted twice.
-        if (savedRun.Results.Sum(r => r.Measured ?? 0) != source.Rooms.Count || savedRun.Results.Any(r => r.Status != DisplayStatus.OK)) throw new InvalidOperationException("Scope settings flow changed count");
+        if (savedRun.Results.Sum(r => r.Measured ?? 0) != source.Rooms.Count || savedRun.Results.Any(r => r.Status != DisplayStatus.Pass)) throw new InvalidOperationException("Scope settings flow changed count");
         string savedRunPath = new RunArchive { Run = savedRun, Snapshot = saved, Package = package, Context = settingsContext }.Save(folder);
         // Missing membership must be a blocking editing state, not an apparently partial report.
         model.Spatial.Assignments.RemoveAt(0);
         CheckRun missingRun = CheckEngine.Run(package, model, context, new BuiltInMeasureResolver());
-        if (missingRun.Results.Count != 1 || missingRun.Results[0].Status != DisplayStatus.BLOCKED || !missingRun.Results[0].ReasonCodes.Contains("MissingRelation")) throw new InvalidOperationException("Missing membership generated a partial verdict");
+        if (missingRun.Results.Count != 1 || missingRun.Results[0].Status != DisplayStatus.NoData || !missingRun.Results[0].ReasonCodes.Contains("MissingRelation")) throw new InvalidOperationException("Missing membership generated a partial verdict");
         return new { Passed = true, RunPath = runPath, ScopedRunPath = savedRunPath, ScopesMatch = true, ScopedSaved = true, DuplexRunPath = duplexRunPath, DuplexRooms = 2, DuplexConfirmedRooms = source.Rooms.Count - 2, RestoredConfigurationSaved = true, Combined = source.Rooms.Count, Distinct = expected.Count, MissingBlocked = true, ActualRooms = true, ActualDiagnostics = source.Diagnostics.Count, ActualDuplexCommon = true };
     }
 }

@@ -20,7 +20,7 @@ internal static class PilotSiteAreaFixture
         double reference = UnitUtils.ConvertFromInternalUnits(lines[0].get_Parameter(BuiltInParameter.PROPERTY_AREA).AsDouble(), UnitTypeId.SquareMeters);
         var m = model.ProjectQuantities.Dimensions.Single(d => d.MeasureId == "site.area");
         // The extracted site area must equal the parcel area and be marked Authoritative.
-        if (m.Value == null || Math.Abs(m.Value!.Value - reference) > 0.00000001 || m.Quality != MeasurementQuality.Authoritative) throw new InvalidOperationException("PropertyLine area reference mismatch or certified automatically");
+        if (m.Value == null || Math.Abs(m.Value!.Value - reference) > 0.00000001 || m.Quality != MeasurementQuality.Validated) throw new InvalidOperationException("PropertyLine area reference mismatch or certified automatically");
         RulePackage p = new() { Measures = { new MeasureDefinition { MeasureId = "building.coverage_ratio", CanonicalUnit = "ratio" }, new MeasureDefinition { MeasureId = "building.floor_area_ratio", CanonicalUnit = "ratio" } } };
         EvaluationContext c = new() { Model = model, Package = p, Project = new ProjectContext() };
         var coverage = Resolve("building.coverage_ratio", c);
@@ -29,7 +29,7 @@ internal static class PilotSiteAreaFixture
         double gross = model.ProjectQuantities.Dimensions.Single(d => d.MeasureId == "building.gross_area").Value!.Value;
         // Coverage is footprint divided by site area, and FAR is gross area divided by site area.
         // For example, 400 m² of footprint on a 1000 m² parcel gives 0.4.
-        if (coverage.Value == null || Math.Abs(coverage.Value!.Value- footprint / reference) > 0.0000000001 || coverage.Quality != MeasurementQuality.Authoritative || far.Value == null || Math.Abs(far.Value!.Value - gross / reference) > 0.0000000001 || far.Quality != MeasurementQuality.Authoritative) throw new InvalidOperationException("Automatic parcel denominator failed ratio calculation");
+        if (coverage.Value == null || Math.Abs(coverage.Value!.Value- footprint / reference) > 0.0000000001 || coverage.Quality != MeasurementQuality.Validated || far.Value == null || Math.Abs(far.Value!.Value - gross / reference) > 0.0000000001 || far.Quality != MeasurementQuality.Validated) throw new InvalidOperationException("Automatic parcel denominator failed ratio calculation");
         EvaluationContext user = new() { Model = model, Package = p, Project = new ProjectContext { SiteArea = 1000 } };
         var preferred = Resolve("building.coverage_ratio", user);
         // A saved SiteArea of 1000 must win over the parcel area.

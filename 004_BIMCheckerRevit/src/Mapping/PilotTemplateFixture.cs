@@ -110,7 +110,7 @@ internal static class PilotTemplateFixture
                 roomInfo = model.Rooms.Single();
                 // A non-null dialogId means the saved inputs need user recheck; the saved
                 // fingerprint must still match the reopened model.
-                var inputs = reopened.RoomLegalInputs.Resolve(model, ref dialogId);
+                var inputs = reopened.RoomLegalInputs.Resolve(model, out dialogId);
                 if (dialogId != null || inputs.Count != 1) throw new InvalidOperationException("Template saved inputs need unexpected recheck: " + dialogId);
                 var package = new RulePackage();
                 string[] measures = { "room.legal_ceiling_height", "room.legal_daylight_ratio", "room.legal_ventilation_ratio" };
@@ -125,7 +125,7 @@ internal static class PilotTemplateFixture
                     double expected = new[] { 2.95, .125, .0625 }[i];
                     // Exact equality is used, and the source must be UserProject, proving user
                     // input beats the measured 2.8 m.
-                    if (m.Value != expected || m.Source != MeasurementSource.UserProject) throw new InvalidOperationException("Template user value lost priority: " + measures[i]);
+                    if (m.Value != expected || m.Source != MeasurementSource.UserConfirmed) throw new InvalidOperationException("Template user value lost priority: " + measures[i]);
                     userValues.Add(new JObject { ["measure"] = measures[i], ["expected"] = expected, ["actual"] = m.Value, ["source"] = m.Source.ToString() });
                 }
                 if (Sha(template) != before) throw new InvalidOperationException("Source template changed");

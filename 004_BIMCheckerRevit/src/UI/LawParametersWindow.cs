@@ -40,7 +40,7 @@ internal sealed class LawParametersWindow : Window
         {
             // A group with no entries in the catalog still gets a row, labelled with a count of
             // zero.
-            var definitions = ModelParameterCatalog.All.Where(p => p.Group == group.Key).ToList();
+            var definitions = ModelParameterCatalog.All.Where(p => p.Group == group.Id).ToList();
 
             var row = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
 
@@ -49,13 +49,13 @@ internal sealed class LawParametersWindow : Window
                 VerticalAlignment = VerticalAlignment.Top,
                 Margin = new Thickness(0, 2, 8, 0),
             };
-            AutomationProperties.SetName(box, group.Name);
+            AutomationProperties.SetName(box, group.Label);
             DockPanel.SetDock(box, Dock.Left);
 
             // Clicking the label toggles the checkbox as well.
             var label = new TextBlock
             {
-                Text = $"{group.Name} · {definitions.Count}개 (타입 {definitions.Count(p => p.OnType)}개)\n{group.Description}",
+                Text = $"{group.Label} · {definitions.Count}개 (타입 {definitions.Count(p => p.OnType)}개)\n{group.Help}",
                 TextWrapping = TextWrapping.Wrap,
                 Cursor = Cursors.Hand,
             };
@@ -66,7 +66,7 @@ internal sealed class LawParametersWindow : Window
             row.Children.Add(box);
             row.Children.Add(label);
             // Rows are kept in catalog order, so SelectedGroups returns keys in that order.
-            _groups.Add((group.Key, box));
+            _groups.Add((group.Id, box));
             _descriptions.Add(label);
             panel.Children.Add(row);
         }

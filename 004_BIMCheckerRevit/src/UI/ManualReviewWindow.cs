@@ -48,7 +48,7 @@ public sealed class ManualReviewWindow : Window
         }
     }
 
-    internal static string Label(ManualReviewConclusion value) => value switch { ManualReviewConclusion.Satisfied => "만족", ManualReviewConclusion.Insufficient => "미달", _ => "추가 확인 필요" };
+    internal static string Label(ManualReviewConclusion value) => value switch { ManualReviewConclusion.Satisfied => "만족", ManualReviewConclusion.NotSatisfied => "미달", _ => "추가 확인 필요" };
     internal string SaveConfirmed()
     {
         // The confirmation box must be ticked before anything is written. The thrown message is

@@ -219,7 +219,7 @@ public sealed class MappingEditorWindow : Window
     ProfileEditorService.SaveNew(ProfileEditorService.CreatePackage(_package, profile), path);
     // The written file is loaded again with signature checks, so a package that cannot be read
     // back throws here, before SavedPath is set and before the caller closes the window.
-    RulePackage.Load(path, verifySignature: true);
+    RulePackage.Load(path, verifyChecksum: true);
     SavedPath = path; SavedProfileName = profile.Name;
   }
   /// <summary>

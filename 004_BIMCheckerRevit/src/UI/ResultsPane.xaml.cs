@@ -157,7 +157,7 @@ namespace BIMChecker.Revit.UI
             // included so that preview results still get a title and threshold. A result whose
             // RuleId is missing from this map falls into the "기타" group, and search can then match
             // it only by room name or review label.
-            var rules = _pkg.RulesAt(_run.BaseDate, showPreview: true).GroupBy(r => r.RuleId).ToDictionary(g => g.Key, g => g.OrderByDescending(r => r.Version).First());
+            var rules = _pkg.RulesAt(_run.BaseDate, preview: true).GroupBy(r => r.RuleId).ToDictionary(g => g.Key, g => g.OrderByDescending(r => r.Version).First());
             IEnumerable<CheckResult> list = _run.Results.Where(r => Visible(r.Status));
             // The whole predicate is one "A && (B) || C || D" expression: the rule-field match
             // only applies when the rule was found, while the room name and review label are
@@ -272,7 +272,7 @@ namespace BIMChecker.Revit.UI
         internal static string ReviewLabel(CheckResult r)
         {
             if (r.ReasonCodes.Contains("RoomExclusionEstimated")) return "자동 제외(추정)";
-            if (r.DataState == DataState.MissingValue && r.Applicability == Applicability.Unknown)
+            if (r.DataState == DataState.Missing && r.Applicability == Applicability.Unknown)
                 return "대상·측정 자료 확인";
             if (r.ReasonCodes.Contains("ApplicabilityUnknown")) return "검사 대상 확인";
             if (r.Status != DisplayStatus.NoData) return r.Status.ToString();
@@ -437,7 +437,7 @@ namespace BIMChecker.Revit.UI
                 // The status line is overwritten by later checks in order. The last matching
                 // reason code wins over the provisional verdict text, and the verdict text wins
                 // over the plain status.
-                if (r.Verdict == Verdict.Indeterminate && r.ProvisionalVerdict != null)
+                if (r.Verdict == Verdict.Undetermined && r.ProvisionalVerdict != null)
                     DetailStatus.Text = (r.ProvisionalVerdict == Verdict.Pass ? "참고 충족"
                         : r.ProvisionalVerdict == Verdict.Fail ? "참고 미달" : "판단 보류") + " · 확정 판정 보류";
                 DetailStatus.Foreground = BrushOf(r.Status);
@@ -525,7 +525,7 @@ namespace BIMChecker.Revit.UI
                 if (r.Measurement?.CalculatorId == "Room.CeilingGeometry.Reference")
                     d.AppendLine("주의      천장 하부 최소높이의 형상 근사값입니다. 법정 평균 반자높이는 아닙니다.");
                 if (rd.MeasureId == "room.legal_ceiling_height" && r.Measurement?.Value != null &&
-                    r.Measurement.Source != MeasurementSource.ManualOverride)
+                    r.Measurement.Source != MeasurementSource.UserConfirmed)
                     d.AppendLine($"천장 계산   {RoomLegalAutomatic.HeightNote(r.Measurement)}");
                 if (r.Measurement?.CalculatorId == "Stair.WalkingFaces.VerticalClearance.Reference")
                     d.AppendLine("계산 근거   디딤판·계단참 표면에서 상부 면까지 수직거리의 표본 최소값입니다. 마감과 누락 구간 확인이 필요합니다.");
@@ -535,7 +535,7 @@ namespace BIMChecker.Revit.UI
                     d.AppendLine("보행면 구분   계단참 표고 아래의 하부 턱을 보행면에서 제외했습니다.");
                 var locationNote = r.Measurement?.Evidence?["location_note"];
                 if (locationNote != null) d.AppendLine($"위치 근거   {locationNote}");
-                if (rd.MeasureId == "stair.headroom" && r.DataState == DataState.MissingValue)
+                if (rd.MeasureId == "stair.headroom" && r.DataState == DataState.Missing)
                     d.AppendLine("측정 확인   계단 디딤판·계단참과 상부 바닥·천장·보 형상 또는 유효높이 입력값이 필요합니다.");
                 if (r.ReasonCodes.Any(code => code.StartsWith("ApplicabilityUnknown(gross_area:")))
                     d.AppendLine("적용 조건   프로젝트 연면적이 미확정입니다. 모델 추정 면적과 법정 연면적을 확인해 주세요.");
@@ -567,10 +567,10 @@ namespace BIMChecker.Revit.UI
                     if (missing.Count > 0)
                         d.AppendLine($"조건 확인   {string.Join(" · ", missing)} — 법규 설정 > 요소 치수 > 적용 조건");
                 }
-                if (r.DataState == DataState.MissingValue &&
+                if (r.DataState == DataState.Missing &&
                     (r.Message?.Contains("커튼월 패널") ?? false))
                     d.AppendLine("패널 근거   " + r.Message);
-                if (r.DataState == DataState.MissingValue &&
+                if (r.DataState == DataState.Missing &&
                     (r.Message?.Contains("커튼월·유리문") ?? false))
                     d.AppendLine("확인      창 연결 또는 외부 문 유효면적 확인 필요");
                 if (r.ProvisionalVerdict != null)
@@ -746,9 +746,9 @@ namespace BIMChecker.Revit.UI
             switch (kind)
             {
                 case RunChangeKind.NewFailure: return "신규 위반";
-                case RunChangeKind.Fixed: return "해결됨";
-                case RunChangeKind.Unchanged: return "기존 위반";
-                case RunChangeKind.MissingTarget: return "대상 미검출";
+                case RunChangeKind.Resolved: return "해결됨";
+                case RunChangeKind.PersistentFailure: return "기존 위반";
+                case RunChangeKind.NoLongerObserved: return "대상 미검출";
                 default: return "재확인 필요";
             }
         }

@@ -209,7 +209,7 @@ namespace BIMChecker.Revit.UI
             completeStateGrid.Columns.Add(new DataGridComboBoxColumn
             {
                 Header = "완료 상태",
-                ItemsSource = new[] { new { Key = CompletenessState.Unknown, Label = "미확인" }, new { Key = CompletenessState.Incomplete, Label = "미완료" }, new { Key = CompletenessState.CompleteAsserted, Label = "완료 확인" } },
+                ItemsSource = new[] { new { Key = CompletenessState.Unknown, Label = "미확인" }, new { Key = CompletenessState.Incomplete, Label = "미완료" }, new { Key = CompletenessState.Complete, Label = "완료 확인" } },
                 DisplayMemberPath = "Label",
                 SelectedValuePath = "Key",
                 SelectedValueBinding = new Binding(nameof(CompletenessEntry.State)),
@@ -345,8 +345,8 @@ namespace BIMChecker.Revit.UI
                     MeasureId = "building.floor_area_ratio",
                     ScopeKind = "site",
                     ScopeKey = key,
-                    Numerator = new RatioOperand { Value = ratio.EligibleArea.Value, ScopeKey = key, Convention = "floor_area_ratio_eligible_area", Evidence = config.Evidence, Quality = MeasurementQuality.Exact, SnapshotId = _model.SnapshotId },
-                    Denominator = new RatioOperand { Value = ratio.SiteArea.Value, ScopeKey = key, Convention = "site_area", Evidence = config.Evidence, Quality = MeasurementQuality.Exact, SnapshotId = _model.SnapshotId }
+                    Numerator = new RatioOperand { Value = ratio.EligibleArea.Value, ScopeKey = key, Convention = "floor_area_ratio_eligible_area", Evidence = config.Evidence, Quality = MeasurementQuality.Validated, SnapshotId = _model.SnapshotId },
+                    Denominator = new RatioOperand { Value = ratio.SiteArea.Value, ScopeKey = key, Convention = "site_area", Evidence = config.Evidence, Quality = MeasurementQuality.Validated, SnapshotId = _model.SnapshotId }
                 });
             }
             // The finished configuration must apply to a fresh copy of the model, which catches

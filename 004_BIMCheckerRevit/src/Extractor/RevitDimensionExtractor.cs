@@ -87,7 +87,7 @@ namespace BIMChecker.Revit.Extractor
                 {
                     // Break rather than continue: the first parameter of the wrong storage, data
                     // type, range or sign stops collection, and the count check below turns that
-                    // into a Conflicted record.
+                    // into a Conflicting record.
                     if (parameter.StorageType != StorageType.Double) break;
                     if (parameter.Definition.GetDataType() != spec) break;
                     double value = parameter.AsDouble();
@@ -101,7 +101,7 @@ namespace BIMChecker.Revit.Extractor
                     values.Add(value);
                 }
                 // A mismatch, or any parameter rejected by the loop's early break, leaves values
-                // shorter than parameters, so one bad parameter marks the whole fact Conflicted
+                // shorter than parameters, so one bad parameter marks the whole fact Conflicting
                 // instead of dropping it silently; values agreeing within 1e-9 count as the same.
                 if (values.Count != parameters.Count || values.Any(v => Math.Abs(v - values[0]) > 1e-9))
                 {
@@ -130,7 +130,7 @@ namespace BIMChecker.Revit.Extractor
                 }
                 if (parameters.Count == 0) return;
                 // Every matching parameter must be an Integer YesNo holding 0 or 1, and all must
-                // agree; otherwise the fact is kept with a null value and Quality Conflicted
+                // agree; otherwise the fact is kept with a null value and Quality Conflicting
                 // rather than being skipped.
                 bool consistent = parameters.All(p => p.StorageType == StorageType.Integer
                     && p.Definition.GetDataType() == SpecTypeId.Boolean.YesNo
@@ -212,7 +212,7 @@ namespace BIMChecker.Revit.Extractor
                 CaptureTrustedNumberFact("site.setback_from_building_line", "m", 1.0, "BIMChecker_BuildingLineSetback", "건축선 이격거리");
                 CaptureTrustedNumberFact("site.setback_from_adjacent_lot", "m", 1.0, "BIMChecker_AdjacentLotSetback", "인접대지경계선 이격거리");
                 CaptureTrustedNumberFact("site.north_setback", "m", 1.0, "BIMChecker_NorthSetback", "정북방향 이격거리");
-                // Runs only when no declared site area was captured, including a Conflicted
+                // Runs only when no declared site area was captured, including a Conflicting
                 // record, which counts as present and blocks this reference value.
                 if (!info.Dimensions.Any(x => x.MeasureId == "site.area"))
                 {
@@ -307,7 +307,7 @@ namespace BIMChecker.Revit.Extractor
                 if (toggles.Count > 0 || conflict)
                 {
                     // All votes must agree; a mix of true and false, or any conflicting name,
-                    // records Conflicted with no value.
+                    // records Conflicting with no value.
                     if (!conflict && toggles.Distinct().Count() == 1)
                         ProvideTypedValue($"{openingPrefix}is_openable", toggles[0] ? 1 : 0, "number",
                             MeasurementSource.MappedParameter, "Declared opening flags", true);
@@ -325,7 +325,7 @@ namespace BIMChecker.Revit.Extractor
                     "BIMChecker_ClearOpeningHeight", "Clear Opening Height", "유효 개방 높이", "유효개방높이");
                 CaptureTrustedNumberFact($"{openingPrefix}openable_ratio", "number", 1.0,
                     "BIMChecker_OpenableRatio", "Openable Ratio", "OpenableRatio");
-                // The percent form is read only when no ratio record exists; a Conflicted ratio
+                // The percent form is read only when no ratio record exists; a Conflicting ratio
                 // still blocks it, and the 0.01 factor turns 45 into 0.45.
                 if (!info.Dimensions.Any(d => d.MeasureId == $"{openingPrefix}openable_ratio"))
                     CaptureTrustedNumberFact($"{openingPrefix}openable_ratio", "number", 0.01,
@@ -432,7 +432,7 @@ namespace BIMChecker.Revit.Extractor
                     ProvideTypedValue("railing.height", realRailing.Height, "m",
                         MeasurementSource.BuiltIn, "Railing type height; finished floor datum unconfirmed", true);
                 // Attaches the location note to every railing.height record, declared or derived,
-                // including Conflicted ones that may have no Evidence yet.
+                // including Conflicting ones that may have no Evidence yet.
                 foreach (var measurement in info.Dimensions.Where(x => x.MeasureId == "railing.height"))
                 {
                     measurement.Evidence ??= new Newtonsoft.Json.Linq.JObject();

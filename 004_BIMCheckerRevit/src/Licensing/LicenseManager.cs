@@ -175,14 +175,14 @@ internal static class LicenseManager
                       "법규 설정 창의 오른쪽 위에서 로그인해 주세요.";
             return false;
         }
-        // Any verdict other than RequireLogin or Proceed falls through to a blocking refresh.
+        // Any verdict other than LoginRequired or Verified falls through to a blocking refresh.
         if (verdict == LicenseGate.Verdict.Verified) return true;
 
         // Refresh now. Bounded: server trouble must not freeze the Revit UI thread.
         var result = System.Threading.Tasks.Task.Run(() => Refresh(s!, System.TimeSpan.FromSeconds(8)))
             .GetAwaiter().GetResult();
         // A refresh failure that does not end the session is tolerated only while the verdict is
-        // not Expired.
+        // not GraceExpired.
         if (result.Ok) return true;
         if (result.EndsSession)
         {

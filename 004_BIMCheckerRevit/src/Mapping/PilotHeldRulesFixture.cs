@@ -317,7 +317,7 @@ internal static class PilotHeldRulesFixture
                 var r = all[0];
                 // Every case requires the final verdict to be neither Pass nor Fail, so draft
                 // rules run as verified may only give a provisional verdict. The provisional
-                // verdict is compared only when applicability is Determined and an expected value
+                // verdict is compared only when applicability is Applies and an expected value
                 // is given. A measurement counts as matching within 1e-7.
                 var pass = r.Applicability == applicability && r.Verdict != Verdict.Pass && r.Verdict != Verdict.Fail &&
                     (applicability != Applicability.Applies || provisional is null || r.ProvisionalVerdict ==

@@ -73,9 +73,9 @@ public static class StairHeadroomReference {
             }
         }
         // Value is given only with no self contact and at least one hit; with no hits it is
-        // NeedsReview, since missing overhead is not taken as unlimited height.
+        // Missing, since missing overhead is not taken as unlimited height.
         return new Measurement { MeasureId="stair.headroom", SubjectKey=stair.Key.ToString(), Value=self==0 && hits>0?minClearance:(double?)null,
-            Unit="m", Source=MeasurementSource.Geometry, Quality=self>0?MeasurementQuality.Conflicting:(hits==0?MeasurementQuality.NeedsReview:MeasurementQuality.Verified),
+            Unit="m", Source=MeasurementSource.Geometry, Quality=self>0?MeasurementQuality.Conflicting:(hits==0?MeasurementQuality.Missing:MeasurementQuality.Estimated),
             SnapshotId=model.SnapshotId, CalculatorId="Stair.WalkingFaces.VerticalClearance.Reference",CalculatorVersion="1.2",
             SourceElementKeys=keys.OrderBy(k=>k).ToList(), Reasons={self>0?"StairSelfGeometryNearContact":(hits==0?"StairOverheadNotDetected":"StairFinishAndSamplingUnconfirmed")},
             Evidence=new Newtonsoft.Json.Linq.JObject { ["sample_count"]=total, ["overhead_hit_count"]=hits, ["coverage_ratio"]=(double)hits/total,

@@ -295,7 +295,7 @@ namespace BIMChecker.Core.Spatial
                 result.Value = Math.Round(calculatedArea, 6);
                 // The area is an exact polygon sum, so no sampling error is attached to it.
                 result.ErrorBound = 0;
-                result.Quality = closed ? BIMChecker.Core.Measures.MeasurementQuality.Supported : BIMChecker.Core.Measures.MeasurementQuality.Review;
+                result.Quality = closed ? BIMChecker.Core.Measures.MeasurementQuality.Validated : BIMChecker.Core.Measures.MeasurementQuality.Estimated;
                 if (!closed)
                 {
                     result.AddReason("MissingRelation");
@@ -315,7 +315,7 @@ namespace BIMChecker.Core.Spatial
                 {
                     result.Diagnostics.Add($"구획 경계 폐합 확인: 외곽 샘플 {exteriorSamples}개 모두 검증된 방화 경계·방화문으로 덮임, 면적 {calculatedArea:0.###}m².");
                 }
-                // Conflicts replace the Supported or Review quality directly. The overlap and
+                // Conflicts replace the Validated or Estimated quality directly. The overlap and
                 // unknown-scope adjustments after it go through Downgrade, so this order matters.
                 if (hasConflict)
                 {

@@ -42,7 +42,7 @@ namespace BIMChecker.Core.Spatial
                     MeasureId = MeasureId, SubjectKey = subject, Unit = "m2",
                     CalculatorId = CalculatorId, CalculatorVersion = Version, Resolution = resolution,
                     Source = policy == CoveragePolicy.WalkingDistance
-                        ? Measures.MeasurementSource.SpatialGraph : Measures.MeasurementSource.SpatialGeometry,
+                        ? Measures.MeasurementSource.Relation : Measures.MeasurementSource.Geometry,
                 };
 
                 // ---- 대상 공간 조회 및 폴리곤 보유 확인 ----

@@ -107,7 +107,7 @@ namespace BIMChecker.Core.Spatial
                             double tol = Math.Max(endTol, b.Thickness / 2);
                             double ix, iy;
                             var rel = SpatialGeometry.Relate(p1.X, p1.Y, p2.X, p2.Y, b.Start.X, b.Start.Y, b.End.X, b.End.Y, tol, out ix, out iy);
-                            if (rel == SegmentRelation.Disjoint) continue;
+                            if (rel == SegmentRelation.None) continue;
                             if (rel == SegmentRelation.Collinear)
                             {
                                 // 공선 겹침 = 교차가 아님(경로가 경계를 따라 지나감) → 별도 기록 후 건너뜀
@@ -135,7 +135,7 @@ namespace BIMChecker.Core.Spatial
                             {
                                 if (fire == FireStatus.Negated) negatedCross++;
                                 else if (fire == FireStatus.Conflict) conflictCross++;
-                                else if (fire == FireStatus.Unrated) unrated++;
+                                else if (fire == FireStatus.Unknown) unrated++;
                             }
                             crossings.Add(new Crossing { Run = r, Barrier = b, X = ix, Y = iy, Kind = kind, Height = hr, HeightNote = heightNote, Fire = fire });
                         }

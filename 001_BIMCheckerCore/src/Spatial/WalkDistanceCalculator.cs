@@ -4,6 +4,7 @@ using System.Linq;
 using BIMChecker.Core.Extract;
 using BIMChecker.Core.Measures;
 using Newtonsoft.Json.Linq;
+using MeasurementReasonCode = BIMChecker.Core.Results.ReasonCode;
 
 namespace BIMChecker.Core.Spatial
 {

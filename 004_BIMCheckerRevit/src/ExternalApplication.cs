@@ -145,7 +145,7 @@ public class ExternalApplication : IExternalApplication
     /// </summary>
     private void AddButtons(RibbonPanel panel)
     {
-        // The flag is set only after both buttons are added, so a failed attempt can be retried.
+        // The flag is set only after all buttons are added, so a failed attempt can be retried.
         if (_buttonsAdded) return;
 
         try
@@ -179,17 +179,30 @@ public class ExternalApplication : IExternalApplication
                 "규칙 패키지, 프로젝트 조건(용도·지자체·내화·스프링클러), 매핑 프로필을 설정합니다.";
             pbSettings.SetContextualHelp(help);
 
+            // The settings window sends the user here to apply and run a reviewed package.
+            var pbPackage = new PushButtonData(
+                "GarneviaBimReviewedPackage",
+                "검수\n패키지",
+                AddInPath,
+                "BIMChecker.Revit.Commands.ApplyReviewedPackageCommand");
+
+            pbPackage.LargeImage = CreateTextLogo("P", 32);
+            pbPackage.ToolTip =
+                "검수 패키지를 확인하고 적용해 현재 모델을 검토합니다.";
+            pbPackage.SetContextualHelp(help);
+
             // 0.11.1: 기존 패널의 마지막 아이템 뒤에 구분선을 넣어 분리한다
             if (panel.GetItems().Count > 0) panel.AddSeparator();
             // Settings is added before Check, so it appears first in the panel.
             panel.AddItem(pbSettings);
             panel.AddItem(pbCheck);
+            panel.AddItem(pbPackage);
 
             _buttonsAdded = true;
-            // Subtracting 2 leaves the count of items before these buttons; the separator is
+            // Subtracting 3 leaves the count of items before these buttons; the separator is
             // counted as one of them.
             Log.Info("리본 초기화 완료 (탭 Brireren / 패널 Garnevia, 기존 항목 "
-                     + (panel.GetItems().Count - 2) + "개 뒤)");
+                     + (panel.GetItems().Count - 3) + "개 뒤)");
         }
         catch (Exception ex)
         {

@@ -15,7 +15,8 @@ static partial class PilotCommands
   static readonly string[] WriteActions = ["element_material", "set_parameter", "move_element", "delete_element",
     "add_wall", "add_room", "add_floor", "add_door", "add_window", "add_stair", "add_railing", "tag_element", "delete_document_element",
     "add_curtain_wall", "add_section", "import_drawing", "import_drawing_preview", "import_dxf", "web_page", "check_updates",
-    "set_material", "add_material_shade", "set_document_metadata", "create_area_plan"];
+    "set_material", "add_material_shade", "set_document_metadata", "create_area_plan",
+    "place_openings", "change_type", "create_levels", "create_grids", "create_view"];
   static readonly Dictionary<string, List<ChangeRecord>> History = new();
   static (string docId, ChangeRecord record)? _pendingUndo;
   static bool ownsTransaction;

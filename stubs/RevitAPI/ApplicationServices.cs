@@ -8,7 +8,7 @@ using Autodesk.Revit.DB.Events;
 namespace Autodesk.Revit.ApplicationServices
 {
     /// <summary>The session: open documents, the active one and the application events.</summary>
-    public class Application
+    public partial class Application
     {
         readonly List<Document> _documents = new();
         internal Document Active;
@@ -109,7 +109,7 @@ namespace Autodesk.Revit.Creation
     using Autodesk.Revit.DB.Structure;
 
     /// <summary>Creation calls: each adds an element with the data it is given.</summary>
-    public class Document
+    public partial class Document
     {
         readonly DB.Document _doc;
         internal Document(DB.Document doc) { _doc = doc; }
@@ -169,7 +169,7 @@ namespace Autodesk.Revit.Creation
 
 namespace Autodesk.Revit.DB.Architecture
 {
-    public class Room : SpatialElement
+    public partial class Room : SpatialElement
     {
         public double UnboundedHeight => Area > 0 ? (double?)Data["height"] ?? 10 : 0;
         /// <summary>Inside the outer loop, outside the holes, between the level and the room's height.</summary>

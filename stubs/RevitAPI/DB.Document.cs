@@ -9,7 +9,7 @@ using Autodesk.Revit.DB.Events;
 
 namespace Autodesk.Revit.DB;
 
-public class Document : IDisposable
+public partial class Document : IDisposable
 {
     readonly SortedDictionary<long, Element> _elements = new();
     long _nextId = 1;
@@ -342,7 +342,7 @@ public class SubTransaction : IDisposable
 }
 
 /// <summary>Transactions grouped so they roll back together or merge (Assimilate) into one undo entry.</summary>
-public class TransactionGroup : IDisposable
+public partial class TransactionGroup : IDisposable
 {
     readonly Document _doc;
     Document.State _before;
@@ -502,7 +502,7 @@ static class FailureProcessor
     }
 }
 
-public static class ElementTransformUtils
+public static partial class ElementTransformUtils
 {
     /// <summary>Moves points, curves and boxes; a hosted element only moves along its host, and a host takes its hosted elements along.</summary>
     public static ICollection<ElementId> MoveElements(Document document, ICollection<ElementId> ids, XYZ translation)

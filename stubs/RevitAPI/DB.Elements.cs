@@ -11,6 +11,10 @@ public enum BuiltInCategory : long
     OST_Walls = -2000011, OST_Doors = -2000023, OST_Windows = -2000014, OST_Floors = -2000032, OST_Rooms = -2000160,
     OST_Levels = -2000240, OST_Grids = -2000220, OST_Views = -2000279, OST_ProjectInformation = -2000406,
     OST_RvtLinks = -2001352, OST_ImportObjectStyles = -2000370, OST_Phases = -2000401, OST_GenericModel = -2000151,
+    // 004 (law check): further categories it collects.
+    OST_Areas = -2003200, OST_Ceilings = -2000038, OST_Columns = -2000100, OST_CurtainWallPanels = -2000170, OST_FireAlarmDevices = -2008085,
+    OST_Parking = -2001180, OST_Roofs = -2000035, OST_Sprinklers = -2008099, OST_Stairs = -2000120, OST_StairsRailing = -2000126,
+    OST_StructuralColumns = -2001330, OST_StructuralFraming = -2001320, OST_Lines = -2000051, OST_SketchLines = -2000045,
 }
 
 /// <summary>The stand-in numbers its built-in parameters itself; -1001107 is the one 002 looks for on built walls.</summary>
@@ -23,6 +27,10 @@ public enum BuiltInParameter : long
     WALL_BASE_OFFSET = -2000401, WALL_USER_HEIGHT_PARAM,
     VIEW_PHASE = -2000501, VIEWER_ANNOTATION_CROP_ACTIVE,
     WALL_BUILT_MARKER = -1001107,
+    // 004 (law check): further parameters it reads.
+    CEILING_HEIGHTABOVELEVEL_PARAM = -2000601, CURVE_ELEM_LENGTH, DOOR_FIRE_RATING, FAMILY_HEIGHT_PARAM, FAMILY_WIDTH_PARAM, FIRE_RATING,
+    FURNITURE_WIDTH, HOST_VOLUME_COMPUTED, LEVEL_PARAM, PLAN_VIEW_NORTH, PROPERTY_AREA, RAILING_RAIL_HEIGHT_PARAM, ROOM_PHASE_ID,
+    ROOM_UPPER_LEVEL, ROOM_UPPER_OFFSET, SCHEDULE_LEVEL_PARAM, STAIRS_BASE_LEVEL_PARAM, STAIRS_TOP_LEVEL_PARAM, WINDOW_SILL_HEIGHT,
 }
 
 public enum StorageType { None, Integer, Double, String, ElementId }
@@ -41,7 +49,7 @@ public class ForgeTypeId : IEquatable<ForgeTypeId>
 }
 
 /// <summary>Kinds of parameter value; the ids are the stand-in's own ("spec:" + the name used in the model file).</summary>
-public static class SpecTypeId
+public static partial class SpecTypeId
 {
     public static ForgeTypeId Length { get; } = new("spec:length");
     public static ForgeTypeId Area { get; } = new("spec:area");
@@ -54,7 +62,7 @@ public static class SpecTypeId
     internal static ForgeTypeId Named(string name) => new("spec:" + name);
 }
 
-public static class UnitTypeId
+public static partial class UnitTypeId
 {
     public static ForgeTypeId Meters { get; } = new("unit:meters");
     public static ForgeTypeId Millimeters { get; } = new("unit:millimeters");
@@ -64,7 +72,7 @@ public static class UnitTypeId
     public static ForgeTypeId Feet { get; } = new("unit:feet");
 }
 
-public static class UnitUtils
+public static partial class UnitUtils
 {
     static readonly Dictionary<string, double> PerInternal = new()
     {
@@ -75,7 +83,7 @@ public static class UnitUtils
     public static double ConvertFromInternalUnits(double value, ForgeTypeId unit) => value * PerInternal[unit.TypeId];
 }
 
-public class Category
+public partial class Category
 {
     readonly string _name;
     internal Category(BuiltInCategory c, string name = null) { BuiltInCategory = c; _name = name; }
@@ -198,7 +206,7 @@ public class LocationCurve : Location
 }
 
 // ---------------------------------------------------------------- elements
-public class Element
+public partial class Element
 {
     internal Document Doc;
     internal JObject Data;
@@ -295,12 +303,12 @@ public class Element
     internal static JArray CurveLoops(IEnumerable<CurveLoop> loops) => new(loops.Select(l => new JArray(l.Select(c => c.ToJson()))));
 }
 
-public class ElementType : Element
+public partial class ElementType : Element
 {
     public string FamilyName => (string)Data["family_name"] ?? (Doc.GetElement(Ref("family")) as Family)?.Name ?? "";
 }
 
-public class ProjectInfo : Element { }
+public partial class ProjectInfo : Element { }
 
 public class Phase : Element { }
 
@@ -341,7 +349,7 @@ public class ImportInstance : Element
     public bool IsLinked => (bool?)Data["linked"] ?? false;
 }
 
-public class RevitLinkInstance : Element
+public partial class RevitLinkInstance : Element
 {
     /// <summary>Links are not loaded by the stand-in.</summary>
     public Document GetLinkDocument() => null;
@@ -354,7 +362,7 @@ public class HostObject : Element
         Doc.Elements.Where(e => e.Ref("host") == Id && (includeEmbeddedWalls || e is not Wall)).Select(e => e.Id).ToList();
 }
 
-public class CompoundStructure : IDisposable
+public partial class CompoundStructure : IDisposable
 {
     readonly double _width;
     internal CompoundStructure(double width) { _width = width; }
@@ -362,7 +370,7 @@ public class CompoundStructure : IDisposable
     public void Dispose() { }
 }
 
-public class HostObjAttributes : ElementType
+public partial class HostObjAttributes : ElementType
 {
     public CompoundStructure GetCompoundStructure() => Data["width"] != null ? new CompoundStructure((double)Data["width"]) : null;
 }
@@ -377,7 +385,7 @@ public class WallType : HostObjAttributes
     public double Width => (double?)Data["width"] ?? 0;
 }
 
-public class Wall : HostObject
+public partial class Wall : HostObject
 {
     public WallType WallType => Doc.GetElement(GetTypeId()) as WallType;
     public double Width => WallType?.Width ?? 0;
@@ -405,12 +413,12 @@ public class Wall : HostObject
     }
 }
 
-public class FloorType : HostObjAttributes
+public partial class FloorType : HostObjAttributes
 {
     public bool IsFoundationSlab => (bool?)Data["foundation_slab"] ?? false;
 }
 
-public class Floor : HostObject
+public partial class Floor : HostObject
 {
     public FloorType FloorType => Doc.GetElement(GetTypeId()) as FloorType;
     internal override void Init() => Default(BuiltInParameter.FLOOR_HEIGHTABOVELEVEL_PARAM.ToString(), 0.0);
@@ -443,9 +451,9 @@ public class FamilySymbol : ElementType
     public void Activate() => Write("active", true);
 }
 
-public class FamilyInstance : Element
+public partial class FamilyInstance : Element
 {
-    public FamilySymbol Symbol => Doc.GetElement(GetTypeId()) as FamilySymbol;
+    public FamilySymbol Symbol { get => Doc.GetElement(GetTypeId()) as FamilySymbol; set => ChangeTypeId(value.Id); }
     public Element Host => Doc.GetElement(Ref("host"));
     public bool HandFlipped => (bool?)Data["hand_flipped"] ?? false;
     public bool FacingFlipped => (bool?)Data["facing_flipped"] ?? false;
@@ -498,7 +506,7 @@ public class ViewFamilyType : ElementType
     public ViewFamily ViewFamily => Enum.TryParse((string)Data["view_family"], out ViewFamily f) ? f : ViewFamily.Invalid;
 }
 
-public class View : Element
+public partial class View : Element
 {
     public ViewType ViewType => Enum.TryParse((string)Data["view_type"], out ViewType t) ? t : ViewType.Undefined;
     public bool IsTemplate => (bool?)Data["template"] ?? false;
@@ -525,7 +533,7 @@ public class View : Element
     }
 }
 
-public class ViewPlan : View
+public partial class ViewPlan : View
 {
     public Level GenLevel => Doc.GetElement(Ref("level")) as Level;
     public static ViewPlan Create(Document document, ElementId viewFamilyTypeId, ElementId levelId) =>
@@ -605,7 +613,7 @@ public class PlanTopology
     }
 }
 
-public class PlanCircuit
+public partial class PlanCircuit
 {
     internal readonly JToken Boundary;
     internal PlanCircuit(JToken boundary, bool located) { Boundary = boundary; IsRoomLocated = located; }

@@ -123,7 +123,7 @@ namespace Autodesk.Revit.UI
         public static RevitCommandId LookupPostableCommandId(PostableCommand command) => new(command);
     }
 
-    public class UIApplication
+    public partial class UIApplication
     {
         public UIApplication(Application application) { Application = application; }
         public Application Application { get; }
@@ -172,7 +172,7 @@ namespace Autodesk.Revit.UI
         }
     }
 
-    public class UIDocument
+    public partial class UIDocument
     {
         public UIDocument(Document document) { Document = document; }
         public Document Document { get; }
@@ -208,7 +208,7 @@ namespace Autodesk.Revit.UI
     {
         void SetupDockablePane(DockablePaneProviderData data);
     }
-    public class DockablePaneProviderData
+    public partial class DockablePaneProviderData
     {
         public object FrameworkElement { get; set; }
         public bool VisibleByDefault { get; set; } = true;
@@ -230,7 +230,7 @@ namespace Autodesk.Revit.UI
         protected RibbonItemData(string name) { Name = name; }
         public string Name { get; }
     }
-    public abstract class ButtonData : RibbonItemData
+    public abstract partial class ButtonData : RibbonItemData
     {
         protected ButtonData(string name, string text) : base(name) { Text = text; }
         public string Text { get; set; }
@@ -238,7 +238,7 @@ namespace Autodesk.Revit.UI
         public object Image { get; set; }
         public object LargeImage { get; set; }
     }
-    public class PushButtonData : ButtonData
+    public partial class PushButtonData : ButtonData
     {
         public PushButtonData(string name, string text, string assemblyName, string className) : base(name, text) { AssemblyName = assemblyName; ClassName = className; }
         public string AssemblyName { get; set; }
@@ -252,7 +252,7 @@ namespace Autodesk.Revit.UI
         public string ToolTip { get; set; }
     }
     public class PushButton : RibbonItem { internal PushButton(string name) : base(name) { } }
-    public class RibbonPanel
+    public partial class RibbonPanel
     {
         internal readonly List<PushButtonData> Items = new();
         internal RibbonPanel(string name) { Name = name; }
@@ -267,7 +267,7 @@ namespace Autodesk.Revit.UI
 
 namespace Autodesk.Revit.UI.Selection
 {
-    public class Selection
+    public partial class Selection
     {
         readonly Document _doc;
         internal Selection(Document doc) { _doc = doc; }

@@ -10,7 +10,7 @@ namespace BIMChecker.Tests
 {
     public class CheckEngineTests
     {
-        static ElementKey Key(string id, long n) => new ElementKey { DocumentId = "doc", UniqueId = id, ElementId = n };
+        static ElementKey Key(string id, long n) => new ElementKey { DocumentId = "doc", UniqueId = id, ElementId = n, HostElementId = n };
 
         /// <summary>Two rooms (12 m², 8 m²) and one 1.2 m door, run through the core's sample package.</summary>
         internal static (RulePackage Package, ExtractModel Model, ProjectContext Project, CheckRun Run) SmokeRun()

@@ -39,7 +39,8 @@ public class Document : IDisposable
         var type = Element.ClassType((string)record["class"]);
         var e = (Element)Activator.CreateInstance(type, true);
         if (record["id"] == null) record["id"] = _nextId;
-        record["unique_id"] ??= Guid.NewGuid().ToString() + "-" + ((long)record["id"]).ToString("x8");
+        // A hand-written record without a unique id gets one derived from its id, so it stays the same each time the file opens.
+        record["unique_id"] ??= new Guid(System.Security.Cryptography.MD5.HashData(System.Text.Encoding.UTF8.GetBytes("element:" + (long)record["id"]))) + "-" + ((long)record["id"]).ToString("x8");
         _nextId = Math.Max(_nextId, (long)record["id"] + 1);
         e.Doc = this; e.Data = record;
         _elements[e.Id.Value] = e;
@@ -53,6 +54,7 @@ public class Document : IDisposable
         Edit();
         record["class"] ??= typeof(T).Name;
         record.Remove("id");
+        record["unique_id"] = Guid.NewGuid() + "-" + _nextId.ToString("x8");
         return (T)Load(record);
     }
 

@@ -109,11 +109,11 @@ public class Definition
 /// </summary>
 public class Parameter
 {
-    static readonly Dictionary<BuiltInParameter, string> Aliases = new() { [BuiltInParameter.ROOM_PHASE] = "phase_created", [BuiltInParameter.VIEW_PHASE] = "phase" };
+    static readonly Dictionary<BuiltInParameter, string> Aliases = new() { [BuiltInParameter.ROOM_PHASE] = "phase_created", [BuiltInParameter.ROOM_PHASE_ID] = "phase_created", [BuiltInParameter.VIEW_PHASE] = "phase" };
     static readonly Dictionary<BuiltInParameter, (StorageType storage, string spec)> Known = new()
     {
         [BuiltInParameter.ROOM_NAME] = (StorageType.String, "text"), [BuiltInParameter.ROOM_NUMBER] = (StorageType.String, "text"),
-        [BuiltInParameter.ROOM_PHASE] = (StorageType.ElementId, ""), [BuiltInParameter.VIEW_PHASE] = (StorageType.ElementId, ""),
+        [BuiltInParameter.ROOM_PHASE] = (StorageType.ElementId, ""), [BuiltInParameter.ROOM_PHASE_ID] = (StorageType.ElementId, ""), [BuiltInParameter.VIEW_PHASE] = (StorageType.ElementId, ""),
         [BuiltInParameter.ROOM_AREA] = (StorageType.Double, "area"), [BuiltInParameter.HOST_AREA_COMPUTED] = (StorageType.Double, "area"),
         [BuiltInParameter.VIEWER_ANNOTATION_CROP_ACTIVE] = (StorageType.Integer, "yesno"), [BuiltInParameter.WALL_BUILT_MARKER] = (StorageType.Integer, "integer"),
     };
@@ -124,7 +124,7 @@ public class Parameter
         _bip = Enum.TryParse(name, out BuiltInParameter b) ? b : BuiltInParameter.INVALID;
     }
     internal static bool Applies(Element e, BuiltInParameter p) =>
-        p == BuiltInParameter.ROOM_PHASE ? e is Architecture.Room : p == BuiltInParameter.VIEW_PHASE ? e is View : e.Params?[p.ToString()] != null;
+        p is BuiltInParameter.ROOM_PHASE or BuiltInParameter.ROOM_PHASE_ID ? e is Architecture.Room : p == BuiltInParameter.VIEW_PHASE ? e is View : e.Params?[p.ToString()] != null;
     string Alias => Aliases.GetValueOrDefault(_bip);
     JObject Meta => Alias == null ? _e.Params?[_name] as JObject : null;
     JToken Raw => Alias != null ? _e.Data[Alias] : Meta != null ? Meta["value"] : _e.Params?[_name];

@@ -42,12 +42,13 @@ internal sealed class DraftPaste : IExternalEventHandler, IDisposable
             if (!File.Exists(path)) continue;
             try
             {
-                var key = await File.ReadAllTextAsync(path, token);
+                var key = (await File.ReadAllTextAsync(path, token)).Trim();
                 var ready = await Post(port, key, "ready", token);
                 if (ready.GetProperty("ready").GetBoolean()) connections.Add((port, key));
             }
-            catch (HttpRequestException) { }
-            catch (IOException) { }
+            // A port that fails in any way (no server, timeout, bad key or answer) is skipped;
+            // only the caller's cancellation stops the search.
+            catch (Exception) when (!token.IsCancellationRequested) { }
         }
         // Pasting needs exactly one ready Draft connection. With none or several there is no way
         // to tell which selection is meant.

@@ -48,7 +48,7 @@ sealed class DraftSelection : IExternalEventHandler, IDisposable {
                     if (line is null || line.Length > 12_000) {
                         continue;
                     }
-                    filter = JsonSerializer.Deserialize<Filter>(line);
+                    filter = JsonSerializer.Deserialize<Filter>(line, FilterJson);
                     if (filter is not { Kind: "id" or "name" or "family" or "matches" } || string.IsNullOrWhiteSpace(filter.Value) || filter.Value.Length > 250) {
                         continue;
                     }
@@ -94,6 +94,8 @@ sealed class DraftSelection : IExternalEventHandler, IDisposable {
     /// </summary>
     static double[] Point(XYZ p) => [p.X * 0.3048, p.Z * 0.3048, -p.Y * 0.3048];
     record Filter(string Kind, string Value, string[]? Ids = null);
+    // Clients send the filter in lower or camel case, as all other JSON here: {"kind", "value", "ids"}.
+    static readonly JsonSerializerOptions FilterJson = new(JsonSerializerDefaults.Web);
     record Request(Filter? Filter, TaskCompletionSource<object?> Reply);
     static ICollection<ElementId> Find(Document doc, Filter filter) {
         if (filter.Kind == "id") {
@@ -212,7 +214,7 @@ sealed class DraftSelection : IExternalEventHandler, IDisposable {
             if (element is FamilyInstance { Host: Wall } windowDoor) {
                 familyInstance = windowDoor;
                 if (windowDoor.Location is LocationPoint location) {
-                    opening = new { point = Point(location.Point), width = LengthParameter(BuiltInParameter.DOOR_WIDTH), height = LengthParameter(BuiltInParameter.DOOR_HEIGHT) };
+                    opening = new { point = Point(location.Point), width = LengthParameter(HostedDraftInsert.SizeKey(windowDoor, true)), height = LengthParameter(HostedDraftInsert.SizeKey(windowDoor, false)) };
                 }
             }
             models.Add(new { name = element.Name, category = element.Category?.Name, id = id.Value.ToString(), positions, anchor, opening, host = (element as FamilyInstance)?.Host?.Id.Value.ToString(), family = (element as FamilyInstance)?.Symbol.FamilyName });

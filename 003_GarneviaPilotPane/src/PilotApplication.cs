@@ -120,7 +120,7 @@ namespace Garnevia.PilotPane
         public void SetupDockablePane(DockablePaneProviderData data)
         {
             data.FrameworkElement = this;
-            data.InitialState = new DockablePaneState { DockPosition = DockPosition.Right };
+            data.InitialState = new DockablePaneState { DockPosition = Autodesk.Revit.UI.DockPosition.Right };
             // The pane stays hidden until the ribbon command shows it.
             data.VisibleByDefault = false;
         }

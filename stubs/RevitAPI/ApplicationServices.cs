@@ -109,7 +109,7 @@ namespace Autodesk.Revit.Creation
     using Autodesk.Revit.DB.Structure;
 
     /// <summary>Creation calls: each adds an element with the data it is given.</summary>
-    public class Document
+    public partial class Document
     {
         readonly DB.Document _doc;
         internal Document(DB.Document doc) { _doc = doc; }

@@ -9,7 +9,7 @@ using Autodesk.Revit.DB.Events;
 
 namespace Autodesk.Revit.DB;
 
-public class Document : IDisposable
+public partial class Document : IDisposable
 {
     readonly SortedDictionary<long, Element> _elements = new();
     long _nextId = 1;
@@ -201,7 +201,7 @@ public class SaveAsOptions
 }
 
 // ---------------------------------------------------------------- collector and filters
-public class FilteredElementCollector : IEnumerable<Element>
+public partial class FilteredElementCollector : IEnumerable<Element>
 {
     readonly Document _doc;
     readonly List<Func<Element, bool>> _tests = new();

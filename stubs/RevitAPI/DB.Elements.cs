@@ -20,7 +20,7 @@ public enum BuiltInParameter : long
     ROOM_NAME = -2000101, ROOM_NUMBER, ROOM_PHASE, ROOM_AREA,
     DOOR_WIDTH = -2000201, DOOR_HEIGHT, WINDOW_WIDTH, WINDOW_HEIGHT, INSTANCE_SILL_HEIGHT_PARAM,
     FLOOR_HEIGHTABOVELEVEL_PARAM = -2000301, HOST_AREA_COMPUTED,
-    WALL_BASE_OFFSET = -2000401, WALL_USER_HEIGHT_PARAM,
+    WALL_BASE_OFFSET = -2000401, WALL_USER_HEIGHT_PARAM, WALL_HEIGHT_TYPE, WALL_TOP_OFFSET,
     VIEW_PHASE = -2000501, VIEWER_ANNOTATION_CROP_ACTIVE,
     WALL_BUILT_MARKER = -1001107,
 }
@@ -198,7 +198,7 @@ public class LocationCurve : Location
 }
 
 // ---------------------------------------------------------------- elements
-public class Element
+public partial class Element
 {
     internal Document Doc;
     internal JObject Data;
@@ -275,6 +275,7 @@ public class Element
                 ? new GeometryInstance { Geometry = Geometry(nested), Symbol = new ElementId((long?)item["symbol"] ?? -1), Transform = new Transform { Origin = XYZ.FromJson(item["origin"]) ?? XYZ.Zero, BasisX = XYZ.FromJson(item["basis_x"]) ?? XYZ.BasisX, BasisY = XYZ.FromJson(item["basis_y"]) ?? XYZ.BasisY } }
                 : item["polyline"] is JArray pl ? PolyLine.Create(pl.Select(XYZ.FromJson).ToList())
                 : item["circle"] is JArray c ? Arc.Create(XYZ.FromJson(c[0]), (double)c[1], 0, 2 * Math.PI, XYZ.BasisX, XYZ.BasisY)
+                : item["mesh"] is JObject mesh ? Mesh.FromJson(mesh) : item["solid"] is JArray faces ? Solid.FromJson(faces)
                 : Curve.FromJson(item["curve"]);
             if (o == null) continue;
             o.GraphicsStyleId = new ElementId((long?)item["style"] ?? -1);
@@ -295,7 +296,7 @@ public class Element
     internal static JArray CurveLoops(IEnumerable<CurveLoop> loops) => new(loops.Select(l => new JArray(l.Select(c => c.ToJson()))));
 }
 
-public class ElementType : Element
+public partial class ElementType : Element
 {
     public string FamilyName => (string)Data["family_name"] ?? (Doc.GetElement(Ref("family")) as Family)?.Name ?? "";
 }
@@ -354,7 +355,7 @@ public class HostObject : Element
         Doc.Elements.Where(e => e.Ref("host") == Id && (includeEmbeddedWalls || e is not Wall)).Select(e => e.Id).ToList();
 }
 
-public class CompoundStructure : IDisposable
+public partial class CompoundStructure : IDisposable
 {
     readonly double _width;
     internal CompoundStructure(double width) { _width = width; }
@@ -362,7 +363,7 @@ public class CompoundStructure : IDisposable
     public void Dispose() { }
 }
 
-public class HostObjAttributes : ElementType
+public partial class HostObjAttributes : ElementType
 {
     public CompoundStructure GetCompoundStructure() => Data["width"] != null ? new CompoundStructure((double)Data["width"]) : null;
 }
@@ -387,6 +388,8 @@ public class Wall : HostObject
     {
         Default(BuiltInParameter.WALL_BASE_OFFSET.ToString(), 0.0);
         Default(BuiltInParameter.WALL_USER_HEIGHT_PARAM.ToString(), 10.0);
+        Default(BuiltInParameter.WALL_HEIGHT_TYPE.ToString(), new JObject { ["value"] = -1, ["storage"] = "ElementId" });
+        Default(BuiltInParameter.WALL_TOP_OFFSET.ToString(), 0.0);
         if ((bool?)Data["internal_piece"] != true) Default(BuiltInParameter.WALL_BUILT_MARKER.ToString(), new JObject { ["value"] = 1, ["read_only"] = true, ["name"] = "Built" });
     }
     internal override BoundingBoxXYZ ComputedBox()
@@ -431,7 +434,7 @@ public class Floor : HostObject
 // ---- families
 public enum FamilyPlacementType { Invalid = -1, OneLevelBased, OneLevelBasedHosted, TwoLevelsBased, ViewBased, WorkPlaneBased, CurveBased }
 
-public class Family : Element
+public partial class Family : Element
 {
     public FamilyPlacementType FamilyPlacementType => Enum.TryParse((string)Data["placement"], out FamilyPlacementType p) ? p : FamilyPlacementType.OneLevelBased;
 }

@@ -143,7 +143,7 @@ namespace Autodesk.Revit.UI
             UIHost.Current.Panes.ContainsKey(id.Guid) ? new DockablePane(id) : throw new Exceptions.InvalidOperationException("The pane is not registered");
     }
 
-    public class UIControlledApplication
+    public partial class UIControlledApplication
     {
         readonly UIHost _host;
         internal UIControlledApplication(UIHost host) { _host = host; ControlledApplication = ControlledApplication.Of(host.App); }
@@ -208,7 +208,7 @@ namespace Autodesk.Revit.UI
     {
         void SetupDockablePane(DockablePaneProviderData data);
     }
-    public class DockablePaneProviderData
+    public partial class DockablePaneProviderData
     {
         public object FrameworkElement { get; set; }
         public bool VisibleByDefault { get; set; } = true;

@@ -77,6 +77,15 @@ internal sealed class DraftPaste : IExternalEventHandler, IDisposable
         }
         finally { Interlocked.CompareExchange(ref queued, null, job); }
     }
+    /// The key the pane and the paste use to tell documents apart. It lives here, not on the WPF
+    /// pane, so the paste runs where WPF does not.
+    internal static string DocumentKey(Document doc)
+    {
+        // Family documents have no project information, so the owner family id is used
+        // instead. Path and title are appended because an unsaved document has an empty path.
+        string stable = doc.IsFamilyDocument ? doc.OwnerFamily.UniqueId : doc.ProjectInformation?.UniqueId;
+        return stable + "|" + doc.PathName + "|" + doc.Title;
+    }
     public string GetName() => "Draft 선택 요소 붙여넣기";
     public void Dispose()
     { Interlocked.Exchange(ref queued, null)?.Completion.TrySetCanceled(); signal.Dispose(); }
@@ -92,7 +101,7 @@ internal sealed class DraftPaste : IExternalEventHandler, IDisposable
             var document = app.ActiveUIDocument?.Document;
             // The active document may have changed since the request was made, so it is checked
             // again against the requested target and must be an editable project, not a family.
-            if (document is null || QueryPane.DocumentKey(document) != job.Target || document.IsReadOnly
+            if (document is null || DocumentKey(document) != job.Target || document.IsReadOnly
                 || document.IsFamilyDocument)
                 throw new InvalidOperationException("대상 Revit 프로젝트를 다시 확인하세요.");
             var snapshot = job.Snapshot;

@@ -125,19 +125,11 @@ namespace Garnevia.PilotPane
             data.VisibleByDefault = false;
         }
 
-        internal static string DocumentKey(Document doc)
-        {
-            // Family documents have no project information, so the owner family id is used
-            // instead. Path and title are appended because an unsaved document has an empty path.
-            string stable = doc.IsFamilyDocument ? doc.OwnerFamily.UniqueId : doc.ProjectInformation?.UniqueId;
-            return stable + "|" + doc.PathName + "|" + doc.Title;
-        }
-
-        internal bool Matches(Document doc) => documentKey == DocumentKey(doc);
+        internal bool Matches(Document doc) => documentKey == DraftPaste.DocumentKey(doc);
 
         internal void SetDocument(Document doc)
         {
-            string key = doc == null ? "" : DocumentKey(doc);
+            string key = doc == null ? "" : DraftPaste.DocumentKey(doc);
             // Activating another view of the same document keeps the transcript. Any other change
             // cancels the running request and clears the pane.
             if (documentKey == key) return;

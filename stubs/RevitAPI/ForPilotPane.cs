@@ -88,8 +88,15 @@ namespace Autodesk.Revit.DB
         public void SetCompoundStructure(CompoundStructure structure) => Write("width", structure.GetWidth());
     }
 
-    /// <summary>A rectangular opening cut in a wall between two corners.</summary>
-    public class Opening : Element { }
+    /// <summary>A rectangular opening cut in a wall between two corners; its box spans them.</summary>
+    public class Opening : Element
+    {
+        internal override BoundingBoxXYZ ComputedBox()
+        {
+            var corners = ((JArray)Data["corners"]).Select(XYZ.FromJson).ToList();
+            return Box(corners, corners.Min(c => c.Z), corners.Max(c => c.Z));
+        }
+    }
 
     public class Plane
     {

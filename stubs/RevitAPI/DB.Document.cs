@@ -203,7 +203,7 @@ public class SaveAsOptions
 }
 
 // ---------------------------------------------------------------- collector and filters
-public class FilteredElementCollector : IEnumerable<Element>
+public partial class FilteredElementCollector : IEnumerable<Element>
 {
     readonly Document _doc;
     readonly List<Func<Element, bool>> _tests = new();

@@ -9,7 +9,6 @@ namespace Autodesk.Revit.DB
     public partial class Document
     {
         public ApplicationServices.Application Application => App;
-        public bool IsValidObject => App.Documents.Contains(this);
         public Guid CreationGUID => Guid.TryParse((string)ProjectInformation.Data["creation_guid"], out var g) ? g : Guid.Empty;
         public BindingMap ParameterBindings => new(this);
         public ProjectLocation ActiveProjectLocation => new(ProjectInformation);
@@ -38,36 +37,16 @@ namespace Autodesk.Revit.DB
         public static Category GetCategory(Document document, BuiltInCategory category) => new(category);
     }
 
-    public partial class ElementType
-    {
-        /// <summary>A copy of this type under a new name.</summary>
-        public ElementType Duplicate(string name)
-        {
-            var record = (JObject)Data.DeepClone();
-            record["name"] = name;
-            return Doc.Add<ElementType>(record);
-        }
-    }
-
     public partial class ProjectInfo
     {
         public string Address { get => (string)Data["address"] ?? ""; set => Write("address", value); }
     }
 
     public enum ElementTypeGroup { TextNoteType, WallType, FloorType }
-    public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
     public enum ViewDuplicateOption { Duplicate, AsDependent, WithDetailing }
-    public enum ShellLayerType { Exterior, Interior }
-    public enum MaterialFunctionAssignment { None, Structure, Substrate, Insulation, Finish1, Finish2, Membrane, StructuralDeck }
     public enum MaterialAspect { Appearance, Structural, Thermal }
     public enum ThermalMaterialType { Undefined, Gas, Liquid, Solid }
     public enum CompoundStructureError { None }
-
-    public partial class Options : IDisposable
-    {
-        public ViewDetailLevel DetailLevel { get; set; }
-        public void Dispose() { }
-    }
 
     public partial class Transform
     {
@@ -86,42 +65,6 @@ namespace Autodesk.Revit.DB
     public partial class TransactionGroup
     {
         public bool HasEnded() => GetStatus() is TransactionStatus.Committed or TransactionStatus.RolledBack;
-    }
-
-    /// <summary>Geometry types the add-in tests for; the stand-in's element geometry holds only curves, so none is ever produced.</summary>
-    public class Solid : GeometryObject
-    {
-        internal Solid() { }
-        public FaceArray Faces { get; } = new();
-        public double Volume => 0;
-    }
-    public class FaceArray : IEnumerable<Face>
-    {
-        internal readonly List<Face> Items = new();
-        public int Size => Items.Count;
-        public IEnumerator<Face> GetEnumerator() => Items.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
-    }
-    public class Face : GeometryObject
-    {
-        internal Face() { }
-        public double Area => 0;
-        public ElementId MaterialElementId => ElementId.InvalidElementId;
-        public Mesh Triangulate() => new();
-    }
-    public class PlanarFace : Face { public XYZ FaceNormal => XYZ.BasisZ; }
-    public class Mesh : GeometryObject
-    {
-        internal readonly List<XYZ> Points = new();
-        public int NumTriangles => Points.Count / 3;
-        public IList<XYZ> Vertices => Points;
-        public MeshTriangle get_Triangle(int index) => new(Points.Skip(index * 3).Take(3).ToList());
-    }
-    public class MeshTriangle
-    {
-        readonly List<XYZ> _p;
-        internal MeshTriangle(List<XYZ> p) { _p = p; }
-        public XYZ get_Vertex(int index) => _p[index];
     }
 
     public partial class PlanCircuit
@@ -165,14 +108,6 @@ namespace Autodesk.Revit.DB
     }
     public class PanelType : FamilySymbol { }
 
-    public partial class HostObjAttributes
-    {
-        public void SetCompoundStructure(CompoundStructure structure)
-        {
-            Write("width", structure.GetWidth());
-            Write("layers", new JArray(structure.GetLayers().Select(l => new JObject { ["width"] = l.Width, ["function"] = l.Function.ToString(), ["material"] = l.MaterialId.Value })));
-        }
-    }
     public partial class CompoundStructure
     {
         List<CompoundStructureLayer> _layers;
@@ -425,13 +360,11 @@ namespace Autodesk.Revit.DB
     }
 
     /// <summary>A selected element; a link reference also names the element inside the link.</summary>
-    public class Reference
+    public partial class Reference
     {
-        public Reference(Element element) { ElementId = element.Id; }
-        Reference(ElementId host, ElementId linked) { ElementId = host; LinkedElementId = linked; }
-        public ElementId ElementId { get; }
-        public ElementId LinkedElementId { get; } = ElementId.InvalidElementId;
-        public Reference CreateLinkReference(RevitLinkInstance instance) => new(instance.Id, ElementId);
+        public Reference(Element element) : this(element.Id, -1) { }
+        public ElementId LinkedElementId { get; private set; } = ElementId.InvalidElementId;
+        public Reference CreateLinkReference(RevitLinkInstance instance) => new(instance.Id, -1) { LinkedElementId = ElementId };
     }
 }
 

@@ -39,16 +39,6 @@ namespace Autodesk.Revit.UI
         public List<RibbonPanel> GetRibbonPanels(string tabName) => UIHost.Current.Controlled.GetRibbonPanels(tabName);
     }
 
-    public enum DockPosition { Floating, Left, Right, Top, Bottom, Tabbed }
-    public class DockablePaneState
-    {
-        public DockPosition DockPosition { get; set; } = DockPosition.Right;
-        public double MinimumWidth { get; set; }
-    }
-    public partial class DockablePaneProviderData
-    {
-        public DockablePaneState InitialState { get; set; }
-    }
 
     /// <summary>An open view of a document; the stand-in has one per document, its active view.</summary>
     public class UIView

@@ -36,25 +36,7 @@ namespace Autodesk.Revit.DB
         DuplicateTypeAction OnDuplicateTypeNamesFound(DuplicateTypeNamesHandlerArgs args);
     }
 
-    /// <summary>A model line: an element whose record holds one "curve".</summary>
-    public class CurveElement : Element
-    {
-        public Curve GeometryCurve => Curve.FromJson(Data["curve"]);
-    }
     public class ModelCurve : CurveElement { }
-
-    public class Plane
-    {
-        Plane(XYZ normal, XYZ origin) { Normal = normal; Origin = origin; }
-        public XYZ Normal { get; }
-        public XYZ Origin { get; }
-        public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin) => new(normal, origin);
-    }
-    public class SketchPlane : Element
-    {
-        public static SketchPlane Create(Document document, Plane plane) =>
-            document.Add<SketchPlane>(new JObject { ["name"] = "Sketch Plane", ["normal"] = plane.Normal.ToJson(), ["origin"] = plane.Origin.ToJson() });
-    }
 }
 
 namespace Autodesk.Revit.DB.ExtensibleStorage

@@ -143,7 +143,7 @@ namespace Autodesk.Revit.UI
             UIHost.Current.Panes.ContainsKey(id.Guid) ? new DockablePane(id) : throw new Exceptions.InvalidOperationException("The pane is not registered");
     }
 
-    public class UIControlledApplication
+    public partial class UIControlledApplication
     {
         readonly UIHost _host;
         internal UIControlledApplication(UIHost host) { _host = host; ControlledApplication = ControlledApplication.Of(host.App); }

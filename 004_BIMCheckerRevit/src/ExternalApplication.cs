@@ -43,8 +43,7 @@ public class ExternalApplication : IExternalApplication
             try
             {
                 RevitEventRunner.Instance.Initialize();
-                application.RegisterDockablePane(
-                    ResultsPane.PaneId, "Garnevia 법규 검토", new ResultsPane());
+                RegisterResultsPane(application);
                 Log.Info("검토 결과 패널 등록 완료");
             }
             catch (Exception ex) { Log.Error("RegisterDockablePane", ex); }
@@ -125,14 +124,21 @@ public class ExternalApplication : IExternalApplication
         catch (Exception ex)
         {
             Log.Error("OnStartup", ex);
-            MessageWindow.Show(
-                "JalmeVik", "리본 초기화 실패", ex.Message, "C");
+            ShowStartupError(ex);
 
             // Returning Failed after logging and showing the message tells Revit that this add-in
             // did not start.
             return Result.Failed;
         }
     }
+
+    // The pane and the message window are WPF. They stand in methods of their own so that
+    // OnStartup itself compiles and runs up to them where WPF cannot be loaded.
+    private static void RegisterResultsPane(UIControlledApplication application)
+        => application.RegisterDockablePane(ResultsPane.PaneId, "Garnevia 법규 검토", new ResultsPane());
+
+    private static void ShowStartupError(Exception ex)
+        => MessageWindow.Show("JalmeVik", "리본 초기화 실패", ex.Message, "C");
 
     /// <summary>
     /// The instance flag keeps the two paths, immediate and deferred, from adding the buttons

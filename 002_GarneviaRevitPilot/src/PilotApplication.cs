@@ -252,7 +252,7 @@ public sealed class PilotApplication : IExternalApplication, IExternalEventHandl
                 // test_warning_policy always runs in observe mode, whatever args it carries. Other
                 // actions take their policy from args.warning_policy, which may be absent.
                 var policyBody = (string?)request["action"] == "test_warning_policy" ? new JObject { ["mode"] = "observe" } : (request["args"]?["warning_policy"] as JObject);
-                _warningPolicy = new WarningPolicy(policyBody);
+                _warningPolicy = PilotCommands.Policy = new WarningPolicy(policyBody);
                 lock (_stateLock) _lastWarningDecisions = new JArray();
                 response = new JObject { ["ok"] = true, ["data"] = PilotCommands.Execute(app, request) };
             } catch (Exception ex) { response = new JObject { ["ok"] = false, ["error"] = ex.GetBaseException().Message }; }
@@ -261,7 +261,7 @@ public sealed class PilotApplication : IExternalApplication, IExternalEventHandl
                 lock (_stateLock) _lastWarningDecisions = (JArray)_warningPolicy.Decisions.DeepClone();
                 response["warning_decisions"] = _lastWarningDecisions.DeepClone();
             }
-            _warningPolicy = null;
+            _warningPolicy = PilotCommands.Policy = null;
             lock (_stateLock) _activeRequest = null;
             Heartbeat();
             // The id is stamped on before the response is stored and audited, so replays and log

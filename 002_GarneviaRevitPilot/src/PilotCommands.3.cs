@@ -78,9 +78,9 @@ internal static partial class PilotCommands
             throw new InvalidOperationException("The latest saved law check is for \"" + (string)snapshot?["Title"] + "\", not the active document. Run the law check on the active document first, or pass archive_path.");
 
         // earlier runs can hold the same version several times (differing inputs); keep one governing copy per rule version
-        var rules = ((file["Package"] as JObject)?["rules"] as JArray ?? new JArray()).OfType<JObject>()
-                    .GroupBy(r => (string)r["rule_id"] + "|" + (string)r["version"])
-                    .ToDictionary(g => g.Key, g => g.First());
+        var ruleCopies = ((file["Package"] as JObject)?["rules"] as JArray ?? new JArray()).OfType<JObject>()
+                    .GroupBy(r => (string)r["rule_id"] + "|" + (string)r["version"]).ToList();
+        var rules = ruleCopies.ToDictionary(g => g.Key, g => g.First());
         // A row counts as a fail if its status is Fail or Error, or if its provisional verdict is
         // Fail. So a Warning with a Fail verdict is kept by "fails".
         bool IsFail(JObject r) { var s = (string)r["status"]; return s == "Fail" || s == "Error" || (string)r["provisional_verdict"] == "Fail"; }
@@ -101,7 +101,7 @@ internal static partial class PilotCommands
         var uniqueFilter = (string)a["unique_id"];
         var all = ((run["Results"] as JArray) ?? new JArray()).OfType<JObject>().ToList();
         var matching = all.Where(keep)
-                  .Where(r => ruleFilter is null || (string)r["rule_id"] == ruleFilter).Where(r => uniqueFilter is null || (string)r["unique_id"] == uniqueFilter).ToList();
+                  .Where(r => ruleFilter is null || (string)r["rule_id"] == ruleFilter).Where(r => uniqueFilter is null || ExtractSubjectId((string)r["subject_key"]) == uniqueFilter).ToList();
         // evidence is capped far lower per page so one call cannot dump a whole check into context
         var evidence = (bool?)a["include_evidence"] == true;
         // The default page is 40 rows, clamped to 1..100, or to 1..10 when evidence is included.
@@ -113,30 +113,26 @@ internal static partial class PilotCommands
         JObject Project(JObject r)
         {
             // Result rows name the version "rule_version" while package rules name it "version". A
-            // rule absent from the package yields null section, preview and name, not an error.
+            // rule absent from the package yields null section, category and preview, not an error.
             var rule = rules.GetValueOrDefault((string)r["rule_id"] + "|" + (string)r["rule_version"]);
             var ev = r["evidence"] as JObject;
             return new JObject
             {
-                ["unique_id"] = (string)r["unique_id"],
+                ["unique_id"] = ExtractSubjectId((string)r["subject_key"]),
                 ["verdict"] = (string)r["provisional_verdict"],
                 ["status"] = (string)r["status"],
                 ["rule"] = (string)r["rule_id"] + " " + (string)r["rule_version"],
-                ["section"] = (string)r["section"] ?? rule?["section"],
-                ["source"] = (string)r["source_file"],
-                ["preview"] = (bool?)rule?["preview"],
-                ["max_value"] = (double?)r["max_value"],
-                ["pivot"] = (string)r["max_pivot_value"] ?? (string)r["max_pivot_number"],
-                ["category"] = (string)r["category"],
-                ["system_type"] = (string)r["system_type"],
+                ["section"] = (string)rule?["law_reference"],
+                ["source"] = (string)r["measurement"]?["source"],
+                ["preview"] = (bool?)r["preview"] ?? (bool?)rule?["preview"],
+                ["max_value"] = ToRoundedNumber(r["measured"]),
+                ["threshold"] = ToRoundedNumber(r["threshold"]),
+                ["unit"] = (string)r["unit"],
+                ["category"] = (string)rule?["category"],
                 ["message"] = (string)r["message"],
-                ["ai_explanation"] = (string)r["ai_explanation"],
-                ["missing"] = (string)r["missing_data"],
-                ["human_review"] = (string)r["legal_review_disclaimer"],
-                ["math"] = (bool?)r["math_matches"],
-                ["inputs"] = r["inputs"],
-                ["related_elements"] = evidence ? r["related_elements"] : null,
-                ["qto_related_elements"] = evidence ? r["qto_related_elements"] : null,
+                ["missing"] = r["reason_codes"],
+                ["inputs"] = r["measurement"],
+                ["related_elements"] = evidence ? r["element_ids"] : null,
                 ["evidence_pages"] = evidence && ev is not null ? new JObject(ev.Properties().Select(p => new JProperty(p.Name, p.Value.Count()))) : null
             };
         }
@@ -152,11 +148,10 @@ internal static partial class PilotCommands
                 {
                     ["rule_id"] = (string)rule?["rule_id"] ?? (string)g.First()["rule_id"],
                     ["version"] = (string)rule?["version"] ?? (string)g.First()["rule_version"],
-                    ["rule_name"] = (string)rule?["name"],
-                    ["section"] = (string)rule?["section"],
-                    ["engine"] = (string)rule?["engine"],
+                    ["rule_name"] = (string)rule?["title"],
+                    ["section"] = (string)rule?["law_reference"],
                     ["preview"] = (bool?)rule?["preview"],
-                    ["rules_run_copies"] = g.Count(),
+                    ["rules_run_copies"] = ruleCopies.FirstOrDefault(c => c.Key == g.Key)?.Count() ?? 0,
                     ["matching_rows"] = g.Count(),
                     ["verdicts"] = new JObject(g.GroupBy(r => (string)r["provisional_verdict"] ?? (string)r["status"]).Select(v => new JProperty(v.Key, v.Count())))
                 };
@@ -189,7 +184,7 @@ internal static partial class PilotCommands
             ["returned"] = rows.Count,
             ["by_rule"] = byRule,
             ["rows"] = rows,
-            ["assessment"] = "Saved results of one past run; the model may have changed since (compare finished_at, re-run after edits). Only status Pass/Fail with confirmed=true is a confirmed verdict. status Warning with provisional_verdict is a reference verdict from estimated or unreviewed inputs; preview=true rules have not passed legal review. NoData/Manual need user input in the law add-in, not model edits."
+            ["assessment"] = "Saved results of one past run; the model may have changed since (compare finished_at, re-run after edits). Only status Pass/Fail is a confirmed verdict. status Warning with provisional_verdict is a reference verdict from estimated or unreviewed inputs; preview=true rules have not passed legal review. NoData/Manual need user input in the law add-in, not model edits."
         };
     }
 
@@ -317,9 +312,10 @@ internal static partial class PilotCommands
 
             void AddCadItem(string type, bool closed, double length, XYZ[] ps)
             {
-                // Revit's internal unit is the foot. Lengths and coordinates are multiplied by
-                // MetersPerFoot to return meters.
-                data.Items.Add(new CadItem { Kind = type, Layer = layer, Closed = closed, Length = length * MetersPerFoot, Block = block, Points = ps.SelectMany(p => new[] { p.X * MetersPerFoot, p.Y * MetersPerFoot, p.Z * MetersPerFoot }).ToArray() });
+                // Stored as x, y pairs in metres, the layout every reader of CadItem.Points expects.
+                var context = new CadBlockRef { data = data, block = block };
+                var layerInfo = new CadLayerInfo { layer = layer };
+                PilotCommands.AddCadItem(type, closed, length, ps, ref context, ref layerInfo);
             }
         }
     }

@@ -340,13 +340,13 @@ internal static partial class PilotCommands
             }),
             ["door_types"] = export.BuildTypeGroups<FamilyInstance>(Autodesk.Revit.DB.BuiltInCategory.OST_Doors, t => new JObject
             {
-                ["width_m"] = Math.Round((t.get_Parameter(BuiltInParameter.DOOR_WIDTH)?.AsDouble() ?? 0) * MetersPerFoot, 3),
-                ["height_m"] = Math.Round((t.get_Parameter(BuiltInParameter.DOOR_HEIGHT)?.AsDouble() ?? 0) * MetersPerFoot, 3),
+                ["width_m"] = Math.Round(((t.Symbol?.get_Parameter(BuiltInParameter.DOOR_WIDTH) ?? t.get_Parameter(BuiltInParameter.DOOR_WIDTH))?.AsDouble() ?? 0) * MetersPerFoot, 3),
+                ["height_m"] = Math.Round(((t.Symbol?.get_Parameter(BuiltInParameter.DOOR_HEIGHT) ?? t.get_Parameter(BuiltInParameter.DOOR_HEIGHT))?.AsDouble() ?? 0) * MetersPerFoot, 3),
             }),
             ["window_types"] = export.BuildTypeGroups<FamilyInstance>(Autodesk.Revit.DB.BuiltInCategory.OST_Windows, t => new JObject
             {
-                ["width_m"] = Math.Round((t.get_Parameter(BuiltInParameter.DOOR_WIDTH)?.AsDouble() ?? 0) * MetersPerFoot, 3),
-                ["height_m"] = Math.Round((t.get_Parameter(BuiltInParameter.DOOR_HEIGHT)?.AsDouble() ?? 0) * MetersPerFoot, 3),
+                ["width_m"] = Math.Round(((t.Symbol?.get_Parameter(BuiltInParameter.WINDOW_WIDTH) ?? t.get_Parameter(BuiltInParameter.WINDOW_WIDTH))?.AsDouble() ?? 0) * MetersPerFoot, 3),
+                ["height_m"] = Math.Round(((t.Symbol?.get_Parameter(BuiltInParameter.WINDOW_HEIGHT) ?? t.get_Parameter(BuiltInParameter.WINDOW_HEIGHT))?.AsDouble() ?? 0) * MetersPerFoot, 3),
             }),
             ["floor_types"] = export.BuildTypeGroups<Floor>(Autodesk.Revit.DB.BuiltInCategory.OST_Floors, f => new JObject
             {

@@ -378,7 +378,7 @@ static partial class PilotCommands
         return 0;
     }
 
-    internal static string? GetRoomTextParameter(Room r) => r?.get_Parameter(BuiltInParameter.ROOM_NUMBER)?.AsString();
+    internal static string? GetRoomTextParameter(Room r) => r?.get_Parameter(BuiltInParameter.ROOM_NAME)?.AsString();
 
     sealed class ChangeRecord { public string Label = "", Time = ""; public string? Blocked; public int Steps; public string State = "applied"; public List<string> Created = new(); }
 

@@ -15,6 +15,9 @@ namespace Garnevia.Revit.Pilot;
 /// </summary>
 internal static partial class PilotCommands
 {
+    /// <summary>The running request's warning policy, set by PilotApplication; its transaction options go on every write step.</summary>
+    internal static WarningPolicy? Policy;
+
     /// <summary>Each write helper under its action name.</summary>
     static readonly Dictionary<string, Func<Document, JObject, JArray, JArray>> Writers = new()
     {
@@ -36,6 +39,7 @@ internal static partial class PilotCommands
         using var t = new Transaction(doc, "Garnevia Pilot: " + action);
         t.Start();
         t.SetFailureHandlingOptions(t.GetFailureHandlingOptions().SetFailuresPreprocessor(errors).SetClearAfterRollback(true));
+        Policy?.Prepare(t);
         var changes = write(doc, args, changed);
         if (t.Commit() != TransactionStatus.Committed)
             throw new InvalidOperationException("Revit rolled the change back" + (errors.Messages.Count == 0 ? "" : ": " + string.Join(" | ", errors.Messages)));

@@ -66,5 +66,5 @@ static partial class PilotCommands
   }
   const double SquareMetersPerSquareFoot = .09290304;
   static CadData? _cad;
-  static readonly ViewType[] ShownViewTypes = [ViewType.FloorPlan, ViewType.Section, ViewType.Elevation, ViewType.Detail, ViewType.DrawingSheet, ViewType.Legend];
+  static readonly ViewType[] ShownViewTypes = [ViewType.FloorPlan, ViewType.Section, ViewType.Elevation, ViewType.Detail, ViewType.DrawingSheet, ViewType.Legend, ViewType.ThreeD];
 }

@@ -5,31 +5,78 @@ using Xunit;
 
 namespace BIMChecker.Tests;
 
+/// <summary>
+/// 002 started once in the Revit stand-in host on a copy of pilot-model.json saved as model.rvt (and a read-only copy, readonly.rvt),
+/// with its per-user data and application-data folders in a temp folder.
+/// </summary>
+public sealed class PilotHost : IDisposable
+{
+    public readonly string Folder = Path.Combine(Path.GetTempPath(), "pilot-test-" + Guid.NewGuid().ToString("N"));
+    readonly RevitHost.Host _host = new();
+    readonly CancellationTokenSource _stop = new();
+    readonly Task _idle;
+    readonly string _pipe;
+
+    public PilotHost()
+    {
+        // On Linux the per-user data folder follows XDG_DATA_HOME and application data XDG_CONFIG_HOME.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Folder, "data"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Folder, "config"));
+        Directory.CreateDirectory(Folder);
+        var model = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "pilot-model.json")));
+        File.WriteAllText(ModelPath, model.ToString());
+        model["read_only"] = true;
+        File.WriteAllText(ReadOnlyPath, model.ToString());
+        _host.Start(new[] { Path.Combine(AppContext.BaseDirectory, "GarneviaRevitPilot.addin") }, ModelPath);
+        _idle = Task.Run(async () => { while (!_stop.IsCancellationRequested) { _host.Tick(); await Task.Delay(20); } });
+        _pipe = (string)JObject.Parse(File.ReadAllText(Path.Combine(PilotApplication.Root, "sessions", Environment.ProcessId + ".json")))["pipe"];
+    }
+
+    public string ModelPath => Path.Combine(Folder, "model.rvt");
+    public string ReadOnlyPath => Path.Combine(Folder, "readonly.rvt");
+
+    /// <summary>One request line on the pipe, one answer line back.</summary>
+    public async Task<JObject> SendLine(string line)
+    {
+        using var pipe = new NamedPipeClientStream(".", _pipe, PipeDirection.InOut, PipeOptions.Asynchronous);
+        await pipe.ConnectAsync(5000);
+        using var reader = new StreamReader(pipe);
+        using var writer = new StreamWriter(pipe) { AutoFlush = true };
+        await writer.WriteLineAsync(line);
+        return JObject.Parse(await reader.ReadLineAsync());
+    }
+
+    /// <summary>A request under a fresh id; actions past law_results get the active document's doc_id unless args name one.</summary>
+    public async Task<JObject> Send(string action, object args = null)
+    {
+        var a = args == null ? new JObject() : JObject.FromObject(args);
+        if (a["doc_id"] == null && action != "status") a["doc_id"] = (string)(await Send("status"))["data"]["active"]?["doc_id"];
+        return await SendLine(new JObject { ["request_id"] = action + "-" + Guid.NewGuid().ToString("N"), ["action"] = action, ["args"] = a }.ToString(Newtonsoft.Json.Formatting.None));
+    }
+
+    /// <summary>The data of a successful answer.</summary>
+    public async Task<JToken> Data(string action, object args = null)
+    {
+        var reply = await Send(action, args);
+        Assert.True((bool)reply["ok"], action + ": " + reply["error"]);
+        return reply["data"];
+    }
+
+    public void Dispose() { _stop.Cancel(); _idle.Wait(); _host.Stop(); }
+}
+
+[CollectionDefinition("Pilot host")]
+public class PilotHostCollection : ICollectionFixture<PilotHost> { }
+
 /// <summary>002 started in the Revit stand-in host answers a request sent to the pipe named in its session file.</summary>
-public class PilotPipeTests
+[Collection("Pilot host")]
+public class PilotPipeTests(PilotHost pilot)
 {
     [Fact]
     public async Task StatusRequestThroughThePipeReturnsTheOpenModel()
     {
-        // On Linux the per-user data folder follows XDG_DATA_HOME, so the session file and audit log land in a temp folder.
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "pilot-test-" + Guid.NewGuid().ToString("N")));
-        var host = new RevitHost.Host();
-        host.Start(new[] { Path.Combine(AppContext.BaseDirectory, "GarneviaRevitPilot.addin") }, Path.Combine(AppContext.BaseDirectory, "sample-model.json"));
-        using var stop = new CancellationTokenSource();
-        var idle = Task.Run(async () => { while (!stop.IsCancellationRequested) { host.Tick(); await Task.Delay(50); } });
-        try
-        {
-            var session = JObject.Parse(File.ReadAllText(Path.Combine(PilotApplication.Root, "sessions", Environment.ProcessId + ".json")));
-            using var pipe = new NamedPipeClientStream(".", (string)session["pipe"], PipeDirection.InOut, PipeOptions.Asynchronous);
-            await pipe.ConnectAsync(5000);
-            using var reader = new StreamReader(pipe);
-            using var writer = new StreamWriter(pipe) { AutoFlush = true };
-            await writer.WriteLineAsync("{\"request_id\":\"test-status-1\",\"action\":\"status\",\"args\":{}}");
-            var reply = JObject.Parse(await reader.ReadLineAsync());
-            Assert.True((bool)reply["ok"], (string)reply["error"]);
-            Assert.Equal("Sample", (string)reply["data"]["active"]["title"]);
-            Assert.False((bool)reply["data"]["active"]["modified"]);
-        }
-        finally { stop.Cancel(); await idle; host.Stop(); }
+        var data = await pilot.Data("status");
+        Assert.Equal("Pilot test", (string)data["active"]["title"]);
+        Assert.Equal(pilot.ModelPath, (string)data["active"]["path"]);
     }
 }

@@ -491,7 +491,10 @@ static class FailureProcessor
             doc.Pending.AddRange(accessor.Messages);
             if (accessor.ToDelete.Count > 0)
             {
-                doc.Delete(accessor.ToDelete.Select(i => new ElementId(i)).ToList());
+                // A room deleted to resolve its warning stays in the project unplaced (002's warning fixture expects this); other elements go.
+                foreach (var room in accessor.ToDelete.Select(i => doc.GetElement(new ElementId(i))).OfType<Architecture.Room>().ToList()) room.Unplace();
+                var gone = accessor.ToDelete.Where(i => doc.GetElement(new ElementId(i)) is not Architecture.Room).Select(i => new ElementId(i)).ToList();
+                if (gone.Count > 0) doc.Delete(gone);
                 doc.Pending.RemoveAll(m => m.GetFailingElements().Any(i => accessor.ToDelete.Contains(i.Value)));
                 continue;
             }

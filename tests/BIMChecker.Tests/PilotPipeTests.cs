@@ -19,10 +19,9 @@ public sealed class PilotHost : IDisposable
 
     public PilotHost()
     {
-        // On Linux the per-user data folder follows XDG_DATA_HOME and application data XDG_CONFIG_HOME.
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Folder, "data"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Folder, "config"));
-        Directory.CreateDirectory(Folder);
+        // On Linux the per-user data folder follows XDG_DATA_HOME and application data XDG_CONFIG_HOME; each must exist to be used.
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Folder, "data")).FullName);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Folder, "config")).FullName);
         var model = JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "pilot-model.json")));
         File.WriteAllText(ModelPath, model.ToString());
         model["read_only"] = true;

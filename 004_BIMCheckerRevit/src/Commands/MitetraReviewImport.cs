@@ -107,9 +107,7 @@ public static class MitetraReviewImport
         // saved results.
         try
         {
-            ResultsPane.Instance?.Load(run, package, document.Title, savedRun);
-            new Autodesk.Revit.UI.UIApplication(document.Application)
-                .GetDockablePane(ResultsPane.PaneId).Show();
+            RunCheckCommand.ShowResults(new Autodesk.Revit.UI.UIApplication(document.Application), run, package, document.Title, savedRun);
         }
         catch (Exception ex)
         {

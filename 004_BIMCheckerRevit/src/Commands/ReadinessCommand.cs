@@ -60,8 +60,8 @@ public class ReadinessCommand : IExternalCommand
         {
             snapshot.Diagnostics.Add("저장된 검토 입력의 문서·공정·모델·범위 정보가 변경되었습니다. 검토 입력 재확인 필요");
         }
-        // Each category saved as complete is recorded as confirmed absent, citing the project
-        // settings as evidence.
+        // Each category saved as complete is recorded as complete for the whole project (the
+        // entry's default ScopeKey "project"), citing the project settings, as the law check does.
         foreach (var category in ctx.CompleteCategories)
         {
             snapshot.Completeness.Entries.Add(new CompletenessEntry

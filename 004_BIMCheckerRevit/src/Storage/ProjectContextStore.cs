@@ -147,8 +147,7 @@ namespace BIMChecker.Revit.Storage
                 var entity = new Entity(schema);
                 entity.Set(FieldJson, json);
                 doc.ProjectInformation.SetEntity(entity);
-                tr.Commit();
-                storageOk = true;
+                storageOk = tr.Commit() == TransactionStatus.Committed;
             }
             catch (Exception ex)
             {

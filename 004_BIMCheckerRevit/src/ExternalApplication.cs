@@ -227,12 +227,15 @@ public class ExternalApplication : IExternalApplication
         {
             // Any exception while marking the pane is logged and not rethrown, so an edit in Revit
             // is never interrupted by it.
-            Document doc = e.GetDocument();
-            UI.ResultsPane.Instance?.MarkDocumentChanged(
-                Extractor.DocumentIdentity.For(doc));
+            MarkResultsStale(e.GetDocument());
         }
         catch (Exception ex) { Log.Error("Result freshness", ex); }
     }
+
+    // The pane is WPF: marking it stands in a method of its own, so the cache above is invalidated
+    // where WPF cannot be loaded.
+    private static void MarkResultsStale(Document doc)
+        => UI.ResultsPane.Instance?.MarkDocumentChanged(Extractor.DocumentIdentity.For(doc));
 
     private static void DocumentOpened(object? sender, DocumentOpenedEventArgs e)
         => Extractor.RevitSnapshotCache.Invalidate();

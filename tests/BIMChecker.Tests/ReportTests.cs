@@ -19,9 +19,9 @@ public class ReportTests
 
     static string TempFile(string name) => Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "bimchecker-" + Guid.NewGuid().ToString("N"))).FullName, name);
 
-    static XDocument Entry(ZipArchive zip, string name) { using var s = zip.GetEntry(name)!.Open(); return XDocument.Load(s); }
+    internal static XDocument Entry(ZipArchive zip, string name) { using var s = zip.GetEntry(name)!.Open(); return XDocument.Load(s); }
 
-    static string[][] Cells(XDocument sheet) => sheet.Descendants().Where(e => e.Name.LocalName == "row")
+    internal static string[][] Cells(XDocument sheet) => sheet.Descendants().Where(e => e.Name.LocalName == "row")
         .Select(r => r.Elements().Select(c => string.Concat(c.Descendants().Where(t => t.Name.LocalName == "t").Select(t => t.Value))).ToArray()).ToArray();
 
     [Fact]

@@ -6,15 +6,15 @@ using Xunit;
 namespace BIMChecker.Tests;
 
 /// <summary>
-/// 002 started once in the Revit stand-in host on a copy of pilot-model.json saved as model.rvt (and a read-only copy, readonly.rvt),
-/// with its per-user data and application-data folders in a temp folder.
+/// 002 and 004 started once in the Revit stand-in host on a copy of pilot-model.json saved as model.rvt (and a read-only copy, readonly.rvt),
+/// with its per-user data and application-data folders in a temp folder. The host starts and ticks on one thread of its own, Revit's API thread.
 /// </summary>
 public sealed class PilotHost : IDisposable
 {
     public readonly string Folder = Path.Combine(Path.GetTempPath(), "pilot-test-" + Guid.NewGuid().ToString("N"));
     readonly RevitHost.Host _host = new();
     readonly CancellationTokenSource _stop = new();
-    readonly Task _idle;
+    readonly Thread _idle;
     readonly string _pipe;
 
     public PilotHost()
@@ -26,8 +26,15 @@ public sealed class PilotHost : IDisposable
         File.WriteAllText(ModelPath, model.ToString());
         model["read_only"] = true;
         File.WriteAllText(ReadOnlyPath, model.ToString());
-        _host.Start(new[] { Path.Combine(AppContext.BaseDirectory, "GarneviaRevitPilot.addin") }, ModelPath);
-        _idle = Task.Run(async () => { while (!_stop.IsCancellationRequested) { _host.Tick(); await Task.Delay(20); } });
+        var started = new ManualResetEventSlim();
+        _idle = new Thread(() =>
+        {
+            _host.Start(new[] { "GarneviaRevitPilot.addin", "BIMCheckerRevit.addin" }.Select(m => Path.Combine(AppContext.BaseDirectory, m)), ModelPath);
+            started.Set();
+            while (!_stop.IsCancellationRequested) { _host.Tick(); Thread.Sleep(20); }
+        }) { IsBackground = true };
+        _idle.Start();
+        started.Wait();
         _pipe = (string)JObject.Parse(File.ReadAllText(Path.Combine(PilotApplication.Root, "sessions", Environment.ProcessId + ".json")))["pipe"];
     }
 
@@ -61,7 +68,25 @@ public sealed class PilotHost : IDisposable
         return reply["data"];
     }
 
-    public void Dispose() { _stop.Cancel(); _idle.Wait(); _host.Stop(); }
+    /// <summary>Runs the action on the host's API thread through an external event, as an add-in's code runs in Revit.</summary>
+    public T OnRevitThread<T>(Func<Autodesk.Revit.UI.UIApplication, T> action)
+    {
+        var handler = new Handler<T>(action);
+        Assert.Equal(Autodesk.Revit.UI.ExternalEventRequest.Accepted, Autodesk.Revit.UI.ExternalEvent.Create(handler).Raise());
+        Assert.True(handler.Done.Wait(30000), "the external event did not run");
+        return handler.Error == null ? handler.Result : throw new InvalidOperationException("On the API thread: " + handler.Error.Message, handler.Error);
+    }
+
+    sealed class Handler<T>(Func<Autodesk.Revit.UI.UIApplication, T> action) : Autodesk.Revit.UI.IExternalEventHandler
+    {
+        public readonly ManualResetEventSlim Done = new();
+        public T Result;
+        public Exception Error;
+        public void Execute(Autodesk.Revit.UI.UIApplication app) { try { Result = action(app); } catch (Exception e) { Error = e; } finally { Done.Set(); } }
+        public string GetName() => "test";
+    }
+
+    public void Dispose() { _stop.Cancel(); _idle.Join(); _host.Stop(); }
 }
 
 [CollectionDefinition("Pilot host")]

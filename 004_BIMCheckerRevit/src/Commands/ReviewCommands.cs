@@ -253,17 +253,24 @@ public class RunCheckCommand : IExternalCommand
         }.Save(Path.Combine(RulePackageLocator.RootFolder, "runs"));
         outcome.ArchivePath = archive;
         Log.Info("검토 결과 저장: " + archive);
-        ResultsPane.Instance?.Load(run, pkg, doc.Title, archive);
-        // Failing to show the pane does not fail the run, because the results are already
+        // Failing to load or show the pane does not fail the run, because the results are already
         // archived.
         try
         {
-            app.GetDockablePane(ResultsPane.PaneId).Show();
+            ShowResults(app, run, pkg, doc.Title, archive);
         }
         catch (System.Exception e)
         {
             outcome.Warnings.Add("검사는 저장됐지만 결과 패널을 열지 못했습니다: " + e.Message);
             Log.Error("OpenReviewedResults", e);
         }
+    }
+
+    // The pane is WPF: it stands in a method of its own, so the run above is checked and
+    // archived where WPF cannot be loaded.
+    private static void ShowResults(UIApplication app, CheckRun run, RulePackage pkg, string title, string archive)
+    {
+        ResultsPane.Instance?.Load(run, pkg, title, archive);
+        app.GetDockablePane(ResultsPane.PaneId).Show();
     }
 }

@@ -137,9 +137,19 @@ public static class ReviewedLawCheck
             // Any real run that did not reach Success, including early returns and caught
             // exceptions, marks the results pane as failed.
             if (!dryRun && !outcome.Success)
-                BIMChecker.Revit.UI.ResultsPane.Instance?.MarkExecutionFailed();
+                MarkExecutionFailed();
         }
     }
+
+    // The pane is WPF and stands in a method of its own, so Run compiles where WPF cannot be
+    // loaded; there no pane was ever made, and none is marked.
+    private static void MarkExecutionFailed()
+    {
+        try { MarkPane(); }
+        catch (FileNotFoundException) { }
+    }
+
+    private static void MarkPane() => BIMChecker.Revit.UI.ResultsPane.Instance?.MarkExecutionFailed();
 
     public static string RunFromPilot(Autodesk.Revit.UI.UIApplication app, string packagePath, bool dryRun)
         => JsonConvert.SerializeObject(Run(app, packagePath, dryRun), Formatting.None);

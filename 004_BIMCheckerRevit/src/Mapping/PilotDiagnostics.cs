@@ -39,6 +39,13 @@ public static class PilotDiagnostics
         // The fixed counts asserted below, such as 14 interval room results, hold only for this
         // model, so any other document is refused before anything is extracted or written.
         if (doc.Title != "basic_sample2") throw new InvalidOperationException("Smoke test is restricted to basic_sample2");
+        return Smoke(app, doc, phaseName);
+    }
+
+    // The smoke run drives WPF windows and the results pane: it stands in a method of its own, so
+    // the model check above runs where WPF cannot be loaded.
+    private static string Smoke(UIApplication app, Document doc, string phaseName)
+    {
         // The phase must match by exact name and be unique; SingleOrDefault also throws if two
         // phases share the name.
         var phase = doc.Phases.Cast<Phase>().SingleOrDefault(p => p.Name == phaseName)

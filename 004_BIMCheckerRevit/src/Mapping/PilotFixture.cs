@@ -27,6 +27,13 @@ public static class PilotFixture
             || !File.Exists(active.PathName))
             throw new InvalidOperationException("Requires saved, unmodified, non-workshared basic_sample2");
         if (!active.Phases.Cast<Phase>().Any(p => p.Name == phaseName)) throw new ArgumentException("Exact phase required");
+        return RunOn(app, active, phaseName);
+    }
+
+    // The fixture drives the WPF settings window: it stands in a method of its own, so the model
+    // checks above run where WPF cannot be loaded.
+    private static string RunOn(UIApplication app, Document active, string phaseName)
+    {
         // A pending demo request file is consumed once and deleted before building, so a rerun
         // takes the full fixture path instead.
         if (File.Exists(PilotDemoModel.RequestPath))

@@ -82,10 +82,11 @@ internal static class LicenseManager
         catch (SecurityException) { }
         catch (UnauthorizedAccessException) { }
         catch (IOException) { }
+        catch (PlatformNotSupportedException) { }
 
         // The user SID is mixed in so two Windows users on one machine get different IDs and
-        // cannot share a stored seat.
-        var userSid = WindowsIdentity.GetCurrent().User?.Value ?? Environment.UserName;
+        // cannot share a stored seat. Where there are no Windows identities the user name stands in.
+        var userSid = (OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent().User?.Value : null) ?? Environment.UserName;
         using var hash = SHA256.Create();
         // SHA-256 gives 64 hex characters; only the first 32 are kept, e.g. "bimchecker-" plus 32
         // lowercase hex.

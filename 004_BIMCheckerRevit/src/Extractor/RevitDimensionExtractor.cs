@@ -41,13 +41,13 @@ namespace BIMChecker.Revit.Extractor
             {
                 Parameter? parameter = element.get_Parameter(bip);
                 if (parameter is null || !parameter.HasValue) parameter = typeElement?.get_Parameter(bip);
-                // Width and height for doors and windows fall back to DOOR_WIDTH/DOOR_HEIGHT read
-                // from the element and then its type; bip is reassigned so the recorded method
-                // names the parameter actually used.
+                // Width and height for doors and windows fall back to the family's
+                // FAMILY_WIDTH_PARAM/FAMILY_HEIGHT_PARAM read from the element and then its type;
+                // bip is reassigned so the recorded method names the parameter actually used.
                 if ((parameter is null || !parameter.HasValue)
                     && (id == "door.nominal_width" || id == "window.width" || id == "door.height" || id == "window.height"))
                 {
-                    var fallback = id.EndsWith("height") ? BuiltInParameter.DOOR_HEIGHT : BuiltInParameter.DOOR_WIDTH;
+                    var fallback = id.EndsWith("height") ? BuiltInParameter.FAMILY_HEIGHT_PARAM : BuiltInParameter.FAMILY_WIDTH_PARAM;
                     parameter = element.get_Parameter(fallback);
                     if (parameter is null || !parameter.HasValue)
                         parameter = element.Document.GetElement(element.GetTypeId())?.get_Parameter(fallback);
@@ -460,8 +460,8 @@ namespace BIMChecker.Revit.Extractor
             }
             if (info is WindowInfo)
             {
-                CaptureBuiltInParameter("window.width", "m", BuiltInParameter.DOOR_WIDTH, false);
-                CaptureBuiltInParameter("window.height", "m", BuiltInParameter.DOOR_HEIGHT, false);
+                CaptureBuiltInParameter("window.width", "m", BuiltInParameter.WINDOW_WIDTH, false);
+                CaptureBuiltInParameter("window.height", "m", BuiltInParameter.WINDOW_HEIGHT, false);
                 CaptureBuiltInParameter("window.sill_height", "m", BuiltInParameter.WINDOW_SILL_HEIGHT, false);
             }
             if (element is FamilyInstance glazingInstance && (info is DoorInfo || info is WindowInfo))

@@ -193,13 +193,13 @@ internal static class RevitExtractor
                     // phase-filtered, so the link is skipped with a diagnostic.
                     if (currentPhase is null) { m.Diagnostics.Add($"링크 공정 없음: {li.Name}"); continue; }
                     // A phased link instance is skipped unless it exists in the current phase as
-                    // New or Future. The elements inside it are then not counted.
+                    // New or Existing. The elements inside it are then not counted.
                     bool separate = li.HasPhases();
                     if (separate)
                     {
                         var status = li.GetPhaseStatus(currentPhase.Id);
                         separate = status != ElementOnPhaseStatus.New
-                            && status != ElementOnPhaseStatus.Future;
+                            && status != ElementOnPhaseStatus.Existing;
                     }
                     if (separate) continue;
                     m.Project.LinkCount++;
@@ -505,13 +505,13 @@ internal static class RevitExtractor
                     Level = levelOf(el)
                 };
                 // Width is taken from the first parameter present, in this order: instance, then
-                // type door width, then instance, then type furniture width. If none is found it
+                // type door width, then instance, then type family width. If none is found it
                 // is 0.
                 if (needs("door.nominal_width"))
                     info.Width = M(ParamD(el, BuiltInParameter.DOOR_WIDTH)
                                    ?? ParamD(el.Symbol, BuiltInParameter.DOOR_WIDTH)
-                                   ?? ParamD(el, BuiltInParameter.FURNITURE_WIDTH)
-                                   ?? ParamD(el.Symbol, BuiltInParameter.FURNITURE_WIDTH)
+                                   ?? ParamD(el, BuiltInParameter.FAMILY_WIDTH_PARAM)
+                                   ?? ParamD(el.Symbol, BuiltInParameter.FAMILY_WIDTH_PARAM)
                                    ?? 0);
                 if (details)
                 {

@@ -76,7 +76,7 @@ internal static class RoadBuildingLineExtractor
     private static ModelCurve? Curve(Document document, Parameter? parameter,
         ProjectQuantityInfo project, RoadBuildingLineData data)
     {
-        if (parameter is null || parameter.StorageType != StorageType.ElementId)
+        if (parameter is null || parameter.StorageType != StorageType.String)
             return null;
         var raw = parameter.AsString();
         if (string.IsNullOrWhiteSpace(raw)) return null;

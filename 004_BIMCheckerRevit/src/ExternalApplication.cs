@@ -228,11 +228,15 @@ public class ExternalApplication : IExternalApplication
             // Any exception while marking the pane is logged and not rethrown, so an edit in Revit
             // is never interrupted by it.
             Document doc = e.GetDocument();
-            UI.ResultsPane.Instance?.MarkDocumentChanged(
-                Extractor.DocumentIdentity.For(doc));
+            MarkDocumentChanged(Extractor.DocumentIdentity.For(doc));
         }
         catch (Exception ex) { Log.Error("Result freshness", ex); }
     }
+
+    // The pane is WPF: it stands in a method of its own, so the handler above runs where WPF
+    // cannot be loaded and the failure is logged like any other.
+    private static void MarkDocumentChanged(string documentId)
+        => UI.ResultsPane.Instance?.MarkDocumentChanged(documentId);
 
     private static void DocumentOpened(object? sender, DocumentOpenedEventArgs e)
         => Extractor.RevitSnapshotCache.Invalidate();

@@ -301,12 +301,14 @@ public class Transaction : IDisposable
         _doc.OpenTransactions--;
         if (result == FailureProcessingResult.ProceedWithRollBack) { _doc.Restore(_before); return _status = TransactionStatus.RolledBack; }
         var (added, modified, deleted) = _doc.Diff(_before);
+        // Committed before the handlers run, so a handler that throws leaves no open transaction behind.
+        _status = TransactionStatus.Committed;
         if (added.Count + modified.Count + deleted.Count > 0 || !_before.Modified.Equals(_doc.IsModified))
         {
             _doc.UndoStack.Add((Name, _before));
             _doc.App.OnDocumentChanged(new DocumentChangedEventArgs(_doc, new List<string> { Name }, UndoOperation.TransactionCommitted, added, modified, deleted));
         }
-        return _status = TransactionStatus.Committed;
+        return _status;
     }
     public TransactionStatus RollBack()
     {

@@ -253,7 +253,7 @@ public class RunCheckCommand : IExternalCommand
         }.Save(Path.Combine(RulePackageLocator.RootFolder, "runs"));
         outcome.ArchivePath = archive;
         Log.Info("검토 결과 저장: " + archive);
-        // Failing to show the pane does not fail the run, because the results are already
+        // Failing to load or show the pane does not fail the run, because the results are already
         // archived.
         try
         {

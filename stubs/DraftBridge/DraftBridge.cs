@@ -6,56 +6,29 @@
 // The selection file holds what DraftPaste reads: items with "vertices" (Y-up metres) and either
 // "triangles" (a mesh), "lines" (index pairs), "wall" (with "key"), or an "insert" naming its host.
 using System.Net;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
 namespace Garnevia.DraftBridge;
 
-public sealed class Bridge : IDisposable
+public sealed class Bridge : Garnevia.Stubs.LoopbackServer
 {
-    readonly HttpListener listener = new();
     readonly string key = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
     readonly string selection, keyPath;
 
     public static string KeyPath(int port) => Path.Combine(Environment.GetFolderPath(
         Environment.SpecialFolder.LocalApplicationData), "GarneviaPilot", "connections", $"{port}.key");
 
-    public Bridge(int port, string selectionFile)
+    public Bridge(int port, string selectionFile) : base(port)
     {
         selection = Path.GetFullPath(selectionFile);
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
         keyPath = KeyPath(port);
         Directory.CreateDirectory(Path.GetDirectoryName(keyPath)!);
         File.WriteAllText(keyPath, key);
-        _ = Task.Run(Serve);
     }
 
-    async Task Serve()
-    {
-        while (listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await listener.GetContextAsync(); }
-            catch (Exception) when (!listener.IsListening) { return; }
-            _ = Task.Run(() => Answer(context));
-        }
-    }
-
-    void Answer(HttpListenerContext context)
-    {
-        var (status, body) = Reply(context.Request);
-        var bytes = Encoding.UTF8.GetBytes(body);
-        context.Response.StatusCode = status;
-        context.Response.ContentType = "application/json";
-        context.Response.ContentLength64 = bytes.Length;
-        try { context.Response.OutputStream.Write(bytes); context.Response.Close(); }
-        catch (HttpListenerException) { }
-    }
-
-    (int Status, string Body) Reply(HttpListenerRequest request)
+    protected override (int Status, string Body) Reply(HttpListenerRequest request)
     {
         if (request.HttpMethod != "POST") return (405, Error("Use POST."));
         if (request.Headers["Authorization"] != "Bearer " + key) return (401, Error("Wrong or missing bearer key."));
@@ -78,9 +51,9 @@ public sealed class Bridge : IDisposable
 
     static string Error(string message) => JsonSerializer.Serialize(new { error = message });
 
-    public void Dispose()
+    public override void Dispose()
     {
-        listener.Close();
+        base.Dispose();
         File.Delete(keyPath);
     }
 
@@ -90,12 +63,6 @@ public sealed class Bridge : IDisposable
         if (args.Length is < 1 or > 2) { Console.Error.WriteLine("usage: DraftBridge <selection.json> [port]"); Environment.Exit(2); }
         int port = args.Length == 2 ? int.Parse(args[1]) : 47820;
         using var bridge = new Bridge(port, args[0]);
-        using var stop = new ManualResetEventSlim();
-        using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, signal => { signal.Cancel = true; stop.Set(); });
-        using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, signal => { signal.Cancel = true; stop.Set(); });
-        Console.WriteLine($"Draft bridge on http://127.0.0.1:{port}/ serving {Path.GetFullPath(args[0])}; key in {KeyPath(port)}");
-        // A closed input (a background run) leaves only the signals to stop it.
-        _ = Task.Run(() => { if (Console.ReadLine() is not null) stop.Set(); });
-        stop.Wait();
+        RunUntilStopped($"Draft bridge on http://127.0.0.1:{port}/ serving {Path.GetFullPath(args[0])}; key in {KeyPath(port)}");
     }
 }

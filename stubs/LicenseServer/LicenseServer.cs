@@ -7,50 +7,23 @@
 //   POST /release   {machineId} + bearer token            -> 401: the server issued no token
 // The add-in reaches it through the "auth_server" setting, e.g. "http://127.0.0.1:47830".
 using System.Net;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace Garnevia.LicenseServer;
 
-public sealed class Server : IDisposable
+public sealed class Server : Garnevia.Stubs.LoopbackServer
 {
     /// <summary>The product code the licence client sends (LicenseClient.ProductCode).</summary>
     const string Product = "glazirexporter";
-    readonly HttpListener listener = new();
 
-    public Server(int port)
-    {
-        listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-        listener.Start();
-        _ = Task.Run(Serve);
-    }
+    public Server(int port) : base(port) { }
 
-    async Task Serve()
-    {
-        while (listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await listener.GetContextAsync(); }
-            catch (Exception) when (!listener.IsListening) { return; }
-            _ = Task.Run(() => Answer(context));
-        }
-    }
+    protected override void Answered(HttpListenerRequest request, int status, string body)
+        => Console.WriteLine($"{request.HttpMethod} {request.Url!.AbsolutePath} -> {status} {body}");
 
-    void Answer(HttpListenerContext context)
-    {
-        var (status, body) = Reply(context.Request);
-        Console.WriteLine($"{context.Request.HttpMethod} {context.Request.Url!.AbsolutePath} -> {status} {body}");
-        var bytes = Encoding.UTF8.GetBytes(body);
-        context.Response.StatusCode = status;
-        context.Response.ContentType = "application/json";
-        context.Response.ContentLength64 = bytes.Length;
-        try { context.Response.OutputStream.Write(bytes); context.Response.Close(); }
-        catch (HttpListenerException) { }
-    }
-
-    static (int Status, string Body) Reply(HttpListenerRequest request)
+    protected override (int Status, string Body) Reply(HttpListenerRequest request)
     {
         if (request.HttpMethod != "POST") return (405, Error("method_not_allowed"));
         JsonObject? body;
@@ -76,20 +49,12 @@ public sealed class Server : IDisposable
 
     static string Error(string code) => JsonSerializer.Serialize(new { error = code });
 
-    public void Dispose() => listener.Close();
-
     /// Usage: LicenseServer [port, default 47830]. Runs until Enter, Ctrl+C or SIGTERM.
     public static void Main(string[] args)
     {
         if (args.Length > 1) { Console.Error.WriteLine("usage: LicenseServer [port]"); Environment.Exit(2); }
         int port = args.Length == 1 ? int.Parse(args[0]) : 47830;
         using var server = new Server(port);
-        using var stop = new ManualResetEventSlim();
-        using var interrupt = PosixSignalRegistration.Create(PosixSignal.SIGINT, signal => { signal.Cancel = true; stop.Set(); });
-        using var terminate = PosixSignalRegistration.Create(PosixSignal.SIGTERM, signal => { signal.Cancel = true; stop.Set(); });
-        Console.WriteLine($"Licence server stand-in on http://127.0.0.1:{port}/ (refuses every login, heartbeat and release)");
-        // A closed input (a background run) leaves only the signals to stop it.
-        _ = Task.Run(() => { if (Console.ReadLine() is not null) stop.Set(); });
-        stop.Wait();
+        RunUntilStopped($"Licence server stand-in on http://127.0.0.1:{port}/ (refuses every login, heartbeat and release)");
     }
 }

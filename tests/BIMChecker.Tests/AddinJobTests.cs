@@ -159,7 +159,7 @@ public sealed class AddinJobTests : IDisposable
     }
 
     [Fact]
-    public void Mitetra_export_and_the_review_import_up_to_the_reviewed_package()
+    public void Mitetra_export_and_the_review_import()
     {
         var ui = OpenSample("Doors");
         var doc = ui.ActiveUIDocument.Document;
@@ -183,5 +183,11 @@ public sealed class AddinJobTests : IDisposable
         var error = Assert.Throws<InvalidOperationException>(() => MitetraReviewImport.ImportReview(doc, database, data.Manifest["visual_files"].ToString()));
         Assert.Contains("검수된 규칙 패키지 파일을 선택해 주세요", error.Message);
         Assert.False(doc.IsModified); // refused before its transaction
+
+        // With a reviewed package installed the rules are run again on the model, and the run and the review are kept.
+        LawCheckTests.InstallReviewedPackage();
+        var summary = MitetraReviewImport.ImportReview(doc, database, data.Manifest["visual_files"].ToString());
+        Assert.Contains(RunArchive.Load(Directory.GetFiles(Path.Combine(RulePackageLocator.RootFolder, "runs")).Single()).Run.Summary(), summary);
+        Assert.True(doc.IsModified);
     }
 }

@@ -30,7 +30,7 @@ public class LawCheckTests
     }
 
     /// <summary>A reviewed release package in the packages folder: rooms of at least 36 m², doors at least 0.9 m wide, each rule and measure with its review.</summary>
-    static string InstallReviewedPackage()
+    internal static string InstallReviewedPackage()
     {
         var reviewed = new DateTime(2026, 1, 5, 9, 0, 0);
         var package = new RulePackage { PackageId = "law-check-test-v1", BuiltAt = reviewed, Release = new PackageReleaseInfo { Mode = PackageReleaseInfo.ReleaseMode, SourceKind = PackageReleaseInfo.SourceOperational } };

@@ -557,6 +557,7 @@ public class SpatialElement : Element
 {
     public Level Level => Doc.GetElement(LevelId) as Level;
     public string Number { get => get_Parameter(BuiltInParameter.ROOM_NUMBER)?.AsString() ?? ""; set => get_Parameter(BuiltInParameter.ROOM_NUMBER).Set(value); }
+    public override string Name { get => get_Parameter(BuiltInParameter.ROOM_NAME)?.AsString() ?? ""; set => get_Parameter(BuiltInParameter.ROOM_NAME).Set(value); }
     internal List<List<BoundarySegment>> Loops() =>
         (Data["boundary"] as JArray ?? new JArray()).Select(l => ((JArray)l).Select(s => s is JObject o
             ? new BoundarySegment(Curve.FromJson(o["curve"]), new ElementId((long?)o["element"] ?? -1))

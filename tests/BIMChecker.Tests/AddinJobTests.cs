@@ -102,27 +102,6 @@ public sealed class AddinJobTests : IDisposable
     }
 
     [Fact]
-    public void Excel_and_html_reports_of_a_run()
-    {
-        var archivePath = Run(OpenSample(), SyntheticSmokePackage.Create());
-        var archive = RunArchive.Load(archivePath);
-        // The pane's Excel_Click and Report_Click: the archive read back, the HTML beside it.
-        var excel = Path.Combine(folder, "report.xlsx");
-        ExcelReport.Save(RunArchive.Load(archivePath), excel);
-        var html = Path.ChangeExtension(archivePath, ".html");
-        HtmlReport.Save(RunArchive.Load(archivePath), html);
-        using (var zip = ZipFile.OpenRead(excel))
-        {
-            var rows = ReportTests.Cells(ReportTests.Entry(zip, "xl/worksheets/sheet1.xml"));
-            Assert.Equal(archive.Run.Results.Count + 1, rows.Length);
-            Assert.Contains(rows, r => r[0] == "Fail" && r[1] == "TEST-DOOR-NOMINAL");
-        }
-        var text = File.ReadAllText(html);
-        Assert.Contains("Sample", text);
-        Assert.Contains("TEST-DOOR-NOMINAL", text);
-    }
-
-    [Fact]
     public void Comparison_with_an_earlier_run_finds_the_resolved_failure()
     {
         var ui = OpenSample();

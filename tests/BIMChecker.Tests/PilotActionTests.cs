@@ -156,5 +156,8 @@ public class PilotActionTests(PilotHost pilot)
         Assert.Equal(8, (double)row["max_value"]);
         Assert.Equal(1, (int)fails["by_rule"].Single()["rules_run_copies"]);
         Assert.Equal("Pass", (string)(await pilot.Data("law_results", new { show = "passes", unique_id = office }))["rows"].Single()["status"]);
+        // NoData rows hold no measurement at all; their page still answers.
+        var missing = (await pilot.Data("law_results", new { show = "missing" }))["rows"];
+        Assert.Contains(missing, r => (string)r["rule"] == "TEST-DOOR-NOMINAL 1" && (string)r["status"] == "NoData" && r["source"].Type == JTokenType.Null);
     }
 }

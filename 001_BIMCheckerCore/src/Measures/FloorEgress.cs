@@ -44,7 +44,7 @@ public static class FloorEgress
         var measured=new EvaluationContext{Model=context.Model,Project=context.Project,Package=new RulePackage{Measures={new MeasureDefinition{MeasureId=id,CanonicalUnit=unit}}}};
         var value=DimensionValues.User(new MeasureRequest{Subject=floor,MeasureId=id},measured)
             ?? floor.Dimensions.Concat(floor.ConditionFacts??new List<Measurement>()).FirstOrDefault(m=>m.MeasureId==id&&m.Quality==MeasurementQuality.Validated&&m.Value is not null);
-        // Only Source-quality values count, so user or model values of other quality are ignored.
+        // Only Validated values count, so user or model values of other quality are ignored.
         return value is null || value.Quality!=MeasurementQuality.Validated?null:value.Value;
     }
     public static Measurement ResolveDirectStairs(MeasureRequest request,EvaluationContext context)

@@ -31,7 +31,7 @@ namespace BIMChecker.Core.Measures {
             // The infinity check catches overflow from finite inputs, for example 1e308 / 1e-10.
             if (double.IsNaN(top) || double.IsInfinity(top) || double.IsNaN(bottom) || double.IsInfinity(bottom) ||
                 top < 0 || bottom <= 0 || double.IsInfinity(top / bottom)) return Missing(measureId, scopeKey, "CalculationError");
-            // The result is Estimated if either side is anything other than Pass, such as
+            // The result is Estimated if either side is anything other than Validated, such as
             // Estimated.
             var estimated = numerator.Quality != MeasurementQuality.Validated || denominator.Quality != MeasurementQuality.Validated;
             // The value is a plain fraction: 120 m2 over 400 m2 gives 0.3, which means 30%.

@@ -75,7 +75,7 @@ namespace BIMChecker.Core.Measures {
                 }
             }, new GridSpec { Resolution = resolution }, limit, 0d);
             result.MeasureId = request.MeasureId; result.SubjectKey = subject; result.ScopeKey = subject;
-            // Any model or snapshot diagnostic downgrades Pass to Estimated and adds
+            // Any model or snapshot diagnostic downgrades Validated to Estimated and adds
             // ScopeIncomplete.
             if (context.Model.Diagnostics.Count > 0 || snapshot.Diagnostics.Count > 0) { if (result.Quality == MeasurementQuality.Validated) result.Quality = MeasurementQuality.Estimated; result.AddReason("ScopeIncomplete"); result.Diagnostics.AddRange(context.Model.Diagnostics.Concat(snapshot.Diagnostics).Distinct()); }
             return result.ToMeasurement(context.Model.SnapshotId);

@@ -43,7 +43,7 @@ internal static class FirefighterGlazingExtractor
         {
             string prefix = "BIMChecker_GlassPane" + i;
             var kindParam = ReadSingle(prefix + "Kind");
-            // A missing kind stays Other without an issue; only an unrecognised value is reported.
+            // A missing kind stays Unknown without an issue; only an unrecognised value is reported.
             GlassPaneKind kind = GlassPaneKind.Unknown;
             if (kindParam != null)
             {

@@ -980,7 +980,6 @@ internal static class RevitExtractor
     private static readonly string[] RoomUseDict =
     {
         "거실|LIVING|L.D.K|LDK|거실/식당",
-        "침실|BED|ROOM|방|R1|R2|R3",
         "주방|KITCHEN|식당|DINING",
         "현관|ENTRANCE|ENTRY",
         "욕실|화장실|BATH|TOILET|WC",
@@ -989,6 +988,7 @@ internal static class RevitExtractor
         "발코니|BALCONY|베란다",
         "다용도실|UTILITY|세탁",
         "드레스룸|DRESS|옷방",
+        "침실|BED|ROOM|방|R1|R2|R3",
         "주차장|PARKING|주차",
         "기계실|MECH|펌프|PUMP",
         "전기실|ELEC|EPS|TPS",
@@ -1001,8 +1001,8 @@ internal static class RevitExtractor
 
     /// <summary>
     /// Matching is a case-insensitive substring test, and the first entry that matches wins, so the
-    /// order of RoomUseDict matters. For example, "BATHROOM" contains "ROOM" and is classified as
-    /// 침실 before the bath entry is reached. An empty result means no match.
+    /// order of RoomUseDict matters. For example, "BATHROOM" contains "ROOM", so the bath entry
+    /// stands above the 침실 entry. An empty result means no match.
     /// </summary>
     internal static string ClassifyRoom(string name)
     {

@@ -29,7 +29,7 @@ namespace BIMChecker.Revit.Mapping
             var missingResult = missingRun.Results.Single(r => r.RuleId == target.RuleId && r.SubjectKey == target.SubjectKey);
             if (missingResult.Status != DisplayStatus.NoData) throw new InvalidOperationException($"Missing-data fixture produced {missingResult.Status}, expected NoData");
             var missingChange = RunComparer.Compare(after, missingRun).Single(c => c.RuleId == target.RuleId && c.SubjectKey == target.SubjectKey);
-            // A Fail followed by NoData must stay StillNoData and never count as a fix.
+            // A Fail followed by NoData must stay NeedsReview and never count as a fix.
             if (missingChange.Kind != RunChangeKind.NeedsReview) throw new InvalidOperationException("NoData was treated as resolved");
             var package2 = SyntheticSmokePackage.Create();
             package2.Rules.Single(r => r.RuleId == target.RuleId).Precondition = new JObject { ["sprinkler"] = true };
@@ -38,7 +38,7 @@ namespace BIMChecker.Revit.Mapping
             var otherContext = ProjectContext.FromJson(context.ToJson()); otherContext.Sprinkler = false;
             var notApplicableRun = CheckEngine.Run(package2, missing, otherContext, new MappedMeasureResolver(null), package2.Profiles[0]);
             var notApplicable = RunComparer.Compare(after, notApplicableRun).Single(c => c.RuleId == target.RuleId && c.SubjectKey == target.SubjectKey);
-            // A rule whose precondition fails must show as StillNoData with the not-applied note,
+            // A rule whose precondition fails must show as NeedsReview with the not-applied note,
             // not as removed or resolved.
             if (notApplicable.Kind != RunChangeKind.NeedsReview || notApplicable.Note?.Contains("미적용") != true) throw new InvalidOperationException("NotApplicable was treated as removed or resolved");
             using (var tx = new Transaction(fixture, "TEST ONLY deleted comparison target"))

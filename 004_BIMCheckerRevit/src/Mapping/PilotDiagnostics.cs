@@ -159,13 +159,13 @@ public static class PilotDiagnostics
         var intervalRun = CheckEngine.Run(package, snapshot, context, new TestIntervalResolver(), profile);
         var intervalRooms = intervalRun.Results.Where(r => r.RuleId == "TEST-ROOM-AREA").ToList();
         // A bounded interval per room must replace point verdicts. All 14 rooms must come out
-        // Unknown and carry BoundaryUncertain.
+        // Warning and carry BoundaryUncertain.
         if (intervalRooms.Count != 14 || intervalRooms.Any(r => r.Status != DisplayStatus.Warning || !r.ReasonCodes.Contains("BoundaryUncertain")))
             throw new InvalidOperationException("Synthetic interval did not withhold point verdicts");
         var intervalPath = new RunArchive { Run = intervalRun, Snapshot = snapshot, Context = context, Package = package }.Save(diagnosticDirectory);
-        // Manual review must append to a saved result; engine Verdict remains Unknown.
+        // Manual review must append to a saved result; engine Verdict remains Undetermined.
         var manualPackage = ProfileEditorService.Copy(package);
-        // This level D rule records a manual review. The engine must leave it Unknown, and the
+        // This level D rule records a manual review. The engine must leave it Undetermined, and the
         // review is stored beside the archive rather than written into the result.
         manualPackage.Rules.Add(new RuleDefinition { RuleId = "TEST-MANUAL", Level = "D", Status = "verified", Scope = "project", MeasureId = "room.area", Title = "[시험 전용] 수동 검토 기록" });
         var manualRun = CheckEngine.Run(manualPackage, snapshot, context, new MappedMeasureResolver(), profile);
@@ -179,7 +179,7 @@ public static class PilotDiagnostics
         manualWindow.Close();
         var records = ManualReviewStore.Load(manualPath);
         // Exactly one record with two checklist lines must exist, and the archived verdict must
-        // still read Unknown afterwards.
+        // still read Undetermined afterwards.
         if (manualWindow.SavedPath == null || records.Count != 1 || records[0].Checklist.Count != 2 ||
             RunArchive.Load(manualPath).Run.Results.Single(r => r.RuleId == "TEST-MANUAL").Verdict != Verdict.Undetermined)
             throw new InvalidOperationException("Manual review append did not preserve engine verdict");

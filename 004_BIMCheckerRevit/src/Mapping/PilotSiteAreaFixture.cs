@@ -19,7 +19,7 @@ internal static class PilotSiteAreaFixture
         // site.area value.
         double reference = UnitUtils.ConvertFromInternalUnits(lines[0].get_Parameter(BuiltInParameter.PROPERTY_AREA).AsDouble(), UnitTypeId.SquareMeters);
         var m = model.ProjectQuantities.Dimensions.Single(d => d.MeasureId == "site.area");
-        // The extracted site area must equal the parcel area and be marked Authoritative.
+        // The extracted site area must equal the parcel area and be marked Validated.
         if (m.Value == null || Math.Abs(m.Value!.Value - reference) > 0.00000001 || m.Quality != MeasurementQuality.Validated) throw new InvalidOperationException("PropertyLine area reference mismatch or certified automatically");
         RulePackage p = new() { Measures = { new MeasureDefinition { MeasureId = "building.coverage_ratio", CanonicalUnit = "ratio" }, new MeasureDefinition { MeasureId = "building.floor_area_ratio", CanonicalUnit = "ratio" } } };
         EvaluationContext c = new() { Model = model, Package = p, Project = new ProjectContext() };

@@ -123,7 +123,7 @@ internal static class PilotTemplateFixture
                     // Percent inputs are expected as fractions: 12.5 % gives 0.125 and 6.25 %
                     // gives 0.0625.
                     double expected = new[] { 2.95, .125, .0625 }[i];
-                    // Exact equality is used, and the source must be UserProject, proving user
+                    // Exact equality is used, and the source must be UserConfirmed, proving user
                     // input beats the measured 2.8 m.
                     if (m.Value != expected || m.Source != MeasurementSource.UserConfirmed) throw new InvalidOperationException("Template user value lost priority: " + measures[i]);
                     userValues.Add(new JObject { ["measure"] = measures[i], ["expected"] = expected, ["actual"] = m.Value, ["source"] = m.Source.ToString() });

@@ -217,7 +217,7 @@ public sealed class MappingEditorWindow : Window
     var profile = new MappingProfile { Name = _name.Text.Trim(), Description = _description.Text.Trim(),
       Maps = _maps.ToList(), Names = _names.Count == 0 ? null : _names.ToList() };
     ProfileEditorService.SaveNew(ProfileEditorService.CreatePackage(_package, profile), path);
-    // The written file is loaded again with signature checks, so a package that cannot be read
+    // The written file is loaded again with checksum checks, so a package that cannot be read
     // back throws here, before SavedPath is set and before the caller closes the window.
     RulePackage.Load(path, verifyChecksum: true);
     SavedPath = path; SavedProfileName = profile.Name;

@@ -54,7 +54,8 @@ public sealed class PilotApplication : IExternalApplication, IExternalEventHandl
     private JObject? _lastDialog;
     private JObject? _lastFailures;
     private JObject? _activeRequest;
-    private WarningPolicy? _warningPolicy;
+    // The running request's policy lives on PilotCommands, whose write steps prepare their transactions with it.
+    private WarningPolicy? _warningPolicy { get => PilotCommands.Policy; set => PilotCommands.Policy = value; }
     private JArray _lastWarningDecisions = new();
     private readonly Dictionary<string, JObject> _completed = new();
 
@@ -252,7 +253,7 @@ public sealed class PilotApplication : IExternalApplication, IExternalEventHandl
                 // test_warning_policy always runs in observe mode, whatever args it carries. Other
                 // actions take their policy from args.warning_policy, which may be absent.
                 var policyBody = (string?)request["action"] == "test_warning_policy" ? new JObject { ["mode"] = "observe" } : (request["args"]?["warning_policy"] as JObject);
-                _warningPolicy = PilotCommands.Policy = new WarningPolicy(policyBody);
+                _warningPolicy = new WarningPolicy(policyBody);
                 lock (_stateLock) _lastWarningDecisions = new JArray();
                 response = new JObject { ["ok"] = true, ["data"] = PilotCommands.Execute(app, request) };
             } catch (Exception ex) { response = new JObject { ["ok"] = false, ["error"] = ex.GetBaseException().Message }; }
@@ -261,7 +262,7 @@ public sealed class PilotApplication : IExternalApplication, IExternalEventHandl
                 lock (_stateLock) _lastWarningDecisions = (JArray)_warningPolicy.Decisions.DeepClone();
                 response["warning_decisions"] = _lastWarningDecisions.DeepClone();
             }
-            _warningPolicy = PilotCommands.Policy = null;
+            _warningPolicy = null;
             lock (_stateLock) _activeRequest = null;
             Heartbeat();
             // The id is stamped on before the response is stored and audited, so replays and log

@@ -79,7 +79,7 @@ internal static partial class PilotCommands
 
         // earlier runs can hold the same version several times (differing inputs); keep one governing copy per rule version
         var ruleCopies = ((file["Package"] as JObject)?["rules"] as JArray ?? new JArray()).OfType<JObject>()
-                    .GroupBy(r => (string)r["rule_id"] + "|" + (string)r["version"]).ToList();
+                    .ToLookup(r => (string)r["rule_id"] + "|" + (string)r["version"]);
         var rules = ruleCopies.ToDictionary(g => g.Key, g => g.First());
         // A row counts as a fail if its status is Fail or Error, or if its provisional verdict is
         // Fail. So a Warning with a Fail verdict is kept by "fails".
@@ -156,7 +156,7 @@ internal static partial class PilotCommands
                     ["section"] = (string)rule?["law_reference"],
                     ["engine"] = (string)rule?["engine"],
                     ["preview"] = (bool?)rule?["preview"],
-                    ["rules_run_copies"] = ruleCopies.FirstOrDefault(c => c.Key == g.Key)?.Count() ?? 0,
+                    ["rules_run_copies"] = ruleCopies[g.Key].Count(),
                     ["matching_rows"] = g.Count(),
                     ["verdicts"] = new JObject(g.GroupBy(r => (string)r["provisional_verdict"] ?? (string)r["status"]).Select(v => new JProperty(v.Key, v.Count())))
                 };

@@ -119,7 +119,7 @@ namespace BIMChecker.Core.Rules
                 return (Applicability.NotApplies, new List<string> { "fireproof:mismatch" });
             if (!CheckBool(p, "sprinkler", ctx.Sprinkler, reasons, ref unknown))
                 return (Applicability.NotApplies, new List<string> { "sprinkler:mismatch" });
-            if (p["region"] != null)
+            if (p["region"] != null && p["region"].Type != JTokenType.Null)
             {
                 if (string.IsNullOrEmpty(ctx.EnergyRegion)) { unknown = true; reasons.Add("region:unknown"); }
                 else if (!string.Equals(p["region"].ToString(), ctx.EnergyRegion, StringComparison.OrdinalIgnoreCase))

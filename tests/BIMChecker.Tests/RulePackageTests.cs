@@ -84,6 +84,21 @@ public class RulePackageTests
     }
 
     [Fact]
+    public void ReleasePackageWithABlockingExcludedRuleIsRefused()
+    {
+        var path = Path.Combine(TempFolder(), "rules_package_c.json");
+        var package = new RulePackage { PackageId = "release-test", Release = new PackageReleaseInfo { Mode = PackageReleaseInfo.ReleaseMode } };
+        package.Release.Excluded.Add(new ExcludedRule { RuleId = "R8", Status = "excluded" });
+        package.Checksum = package.ComputeChecksum();
+        package.Save(path);
+        Assert.Single(RulePackage.Load(path).Release.Excluded);
+        package.Release.Excluded.Add(new ExcludedRule { RuleId = "R9", Version = 2, Status = "blocking" });
+        package.Checksum = package.ComputeChecksum();
+        package.Save(path);
+        Assert.Contains("발행 중단 제외 규칙: R9 v2", Assert.Throws<InvalidDataException>(() => RulePackage.Load(path)).Message);
+    }
+
+    [Fact]
     public void LicenseGateFollowsTheSessionAge()
     {
         var now = new DateTime(2026, 12, 1, 12, 0, 0, DateTimeKind.Utc);

@@ -235,6 +235,10 @@ namespace BIMChecker.Core.Rules
                 foreach (var note in RuleValidator.Validate(r, package.FindMeasure(r.MeasureId)))
                     problems.Add($"{r.RuleId}: {note}");
             }
+
+            // 발행 중단(blocking) 상태의 제외 규칙은 해소되기 전까지 출고할 수 없다.
+            foreach (var x in release.Excluded.Where(x => string.Equals(x.Status, "blocking", StringComparison.OrdinalIgnoreCase)))
+                problems.Add($"발행 중단 제외 규칙: {x.RuleId} v{x.Version}");
             return problems;
         }
     }

@@ -47,11 +47,11 @@ namespace BIMChecker.Core.Rules
                 case NorthDaylightZoning:
                     field = "zoning";
                     // Substring match, so any zoning name containing 전용주거지역 or 일반주거지역 counts.
-                    if (!string.IsNullOrWhiteSpace(project.Zoning)) value = project.Zoning.Contains("전용주거지역") || project.Zoning.Contains("일반주거지역");
+                    if (!string.IsNullOrWhiteSpace(project.Zoning) && !project.Approximate.Contains("zoning")) value = project.Zoning.Contains("전용주거지역") || project.Zoning.Contains("일반주거지역");
                     break;
                 case CommercialZoning:
                     field = "zoning";
-                    if (!string.IsNullOrWhiteSpace(project.Zoning)) value = project.Zoning.Contains("상업지역");
+                    if (!string.IsNullOrWhiteSpace(project.Zoning) && !project.Approximate.Contains("zoning")) value = project.Zoning.Contains("상업지역");
                     break;
                 case Sprinkler:
                     field = "sprinkler";

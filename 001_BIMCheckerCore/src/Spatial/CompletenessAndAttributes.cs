@@ -201,7 +201,7 @@ namespace BIMChecker.Core.Spatial
             // 부정 수치: 0 으로만 된 값(단위 h / 시간 / 분 / min 은 붙어도 되고 없어도 된다)은 부정으로 본다(시행-2 수정).
             var tn = t.Replace(" ", "");
             // Spaces are removed first, so "0 h" and "0.0 시간" are also negations.
-            if (Regex.IsMatch(tn, @"^0+(?:\.0+)?\s*(?:h|hr|시간|분|min)?$", RegexOptions.IgnoreCase))
+            if (Regex.IsMatch(tn, @"^0+(?:\.0+)?\s*(?:h|hr|hrs|시간|분|min)?$", RegexOptions.IgnoreCase))
                 return RatingClass.Negated;
             // Text that is neither a negation nor a known rating form is Unrecognized, not
             // Positive.

@@ -144,6 +144,8 @@ namespace BIMChecker.Tests
             Assert.Equal(1, (int)r.Evidence["confirmed_count"]);
             Assert.Equal(1, (int)r.Evidence["touch_count"]);
             Assert.Equal(MeasurementQuality.Estimated, r.Quality);
+            // Empty key filters mean every run and barrier.
+            Assert.Equal(1, PenetrationCalculator.Compute(s, Grid(0.1), runKeys: [], barrierKeys: []).Value.Value);
             // A zero-hour rating on the verified device is no protection.
             s.Protections[0].FireRating = "0hrs";
             Assert.Equal(0, (int)PenetrationCalculator.Compute(s, Grid(0.1)).Evidence["confirmed_count"]);

@@ -52,10 +52,10 @@ namespace BIMChecker.Core.Spatial
                 if (matchTolerance <= 0 || !SpatialGeometry.IsFinite(matchTolerance)) matchTolerance = DefaultMatchTolerance;
 
                 var res = new SpatialResult { MeasureId = MeasureId, SubjectKey = subject, Unit = "count", CalculatorId = CalculatorId, CalculatorVersion = Version, Source = BIMChecker.Core.Measures.MeasurementSource.Relation };
-                var runs = snapshot.MepRuns.Where(r => r?.Polyline != null && r.Polyline.Count >= 2 && (runFilter == null || runFilter.Contains(r.Key))).ToList();
+                var runs = snapshot.MepRuns.Where(r => r?.Polyline != null && r.Polyline.Count >= 2 && (runFilter == null || runFilter.Count == 0 || runFilter.Contains(r.Key))).ToList();
                 // Floor barriers are dropped because the test is plan-only. The count at 66 uses
                 // the unfiltered barrier list, so it also includes floors outside barrierKeys.
-                var barriers = snapshot.Barriers.Where(b => b != null && (barrierFilter == null || barrierFilter.Contains(b.Key)) && !string.Equals(b.Kind, "floor", StringComparison.OrdinalIgnoreCase)).ToList();
+                var barriers = snapshot.Barriers.Where(b => b != null && (barrierFilter == null || barrierFilter.Count == 0 || barrierFilter.Contains(b.Key)) && !string.Equals(b.Kind, "floor", StringComparison.OrdinalIgnoreCase)).ToList();
 
                 // 입력 유효성 검사: NaN 좌표는 모든 교차 검사에서 false라 조용히 누락/음성으로 간다
                 foreach (var r in runs)

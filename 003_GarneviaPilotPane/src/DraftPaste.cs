@@ -177,10 +177,10 @@ internal sealed class DraftPaste : IExternalEventHandler, IDisposable
                         builder.AddFace(face);
                     }
                     builder.CloseConnectedFaceSet();
-                    // Both target and fallback are meshes, so the build result is always mesh
-                    // geometry and never a solid.
+                    // The target is a mesh, which requires the salvage fallback, so the build
+                    // result is mesh geometry and never a solid.
                     builder.Target = TessellatedShapeBuilderTarget.Mesh;
-                    builder.Fallback = TessellatedShapeBuilderFallback.Mesh;
+                    builder.Fallback = TessellatedShapeBuilderFallback.Salvage;
                     builder.Build();
                     var result = builder.GetBuildResult();
                     if (result.HasInvalidData) throw new InvalidDataException("Revit에서 Draft 형상을 변환할 수 없습니다.");

@@ -248,7 +248,7 @@ namespace Autodesk.Revit.DB
         public IList<GeometryObject> GetGeometricalObjects() => _objects.ToList();
     }
 
-    /// <summary>Gathers faces and builds one mesh of them (each face fanned into triangles); a face of no area is invalid data.</summary>
+    /// <summary>Gathers faces and builds one mesh of them (each face fanned into triangles); a face of no area is invalid data, and a mesh target refuses any fallback but salvage.</summary>
     public class TessellatedShapeBuilder : IDisposable
     {
         readonly List<TessellatedFace> _faces = new();
@@ -262,6 +262,8 @@ namespace Autodesk.Revit.DB
         public void AddFace(TessellatedFace face) { if (!_open) throw new Exceptions.InvalidOperationException("No face set is open"); _faces.Add(face); }
         public void Build()
         {
+            if (Target == TessellatedShapeBuilderTarget.Mesh && Fallback != TessellatedShapeBuilderFallback.Salvage)
+                throw new Exceptions.ArgumentException("A mesh target takes only the salvage fallback");
             var vertices = new List<XYZ>(); var indices = new List<int>(); var invalid = false;
             foreach (var loop in _faces.Select(f => f.Loops[0]))
             {

@@ -208,7 +208,7 @@ sealed class DraftSelection : IExternalEventHandler, IDisposable {
                 // Index 1 of every vertex triple is height after Point's axis swap, so this scans
                 // the wall's vertical extent in metres.
                 for (int i = 1; i < positions.Count; i += 3) { bottom = Math.Min(bottom, positions[i]); top = Math.Max(top, positions[i]); }
-                if (top > bottom && curve.IsBound) { anchor = new { start = Point(curve.GetEndPoint(0)), end = Point(curve.GetEndPoint(1)), mid = Point(curve.Evaluate(0.5, true)), arc = curve is Arc, centerY = bottom, height = top - bottom, depth = wall.Width * 0.3048 }; }
+                if (top > bottom && curve.IsBound) { anchor = new { start = Point(curve.GetEndPoint(0)), end = Point(curve.GetEndPoint(1)), mid = Point(curve.Evaluate(0.5, true)), arc = curve is Arc, centerY = (top + bottom) / 2, height = top - bottom, depth = wall.Width * 0.3048 }; }
             }
             object? opening = null;
             if (element is FamilyInstance { Host: Wall } windowDoor) {

@@ -137,6 +137,7 @@ public sealed class PilotPaneTests : IDisposable
         var models = reply["models"].AsArray();
         Assert.Equal(2, models.Count);
         Assert.Equal(6.096, (double)models[0]["anchor"]["end"][0], 6);
+        Assert.Equal(1.524, (double)models[0]["anchor"]["centerY"], 6); // half way up the 3.048 m wall
         Assert.Equal(18, models[0]["positions"].AsArray().Count);
         // The window's size is read from its WINDOW_* type parameters, in metres.
         Assert.Equal(1.0, (double)models[1]["opening"]["width"], 5);

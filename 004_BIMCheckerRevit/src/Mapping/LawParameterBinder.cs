@@ -106,7 +106,7 @@ public static class LawParameterBinder
                     // A widened binding is placed under the Data group, whatever group it sat in
                     // before.
                     bool widenedOk = doc.ParameterBindings.ReInsert(current.def, widened, GroupTypeId.Data);
-                    if (widenedOk) report.CategoryAdded.Add(wantedParam.Name);
+                    if (widenedOk) { report.CategoryAdded.Add(wantedParam.Name); existing[wantedParam.Name] = (current.def, widened); }
                     else report.Conflicts.Add(wantedParam.Name + ": 범주 추가 거부");
                     continue;
                 }
@@ -135,7 +135,7 @@ public static class LawParameterBinder
                 // Insert returns false rather than throwing when Revit refuses the binding; that
                 // case is reported as a conflict.
                 bool ok = doc.ParameterBindings.Insert(definition!, binding, GroupTypeId.Data);
-                if (ok) report.Added.Add(wantedParam.Name);
+                if (ok) { report.Added.Add(wantedParam.Name); existing[wantedParam.Name] = (definition!, binding); }
                 else report.Conflicts.Add(wantedParam.Name + ": 바인딩 거부");
             }
 

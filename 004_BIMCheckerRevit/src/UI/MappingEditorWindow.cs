@@ -121,6 +121,8 @@ public sealed class MappingEditorWindow : Window
     candidateRow.Children.Add(scan);
     candidateRow.Children.Add(Button("후보 적용", (_, _) =>
     {
+      if (!_grid.CommitEdit(DataGridEditingUnit.Cell, true) || !_grid.CommitEdit(DataGridEditingUnit.Row, true))
+      { _status.Text = "입력 중인 셀을 확인해 주세요."; return; }
       // Applying needs the same row object and the same category the last scan used, so candidates
       // ranked for another row or an edited category are never written into the selected row.
       if (_grid.SelectedItem is not MeasureMap row || !ReferenceEquals(row, scannedRow)

@@ -24,8 +24,8 @@ public partial class MessageWindow : Window
     }
 
     /// <summary>
-    /// Only the primary button, close command or Escape set Confirmed to true; the secondary button
-    /// leaves it false.
+    /// Only the primary button sets Confirmed to true; the secondary button, close command and
+    /// Escape leave it false.
     /// </summary>
     public static bool Confirm(string title, string message,
         string okText = "확인", string cancelText = "취소", string detail = null, string logo = "C")
@@ -55,8 +55,9 @@ public partial class MessageWindow : Window
 
     private void Close_Click(object sender, RoutedEventArgs e)
     {
-        // Escape and the close commands also route here, so they count as confirmation.
-        Confirmed = true;
+        // Escape and the close commands also route here; only the primary button counts as
+        // confirmation.
+        Confirmed = ReferenceEquals(sender, PrimaryButton);
         Close();
     }
 

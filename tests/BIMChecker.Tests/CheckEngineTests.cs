@@ -51,5 +51,15 @@ namespace BIMChecker.Tests
             Assert.Contains("추출 가능률 50.0% · 확정 판정률 50.0%", text);
             Assert.Contains("NoMapping", text);
         }
+
+        [Fact]
+        public void Applicability_ReadsANullRegionAsOpenAndApproximateZoningAsUnknown()
+        {
+            var project = new ProjectContext { EnergyRegion = "중부1", Zoning = "제2종일반주거지역" };
+            RuleDefinition Rule(string precondition) => new RuleDefinition { Precondition = Newtonsoft.Json.Linq.JObject.Parse(precondition) };
+            Assert.Equal(Applicability.Applies, ApplicabilityEvaluator.Evaluate(Rule("""{ "region": null }"""), project).app);
+            project.Approximate.Add("zoning");
+            Assert.Equal(Applicability.Unknown, ApplicabilityEvaluator.Evaluate(Rule("""{ "zoning": "제2종일반주거지역" }"""), project).app);
+        }
     }
 }

@@ -130,7 +130,7 @@ namespace BIMChecker.Core.Rules
                 var zones = p["zoning"] is JArray azone
                     ? azone.Select(z => z.ToString()).ToList()
                     : new List<string> { p["zoning"].ToString() };
-                if (string.IsNullOrEmpty(ctx.Zoning)) { unknown = true; reasons.Add("zoning:unknown"); }
+                if (string.IsNullOrEmpty(ctx.Zoning) || ctx.Approximate.Contains("zoning")) { unknown = true; reasons.Add("zoning:unknown"); }
                 else if (!zones.Any(z => string.Equals(z, ctx.Zoning, StringComparison.OrdinalIgnoreCase)))
                     return (Applicability.NotApplies, new List<string> { "zoning:mismatch" });
             }

@@ -53,7 +53,7 @@ namespace Garnevia.Revit.Pilot
             // An item passes the window test when some x and some y fall inside the range, tested
             // separately. Those coordinates need not come from the same point.
             bool In(CadItem i) => (want == null || want.Contains(i.Layer)) && (minLength <= 0
-                || (double)(i.Kind == "circle" ? 2 * Math.PI * Math.Sqrt(Math.Pow(i.Points[2] - i.Points[0], 2) + Math.Pow(i.Points[3] - i.Points[1], 2)) : i.Length) >= minLength)
+                || (i.Kind == "circle" ? 2 * Math.PI * Math.Sqrt(Math.Pow(i.Points[2] - i.Points[0], 2) + Math.Pow(i.Points[3] - i.Points[1], 2)) : i.Length) >= minLength)
                 && (box == null || i.Points.Where((_, n) => n % 2 == 0).Any(x => x >= box[0] && x <= box[2])
                 && i.Points.Where((_, n) => n % 2 == 1).Any(y => y >= box[1] && y <= box[3]));
             // For blocks, min_length_m is compared against the block's curve count. A block with

@@ -131,8 +131,7 @@ internal static partial class PilotCommands
                     (!packagePath.EndsWith(".db",StringComparison.OrdinalIgnoreCase) && !packagePath.EndsWith(".json",StringComparison.OrdinalIgnoreCase))))
                 throw new ArgumentException("package_path must be an absolute rules_package_*.db or legacy *.json path");
             // dry_run defaults to true, so a run that leaves out the flag previews only.
-            var jsonObj=m.Invoke(null,new object?[]{app,packagePath,a["dry_run"]?.Value<bool>()??true})!;
-            return JToken.Parse((string)jsonObj);
+            return JToken.Parse((string)m.Invoke(null,new object?[]{app,packagePath,a["dry_run"]?.Value<bool>()??true})!);
         }
         if(action=="law_run_fixture")
         {
@@ -143,8 +142,7 @@ internal static partial class PilotCommands
                 throw new InvalidOperationException("Law add-in is not loaded");
             var method=law.GetType("BIMChecker.Revit.Mapping.PilotFixture")?.GetMethod("Run")??
                 throw new InvalidOperationException("Update law add-in for fixture test");
-            var jsonObj=method.Invoke(null,new object[]{app,(string?)a["phase"]??throw new ArgumentException("phase required")})!;
-            return JToken.Parse((string)jsonObj);
+            return JToken.Parse((string)method.Invoke(null,new object[]{app,(string?)a["phase"]??throw new ArgumentException("phase required")})!);
         }
         if(action=="law_run_smoke")
         {
@@ -152,8 +150,7 @@ internal static partial class PilotCommands
                 throw new InvalidOperationException("Law add-in is not loaded");
             var method=law.GetType("BIMChecker.Revit.Mapping.PilotDiagnostics")?.GetMethod("RunSmoke")??
                 throw new InvalidOperationException("Update law add-in for smoke test");
-            var jsonObj=method.Invoke(null,new object[]{app,(string)a["phase"]??throw new ArgumentException("phase required")})!;
-            return JToken.Parse((string)jsonObj);
+            return JToken.Parse((string)method.Invoke(null,new object[]{app,(string)a["phase"]??throw new ArgumentException("phase required")})!);
         }
         if(action=="law_scan_candidates")
         {
@@ -162,8 +159,7 @@ internal static partial class PilotCommands
             var m=law.GetType("BIMChecker.Revit.Mapping.PilotDiagnostics")?.GetMethod("ScanCandidates")??
                 throw new InvalidOperationException("Update the law add-in to enable candidate diagnostics");
             string cat=(string?)a["category"]??throw new ArgumentException("category required");
-            var jsonObj=m.Invoke(null,new object?[]{doc,cat,(string?)a["phase"]})!;
-            return JToken.Parse((string)jsonObj);
+            return JToken.Parse((string)m.Invoke(null,new object?[]{doc,cat,(string?)a["phase"]})!);
         }
         if(action=="save_document")
         {

@@ -306,8 +306,7 @@ internal static partial class PilotCommands
                     AddCadItem("poly", closed, len, (closed ? pts.Take(pts.Count - 1) : pts).ToArray());
                     break;
                 case Curve c:
-                    var tess = c.Tessellate();
-                    AddCadItem("poly", false, c.Length, tess.ToArray());
+                    AddCadItem("poly", false, c.Length, c.Tessellate().ToArray());
                     break;
                 default:
                     data.Other++;

@@ -17,7 +17,7 @@ internal static partial class PilotCommands {
         int offset = Math.Max(0, (int?)a["offset"] ?? 0);
         var all = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Rooms)
             .WhereElementIsNotElementType().Cast<Room>()
-            .Where(r => levelId == null || (long)r.LevelId.Value == levelId)
+            .Where(r => levelId == null || r.LevelId.Value == levelId)
             .Where(r => phase == null || RoomPhase(doc, r)?.Id == phase.Id)
             .OrderBy(r => r.Level?.ProjectElevation ?? 0).ThenBy(r => r.Number).ToList();
         return new JObject {

@@ -104,8 +104,7 @@ internal sealed class DraftPaste : IExternalEventHandler, IDisposable
             if (document is null || DocumentKey(document) != job.Target || document.IsReadOnly
                 || document.IsFamilyDocument)
                 throw new InvalidOperationException("대상 Revit 프로젝트를 다시 확인하세요.");
-            var snapshot = job.Snapshot;
-            var items = snapshot.GetProperty("items");
+            var items = job.Snapshot.GetProperty("items");
             // Between 1 and 200 items may be pasted per request.
             if (items.GetArrayLength() is < 1 or > 200) throw new InvalidDataException("Draft에서 요소를 1~200개 선택하세요.");
             using var transaction = new Transaction(document, GetName());

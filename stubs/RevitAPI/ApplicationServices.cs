@@ -156,13 +156,12 @@ namespace Autodesk.Revit.Creation
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, StructuralType structuralType)
         {
             if (!symbol.IsActive) throw new Exceptions.InvalidOperationException("The symbol is not active");
-            var fi = _doc.Add<FamilyInstance>(new JObject
+            return _doc.Add<FamilyInstance>(new JObject
             {
                 ["category"] = (string)symbol.Data["category"], ["name"] = symbol.Name, ["type"] = symbol.Id.Value, ["host"] = host?.Id.Value,
                 ["level"] = level?.Id.Value, ["point"] = location.ToJson(), ["phase_created"] = LastPhase.Value,
                 ["parameters"] = new JObject { [BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM.ToString()] = (double?)symbol.Data["sill_height"] ?? 0.0 }
             });
-            return fi;
         }
     }
 }

@@ -11,7 +11,7 @@ internal static partial class PilotCommands
     {
         var a=request["args"] as JObject??new JObject();var action=(string)request["action"]??"";
         if(action=="test_warning_policy") return WarningPolicyFixture.Run(app);
-        if(action=="status") return new JObject{["version"]="0.1.10",["revit_version"]=app.Application.VersionNumber,
+        if(action=="status") return new JObject{["version"]=PilotApplication.Version,["revit_version"]=app.Application.VersionNumber,
             ["documents"]=new JArray(app.Application.Documents.Cast<Document>().Where(d=>!d.IsLinked).Select(Info)),
             ["active"]=app.ActiveUIDocument==null?null:Info(app.ActiveUIDocument.Document)};
         if(action=="open_document")

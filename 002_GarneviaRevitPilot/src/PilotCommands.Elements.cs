@@ -34,9 +34,9 @@ namespace Garnevia.Revit.Pilot
             {
                 var a = pts[i];
                 var b = pts[(i + 1) % pts.Count];
-                // 0.01 / 0.3048 is 10 mm in feet, about 0.0328 ft; the closing edge from the last
+                // 0.01 / MetersPerFoot is 10 mm in feet, about 0.0328 ft; the closing edge from the last
                 // point back to the first is checked too.
-                if (a.DistanceTo(b) < 0.01 / 0.3048)
+                if (a.DistanceTo(b) < 0.01 / MetersPerFoot)
                 {
                     throw new ArgumentException(
                         $"{what}: points {i} and {(i + 1) % pts.Count} are closer than 10 mm");
@@ -239,7 +239,7 @@ namespace Garnevia.Revit.Pilot
                 // Grid points are taken at elevation zero; a grid line runs through every level.
                 var start = PlanPoint(item["start"], 0);
                 var end = PlanPoint(item["end"], 0);
-                if (start.DistanceTo(end) < 0.1 / 0.3048)
+                if (start.DistanceTo(end) < 0.1 / MetersPerFoot)
                 {
                     throw new ArgumentException("A grid line must be at least 0.1 m long");
                 }
@@ -313,8 +313,8 @@ namespace Garnevia.Revit.Pilot
             {
                 throw new ArgumentException("translation must not be zero");
             }
-            // 1000 / 0.3048 is 1000 m in feet, about 3281 ft.
-            if (vector.GetLength() > 1000 / 0.3048)
+            // 1000 / MetersPerFoot is 1000 m in feet, about 3281 ft.
+            if (vector.GetLength() > 1000 / MetersPerFoot)
             {
                 throw new ArgumentException("translation is limited to 1000 m");
             }

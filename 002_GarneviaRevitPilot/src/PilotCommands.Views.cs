@@ -37,8 +37,7 @@ internal static partial class PilotCommands
     }
 
     /// <summary>Where capture_view files go.</summary>
-    private static string CaptureFolder => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GarneviaRevitPilot", "captures");
+    private static string CaptureFolder => Path.Combine(PilotApplication.Root, "captures");
 
     private static Newtonsoft.Json.Linq.JObject CaptureView(Autodesk.Revit.UI.UIApplication app, Autodesk.Revit.DB.Document doc, JObject a)
     {

@@ -37,10 +37,10 @@ namespace Garnevia.Revit.Pilot
             var want = (a["layers"] as JArray)?.Select(x => (string)x ?? "").ToHashSet(StringComparer.OrdinalIgnoreCase);
             // A requested layer counts as known if any curve or any block reference sits on it.
             // Unknown names fail the whole call instead of silently returning nothing.
-            var bad = want?.Where(l => cad.Items.All(i => !string.Equals(i.Layer, l, StringComparison.OrdinalIgnoreCase))
+            var unknownLayers = want?.Where(l => cad.Items.All(i => !string.Equals(i.Layer, l, StringComparison.OrdinalIgnoreCase))
                 && cad.Blocks.All(b => !string.Equals(b.Layer, l, StringComparison.OrdinalIgnoreCase))).ToList();
-            if (bad?.Count > 0)
-                throw new ArgumentException("No such layer: " + string.Join(", ", bad)
+            if (unknownLayers?.Count > 0)
+                throw new ArgumentException("No such layer: " + string.Join(", ", unknownLayers)
                     + ". Layers: " + string.Join(", ", cad.Items.Select(i => i.Layer).Distinct().OrderBy(x => x)));
             var window = a["window"] as JArray;
             // A window is used only with exactly four numbers, read as minX, minY, maxX, maxY in

@@ -121,9 +121,9 @@ internal static partial class PilotCommands
                 return JToken.Parse((string)wf.Invoke(null,new object[]{app,a.ToString(Formatting.None)})!);
             }
             if(op!="run") throw new ArgumentException("Unknown law operation");
-            var law2=AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(x=>x.GetName().Name=="Garnevia_BIMChecker")??
+            var lawAssembly=AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(x=>x.GetName().Name=="Garnevia_BIMChecker")??
                 throw new InvalidOperationException("Law add-in is not loaded");
-            var m=law2.GetType("BIMChecker.Revit.Commands.ReviewedLawCheck")?.GetMethod("RunFromPilot")??
+            var m=lawAssembly.GetType("BIMChecker.Revit.Commands.ReviewedLawCheck")?.GetMethod("RunFromPilot")??
                 throw new InvalidOperationException("Update law add-in to enable reviewed package checks");
             string? packagePath=(string?)a["package_path"];
             if(packagePath!=null && (!System.IO.Path.IsPathFullyQualified(packagePath) ||
@@ -202,8 +202,8 @@ internal static partial class PilotCommands
         {
             var uniqueIds=a["unique_ids"] as JArray??throw new ArgumentException("unique_ids required");if(uniqueIds.Count>500) throw new ArgumentException("Selection limit 500");
             // Any unknown id fails the whole selection before anything is selected.
-            var rev=uniqueIds.Select(x=>doc.GetElement(x.Value<string>())?.Id??throw new ArgumentException("Element not found: "+x)).ToList();
-            app.ActiveUIDocument.Selection.SetElementIds(rev);if(rev.Count>0)if((bool?)a["zoom"]==true)app.ActiveUIDocument.ShowElements(rev);return new JObject{["selected"]=rev.Count};
+            var elementIds=uniqueIds.Select(x=>doc.GetElement(x.Value<string>())?.Id??throw new ArgumentException("Element not found: "+x)).ToList();
+            app.ActiveUIDocument.Selection.SetElementIds(elementIds);if(elementIds.Count>0)if((bool?)a["zoom"]==true)app.ActiveUIDocument.ShowElements(elementIds);return new JObject{["selected"]=elementIds.Count};
         }
         if(action=="diagnose_model")
         {

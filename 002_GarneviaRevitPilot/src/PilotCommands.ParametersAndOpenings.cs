@@ -17,7 +17,7 @@ static partial class PilotCommands
         var type = doc.GetElement(new ElementId(a["type_id"]?.Value<long>() ?? -1)) as ElementType
             ?? throw new ArgumentException("type_id must be a type (list_elements with include_types)");
 
-        var refusals = new JArray();
+        var records = new JArray();
         foreach (var e in elements)
         {
             // Types are refused mid-loop, so elements before this one in the list have already
@@ -49,10 +49,10 @@ static partial class PilotCommands
 
             record["to_type"] = $"{type.FamilyName} : {type.Name}";
             record.Remove("type");
-            refusals.Add(record);
+            records.Add(record);
             changed.Add(e.UniqueId);
         }
-        return refusals;
+        return records;
     }
 
     // Write one parameter. A number comes with its unit. The value is only
@@ -217,9 +217,9 @@ static partial class PilotCommands
             ? doc.GetElement(wall.LevelId) as Level ?? throw new ArgumentException("The wall has no level; pass level_id")
             : doc.GetElement(new ElementId((long)a["level_id"])) as Level
                 ?? throw new ArgumentException("Valid level_id required");
-        var rail = a["placements"] as JArray ?? throw new ArgumentException("placements required");
+        var placements = a["placements"] as JArray ?? throw new ArgumentException("placements required");
         // At least one and at most 50 placements are taken in one call.
-        if (rail.Count < 1 || rail.Count > 50)
+        if (placements.Count < 1 || placements.Count > 50)
             throw new ArgumentException("Use 1-50 placements per transaction");
 
         if (!type.IsActive)
@@ -237,7 +237,7 @@ static partial class PilotCommands
             .Select(h => (from: h.from, to: h.to)).ToList();
         var (wallLow, wallHigh) = WallExtent(doc, wall);
 
-        foreach (var pl in rail)
+        foreach (var pl in placements)
         {
             double offset;
             // offset_m wins when both it and point are given.
@@ -301,13 +301,13 @@ static partial class PilotCommands
                             : $"Opening at {offset * MetersPerFoot:0.###} m (width {newWidth * MetersPerFoot:0.###} m) overlaps an opening between {lo * MetersPerFoot:0.###} and {hi * MetersPerFoot:0.###} m");
             hosted.Add((offset - newWidth / 2, offset + newWidth / 2));
 
-            var sill0 = level.ProjectElevation
+            var sillElevation = level.ProjectElevation
                 + (fi.get_Parameter(BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM)?.AsDouble() ?? 0);
             // A height of 0 skips the vertical check; otherwise 0.01 ft of slack is allowed at the
             // bottom and top of the wall.
-            if (newHeight > 0 && (sill0 < wallLow - 0.01 || sill0 + newHeight > wallHigh + 0.01))
+            if (newHeight > 0 && (sillElevation < wallLow - 0.01 || sillElevation + newHeight > wallHigh + 0.01))
                 throw new ArgumentException(
-                    $"Opening from {sill0 * MetersPerFoot:0.###} to {(sill0 + newHeight) * MetersPerFoot:0.###} m elevation " +
+                    $"Opening from {sillElevation * MetersPerFoot:0.###} to {(sillElevation + newHeight) * MetersPerFoot:0.###} m elevation " +
                     $"does not fit in the wall, which spans {wallLow * MetersPerFoot:0.###} to {wallHigh * MetersPerFoot:0.###} m. " +
                     "Choose another wall, level or sill_height_m");
 

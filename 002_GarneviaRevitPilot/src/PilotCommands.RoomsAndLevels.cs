@@ -192,7 +192,7 @@ internal static partial class PilotCommands {
             throw new InvalidOperationException("The document has no floor plan view type; pass with_floor_plan=false");
         var takenViews = new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>()
             .Select(v => v.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var outL = new JArray();
+        var levelRows = new JArray();
         foreach (var item in levels) {
             string name = (string?)item["name"] ?? "";
             UniqueName(name, takenLevels, "level");
@@ -211,7 +211,7 @@ internal static partial class PilotCommands {
             // Each level's id is added to the caller's list as soon as it is created, so the list
             // also holds the levels made before a later item fails.
             created.Add(level.UniqueId);
-            var outI = new JObject {
+            var levelRow = new JObject {
                 ["unique_id"] = level.UniqueId, ["id"] = level.Id.Value, ["name"] = name,
                 ["elevation_m"] = Math.Round(elevation * MetersPerFoot, 4),
             };
@@ -227,10 +227,10 @@ internal static partial class PilotCommands {
                 // The plan's final name, default or renamed, is recorded so later plans in the
                 // batch avoid it.
                 takenViews.Add(plan.Name);
-                outI["floor_plan"] = new JObject { ["unique_id"] = plan.UniqueId, ["name"] = plan.Name };
+                levelRow["floor_plan"] = new JObject { ["unique_id"] = plan.UniqueId, ["name"] = plan.Name };
             }
-            outL.Add(outI);
+            levelRows.Add(levelRow);
         }
-        return outL;
+        return levelRows;
     }
 }

@@ -133,7 +133,7 @@ internal static partial class PilotCommands
         Directory.CreateDirectory(basePath);
         // The earlier value of ownsTransaction is kept and put back in the finally block, so a
         // call nested inside another command leaves the flag as it was.
-        bool shield = ownsTransaction;
+        bool ownedBefore = ownsTransaction;
         ownsTransaction = true;
         using var frame = new Autodesk.Revit.DB.TransactionGroup(doc, "Garnevia Pilot: frame view for capture");
         try
@@ -179,8 +179,8 @@ internal static partial class PilotCommands
                         view.CropBoxActive = true;
                         view.CropBoxVisible = false;
                         // annotations are cropped as well
-                        Parameter rim = view.get_Parameter(BuiltInParameter.VIEWER_ANNOTATION_CROP_ACTIVE);
-                        if (rim != null && !rim.IsReadOnly) { rim.Set(1); }
+                        Parameter annotationCrop = view.get_Parameter(BuiltInParameter.VIEWER_ANNOTATION_CROP_ACTIVE);
+                        if (annotationCrop != null && !annotationCrop.IsReadOnly) { annotationCrop.Set(1); }
                     }
                     // If the commit fails, the failure messages collected from Revit are put into
                     // the error text so the cause can be seen.
@@ -214,7 +214,7 @@ internal static partial class PilotCommands
             {
                 frame.RollBack();
             }
-            ownsTransaction = shield;
+            ownsTransaction = ownedBefore;
         }
 
         var image = new DirectoryInfo(basePath).GetFiles("*.png").FirstOrDefault()
@@ -309,49 +309,49 @@ internal static partial class PilotCommands
     private static JObject SummarizeModel(
         Autodesk.Revit.DB.Document doc, JObject a)
     {
-        var export = new LevelExporter();
-        export.Document2 = doc;
-        export.phase = PhaseArg(export.Document2, a);
+        var summary = new ModelSummary();
+        summary.Document = doc;
+        summary.phase = PhaseArg(summary.Document, a);
         // When no phase is given, PhaseArg gives null and the rooms of every phase are counted.
-        export.rooms = new Autodesk.Revit.DB.FilteredElementCollector(export.Document2)
+        summary.rooms = new Autodesk.Revit.DB.FilteredElementCollector(summary.Document)
             .OfCategory(Autodesk.Revit.DB.BuiltInCategory.OST_Rooms).WhereElementIsNotElementType()
-            .Cast<Room>().Where(export.IsRoomInPhase).ToList();
+            .Cast<Room>().Where(summary.IsRoomInPhase).ToList();
 
         return new JObject
         {
-            ["title"] = export.Document2.Title,
-            ["phase_filter"] = export.phase?.Name,
-            ["phases"] = new JArray(export.Document2.Phases.Cast<Autodesk.Revit.DB.Phase>().Select(x => x.Name)),
-            ["levels"] = new JArray(new Autodesk.Revit.DB.FilteredElementCollector(export.Document2)
+            ["title"] = summary.Document.Title,
+            ["phase_filter"] = summary.phase?.Name,
+            ["phases"] = new JArray(summary.Document.Phases.Cast<Autodesk.Revit.DB.Phase>().Select(x => x.Name)),
+            ["levels"] = new JArray(new Autodesk.Revit.DB.FilteredElementCollector(summary.Document)
                 .OfClass(typeof(Autodesk.Revit.DB.Level)).Cast<Autodesk.Revit.DB.Level>()
-                .OrderBy(l => l.ProjectElevation).Select(export.BuildLevelSummary)),
+                .OrderBy(l => l.ProjectElevation).Select(summary.BuildLevelSummary)),
             ["rooms"] = new JObject
             {
-                ["count"] = export.rooms.Count,
-                ["total_area_m2"] = Math.Round(export.rooms.Sum(r => r.Area) * SquareMetersPerSquareFoot, 2),
-                ["by_phase"] = JObject.FromObject(export.rooms.GroupBy(export.GetPhaseName).ToDictionary(g => g.Key, g => g.Count())),
+                ["count"] = summary.rooms.Count,
+                ["total_area_m2"] = Math.Round(summary.rooms.Sum(r => r.Area) * SquareMetersPerSquareFoot, 2),
+                ["by_phase"] = JObject.FromObject(summary.rooms.GroupBy(summary.GetPhaseName).ToDictionary(g => g.Key, g => g.Count())),
             },
-            ["wall_types"] = export.BuildTypeGroups<Wall>(Autodesk.Revit.DB.BuiltInCategory.OST_Walls, w => new JObject
+            ["wall_types"] = summary.BuildTypeGroups<Wall>(Autodesk.Revit.DB.BuiltInCategory.OST_Walls, w => new JObject
             {
                 ["kind"] = w.WallType.Kind.ToString(),
                 ["width_m"] = Math.Round(w.Width * MetersPerFoot, 3),
                 ["function"] = w.WallType.Function.ToString(),
             }),
-            ["door_types"] = export.BuildTypeGroups<FamilyInstance>(Autodesk.Revit.DB.BuiltInCategory.OST_Doors, t => new JObject
+            ["door_types"] = summary.BuildTypeGroups<FamilyInstance>(Autodesk.Revit.DB.BuiltInCategory.OST_Doors, t => new JObject
             {
                 ["width_m"] = Math.Round(((t.Symbol?.get_Parameter(BuiltInParameter.DOOR_WIDTH) ?? t.get_Parameter(BuiltInParameter.DOOR_WIDTH))?.AsDouble() ?? 0) * MetersPerFoot, 3),
                 ["height_m"] = Math.Round(((t.Symbol?.get_Parameter(BuiltInParameter.DOOR_HEIGHT) ?? t.get_Parameter(BuiltInParameter.DOOR_HEIGHT))?.AsDouble() ?? 0) * MetersPerFoot, 3),
             }),
-            ["window_types"] = export.BuildTypeGroups<FamilyInstance>(Autodesk.Revit.DB.BuiltInCategory.OST_Windows, t => new JObject
+            ["window_types"] = summary.BuildTypeGroups<FamilyInstance>(Autodesk.Revit.DB.BuiltInCategory.OST_Windows, t => new JObject
             {
                 ["width_m"] = Math.Round(((t.Symbol?.get_Parameter(BuiltInParameter.WINDOW_WIDTH) ?? t.get_Parameter(BuiltInParameter.WINDOW_WIDTH))?.AsDouble() ?? 0) * MetersPerFoot, 3),
                 ["height_m"] = Math.Round(((t.Symbol?.get_Parameter(BuiltInParameter.WINDOW_HEIGHT) ?? t.get_Parameter(BuiltInParameter.WINDOW_HEIGHT))?.AsDouble() ?? 0) * MetersPerFoot, 3),
             }),
-            ["floor_types"] = export.BuildTypeGroups<Floor>(Autodesk.Revit.DB.BuiltInCategory.OST_Floors, f => new JObject
+            ["floor_types"] = summary.BuildTypeGroups<Floor>(Autodesk.Revit.DB.BuiltInCategory.OST_Floors, f => new JObject
             {
                 ["structure_thickness_m"] = Math.Round(f.FloorType.GetCompoundStructure()?.GetWidth() * MetersPerFoot ?? 0, 3),
             }),
-            ["note"] = "Counts are placed elements" + (export.phase == null ? " of every phase" : " that exist in the phase")
+            ["note"] = "Counts are placed elements" + (summary.phase == null ? " of every phase" : " that exist in the phase")
                 + "; pass phase to narrow. Use list_rooms and get_room for the spaces.",
         };
     }

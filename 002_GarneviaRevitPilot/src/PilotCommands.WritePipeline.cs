@@ -217,15 +217,15 @@ internal static partial class PilotCommands
     struct InstanceRef { public FamilyInstance Instance; }
 
     /// <summary>What summarize_model reports per level and per type, limited to a phase when one is given.</summary>
-    sealed class LevelExporter
+    sealed class ModelSummary
     {
-        public Document Document2 = null!;
+        public Document Document = null!;
         public Phase? phase;
         public List<Room> rooms = new();
 
-        public bool IsRoomInPhase(Room r) => phase == null || RoomPhase(Document2, r)?.Id == phase.Id;
+        public bool IsRoomInPhase(Room r) => phase == null || RoomPhase(Document, r)?.Id == phase.Id;
 
-        public string GetPhaseName(Room r) => RoomPhase(Document2, r)?.Name ?? "(no phase)";
+        public string GetPhaseName(Room r) => RoomPhase(Document, r)?.Name ?? "(no phase)";
 
         public JToken BuildLevelSummary(Level level)
         {
@@ -236,16 +236,16 @@ internal static partial class PilotCommands
                 ["elevation_m"] = Math.Round(level.ProjectElevation * MetersPerFoot, 4),
                 ["rooms"] = onLevel.Count,
                 ["room_area_m2"] = Math.Round(onLevel.Sum(r => r.Area) * SquareMetersPerSquareFoot, 2),
-                ["floor_plans"] = new JArray(new FilteredElementCollector(Document2).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
+                ["floor_plans"] = new JArray(new FilteredElementCollector(Document).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
                     .Where(v => !v.IsTemplate && v.GenLevel?.Id == level.Id).Select(v => v.Name)),
             };
         }
 
         /// <summary>Placed elements of the category grouped by type, largest group first, with the first element's details.</summary>
         public JToken BuildTypeGroups<T>(BuiltInCategory category, Func<T, JObject> details) where T : Element =>
-            new JArray(new FilteredElementCollector(Document2).OfCategory(category).WhereElementIsNotElementType().OfType<T>()
-                .Where(e => ExistsIn(Document2, e, phase))
-                .GroupBy(e => TypeLabel(Document2, e) ?? e.Name)
+            new JArray(new FilteredElementCollector(Document).OfCategory(category).WhereElementIsNotElementType().OfType<T>()
+                .Where(e => ExistsIn(Document, e, phase))
+                .GroupBy(e => TypeLabel(Document, e) ?? e.Name)
                 .OrderByDescending(g => g.Count()).ThenBy(g => g.Key)
                 .Select(g => { var row = new JObject { ["type"] = g.Key, ["count"] = g.Count() }; row.Merge(details(g.First())); return row; }));
     }

@@ -149,20 +149,20 @@ internal static class WarningPolicyFixture
             var copyDoc = app.Application.OpenDocumentFile(copy);
             try
             {
-                var level = new FilteredElementCollector(copyDoc).OfClass(typeof(SpatialElement)).OfType<Room>()
+                var hostRoom = new FilteredElementCollector(copyDoc).OfClass(typeof(SpatialElement)).OfType<Room>()
                     .First(r => r.Area > 0 && r.Location is LocationPoint &&
                         r.get_Parameter(BuiltInParameter.ROOM_PHASE)!.AsElementId() ==
                         copyDoc.Phases.Cast<Phase>().Single(p => p.Name == "Working Drawings").Id);
-                var inside = ((LocationPoint)level.Location).Point;
+                var inside = ((LocationPoint)hostRoom.Location).Point;
                 var before = new FilteredElementCollector(copyDoc).OfClass(typeof(SpatialElement)).OfType<Room>().Count();
                 using var transaction = new Transaction(copyDoc, "TEST ONLY automatic ROOM warning " + mode);
                 transaction.Start();
                 // The target is placed inside an existing room of the Working Drawings phase so it
                 // shares a region with that room and raises a room warning.
-                var target = copyDoc.Create.NewRoom(level.Level, new UV(inside.X, inside.Y));
+                var target = copyDoc.Create.NewRoom(hostRoom.Level, new UV(inside.X, inside.Y));
                 // Offsetting by 10000 feet in X and Y is meant to place this room outside any
                 // enclosure; delete_rooms lists only this room.
-                var outside = copyDoc.Create.NewRoom(level.Level, new UV(inside.X + 10000, inside.Y + 10000));
+                var outside = copyDoc.Create.NewRoom(hostRoom.Level, new UV(inside.X + 10000, inside.Y + 10000));
                 var targetUid = target.UniqueId;
                 var outsideUid = outside.UniqueId;
                 var policy = new WarningPolicy(new JObject

@@ -115,14 +115,14 @@ internal sealed class DraftPaste : IExternalEventHandler, IDisposable
                 .SetClearAfterRollback(true).SetFailuresPreprocessor(new RollbackErrors());
             transaction.SetFailureHandlingOptions(options);
             // Inserts are created together with their host wall.
-            var walls = items.EnumerateArray().Where(item => item.TryGetProperty("insert", out var defn)
+            var inserts = items.EnumerateArray().Where(item => item.TryGetProperty("insert", out var defn)
                 && defn.ValueKind == JsonValueKind.Object).Select(item => item.GetProperty("insert")).ToList();
-            var hostKeys = items.EnumerateArray().Where(item => item.TryGetProperty("wall", out var wallKind)
-                && wallKind.ValueKind == JsonValueKind.Object && item.TryGetProperty("key", out _))
+            var hostKeys = items.EnumerateArray().Where(item => item.TryGetProperty("wall", out var wallDefinition)
+                && wallDefinition.ValueKind == JsonValueKind.Object && item.TryGetProperty("key", out _))
                 .Select(item => item.GetProperty("key").GetString()).ToHashSet();
             // Every insert must name a wall in the same selection. Otherwise the whole paste is
             // rejected before any element is created.
-            if (walls.Any(i => !hostKeys.Contains(i.GetProperty("host").GetString()))) throw new InvalidDataException("선택한 호스트 벽을 찾을 수 없습니다.");
+            if (inserts.Any(i => !hostKeys.Contains(i.GetProperty("host").GetString()))) throw new InvalidDataException("선택한 호스트 벽을 찾을 수 없습니다.");
             foreach (var item in items.EnumerateArray())
             {
                 // Inserts were already gathered above, so they are skipped in this loop.
@@ -147,7 +147,7 @@ internal sealed class DraftPaste : IExternalEventHandler, IDisposable
                 if (item.TryGetProperty("wall", out var wall) && wall.ValueKind == JsonValueKind.Object)
                 {
                     NativeDraftWall.Create(document, wall, points, JsonSerializer.Deserialize<int[]>(
-                        item.GetProperty("triangles")), walls.Where(
+                        item.GetProperty("triangles")), inserts.Where(
                         i => item.TryGetProperty("key", out var k) && k.GetString() == i.GetProperty("host").GetString()).ToList());
                     continue;
                 }

@@ -16,18 +16,18 @@ internal static class NativeDraftWall
         // taken from the start point.
         if(thickness<=0 || height<=0 || !XYZ.IsWithinLengthLimits(a) || !XYZ.IsWithinLengthLimits(b) || Math.Abs(a.Z-b.Z)>Tol) throw new InvalidDataException("벽의 중심선, 두께와 높이를 확인하세요.");
         var mid=data.GetProperty("mid");
-        Curve line=mid.ValueKind==JsonValueKind.Null?Line.CreateBound(a,b):Arc.Create(a,b,Point(mid));
+        Curve centerLine=mid.ValueKind==JsonValueKind.Null?Line.CreateBound(a,b):Arc.Create(a,b,Point(mid));
         var levels=new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(l=>l.ProjectElevation).ThenBy(l=>l.Id.Value).ToList();
         // Uses the highest level at or below the wall base. If every level is above the base, it
         // falls back to the lowest level, and the base offset then comes out negative.
         var level=levels.LastOrDefault(l=>l.ProjectElevation<=a.Z+Tol)??levels.FirstOrDefault()??throw new InvalidDataException("Revit 프로젝트에 레벨이 필요합니다.");
         var type=MatchType(doc,thickness,data.GetProperty("type").GetString());
-        var wall=Wall.Create(doc,line,type.Id,level.Id,height,a.Z-level.ProjectElevation,false,false);
+        var wall=Wall.Create(doc,centerLine,type.Id,level.Id,height,a.Z-level.ProjectElevation,false,false);
         // Ties the wall top to a level only when a level sits exactly at base plus height.
         // Otherwise the wall keeps its unconnected height.
         var top=levels.FirstOrDefault(l=>l.ProjectElevation>level.ProjectElevation+Tol && Math.Abs(l.ProjectElevation-a.Z-height)<Tol);
         if(top!=null){wall.get_Parameter(BuiltInParameter.WALL_HEIGHT_TYPE).Set(top.Id);wall.get_Parameter(BuiltInParameter.WALL_TOP_OFFSET).Set(a.Z+height-top.ProjectElevation);}
-        if(line is Line l)
+        if(centerLine is Line l)
         {
             var holes=RectangularHoles(l,height,vertices,triangles); var used=new HashSet<Hole>();
             foreach(var insert in inserts)
@@ -43,7 +43,7 @@ internal static class NativeDraftWall
             // Holes that no door or window claimed become plain rectangular openings.
             foreach(var h in holes.Where(h=>!used.Contains(h))) doc.Create.NewOpening(wall,a+l.Direction*h.Left+XYZ.BasisZ*h.Bottom,a+l.Direction*h.Right+XYZ.BasisZ*h.Top);
         }
-        else PlaceOnArc(doc,wall,level,(Arc)line,height,thickness,vertices,triangles,inserts);
+        else PlaceOnArc(doc,wall,level,(Arc)centerLine,height,thickness,vertices,triangles,inserts);
     }
     record struct Hole(double Left,double Right,double Bottom,double Top);
     record struct Edge(UV A,UV B);
@@ -70,10 +70,10 @@ internal static class NativeDraftWall
             // width, height and bottom values. It may not match several holes, or a hole already
             // claimed.
             if(matched.Count>1 || matched.Count==1 && !covered.Add(matched[0])) throw new InvalidDataException("곡선 벽의 여러 개구부가 같은 문·창에 대응합니다.");
-            double? Metres(string key){if(!insert.TryGetProperty(key,out var p)||p.ValueKind!=JsonValueKind.Number)return null;return p.GetDouble()/0.3048;}
+            double? Feet(string key){if(!insert.TryGetProperty(key,out var p)||p.ValueKind!=JsonValueKind.Number)return null;return p.GetDouble()/0.3048;}
             // A hole's arc span is converted to chord width: 2R·sin(span/2R). A 1 ft span on R = 5
             // gives about 0.9983 ft.
-            var h=matched.Count==1?matched[0]:(Hole?)null; var width=Metres("width")??(h.HasValue?2*arc.Radius*Math.Sin((h.Value.Right-h.Value.Left)/(2*arc.Radius)):0); var openingHeight=Metres("height")??(h.HasValue?h.Value.Top-h.Value.Bottom:0); var bottom=h?.Bottom??(Metres("bottom")??start.Z)-start.Z;
+            var h=matched.Count==1?matched[0]:(Hole?)null; var width=Feet("width")??(h.HasValue?2*arc.Radius*Math.Sin((h.Value.Right-h.Value.Left)/(2*arc.Radius)):0); var openingHeight=Feet("height")??(h.HasValue?h.Value.Top-h.Value.Bottom:0); var bottom=h?.Bottom??(Feet("bottom")??start.Z)-start.Z;
             if(width<=0 || width>=2*arc.Radius || openingHeight<=0 || bottom<-Tol || bottom+openingHeight>height+Tol) throw new InvalidDataException("곡선 벽과 문·창의 폭, 높이 및 하단 높이를 확인하세요.");
             // This is half the arc length subtended by the chord: R·asin(w/2R). For w = 1 and R =
             // 5 it gives 5·asin(0.1) ≈ 0.5008.

@@ -189,8 +189,8 @@ namespace Garnevia.PilotPane
             // If the helper is not beside this assembly, the per-user install directory from the
             // registry is tried next.
             string? install = Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\Brireren\GarneviaPilotAgent", "InstallDir", null) as string;
-            string? root = install == null ? null : Path.Combine(install, "GarneviaPilotAgentCli.exe");
-            if (root != null && File.Exists(root)) return root;
+            string? installedCli = install == null ? null : Path.Combine(install, "GarneviaPilotAgentCli.exe");
+            if (installedCli != null && File.Exists(installedCli)) return installedCli;
             throw new FileNotFoundException("Garnevia Pilot 통합 설치 파일을 실행하세요.");
         }
 
@@ -258,7 +258,7 @@ namespace Garnevia.PilotPane
                 // that output from being parsed as an answer.
                 string raw = await output; await errors; cancel.Token.ThrowIfCancellationRequested();
                 if (string.IsNullOrWhiteSpace(raw)) throw new IOException("Pilot 응답을 읽지 못했습니다. 통합 설치 버전을 확인하세요.");
-                using var doc = JsonDocument.Parse(raw); var root = doc.RootElement;
+                using var json = JsonDocument.Parse(raw); var root = json.RootElement;
                 // The helper reports failure through an "error" property; its text is shown in the
                 // status line.
                 if (root.TryGetProperty("error", out var failure)) throw new IOException(failure.GetString());

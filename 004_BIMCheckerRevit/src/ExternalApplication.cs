@@ -60,7 +60,7 @@ public class ExternalApplication : IExternalApplication
                 catch (Autodesk.Revit.Exceptions.ArgumentException) { }
             }
 
-            // 0.11.2: 리본을 늦게 덧붙이지 않고 시작 직후 기존 Brireren 패널에 즉시 넣는다.
+            // 리본을 늦게 덧붙이지 않고 시작 직후 기존 Brireren 패널에 즉시 넣는다.
             // 애드인 로드 순서에 따라 탭만 생기고 버튼이 빠지던 문제를 방지한다.
             RibbonPanel? garneviaPanel = null;
             try
@@ -197,7 +197,7 @@ public class ExternalApplication : IExternalApplication
                 "검수 패키지를 확인하고 적용해 현재 모델을 검토합니다.";
             pbPackage.SetContextualHelp(help);
 
-            // 0.11.1: 기존 패널의 마지막 아이템 뒤에 구분선을 넣어 분리한다
+            // 기존 패널의 마지막 아이템 뒤에 구분선을 넣어 분리한다
             if (panel.GetItems().Count > 0) panel.AddSeparator();
             // Settings is added before Check, so it appears first in the panel.
             panel.AddItem(pbSettings);
@@ -315,7 +315,7 @@ public class ExternalApplication : IExternalApplication
 }
 
 /// <summary>
-/// 0.18: 안전장치. 진단 로그를 파일로 남겨, 버튼이 보이지 않더라도
+/// 안전장치. 진단 로그를 파일로 남겨, 버튼이 보이지 않더라도
 /// 원인을 사용자에게서 받아볼 수 있게 한다.
 /// </summary>
 internal static class Log

@@ -3,10 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
+using BIMChecker.Core.Extract;
 using BIMChecker.Core.Rules;
 using BIMChecker.Revit.Extractor;
-
-using LinkedPhaseSelection = BIMChecker.Core.Extract.TraversalPolicy;
 
 namespace BIMChecker.Revit.Mapping
 {
@@ -83,12 +82,12 @@ namespace BIMChecker.Revit.Mapping
                         // through nestedHostType, so even nested links use the host's mapping to
                         // the review phase.
                         var linkedType = doc.GetElement(nestedHostType) as RevitLinkType;
-                        if (!LinkedPhaseSelection.TryMapPhase(linkedType?.GetPhaseMap(), phase.Id, out linkedPhaseId)
+                        if (!TraversalPolicy.TryMapPhase(linkedType?.GetPhaseMap(), phase.Id, out linkedPhaseId)
                             || linked.GetElement(linkedPhaseId) is not Phase linkedPhase)
                         { result.Diagnostics.Add("링크 공정 매핑 없음: " + linkPath); continue; }
                         // A document already on the current chain is a loop and is not visited
                         // again; depth is limited as well.
-                        if (!LinkedPhaseSelection.CanDescend(depth, ancestors.Contains(linked)))
+                        if (!TraversalPolicy.CanDescend(depth, ancestors.Contains(linked)))
                         {
                             result.Diagnostics.Add("링크 순환 또는 깊이 제한: " + linkPath);
                             continue;

@@ -36,8 +36,7 @@ internal static class WindowRoomResolver
             }
             // Centre of the bounding box in local coordinates, moved to model space by the box
             // transform.
-            var local = (box.Min + box.Max) * 0.5;
-            var center = box.Transform.OfPoint(local);
+            var center = box.Transform.OfPoint((box.Min + box.Max) * 0.5);
             var host = window.Host as Wall;
             // Probe distance is half the host wall thickness plus 0.1 m, so both side probes land
             // just outside the wall; with no wall host it is 0.1 m.

@@ -24,8 +24,7 @@ public static class PilotDiagnostics
     /// </summary>
     public static string ScanCandidates(Document document, string category, string phaseName)
     {
-        var scan = CandidateScanner.Scan(document, category, phaseName);
-        return Newtonsoft.Json.JsonConvert.SerializeObject(scan);
+        return Newtonsoft.Json.JsonConvert.SerializeObject(CandidateScanner.Scan(document, category, phaseName));
     }
 
     /// <summary>

@@ -94,11 +94,11 @@ public static class PilotFixture
             // type width can be written.
             var placedInstances = new FilteredElementCollector(fixture)
                 .OfCategory(BuiltInCategory.OST_Doors).WhereElementIsNotElementType().OfType<FamilyInstance>()
-                .Where(d => ((Element)d).DesignOption == null || ((Element)d).DesignOption.IsPrimary)
-                .Where(d => !((Element)d).HasPhases() || ((Element)d).GetPhaseStatus(phase.Id) == ElementOnPhaseStatus.New
-                    || ((Element)d).GetPhaseStatus(phase.Id) == ElementOnPhaseStatus.Existing)
-                .Where(d => ((Element)d.Symbol).get_Parameter(BuiltInParameter.FAMILY_WIDTH_PARAM)?.HasValue == true
-                    && ((Element)d.Symbol).get_Parameter(BuiltInParameter.FAMILY_WIDTH_PARAM)!.IsReadOnly == false)
+                .Where(d => d.DesignOption == null || d.DesignOption.IsPrimary)
+                .Where(d => !d.HasPhases() || d.GetPhaseStatus(phase.Id) == ElementOnPhaseStatus.New
+                    || d.GetPhaseStatus(phase.Id) == ElementOnPhaseStatus.Existing)
+                .Where(d => d.Symbol.get_Parameter(BuiltInParameter.FAMILY_WIDTH_PARAM)?.HasValue == true
+                    && d.Symbol.get_Parameter(BuiltInParameter.FAMILY_WIDTH_PARAM)!.IsReadOnly == false)
                 .Take(3).ToList();
             if (placedInstances.Count != 3) throw new InvalidOperationException("Three writable door width instances required");
             var boundaries = new JArray();
@@ -116,12 +116,12 @@ public static class PilotFixture
                     var duplicated = (FamilySymbol)placedInstances[i].Symbol.Duplicate("TEST-ONLY-" + expected[i]
                         + "-" + Guid.NewGuid().ToString("N"));
                     if (!duplicated.IsActive) duplicated.Activate();
-                    if (!((Element)duplicated).get_Parameter(BuiltInParameter.FAMILY_WIDTH_PARAM)!
+                    if (!duplicated.get_Parameter(BuiltInParameter.FAMILY_WIDTH_PARAM)!
                         .Set(UnitUtils.ConvertToInternalUnits(duplicatedTypes[i], UnitTypeId.Meters)))
                         throw new InvalidOperationException("Cannot set fixture width");
                     placedInstances[i].Symbol = duplicated;
-                    boundaries.Add(new JObject { ["id"] = ((Element)placedInstances[i]).Id.Value,
-                        ["unique_id"] = ((Element)placedInstances[i]).UniqueId,
+                    boundaries.Add(new JObject { ["id"] = placedInstances[i].Id.Value,
+                        ["unique_id"] = placedInstances[i].UniqueId,
                         ["width_m"] = duplicatedTypes[i], ["expected"] = expected[i] });
                 }
                 edit.Commit();

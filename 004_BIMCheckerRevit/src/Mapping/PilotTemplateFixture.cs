@@ -43,7 +43,7 @@ internal static class PilotTemplateFixture
                 copy.SaveAs(path, new SaveAsOptions { OverwriteExistingFile = false });
                 // The last phase is taken as the working phase; the same name is used for every
                 // extraction and for the saved context.
-                var phase = copy.Phases.Cast<Phase>().Last(); string phaseName = ((Element)phase).Name;
+                var phase = copy.Phases.Cast<Phase>().Last(); string phaseName = phase.Name;
                 var empty = RevitExtractor.Extract(copy, phaseName);
                 // The template must start with no rooms, so the later Single() calls see only the
                 // room built here.

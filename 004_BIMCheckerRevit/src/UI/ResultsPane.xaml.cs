@@ -561,9 +561,9 @@ namespace BIMChecker.Revit.UI
                         ? (int)q == 0 : (string)q == "Validated";
                     // A condition counts as missing when its quality is not validated, or when its
                     // value is JSON null or absent. Duplicate labels are shown once.
-                    var missing = conditions.Where(v => !Validated(v[(object)"quality"]) ||
-                        (v[(object)"value"] is Newtonsoft.Json.Linq.JValue value && value.Type == Newtonsoft.Json.Linq.JTokenType.Null) ||
-                        v[(object)"value"] == null).Select(ConditionLabel).Distinct().ToList();
+                    var missing = conditions.Where(v => !Validated(v["quality"]) ||
+                        (v["value"] is Newtonsoft.Json.Linq.JValue value && value.Type == Newtonsoft.Json.Linq.JTokenType.Null) ||
+                        v["value"] == null).Select(ConditionLabel).Distinct().ToList();
                     if (missing.Count > 0)
                         d.AppendLine($"조건 확인   {string.Join(" · ", missing)} — 법규 설정 > 요소 치수 > 적용 조건");
                 }
@@ -691,8 +691,7 @@ namespace BIMChecker.Revit.UI
                 };
                 void Add(string text, bool heading = false)
                 {
-                    var p = new System.Windows.Documents.Paragraph(new System.Windows.Documents.Run(text)) { FontSize = heading ? 15 : 10, KeepTogether = true };
-                    document.Blocks.Add(p);
+                    document.Blocks.Add(new System.Windows.Documents.Paragraph(new System.Windows.Documents.Run(text)) { FontSize = heading ? 15 : 10, KeepTogether = true });
                 }
                 Add("BIM 검토 결과 — " + archive.Snapshot.Project.Title, true);
                 Add(archive.Run.Summary());

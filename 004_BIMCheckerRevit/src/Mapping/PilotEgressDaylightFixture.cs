@@ -188,7 +188,7 @@ internal static class PilotEgressDaylightFixture
             // to any footprint vertex more than 0.05 above ground and at most 10 high. High is the
             // smallest ratio of gap to half the height for vertices above 10. For example, a
             // vertex 14 high and 4.2 from the line gives 4.2 / 7 = 0.6.
-            var footprint = BuildingFootprint.Build(model, out _); var lines = footprint!.Polygons.SelectMany(p=>p).Where(p=>p.Z-footprint.GroundElevation!.Value>.05).Select(p=>(h:p.Z-footprint.GroundElevation!.Value,d:lineAt-(p.X*nx+p.Y*ny))).ToList(); double low=lines.Where(p=>p.h<=10).Min(p=>p.d), high=lines.Where(p=>p.h>10).Min(p=>p.d/(p.h/2));
+            var footprint = BuildingFootprint.Build(model, out _); var lines = footprint!.Polygons.SelectMany(p=>p).Where(p=>p.Z-footprint.GroundElevation!.Value>.05).Select(p=>(h:p.Z-footprint.GroundElevation!.Value,d:lineAt-(p.X*nx+p.Y*ny))).ToList(); double low=lines.Where(p=>p.h<=NorthDaylight.HeightLimit).Min(p=>p.d), high=lines.Where(p=>p.h>NorthDaylight.HeightLimit).Min(p=>p.d/(p.h/2));
             int stairs = new FilteredElementCollector(doc).OfClass(typeof(Stairs)).Cast<Stairs>().Count(s=>s.get_Parameter(BuiltInParameter.STAIRS_BASE_LEVEL_PARAM)!.AsElementId()==level1.Id&&s.get_Parameter(BuiltInParameter.STAIRS_TOP_LEVEL_PARAM)!.AsElementId()==level2px.Id);
             // Every level must appear as a floor subject, because the Unknown count check below
             // depends on it.

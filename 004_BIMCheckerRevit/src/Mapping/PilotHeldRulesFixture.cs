@@ -359,12 +359,12 @@ internal static class PilotHeldRulesFixture
             if (ruleIndex) {
                 // The glass is 0.95 m by 1.10 m, so the expected value is min(0.95 / 0.9, 1.1 / 1)
                 // = min(1.0556, 1.1) = 1.0556.
-                Expect("RULE-0057", hosts[0], Applicability.Applies, Verdict.Pass, Math.Min(0.95 / .9, 1.1 / 1));
+                Expect("RULE-0057", hosts[0], Applicability.Applies, Verdict.Pass, Math.Min(0.95 / FirefighterWindow.RequiredGlassWidth, 1.1 / FirefighterWindow.RequiredGlassHeight));
                 // hosts[1] has no glass size parameters, so the expected value comes from the
                 // nominal window width and height. Each is read from the instance first and then
                 // from its type.
-                var area = Math.Min(nominalMeters(hosts[1], BuiltInParameter.WINDOW_WIDTH) / .9,
-                    nominalMeters(hosts[1], BuiltInParameter.WINDOW_HEIGHT) / 1.0);
+                var area = Math.Min(nominalMeters(hosts[1], BuiltInParameter.WINDOW_WIDTH) / FirefighterWindow.RequiredGlassWidth,
+                    nominalMeters(hosts[1], BuiltInParameter.WINDOW_HEIGHT) / FirefighterWindow.RequiredGlassHeight);
                 Expect("RULE-0057", hosts[1], Applicability.Applies, area >= 1 ? Verdict.Pass : Verdict.Fail,
                     area, "GlassSizeFromNominalWindowSize");
                 Expect("RULE-0057", hosts[2], Applicability.NotApplies, null, null);

@@ -74,17 +74,17 @@ internal static class CornerRoadExtractor
         var a0 = Convert(a.GeometryCurve.GetEndPoint(0)); var a1 = Convert(a.GeometryCurve.GetEndPoint(1));
         var b0 = Convert(b.GeometryCurve.GetEndPoint(0)); var b1 = Convert(b.GeometryCurve.GetEndPoint(1));
         var shared = new List<(int i, int j)>();
-        var pairsA = new[] { a0, a1 }; var pairsB = new[] { b0, b1 };
+        var endpointsA = new[] { a0, a1 }; var endpointsB = new[] { b0, b1 };
         // Endpoints are compared in plan only; Z is ignored, with a tolerance of 1e-6 metres.
-        for (int i = 0; i < 2; i++) for (int j = 0; j < 2; j++) if (System.Math.Abs(pairsA[i].X - pairsB[j].X) < 1e-6 && System.Math.Abs(pairsA[i].Y - pairsB[j].Y) < 1e-6) shared.Add((i, j));
+        for (int i = 0; i < 2; i++) for (int j = 0; j < 2; j++) if (System.Math.Abs(endpointsA[i].X - endpointsB[j].X) < 1e-6 && System.Math.Abs(endpointsA[i].Y - endpointsB[j].Y) < 1e-6) shared.Add((i, j));
         // Zero shared points means disjoint rays; two means overlapping or reversed copies of one
         // segment.
         if (shared.Count != 1) { data.Issues.Add("CornerRaysMustShareExactlyOneEndpoint"); return data; }
         var s = shared[0];
-        data.Intersection = pairsA[s.i];
+        data.Intersection = endpointsA[s.i];
         // Each ray runs from the shared intersection to the other endpoint of its line.
-        data.RoadRayA = pairsA[1 - s.i];
-        data.RoadRayB = pairsB[1 - s.j];
+        data.RoadRayA = endpointsA[1 - s.i];
+        data.RoadRayB = endpointsB[1 - s.j];
         return data;
     }
 }

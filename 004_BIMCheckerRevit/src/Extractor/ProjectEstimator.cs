@@ -14,7 +14,7 @@ namespace BIMChecker.Revit.Extractor;
 /// </summary>
 static class ProjectEstimator
 {
-    static readonly (string K, string J)[] Sido = {
+    static readonly (string Prefix, string Code)[] Sido = {
         ("서울","SEOUL"), ("부산","BUSAN"), ("대구","DAEGU"), ("인천","INCHEON"),
         ("광주","GWANGJU"), ("대전","DAEJEON"), ("울산","ULSAN"), ("세종","SEJONG"),
         ("경기","GYEONGGI"), ("강원","GANGWON"), ("충청북도","CHUNGBUK"), ("충북","CHUNGBUK"),
@@ -69,18 +69,18 @@ static class ProjectEstimator
         ProjectEstimatePolicy.EstimateFloors(stories, e);
 
         Element info = doc.ProjectInformation;
-        var ea = ReadNumber(info, false, "층", out var fa, "지상층수", "지상층", "FloorsAbove");
-        var eb = ReadNumber(info, false, "층", out var fb, "지하층수", "지하층", "FloorsBelow");
+        var floorsAboveValue = ReadNumber(info, false, "층", out var floorsAboveSource, "지상층수", "지상층", "FloorsAbove");
+        var floorsBelowValue = ReadNumber(info, false, "층", out var floorsBelowSource, "지하층수", "지하층", "FloorsBelow");
         // FloorsAbove from the model is kept whenever EstimateFloors already set it. The parameter
         // only fills a null value, and its reading is always added to the source text.
-        if (fa != "") { e.FloorsAbove ??= AsCount(ea); e.FloorsSource += $" / {fa}: {(ea?.ToString() ?? "보류")} (배치층 산출 시 현재 모델 우선)"; }
-        if (fb != "") { e.FloorsBelow ??= AsCount(eb); e.FloorsSource += $" / {fb}: {(eb?.ToString() ?? "보류")} (배치층 산출 시 현재 모델 우선)"; }
+        if (floorsAboveSource != "") { e.FloorsAbove ??= AsCount(floorsAboveValue); e.FloorsSource += $" / {floorsAboveSource}: {(floorsAboveValue?.ToString() ?? "보류")} (배치층 산출 시 현재 모델 우선)"; }
+        if (floorsBelowSource != "") { e.FloorsBelow ??= AsCount(floorsBelowValue); e.FloorsSource += $" / {floorsBelowSource}: {(floorsBelowValue?.ToString() ?? "보류")} (배치층 산출 시 현재 모델 우선)"; }
 
         // 연면적: 프로젝트 정보 > 총면적 영역(호스트 area scheme별 합계) > 판단 불가.
-        e.GrossArea = ReadNumber(info, true, "", out var ga, "연면적", "GrossArea", "GrossFloorArea");
-        e.GrossAreaSource = ga;
+        e.GrossArea = ReadNumber(info, true, "", out var grossAreaSource, "연면적", "GrossArea", "GrossFloorArea");
+        e.GrossAreaSource = grossAreaSource;
         bool noNetRoomArea = false;
-        if (ga == "")
+        if (grossAreaSource == "")
         {
             // 법정 연면적과 실별 순면적 합계는 다르므로 숫자만 채우지 않고 근거와 한계를 명시한다.
             // 총면적 계획(area scheme)이 여럿이면 기준과 법정 산입·제외 여부를 단정할 수 없다.
@@ -105,9 +105,9 @@ static class ProjectEstimator
         }
 
         // 대지면적: 파라미터 > 호스트 Property Line 경계 > 판단 불가. 여러 필지는 사용자가 대상을 확인한다.
-        e.SiteArea = ReadNumber(info, true, "", out var sa, "대지면적", "SiteArea", "LotArea");
-        e.SiteAreaSource = sa;
-        if (sa == "")
+        e.SiteArea = ReadNumber(info, true, "", out var siteAreaSource, "대지면적", "SiteArea", "LotArea");
+        e.SiteAreaSource = siteAreaSource;
+        if (siteAreaSource == "")
         {
             var siteLines = new FilteredElementCollector(doc).OfClass(typeof(PropertyLine)).Cast<PropertyLine>().ToList();
             if (siteLines.Count == 1)
@@ -120,9 +120,9 @@ static class ProjectEstimator
 
         // 세대수: 명시 parameter 또는 주거 Room별 고유 세대 ID. 링크·거실 수를 세대수로 쓰지 않는다.
         bool ambiguousIds = false;
-        e.HouseholdCount = AsCount(ReadNumber(info, false, "세대", out var ha, "세대수", "총세대수", "HouseholdCount"));
-        e.HouseholdSource = ha;
-        if (ha == "")
+        e.HouseholdCount = AsCount(ReadNumber(info, false, "세대", out var householdSource, "세대수", "총세대수", "HouseholdCount"));
+        e.HouseholdSource = householdSource;
+        if (householdSource == "")
         {
             var ids = rooms.Select(r => ReadText(r, out _, "세대ID", "세대번호", "UnitId", "DwellingId")).ToList();
             var householdIds = ids.Where(id => !string.IsNullOrWhiteSpace(id)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
@@ -142,38 +142,38 @@ static class ProjectEstimator
         }
 
         // 건축물 용도: 입력값만 정규화. 주거실명만으로 단일 건물/공동주택 같은 상태나 법규 용도를 단정하지 않는다.
-        var rawUse = ReadText(info, out var ua, "건축물용도", "주용도", "건물용도", "BuildingUse", "용도");
+        var rawUse = ReadText(info, out var buildingUseSource, "건축물용도", "주용도", "건물용도", "BuildingUse", "용도");
         e.BuildingUse = rawUse is null ? null : ProjectEstimatePolicy.NormalizeBuildingUse(rawUse);
-        e.BuildingUseSource = e.BuildingUse is not null ? ua
-            : rawUse is not null ? $"{ua}: '{rawUse}'의 세부 용도를 직접 선택"
+        e.BuildingUseSource = e.BuildingUse is not null ? buildingUseSource
+            : rawUse is not null ? $"{buildingUseSource}: '{rawUse}'의 세부 용도를 직접 선택"
             : rooms.Any(r => IsResidential(r.Name)) ? "주거 공간 검출. 현재 모델을 건물로 검토하되 법규 용도는 직접 선택"
             : "프로젝트 정보에 건축물 용도 없음: 직접 선택";
-        // Passing ua is "" tells the fallback that no use parameter exists at all, which is
+        // Passing buildingUseSource is "" tells the fallback that no use parameter exists at all, which is
         // different from one that exists but is blank or conflicting.
-        ProjectEstimatePolicy.ApplyRoomFallbacks(rooms.Select(r => r.Name), ToM2(rooms.Sum(r => r.Area)), e, noNetRoomArea, ambiguousIds, ua is "");
+        ProjectEstimatePolicy.ApplyRoomFallbacks(rooms.Select(r => r.Name), ToM2(rooms.Sum(r => r.Area)), e, noNetRoomArea, ambiguousIds, buildingUseSource is "");
 
         // 내화구조는 벽/슬래브 이름이나 재료명으로 추측하지 않는다. 설계자가 기록한 프로젝트 정보만 사용한다.
-        var fa2 = ReadText(info, out var fs, "주요구조부내화", "내화구조", "Fireproof");
-        e.Fireproof = ParseBool(fa2); e.FireproofSource = fs != "" ? fs : "프로젝트 내화구조 정보 없음 (벽 이름·콘크리트만으로 판단하지 않음)";
+        var fireproofText = ReadText(info, out var fireproofSource, "주요구조부내화", "내화구조", "Fireproof");
+        e.Fireproof = ParseBool(fireproofText); e.FireproofSource = fireproofSource != "" ? fireproofSource : "프로젝트 내화구조 정보 없음 (벽 이름·콘크리트만으로 판단하지 않음)";
         // 스프링클러 헤드는 카테고리별 인스턴스 개수로 센다.
         // 링크 모델이 있으면 현재 공정에서 보이는 설비만 개수에 포함한다.
         e.SprinklerCount = CountSprinklers(doc, phase);
-        int unchecked_ = 0;
+        int uncheckedLinks = 0;
         foreach (RevitLinkInstance link in new FilteredElementCollector(doc).OfClass(typeof(RevitLinkInstance)))
         {
             if (!InScope(link, phase)) continue;
             var linked = link.GetLinkDocument();
-            if (linked is null) { unchecked_++; continue; }
+            if (linked is null) { uncheckedLinks++; continue; }
             var map = doc.GetElement(link.GetTypeId()) is RevitLinkType lt ? lt.GetPhaseMap() : null;
             // The linked model has its own phases. Its heads are counted only when the link type's
             // phase map pairs the host phase with a linked phase. Without that pairing the link is
             // counted as unchecked rather than guessed.
             var linkedPhase = phase is null || map is null || !map.TryGetValue(phase.Id, out var lpid) ? null : linked.GetElement(lpid) as Phase;
-            if (linkedPhase is null) { unchecked_++; continue; }
+            if (linkedPhase is null) { uncheckedLinks++; continue; }
             e.SprinklerCount += CountSprinklers(linked, linkedPhase);
         }
-        e.Sprinkler = ParseBool(ReadText(info, out var ss, "스프링클러설치", "스프링클러", "SprinklerInstalled"));
-        e.SprinklerSource = ss != "" ? ss : $"현재 공정에서 헤드 {e.SprinklerCount}개 검출; 건물 설치 범위 직접 확인 (미확인 링크 {unchecked_}개)";
+        e.Sprinkler = ParseBool(ReadText(info, out var sprinklerSource, "스프링클러설치", "스프링클러", "SprinklerInstalled"));
+        e.SprinklerSource = sprinklerSource != "" ? sprinklerSource : $"현재 공정에서 헤드 {e.SprinklerCount}개 검출; 건물 설치 범위 직접 확인 (미확인 링크 {uncheckedLinks}개)";
         try
         {
             var addr = (doc.ProjectInformation.Address ?? "").Trim();
@@ -184,7 +184,7 @@ static class ProjectEstimator
             // Matching is by ordinal prefix, stopping at the first hit. Full province names are
             // listed next to short forms, so either spelling at the start of the address maps to
             // the same code.
-            foreach (var (K, J) in Sido) if (addr.StartsWith(K, StringComparison.Ordinal)) { e.JurisdictionCode = J; break; }
+            foreach (var (prefix, code) in Sido) if (addr.StartsWith(prefix, StringComparison.Ordinal)) { e.JurisdictionCode = code; break; }
         }
         catch { /* 프로젝트 정보를 읽을 수 없는 상태면 주소만 비워 두고 계속한다. */ }
         try
@@ -234,13 +234,13 @@ static class ProjectEstimator
             // 링크 모델의 치수(폭×길이×높이)도 모델 형상치에 포함해 과소평가를 줄인다(호스트 기준 좌표).
             foreach (RevitLinkInstance link in new FilteredElementCollector(doc).OfClass(typeof(RevitLinkInstance)))
             {
-                var doc2 = link.GetLinkDocument();
-                if (doc2 is null || !InScope(link, phase)) continue;
+                var linkedDoc = link.GetLinkDocument();
+                if (linkedDoc is null || !InScope(link, phase)) continue;
                 var map = doc.GetElement(link.GetTypeId()) is RevitLinkType lt ? lt.GetPhaseMap() : null;
                 // Link geometry is added only when the host phase maps to a linked phase. Unloaded
                 // or unmapped links are skipped without being counted.
                 if (phase is not null && map is not null && map.TryGetValue(phase.Id, out var lpid))
-                    Accumulate(doc2, link.GetTotalTransform(), doc2.GetElement(lpid) as Phase);
+                    Accumulate(linkedDoc, link.GetTotalTransform(), linkedDoc.GetElement(lpid) as Phase);
             }
 
             e.ExtentElementCount = n;
@@ -344,8 +344,8 @@ static class ProjectEstimator
         var min = values.Min();
         // Areas may differ by up to 0.01 m² because of rounding. For example, 120.004 and 120.012
         // agree, but 120.00 and 120.02 conflict. Counts must match exactly.
-        var minDelta = area ? 0.01 : 0.0;
-        if (max - min > minDelta) { source += " (값 충돌)"; return null; }
+        var tolerance = area ? 0.01 : 0.0;
+        if (max - min > tolerance) { source += " (값 충돌)"; return null; }
         // When the values agree, the first candidate's value is returned. For areas it is rounded
         // to 2 decimals.
         return area ? Math.Round(values[0]!.Value, 2) : values[0];

@@ -159,10 +159,10 @@ namespace BIMChecker.Revit.Extractor
                 info.ConditionFacts.Add(fact);
             }
 
-            if (info is BuildingPartInfo bpFloor && bpFloor.Category == "Floors")
-                FloorHeatingExtractor.Capture(element, bpFloor);
-            if (info is WindowInfo winFf)
-                FirefighterGlazingExtractor.Capture(element, typeElement, winFf);
+            if (info is BuildingPartInfo floorPart && floorPart.Category == "Floors")
+                FloorHeatingExtractor.Capture(element, floorPart);
+            if (info is WindowInfo window)
+                FirefighterGlazingExtractor.Capture(element, typeElement, window);
             // A CurtainPanel references a shared Panel type rather than an editable FamilyInstance.
             if (info is BuildingPartInfo { Category: "CurtainPanels" } panelInfo && typeElement is not null)
                 panelInfo.PanelTypeKey = new ElementKey { DocumentId = info.Key.DocumentId, LinkPath = info.Key.LinkPath, UniqueId = typeElement.UniqueId }.ToString();
@@ -487,9 +487,9 @@ namespace BIMChecker.Revit.Extractor
             }
             // 형상 폴백: nested instance 형상까지 수집하고 FamilyInstance는 자체 좌표계로 변환한다.
             var points = new System.Collections.Generic.List<XYZ>(); double area = 0, volume = 0;
-            void Walk(GeometryElement right)
+            void Walk(GeometryElement geometry)
             {
-                foreach (var obj in right)
+                foreach (var obj in geometry)
                     switch (obj)
                     {
                         // Nested instance geometry is expanded with GetInstanceGeometry so its
@@ -505,7 +505,7 @@ namespace BIMChecker.Revit.Extractor
                     }
             }
             var options = new Options { DetailLevel = ViewDetailLevel.Fine, IncludeNonVisibleObjects = false };
-            using (options) { var right = element.get_Geometry(options); if (right != null) Walk(right); }
+            using (options) { var geometry = element.get_Geometry(options); if (geometry != null) Walk(geometry); }
             // Elements with no qualifying solid return without any geometry records.
             if (points.Count == 0) return;
             if (element is FamilyInstance fi)

@@ -194,14 +194,14 @@ internal static class RevitExtractor
                     if (currentPhase is null) { m.Diagnostics.Add($"링크 공정 없음: {li.Name}"); continue; }
                     // A phased link instance is skipped unless it exists in the current phase as
                     // New or Existing. The elements inside it are then not counted.
-                    bool separate = li.HasPhases();
-                    if (separate)
+                    bool phaseExcluded = li.HasPhases();
+                    if (phaseExcluded)
                     {
                         var status = li.GetPhaseStatus(currentPhase.Id);
-                        separate = status != ElementOnPhaseStatus.New
+                        phaseExcluded = status != ElementOnPhaseStatus.New
                             && status != ElementOnPhaseStatus.Existing;
                     }
-                    if (separate) continue;
+                    if (phaseExcluded) continue;
                     m.Project.LinkCount++;
                     var linked = linkedDocuments.Resolve(li, hostParentType, out var linkTypeId);
                     if (linked is null) { m.Diagnostics.Add($"링크 미로드: {li.Name}"); continue; }
@@ -371,7 +371,7 @@ internal static class RevitExtractor
         // Room ids from same-region warnings go into this set and later mark zero-area rooms as
         // "Redundant". Not-enclosed warnings go into the next set. The warnings are read before
         // the rooms so that both sets are complete.
-        var linkedDocIds = new System.Collections.Generic.HashSet<long>();
+        var redundantRoomIds = new System.Collections.Generic.HashSet<long>();
         var unenclosedRoomIds = new System.Collections.Generic.HashSet<long>();
         if (includes("Rooms"))
             foreach (var warning in d.GetWarnings())
@@ -379,7 +379,7 @@ internal static class RevitExtractor
                 var failure = warning.GetFailureDefinitionId();
                 var target = failure == BuiltInFailures.RoomFailures.RoomsInSameRegion
                     || failure == BuiltInFailures.RoomFailures.RoomsInSameRegionRooms
-                        ? linkedDocIds
+                        ? redundantRoomIds
                         : failure == BuiltInFailures.RoomFailures.RoomNotEnclosed
                             || failure == BuiltInFailures.RoomFailures.RoomNotEnclosedRooms
                                 ? unenclosedRoomIds
@@ -387,7 +387,7 @@ internal static class RevitExtractor
                 if (target is null) continue;
                 foreach (var id in warning.GetFailingElements()) target.Add(id.Value);
             }
-        var bopt = new SpatialElementBoundaryOptions
+        var boundaryOptions = new SpatialElementBoundaryOptions
         {
             SpatialElementBoundaryLocation = SpatialElementBoundaryLocation.Finish
         };
@@ -408,7 +408,7 @@ internal static class RevitExtractor
                     // redundant warning, then a not-enclosed warning, and anything else gives
                     // ZeroAreaUnknown.
                     RoomExcluded(r, r.Location is null ? "Unplaced" :
-                        linkedDocIds.Contains(r.Id.Value) ? "Redundant" :
+                        redundantRoomIds.Contains(r.Id.Value) ? "Redundant" :
                         unenclosedRoomIds.Contains(r.Id.Value) ? "NotEnclosed" : "ZeroAreaUnknown");
                     continue;
                 }
@@ -429,7 +429,7 @@ internal static class RevitExtractor
                 // Boundaries are measured at the finish face. A plan that excludes boundaries
                 // leaves loops null and Boundary empty.
                 var loops = plan?.RoomBoundaries == false ? null :
-                    r.GetBoundarySegments(bopt);
+                    r.GetBoundarySegments(boundaryOptions);
                 // The evidence text is used only when exactly one string parameter has that name.
                 var systemParameters = r.GetParameters("BIMChecker_LegalReviewEvidence");
                 if (systemParameters.Count == 1 && systemParameters[0].StorageType == StorageType.String)
@@ -472,14 +472,14 @@ internal static class RevitExtractor
                     m.Diagnostics.Add($"Room {r.Id.Value}: 명시 용도 파라미터 충돌 ({info.Use})");
                 }
                 if (loops is not null)
-                    foreach (var seg in loops)
+                    foreach (var segments in loops)
                     {
                         var loop = new List<BIMChecker.Core.Extract.Pt>();
-                        foreach (var bs in seg)
+                        foreach (var segment in segments)
                         {
                             // Only the start point of each segment is taken. In a closed loop each
                             // end point is the next segment's start, so the loop is not repeated.
-                            var c = tf.OfPoint(bs.GetCurve().GetEndPoint(0));
+                            var c = tf.OfPoint(segment.GetCurve().GetEndPoint(0));
                             loop.Add(new Pt { X = M(c.X), Y = M(c.Y), Z = M(c.Z) });
                         }
                         // Loops with fewer than three points do not enclose an area and are

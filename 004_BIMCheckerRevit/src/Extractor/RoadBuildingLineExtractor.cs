@@ -17,14 +17,14 @@ internal static class RoadBuildingLineExtractor
         if (project is null) return;
         var data = new RoadBuildingLineData();
         var datumParameter = Parameter(document, "BIMChecker_RoadDatumCurve", data);
-        var raysParameter = Parameter(document, "BIMChecker_RoadSiteSideRay", data);
-        if (datumParameter is null && raysParameter is null && data.Issues.Count == 0) return;
+        var rayParameter = Parameter(document, "BIMChecker_RoadSiteSideRay", data);
+        if (datumParameter is null && rayParameter is null && data.Issues.Count == 0) return;
         project.RoadBuildingLine = data;
         var datum = Curve(document, datumParameter, project, data);
-        var rays = Curve(document, raysParameter, project, data);
+        var ray = Curve(document, rayParameter, project, data);
         // Both curves must resolve and be distinct, because the datum gives the line and the ray's
         // end gives the site side.
-        if (datum is null || rays is null || datum.Id == rays.Id)
+        if (datum is null || ray is null || datum.Id == ray.Id)
         {
             data.Issues.Add("RoadDatumAndSiteSideRayRequired");
             return;
@@ -33,7 +33,7 @@ internal static class RoadBuildingLineExtractor
         data.DatumEnd = Point(datum.GeometryCurve.GetEndPoint(1));
         // Only the ray's end point is used, so the ray must be drawn from the road towards the
         // site.
-        data.SiteSidePoint = Point(rays.GeometryCurve.GetEndPoint(1));
+        data.SiteSidePoint = Point(ray.GeometryCurve.GetEndPoint(1));
         var widthParameter = Parameter(document, "BIMChecker_RoadRequiredWidth", data);
         if (widthParameter is not null
             && widthParameter.StorageType == StorageType.Double

@@ -138,11 +138,11 @@ internal sealed class DimensionInputsWindow:Window
         // background wins over the yellow one.
         var review=new DataTrigger{Binding=new Binding("NeedsReview"),Value=true};review.Setters.Add(new Setter(type==typeof(TextBlock)?TextBlock.BackgroundProperty:Control.BackgroundProperty,new SolidColorBrush(Color.FromRgb(255,191,128))));s.Triggers.Add(review);return s;
     }
-    private void StretchElementColumn(object? a,EventArgs b)
+    private void StretchElementColumn(object? sender,EventArgs e)
     {
         // The first column fills the width left after the other columns and any vertical scroll
         // bar. It never drops below 312, which matches its MinWidth.
-        if(_grid.ActualWidth<=0)return;var sb=DimensionInputsWindow.FindScrollViewer(_grid);var v=sb?.ComputedVerticalScrollBarVisibility==Visibility.Visible?SystemParameters.VerticalScrollBarWidth:0;var width=Math.Max(312,_grid.ActualWidth-_grid.BorderThickness.Left-_grid.BorderThickness.Right-v-_grid.Columns.Skip(1).Sum(c=>c.ActualWidth));
+        if(_grid.ActualWidth<=0)return;var scrollViewer=DimensionInputsWindow.FindScrollViewer(_grid);var v=scrollViewer?.ComputedVerticalScrollBarVisibility==Visibility.Visible?SystemParameters.VerticalScrollBarWidth:0;var width=Math.Max(312,_grid.ActualWidth-_grid.BorderThickness.Left-_grid.BorderThickness.Right-v-_grid.Columns.Skip(1).Sum(c=>c.ActualWidth));
         // The 0.5 tolerance avoids setting the width again on every LayoutUpdated, because each
         // change triggers another layout pass.
         if(Math.Abs(_grid.Columns[0].ActualWidth-width)>.5)_grid.Columns[0].Width=new DataGridLength(width);

@@ -17,14 +17,14 @@ internal static class EditorWindowTheme
     public static void Apply(Window window, bool? dark = null)
     {
         var assembly = typeof(EditorWindowTheme).Assembly.GetName().Name;
-        var alwaysDark = new Uri(
+        var themeUri = new Uri(
             $"pack://application:,,,/{assembly};component/UI/EditorTheme.xaml",
             UriKind.Absolute);
 
         // The check keeps repeated calls on the same window from merging the theme dictionary a
         // second time.
-        if (!window.Resources.MergedDictionaries.Any(d => d.Source == alwaysDark))
-            window.Resources.MergedDictionaries.Add(new ResourceDictionary { Source = alwaysDark });
+        if (!window.Resources.MergedDictionaries.Any(d => d.Source == themeUri))
+            window.Resources.MergedDictionaries.Add(new ResourceDictionary { Source = themeUri });
 
         if (dark.HasValue) ThemePalette.Apply(window.Resources, dark.Value);
         else Theme.Apply(window.Resources);

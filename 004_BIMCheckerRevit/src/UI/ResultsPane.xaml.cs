@@ -588,14 +588,14 @@ namespace BIMChecker.Revit.UI
         {
             // The result and document id are captured on the UI thread before the work is handed
             // to the Revit event. That work may run later, after the selection has changed.
-            var r = _selected?.Result; string doc = _run?.DocumentId;
-            if (r == null || doc == null || r.ElementIds.Count == 0) return;
+            var r = _selected?.Result; string documentId = _run?.DocumentId;
+            if (r == null || documentId == null || r.ElementIds.Count == 0) return;
             // Element selection must run inside the Revit API context, so it goes through the
             // external event runner. Errors are reported there instead of escaping into Revit.
             RevitEventRunner.Instance.Run(app =>
             {
                 var uidoc = app.ActiveUIDocument; if (uidoc == null) return;
-                try { ResultSelection.Apply(uidoc, doc, r, zoom); }
+                try { ResultSelection.Apply(uidoc, documentId, r, zoom); }
                 catch (Exception ex) { MessageWindow.Show("검토 결과", ex.Message); }
             });
         }

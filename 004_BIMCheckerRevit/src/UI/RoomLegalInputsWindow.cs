@@ -314,8 +314,8 @@ internal sealed class RoomLegalInputsWindow : Window {
         var bottom = new StackPanel(); DockPanel.SetDock(bottom, Dock.Bottom); dock.Children.Add(bottom);
         var status = new TextBlock { Text = "필요한 항목만 수정한 뒤 ‘설정에 반영’ 후 저장하세요. 자동 판단은 설정창을 열지 않아도 실행됩니다. 자동 제외는 단독주택의 용도·경계·문 연결을 함께 본 추정입니다. 실제 사용이 다르면 체크를 바꾸세요. 미확정도 가능한 수치를 참고 계산합니다.", TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 8) };
         bottom.Children.Add(status);
-        var save = new DockPanel { LastChildFill = false }; bottom.Children.Add(save);
-        var actions = new StackPanel { Orientation = Orientation.Horizontal }; DockPanel.SetDock(actions, Dock.Right); save.Children.Add(actions);
+        var footerRow = new DockPanel { LastChildFill = false }; bottom.Children.Add(footerRow);
+        var actions = new StackPanel { Orientation = Orientation.Horizontal }; DockPanel.SetDock(actions, Dock.Right); footerRow.Children.Add(actions);
         var accept = new Button { Content = "설정에 반영", MinWidth = 121, Padding = new Thickness(12, 6, 12, 6) }; actions.Children.Add(accept);
         accept.Click += (_, _) => {
             try {
@@ -523,7 +523,7 @@ internal sealed class RoomLegalInputsWindow : Window {
         // 선택한 행의 수치만 자동값으로 복원한다.
         var resetSelected = new Button { Content = "선택값 자동으로 복원", MinWidth = 150, Padding = new Thickness(12, 6, 12, 6) };
         DockPanel.SetDock(resetSelected, Dock.Left);
-        save.Children.Add(resetSelected);
+        footerRow.Children.Add(resetSelected);
         resetSelected.Click += (_, _) => {
             var rows = _grid.SelectedItems.OfType<Row>()
                 .Concat(_grid.SelectedCells.Select(c => c.Item).OfType<Row>())
@@ -539,7 +539,7 @@ internal sealed class RoomLegalInputsWindow : Window {
                 : $"{rows.Count}개 실의 수치를 자동값으로 복원했습니다. 반영 후 저장하세요.";
         };
         var openingInputs = new StackPanel { Orientation = Orientation.Horizontal, Margin=new Thickness(100,0,0,0), VerticalAlignment=VerticalAlignment.Center };
-        DockPanel.SetDock(openingInputs, Dock.Left); save.Children.Add(openingInputs);
+        DockPanel.SetDock(openingInputs, Dock.Left); footerRow.Children.Add(openingInputs);
         openingInputs.Children.Add(new TextBlock { Text = "임의 개폐율 = ", VerticalAlignment = VerticalAlignment.Center });
         _openingPercent = new TextBox {
             Text = _defaultOpenablePercent.ToString("0.####",

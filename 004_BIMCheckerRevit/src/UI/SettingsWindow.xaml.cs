@@ -260,9 +260,9 @@ namespace BIMChecker.Revit.UI
             _scanCandidates = scanCandidates;
             _extractScopes = extractScopes;
             DocTitle.Text = docTitle;
-            // The package must be loaded before FillTab1, which takes the sido list from _pkg.
+            // The package must be loaded before FillProjectConditions, which takes the sido list from _pkg.
             LoadPackage();
-            FillTab1();
+            FillProjectConditions();
             // 저장본에서 추정값으로 표시된 항목은 현재 입력값을 자동 입력값으로 기억한다.
             foreach (var k in EstimateKeys)
             {
@@ -270,21 +270,21 @@ namespace BIMChecker.Revit.UI
                 // an estimate still counts as unedited until the user changes it.
                 if (Context.Estimated.Contains(ContextKey(k))) _autoInputs[k] = InputValue(k);
             }
-            FillTab3();
-            // Subscribed after FillTab1 sets the initial phase, so loading does not trigger
+            FillReviewSettings();
+            // Subscribed after FillProjectConditions sets the initial phase, so loading does not trigger
             // Phase_Changed and clear the saved flags and scopes.
             CbPhase.SelectionChanged += Phase_Changed;
             UpdateRoomLegalStatus();
         }
 
-        private void FillTab1()
+        private void FillProjectConditions()
         {
             DpBase.SelectedDate = Context.BaseDate;
             CbPhase.ItemsSource = _est.Phases;
             CbPhase.SelectedItem = _est.ActivePhase;
             CbUse.ItemsSource = ProjectContext.BuildingUses;
             CbUse.Text = Context.BuildingUse ?? "";
-            // The empty-code "(선택)" entry lets a null JurisdictionCode select something; ReadTab1
+            // The empty-code "(선택)" entry lets a null JurisdictionCode select something; ReadProjectConditions
             // turns the empty code back into null.
             var sidos = new List<JurisdictionInfo> { new JurisdictionInfo { Code = "", Name = "(선택)" } };
             var pkgSido = (_pkg?.Jurisdictions ?? new List<JurisdictionInfo>()).Where(j => j.Level == "sido").ToList();
@@ -423,7 +423,7 @@ namespace BIMChecker.Revit.UI
         {
             UseAllEstimates_Click(this, new RoutedEventArgs());
             Save_Click(this, new RoutedEventArgs());
-            // Test hook: Saved stays false when ReadTab1 rejects input, and the status text then
+            // Test hook: Saved stays false when ReadProjectConditions rejects input, and the status text then
             // holds the validation message.
             if (!Saved) throw new InvalidOperationException("Settings validation failed: " + StatusText.Text);
         }
@@ -436,7 +436,7 @@ namespace BIMChecker.Revit.UI
             if (!Context.Approximate.Contains("gross_area")) throw new InvalidOperationException("Approximate model area expected");
             TbGrossArea.Text = "123.45";
             foreach (var completenessBox in CompletenessPanel.Children.OfType<CheckBox>()) completenessBox.IsChecked = true;
-            if (!ReadTab1(out var validationError)) throw new InvalidOperationException(validationError);
+            if (!ReadProjectConditions(out var validationError)) throw new InvalidOperationException(validationError);
             if (Context.GrossArea != 123.45 || Context.Approximate.Contains("gross_area") || Context.Estimated.Contains("gross_area")) throw new InvalidOperationException("Manual input still marked as model estimate");
             if (Context.CompleteCategories.Count == 0) throw new InvalidOperationException("Completeness test setup failed");
             // Setting SelectedItem raises Phase_Changed, which should clear completion but keep
@@ -543,7 +543,7 @@ namespace BIMChecker.Revit.UI
             Context.Approximate.Remove(ContextKey(key));
         }
 
-        private bool ReadTab1(out string error)
+        private bool ReadProjectConditions(out string error)
         {
             error = "";
             foreach (var auto in _autoInputs)
@@ -604,7 +604,7 @@ namespace BIMChecker.Revit.UI
             return false;
         }
 
-        // ── 탭3 ──
+        // ── 검토 설정 ──
 
         private void LoadPackage()
         {
@@ -680,7 +680,7 @@ namespace BIMChecker.Revit.UI
             LoadPackage();
             // A new package can change which profiles exist, so the profile list and selection are
             // rebuilt.
-            FillTab3();
+            FillReviewSettings();
             StatusText.Text = "패키지 지정: " + Path.GetFileName(dlg.FileName);
         }
 
@@ -689,7 +689,7 @@ namespace BIMChecker.Revit.UI
             _settings.PackagePath = null;
             _settings.Save();
             LoadPackage();
-            FillTab3();
+            FillReviewSettings();
             StatusText.Text = "폴더의 최신 패키지를 사용합니다";
         }
 
@@ -703,11 +703,11 @@ namespace BIMChecker.Revit.UI
         private void PkgReload_Click(object sender, RoutedEventArgs e)
         {
             LoadPackage();
-            FillTab3();
+            FillReviewSettings();
             StatusText.Text = "다시 읽었습니다";
         }
 
-        private void FillTab3()
+        private void FillReviewSettings()
         {
             EditProfileButton.IsEnabled = _pkg != null;
             EditProfileButton.ToolTip = _pkg == null ? "규칙 패키지를 먼저 선택해 주세요." : "파라미터 연결 편집 후 새 패키지로 저장";
@@ -716,7 +716,7 @@ namespace BIMChecker.Revit.UI
             CbProfile.ItemsSource = names;
             // Falls back to the generic profile when the saved name is not in the package.
             CbProfile.SelectedItem = names.Contains(Context.ProfileName ?? "") ? Context.ProfileName : names[0];
-            // Removing before adding keeps a single subscription however often FillTab3 runs.
+            // Removing before adding keeps a single subscription however often FillReviewSettings runs.
             CbProfile.SelectionChanged -= Profile_Changed;
             CbProfile.SelectionChanged += Profile_Changed;
             // Called directly because setting the selection before subscribing raises no event for
@@ -751,7 +751,7 @@ namespace BIMChecker.Revit.UI
             _settings.Save();
             Context.ProfileName = window.SavedProfileName;
             LoadPackage();
-            FillTab3();
+            FillReviewSettings();
             StatusText.Text = "새 매핑 패키지 선택 완료. 저장 버튼으로 문서에 프로필 선택을 반영해 주세요.";
         }
 
@@ -759,7 +759,7 @@ namespace BIMChecker.Revit.UI
 
         private void Save_Click(object sender, RoutedEventArgs e)
         {
-            if (!ReadTab1(out var err))
+            if (!ReadProjectConditions(out var err))
             {
                 StatusText.Text = err;
                 Tabs.SelectedIndex = 0;

@@ -31,12 +31,12 @@ namespace BIMChecker.Revit.Mapping
             var missingChange = RunComparer.Compare(after, missingRun).Single(c => c.RuleId == target.RuleId && c.SubjectKey == target.SubjectKey);
             // A Fail followed by NoData must stay NeedsReview and never count as a fix.
             if (missingChange.Kind != RunChangeKind.NeedsReview) throw new InvalidOperationException("NoData was treated as resolved");
-            var package2 = SyntheticSmokePackage.Create();
-            package2.Rules.Single(r => r.RuleId == target.RuleId).Precondition = new JObject { ["sprinkler"] = true };
+            var preconditionPackage = SyntheticSmokePackage.Create();
+            preconditionPackage.Rules.Single(r => r.RuleId == target.RuleId).Precondition = new JObject { ["sprinkler"] = true };
             // Copies through JSON so that turning the sprinkler off does not change the caller's
             // context.
             var otherContext = ProjectContext.FromJson(context.ToJson()); otherContext.Sprinkler = false;
-            var notApplicableRun = CheckEngine.Run(package2, missing, otherContext, new MappedMeasureResolver(null), package2.Profiles[0]);
+            var notApplicableRun = CheckEngine.Run(preconditionPackage, missing, otherContext, new MappedMeasureResolver(null), preconditionPackage.Profiles[0]);
             var notApplicable = RunComparer.Compare(after, notApplicableRun).Single(c => c.RuleId == target.RuleId && c.SubjectKey == target.SubjectKey);
             // A rule whose precondition fails must show as NeedsReview with the not-applied note,
             // not as removed or resolved.

@@ -27,10 +27,10 @@ namespace BIMChecker.Revit.Mapping
                 // parameter per name.
                 var report=LawParameterBinder.Bind(doc,ModelParameterCatalog.Groups.Select(g=>g.Item1).ToList(),null);
                 if(report.Conflicts.Count>0)throw new InvalidOperationException("Parameter binding conflict: "+report.Summary());
-                var snapshot=RevitExtractor.Extract(doc,phaseName,null); var fp=BuildingFootprint.Build(snapshot,out var reason)??throw new InvalidOperationException("Footprint missing: "+reason);
+                var snapshot=RevitExtractor.Extract(doc,phaseName,null); var footprint=BuildingFootprint.Build(snapshot,out var reason)??throw new InvalidOperationException("Footprint missing: "+reason);
                 // Uses the lowest level that is not below grade. First throws if every level is
                 // below grade.
-                var polygon=fp.Polygons.SelectMany(p=>p).ToList(); var level=snapshot.Levels.Where(l=>!l.IsBelowGrade).OrderBy(l=>l.Elevation).First();
+                var polygon=footprint.Polygons.SelectMany(p=>p).ToList(); var level=snapshot.Levels.Where(l=>!l.IsBelowGrade).OrderBy(l=>l.Elevation).First();
                 var ground=(Level)doc.GetElement(new ElementId(level.ElementId)); double angle=doc.ActiveProjectLocation.GetProjectPosition(XYZ.Zero).Angle;
                 // Unit vector toward true north in project coordinates. An angle of 0 gives (0,
                 // 1).
@@ -68,7 +68,7 @@ namespace BIMChecker.Revit.Mapping
                     // Takes the footprint point farthest along north and places a lot line 2 m
                     // beyond it, perpendicular to north and 400 m long. At angle 0 this is the
                     // line y = maxY + 2, from x = -200 to x = 200.
-                    var ne=polygon.OrderByDescending(p1=>p1.X*nx+p1.Y*ny).First();double dot=ne.X*nx+ne.Y*ny+2,cx=nx*dot,cy=ny*dot;
+                    var northmost=polygon.OrderByDescending(p1=>p1.X*nx+p1.Y*ny).First();double dot=northmost.X*nx+northmost.Y*ny+2,cx=nx*dot,cy=ny*dot;
                     Set(info,"BIMChecker_NorthLotLine",Add(cx-ny*200,cy+nx*200,cx+ny*200,cy-nx*200));
                     if(tx.Commit()!=TransactionStatus.Committed)throw new InvalidOperationException("Demo inputs were not committed");
                     result["windows"]=new JObject{["compliant"]=first.Id.Value,["shortfall"]=second.Id.Value,["not_access"]=notAccess.Id.Value,["undeclared"]=windows.Count-3,["instances_of_compliant_type"]=groups[0].Count(),["instances_of_shortfall_type"]=groups.Count>1?groups[1].Count():0};

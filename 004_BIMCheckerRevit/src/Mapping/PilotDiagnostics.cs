@@ -54,7 +54,7 @@ public static class PilotDiagnostics
         var estimate = ProjectEstimator.Estimate(doc, phaseName);
         // The stored project context is loaded only to be reported; the run itself uses the fixed
         // context built next.
-        var base0 = ProjectContextStore.Load(doc);
+        var storedContext = ProjectContextStore.Load(doc);
         var context = new ProjectContext
         {
             BaseDate = new DateTime(2026, 9, 10), PhaseName = phaseName,
@@ -110,9 +110,9 @@ public static class PilotDiagnostics
         // boundaries are left out.
         var plannedSnapshot = RevitExtractor.ExtractForRules(doc, context, package, profile);
         var plannedRun = CheckEngine.Run(package, plannedSnapshot, context, new MappedMeasureResolver(), profile);
-        var plannedRooms = plannedRun.Results.OrderBy(r => r.RuleId).ThenBy(r => r.SubjectKey).ToList();
+        var plannedResults = plannedRun.Results.OrderBy(r => r.RuleId).ThenBy(r => r.SubjectKey).ToList();
         var fullResults = run.Results.OrderBy(r => r.RuleId).ThenBy(r => r.SubjectKey).ToList();
-        if (plannedRooms.Count != fullResults.Count || plannedRooms.Where((r, i) =>
+        if (plannedResults.Count != fullResults.Count || plannedResults.Where((r, i) =>
                 r.RuleId != fullResults[i].RuleId || r.SubjectKey != fullResults[i].SubjectKey ||
                 r.Status != fullResults[i].Status || r.Measured != fullResults[i].Measured ||
                 r.DataState != fullResults[i].DataState || !r.ReasonCodes.SequenceEqual(fullResults[i].ReasonCodes)).Any() ||
@@ -250,7 +250,7 @@ public static class PilotDiagnostics
             },
             snapshot_cache = new { snapshot_reused = snapshotReused, semantic_snapshot_invalidated = semanticReuseRejected, document_cache_invalidated = documentCacheInvalidated },
             failed_execution_not_presented = failure,
-            estimate, context = base0, readiness = ReadinessSummary.Build(run, package),
+            estimate, context = storedContext, readiness = ReadinessSummary.Build(run, package),
             category_diagnostics = snapshot.Project.CategoryCounts, issue_queue = snapshot.Diagnostics,
             floating_pane = app.GetDockablePane(ResultsPane.PaneId).IsShown() },
             new Newtonsoft.Json.Converters.StringEnumConverter());

@@ -87,11 +87,11 @@ internal static class PilotEgressDaylightFixture
             // The lot line runs 3.0 beyond the footprint vertex that lies furthest along the north
             // direction, so every raised vertex has a positive distance to it.
             double lineAt = extreme.X * nx + extreme.Y * ny + 3.0;
-            var level2 = extract.Levels.Where(l => !l.IsBelowGrade).OrderBy(l => l.Elevation).First();
-            var levelElement = (Level)doc.GetElement(new ElementId(level2.ElementId));
+            var groundLevel = extract.Levels.Where(l => !l.IsBelowGrade).OrderBy(l => l.Elevation).First();
+            var levelElement = (Level)doc.GetElement(new ElementId(groundLevel.ElementId));
             var levels = new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().ToList();
             var level1 = levels.Single(l => l.Name == "Level 1");
-            var level2px = levels.Single(l => l.Name == "Level 2");
+            var level2 = levels.Single(l => l.Name == "Level 2");
             using (var t = new Transaction(doc, "TEST ONLY lot line, tower and declarations"))
             {
                 t.Start();
@@ -118,10 +118,10 @@ internal static class PilotEgressDaylightFixture
                     wallType.Id, levelElement.Id, Feet(12), 0, false, false);
                 tower.CreatedPhaseId = phase.Id;
                 levels.Single(l => l.Name == "Level 1").GetParameters("BIMChecker_IsEgressFloor").Single().Set(1);
-                level2px.GetParameters("BIMChecker_IsEgressFloor").Single().Set(0);
-                level2px.GetParameters("BIMChecker_StoryNumber").Single().Set(3);
-                level2px.GetParameters("BIMChecker_FloorHouseholdCount").Single().Set(6);
-                level2px.GetParameters("BIMChecker_FloorHabitableArea").Single().Set(UnitUtils.ConvertToInternalUnits(350, UnitTypeId.SquareMeters));
+                level2.GetParameters("BIMChecker_IsEgressFloor").Single().Set(0);
+                level2.GetParameters("BIMChecker_StoryNumber").Single().Set(3);
+                level2.GetParameters("BIMChecker_FloorHouseholdCount").Single().Set(6);
+                level2.GetParameters("BIMChecker_FloorHabitableArea").Single().Set(UnitUtils.ConvertToInternalUnits(350, UnitTypeId.SquareMeters));
                 if (t.Commit() != TransactionStatus.Committed) throw new InvalidOperationException("Egress and daylight fixture commit failed");
             }
             var model = RevitExtractor.Extract(doc, phaseName);
@@ -189,23 +189,23 @@ internal static class PilotEgressDaylightFixture
             // smallest ratio of gap to half the height for vertices above 10. For example, a
             // vertex 14 high and 4.2 from the line gives 4.2 / 7 = 0.6.
             var footprint = BuildingFootprint.Build(model, out _); var lines = footprint!.Polygons.SelectMany(p=>p).Where(p=>p.Z-footprint.GroundElevation!.Value>.05).Select(p=>(h:p.Z-footprint.GroundElevation!.Value,d:lineAt-(p.X*nx+p.Y*ny))).ToList(); double low=lines.Where(p=>p.h<=NorthDaylight.HeightLimit).Min(p=>p.d), high=lines.Where(p=>p.h>NorthDaylight.HeightLimit).Min(p=>p.d/(p.h/2));
-            int stairs = new FilteredElementCollector(doc).OfClass(typeof(Stairs)).Cast<Stairs>().Count(s=>s.get_Parameter(BuiltInParameter.STAIRS_BASE_LEVEL_PARAM)!.AsElementId()==level1.Id&&s.get_Parameter(BuiltInParameter.STAIRS_TOP_LEVEL_PARAM)!.AsElementId()==level2px.Id);
+            int stairs = new FilteredElementCollector(doc).OfClass(typeof(Stairs)).Cast<Stairs>().Count(s=>s.get_Parameter(BuiltInParameter.STAIRS_BASE_LEVEL_PARAM)!.AsElementId()==level1.Id&&s.get_Parameter(BuiltInParameter.STAIRS_TOP_LEVEL_PARAM)!.AsElementId()==level2.Id);
             // Every level must appear as a floor subject, because the Unknown count check below
             // depends on it.
             if (model.Floors.Count != levels.Count) throw new InvalidOperationException("Every level must be a review subject");
             var parametersOnly = Run(project);
             // Before any dimension inputs are added, Level 2 is expected to be Unknown for
             // RULE-0034.
-            Case(parametersOnly,"parameters only","RULE-0034",level2px,Applicability.Unknown,null,stairs);
-            var floor = model.Floors.Single(f => f.Key.ElementId == level2px.Id.Value);
+            Case(parametersOnly,"parameters only","RULE-0034",level2,Applicability.Unknown,null,stairs);
+            var floor = model.Floors.Single(f => f.Key.ElementId == level2.Id.Value);
             ApplyDims(project, floor);
             var apartment = Run(project);
             // Once the dimensions are supplied, the expected verdict follows the count of stairs
             // running directly from Level 1 to Level 2 in the API: Pass for two or more, Fail
             // otherwise.
-            Case(apartment,"apartment","RULE-0034",level2px,Applicability.Applies,stairs>=2?Verdict.Pass:Verdict.Fail,stairs);
+            Case(apartment,"apartment","RULE-0034",level2,Applicability.Applies,stairs>=2?Verdict.Pass:Verdict.Fail,stairs);
             Case(apartment,"apartment","RULE-0034",level1,Applicability.NotApplies,null,null);
-            Case(apartment,"apartment","RULE-0033",level2px,Applicability.NotApplies,null,null);
+            Case(apartment,"apartment","RULE-0033",level2,Applicability.NotApplies,null,null);
             Case(apartment,"apartment","RULE-0086",null,Applicability.Applies,low>=1.5?Verdict.Pass:Verdict.Fail,low);
             Case(apartment,"apartment","RULE-0185",null,Applicability.Applies,high>=1?Verdict.Pass:Verdict.Fail,high);
             Case(apartment,"apartment","RULE-0193",null,Applicability.Applies,Verdict.Pass,0.1);
@@ -215,8 +215,8 @@ internal static class PilotEgressDaylightFixture
             // RULE-0034 at Unknown, so the count must be the level count minus two.
             int unknownLevels=apartment.Results.Count(r=>r.RuleId=="RULE-0034"&&r.Applicability==Applicability.Unknown); if (unknownLevels!=levels.Count-2) throw new InvalidOperationException("Undeclared levels must stay unknown: "+unknownLevels);
             var house = ProjectContext.FromJson(project.ToJson()); house.BuildingUse="다가구주택"; var houseRun=Run(house);
-            Case(houseRun,"multi-household house","RULE-0033",level2px,Applicability.Applies,stairs>=2?Verdict.Pass:Verdict.Fail,stairs);
-            Case(houseRun,"multi-household house","RULE-0034",level2px,Applicability.NotApplies,null,null);
+            Case(houseRun,"multi-household house","RULE-0033",level2,Applicability.Applies,stairs>=2?Verdict.Pass:Verdict.Fail,stairs);
+            Case(houseRun,"multi-household house","RULE-0034",level2,Applicability.NotApplies,null,null);
             var zone = ProjectContext.FromJson(project.ToJson()); zone.Zoning="일반상업지역"; var zoneRun=Run(zone);
             Case(zoneRun,"commercial zone","RULE-0086",null,Applicability.NotApplies,null,null);
             Case(zoneRun,"commercial zone","RULE-0185",null,Applicability.NotApplies,null,null);

@@ -71,8 +71,8 @@ public static class PilotFixture
                 new AddinSettings { PackagePath = packagePath });
             window.ApplyModelValuesAndSaveForTest();
             if (!ProjectContextStore.Save(fixture, context)) throw new InvalidOperationException("Fixture context storage failed");
-            var active2 = ProjectContextStore.Load(fixture);
-            if (active2.ToJson() != context.ToJson()) throw new InvalidOperationException("Context roundtrip differs");
+            var storedContext = ProjectContextStore.Load(fixture);
+            if (storedContext.ToJson() != context.ToJson()) throw new InvalidOperationException("Context roundtrip differs");
             var contextChange = ProjectContext.FromJson(context.ToJson());
             var derived = new SettingsWindow("[시험] 공정 변경", contextChange, ProjectEstimator.Estimate(fixture, phaseName),
                 new AddinSettings { PackagePath = packagePath }, p => ProjectEstimator.Estimate(fixture, p));
@@ -86,10 +86,10 @@ public static class PilotFixture
             // Stores the original context again after the manual-phase test, so the checks below
             // run on the first settings.
             if (!ProjectContextStore.Save(fixture, context)) throw new InvalidOperationException("Cannot restore fixture test settings");
-            active2 = ProjectContextStore.Load(fixture);
+            storedContext = ProjectContextStore.Load(fixture);
             var phase = fixture.Phases.Cast<Phase>().Single(p => p.Name == phaseName);
             var snapshot = RevitExtractor.Extract(fixture, phaseName, profile);
-            var result = CheckEngine.Run(package, snapshot, active2, new MappedMeasureResolver(null), profile);
+            var result = CheckEngine.Run(package, snapshot, storedContext, new MappedMeasureResolver(null), profile);
             // Takes three placed doors in the checked phase and in the main design option, whose
             // type width can be written.
             var placedInstances = new FilteredElementCollector(fixture)
@@ -104,7 +104,7 @@ public static class PilotFixture
             var boundaries = new JArray();
             // The widths straddle the nominal door rule: 0.98 m should fail, 1.0 m should warn and
             // 1.02 m should pass, in the same order as the expected statuses.
-            var duplicatedTypes = new[] { 0.98, 1.0, 1.02 };
+            var widths = new[] { 0.98, 1.0, 1.02 };
             var expected = new[] { "Fail", "Warning", "Pass" };
             using (var edit = new Transaction(fixture, "TEST ONLY door width boundaries"))
             {
@@ -117,12 +117,12 @@ public static class PilotFixture
                         + "-" + Guid.NewGuid().ToString("N"));
                     if (!duplicated.IsActive) duplicated.Activate();
                     if (!duplicated.get_Parameter(BuiltInParameter.FAMILY_WIDTH_PARAM)!
-                        .Set(UnitUtils.ConvertToInternalUnits(duplicatedTypes[i], UnitTypeId.Meters)))
+                        .Set(UnitUtils.ConvertToInternalUnits(widths[i], UnitTypeId.Meters)))
                         throw new InvalidOperationException("Cannot set fixture width");
                     placedInstances[i].Symbol = duplicated;
                     boundaries.Add(new JObject { ["id"] = placedInstances[i].Id.Value,
                         ["unique_id"] = placedInstances[i].UniqueId,
-                        ["width_m"] = duplicatedTypes[i], ["expected"] = expected[i] });
+                        ["width_m"] = widths[i], ["expected"] = expected[i] });
                 }
                 edit.Commit();
             }
@@ -132,7 +132,7 @@ public static class PilotFixture
             fixture.Close(false);
             fixture = app.Application.OpenDocumentFile(sourceCopy);
             var saved = ProjectContextStore.Load(fixture);
-            if (saved.ToJson() != active2.ToJson()) throw new InvalidOperationException("Saved RVT context differs");
+            if (saved.ToJson() != storedContext.ToJson()) throw new InvalidOperationException("Saved RVT context differs");
             var reloadedSnapshot = RevitExtractor.Extract(fixture, phaseName, profile);
             var reloaded = CheckEngine.Run(package, reloadedSnapshot, saved, new MappedMeasureResolver(null), profile);
             var readiness = BIMChecker.Core.Checkers.ReadinessSummary.Build(reloaded, package);

@@ -66,7 +66,7 @@ internal static class PilotHeldRulesFixture
             foreach (var measure in overlay["measures"]!.ToObject<List<MeasureDefinition>>()!)
                 if (package.FindMeasure(measure.MeasureId) is null) package.Measures.Add(measure);
         }
-        var ruleIndex = package.Rules.Any(r => r.RuleId == "RULE-0057");
+        var hasRule0057 = package.Rules.Any(r => r.RuleId == "RULE-0057");
         // The status is raised only in memory, after every overlay has been checked to be a draft.
         // The definition files are never written.
         foreach (var rule in package.Rules) rule.Status = "verified";
@@ -96,12 +96,12 @@ internal static class PilotHeldRulesFixture
                 doc.GetElement(w.Key.UniqueId)).Where(e => e != null).Take(3).ToList();
             if (hosts.Count != 3) throw new InvalidOperationException(
                 "Three host window instances required");
-            var floorControl = new FilteredElementCollector(doc)
+            var parkingElement = new FilteredElementCollector(doc)
                 .OfCategory(BuiltInCategory.OST_Parking).WhereElementIsNotElementType().FirstOrDefault(
                     e => baseline.Parking.Any(p => p.Key.UniqueId == e.UniqueId));
             // Parking cases are bound, set and checked only when the baseline extract already
             // contains a parking element.
-            var parkingAvailable = floorControl is not null;
+            var parkingAvailable = parkingElement is not null;
             double internalUnits(double meters) => UnitUtils.ConvertToInternalUnits(meters, UnitTypeId.Meters);
             ElementId thermalMaterial(string name, double conductivity)
             {
@@ -279,12 +279,12 @@ internal static class PilotHeldRulesFixture
                 expectedFloorRatio = 0.7058823529411764;
                 if (parkingAvailable)
                 {
-                    set(floorControl!, "BIMChecker_IsAttachedParking", true);
-                    set(floorControl!, "BIMChecker_IsParkingStall", true);
-                    set(floorControl!, "BIMChecker_AttachedParkingExemptionRecognized", false);
-                    set(floorControl!, "BIMChecker_IsSelfPropelledParking", true);
-                    set(floorControl!, "BIMChecker_ParkingFacilityTotalSpaces", 20);
-                    set(floorControl!, "BIMChecker_ParkingClearHeight", 2.0);
+                    set(parkingElement!, "BIMChecker_IsAttachedParking", true);
+                    set(parkingElement!, "BIMChecker_IsParkingStall", true);
+                    set(parkingElement!, "BIMChecker_AttachedParkingExemptionRecognized", false);
+                    set(parkingElement!, "BIMChecker_IsSelfPropelledParking", true);
+                    set(parkingElement!, "BIMChecker_ParkingFacilityTotalSpaces", 20);
+                    set(parkingElement!, "BIMChecker_ParkingClearHeight", 2.0);
                 }
                 if (binding.Commit() != TransactionStatus.Committed) throw new InvalidOperationException(
                     "Held rule fixture commit failed");
@@ -356,17 +356,17 @@ internal static class PilotHeldRulesFixture
             Expect("RULE-0060", hosts[2], Applicability.NotApplies, null, null);
             Expect("RULE-0061", hosts[2], Applicability.NotApplies, null, null);
             // RULE-0057 cases run only when the definitions or overlays include that rule.
-            if (ruleIndex) {
+            if (hasRule0057) {
                 // The glass is 0.95 m by 1.10 m, so the expected value is min(0.95 / 0.9, 1.1 / 1)
                 // = min(1.0556, 1.1) = 1.0556.
                 Expect("RULE-0057", hosts[0], Applicability.Applies, Verdict.Pass, Math.Min(0.95 / FirefighterWindow.RequiredGlassWidth, 1.1 / FirefighterWindow.RequiredGlassHeight));
                 // hosts[1] has no glass size parameters, so the expected value comes from the
                 // nominal window width and height. Each is read from the instance first and then
                 // from its type.
-                var area = Math.Min(nominalMeters(hosts[1], BuiltInParameter.WINDOW_WIDTH) / FirefighterWindow.RequiredGlassWidth,
+                var glassSizeRatio = Math.Min(nominalMeters(hosts[1], BuiltInParameter.WINDOW_WIDTH) / FirefighterWindow.RequiredGlassWidth,
                     nominalMeters(hosts[1], BuiltInParameter.WINDOW_HEIGHT) / FirefighterWindow.RequiredGlassHeight);
-                Expect("RULE-0057", hosts[1], Applicability.Applies, area >= 1 ? Verdict.Pass : Verdict.Fail,
-                    area, "GlassSizeFromNominalWindowSize");
+                Expect("RULE-0057", hosts[1], Applicability.Applies, glassSizeRatio >= 1 ? Verdict.Pass : Verdict.Fail,
+                    glassSizeRatio, "GlassSizeFromNominalWindowSize");
                 Expect("RULE-0057", hosts[2], Applicability.NotApplies, null, null);
             }
             // Rows for undeclared windows are collected to confirm they stay Unknown.
@@ -388,7 +388,7 @@ internal static class PilotHeldRulesFixture
             Expect("RULE-0084", null, Applicability.Applies, Verdict.Fail, 1.2, null);
             Expect("RULE-0147", floor, Applicability.Applies, Verdict.Pass, expectedFloorRatio, null);
             if (parkingAvailable)
-                Expect("RULE-0324", floorControl!, Applicability.Applies, Verdict.Fail, 2.0, null);
+                Expect("RULE-0324", parkingElement!, Applicability.Applies, Verdict.Fail, 2.0, null);
 
             var projectInput = model.ProjectQuantities;
             context.DimensionInputs.Add(new DimensionInput {

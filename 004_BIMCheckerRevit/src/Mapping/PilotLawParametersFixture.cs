@@ -18,13 +18,13 @@ internal static class PilotLawParametersFixture
         // edits bindings and element values.
         if (!doc.Title.StartsWith("basic_sample2_fixture")) throw new InvalidOperationException("Isolated fixture required");
 
-        var candidate = Path.Combine(folder, "TEST-ONLY-BIMChecker_SharedParameters.txt");
+        var sharedParameterFile = Path.Combine(folder, "TEST-ONLY-BIMChecker_SharedParameters.txt");
         var groups = ModelParameterCatalog.Groups.Select(g => g.Id).ToList();
         using var group = new TransactionGroup(doc, "TEST ONLY law parameters");
         group.Start();
         try
         {
-            var report = LawParameterBinder.Bind(doc, groups, candidate);
+            var report = LawParameterBinder.Bind(doc, groups, sharedParameterFile);
             var category = Category.GetCategory(doc, BuiltInCategory.OST_Parking);
             var all = ModelParameterCatalog.All.ToList();
             // Every catalog parameter must be newly added on the first bind; a conflict or a
@@ -73,7 +73,7 @@ internal static class PilotLawParametersFixture
             }
 
             // 다시 실행해도 바뀌는 것이 없어야 한다(멱등).
-            var second = LawParameterBinder.Bind(doc, groups, candidate);
+            var second = LawParameterBinder.Bind(doc, groups, sharedParameterFile);
             // A second bind must add nothing, report no conflict and find every catalog parameter
             // already present.
             if (second.Added.Count != 0 || second.Conflicts.Count != 0 || second.AlreadyPresent.Count != all.Count)
@@ -135,11 +135,11 @@ internal static class PilotLawParametersFixture
                     {
                         transaction.Start();
                         var file = doc.Application.OpenSharedParameterFile();
-                        var group2 = file.Groups.Create("TEST ONLY conflict");
+                        var conflictGroup = file.Groups.Create("TEST ONLY conflict");
                         // Same name as a catalog parameter but with a text data type, so the
                         // binder sees a name match whose definition differs from the catalog one.
                         using var options = new ExternalDefinitionCreationOptions("BIMChecker_IsHeatedFloor", SpecTypeId.String.Text);
-                        var definition = group2.Definitions.Create(options);
+                        var definition = conflictGroup.Definitions.Create(options);
                         var instanceCategories = doc.Application.Create.NewCategorySet();
                         instanceCategories.Insert(Category.GetCategory(doc, BuiltInCategory.OST_Floors));
                         doc.ParameterBindings.Insert(definition, doc.Application.Create.NewInstanceBinding(instanceCategories), GroupTypeId.Data);

@@ -128,11 +128,11 @@ internal static class PilotLegalMeasuresFixture
             // Exact comparison; the user value has to pass through without any recomputation.
             if (resolved.Value != 2.95) throw new InvalidOperationException("Reopened user height did not win: " + resolved.Value);
 
-            var building = model.BuildingParts.Single(p => p.Key.UniqueId == panel.UniqueId);
+            var panelPart = model.BuildingParts.Single(p => p.Key.UniqueId == panel.UniqueId);
             // Expected opening is 25% of the panel's computed area. For example, a 4 m² panel
             // gives 1 m².
             double expected = UnitUtils.ConvertFromInternalUnits(panel.get_Parameter(BuiltInParameter.HOST_AREA_COMPUTED).AsDouble(), UnitTypeId.SquareMeters) * .25;
-            var openingResult = PanelOpeningCalculator.Calculate(building, .25);
+            var openingResult = PanelOpeningCalculator.Calculate(panelPart, .25);
             if (openingResult?.Value == null || Math.Abs(openingResult.Value.Value - expected) > 1e-8) throw new InvalidOperationException("Actual openable panel calculation differs");
             // Marking the panel as not openable and extracting again must bring the opening to
             // zero.

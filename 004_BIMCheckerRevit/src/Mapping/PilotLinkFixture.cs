@@ -136,11 +136,11 @@ internal static class PilotLinkFixture
                 var door = baseline.Doors.First(d => d.Key.LinkPath == placementPath && d.Location != null);
                 var result = new CheckResult { SubjectKey = door.Key.ToString()!, ElementIds = { door.Key.HostElementId } };
                 ResultSelection.Apply(hostUi, baseline.Project.DocumentId, result, true);
-                var ref0 = hostUi.Selection.GetReferences().Single();
+                var selectedReference = hostUi.Selection.GetReferences().Single();
                 // Selection must reference the link instance in the host and the source element
                 // inside the linked file, not just the host element.
-                if (ref0.ElementId.Value != door.Key.HostElementId || ref0.LinkedElementId.Value != door.Key.ElementId) throw new InvalidOperationException("UI did not select the linked source element");
-                row["selected_source_id"] = ref0.LinkedElementId.Value;
+                if (selectedReference.ElementId.Value != door.Key.HostElementId || selectedReference.LinkedElementId.Value != door.Key.ElementId) throw new InvalidOperationException("UI did not select the linked source element");
+                row["selected_source_id"] = selectedReference.LinkedElementId.Value;
                 row["source_selection_verified"] = true;
             }
             var wrongDocumentBlocked = false;

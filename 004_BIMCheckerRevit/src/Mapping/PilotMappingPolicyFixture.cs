@@ -30,8 +30,8 @@ internal static class PilotMappingPolicyFixture
         // set just below.
         computed.Fallback = new JObject { ["id"] = "TEST-ONLY-room-area", ["on"] = new JArray("NoMapping") };
         profile.Maps.Add(computed);
-        var rule = built.FindMeasure("room.area");
-        rule.AllowedFallbacks = new System.Collections.Generic.List<string> { "TEST-ONLY-room-area" };
+        var measure = built.FindMeasure("room.area");
+        measure.AllowedFallbacks = new System.Collections.Generic.List<string> { "TEST-ONLY-room-area" };
         var package = ProfileEditorService.CreatePackage(built, profile);
         var path = Path.Combine(folder, "TEST-ONLY-policy-" + Guid.NewGuid().ToString("N") + ".json");
         ProfileEditorService.SaveNew(package, path);

@@ -20,7 +20,7 @@ namespace BIMChecker.Revit.Mapping
     {
         public static object Verify(Document document, string folder)
         {
-            bool changed = document.IsModified;
+            bool wasModified = document.IsModified;
             // Project values are captured as JSON before export so they can be compared with what
             // the database reloads and with a second read afterwards.
             string values = JsonConvert.SerializeObject(ProjectContextStore.Load(document));
@@ -59,7 +59,7 @@ namespace BIMChecker.Revit.Mapping
             if (!JToken.DeepEquals(data.Measurements, stored)) throw new InvalidOperationException("MITETRA SQLite round trip changed measurement results");
             // Compares against the flag captured at entry, so a model that was already unsaved
             // passes as long as this check left it that way.
-            if (document.IsModified != changed) throw new InvalidOperationException("MITETRA transport proof modified RVT");
+            if (document.IsModified != wasModified) throw new InvalidOperationException("MITETRA transport proof modified RVT");
             return new { db = path, rooms = rooms.Count, mitetraRooms = data.Snapshot.Rooms.Count, measures = stored.Count,
                 reviewedRules = report.Package.Rules.Count, roundTrip = true, projectValuesPreserved = true,
                 measurementsFromSql = true, dashboardUsesMitetra = true, requiredSensitivityUsed = false };

@@ -88,9 +88,9 @@ internal static class PilotNestedLinkFixture
             // expected for these rooms.
             if (extract.Rooms.Any(r => r.LevelKey?.LinkPath != r.Key.LinkPath || r.UnitKey != null)) throw new InvalidOperationException("Nested level/household identity mismatch");
             var transformDrift = 0d;
-            foreach (var parentPair in placements)
+            foreach (var placement in placements)
             {
-                var perParent = extract.Rooms.Where(r => r.Key.LinkPath == parentPair.UniqueId + "/" + attachedId).ToList();
+                var perParent = extract.Rooms.Where(r => r.Key.LinkPath == placement.UniqueId + "/" + attachedId).ToList();
                 // Each placement must carry exactly the 14 attached rooms.
                 if (perParent.Count != 14) throw new InvalidOperationException("Nested repeated placement count mismatch");
                 // Rooms with an empty boundary have no first point to compare, so they are
@@ -101,12 +101,12 @@ internal static class PilotNestedLinkFixture
                     // copy resolves against the unmodified source document.
                     var nested = source.GetElement(room.Key.UniqueId) as Autodesk.Revit.DB.Architecture.Room ?? throw new InvalidOperationException("Room reference missing");
                     // Evidence-only expected coordinate, unrelated to the extractor mathematics.
-                    using var okNested = new SpatialElementBoundaryOptions { SpatialElementBoundaryLocation = SpatialElementBoundaryLocation.Finish };
-                    var first = nested.GetBoundarySegments(okNested)[0][0].GetCurve().GetEndPoint(0);
+                    using var boundaryOptions = new SpatialElementBoundaryOptions { SpatialElementBoundaryLocation = SpatialElementBoundaryLocation.Finish };
+                    var first = nested.GetBoundarySegments(boundaryOptions)[0][0].GetCurve().GetEndPoint(0);
                     // The total transform maps source internal coordinates into the host, and
                     // 0.3048 converts feet to metres. For example, 10 ft becomes 3.048 m, in the
                     // same units as the extracted boundary.
-                    var expectedMetre = parentPair.GetTotalTransform().OfPoint(first).Multiply(0.3048);
+                    var expectedMetre = placement.GetTotalTransform().OfPoint(first).Multiply(0.3048);
                     var actualMetre = room.Boundary[0][0];
                     transformDrift = Math.Max(transformDrift, new XYZ(actualMetre.X, actualMetre.Y, actualMetre.Z).DistanceTo(expectedMetre));
                 }

@@ -54,7 +54,7 @@ internal static class PilotParameterIdentityFixture
                 }
             }
             var instanceGuid = Guid.NewGuid();
-            var typeId = Guid.NewGuid();
+            var typeGuid = Guid.NewGuid();
             var unitGuid = Guid.NewGuid();
             var emptyGuid = Guid.NewGuid();
             var widthGuid = Guid.NewGuid();
@@ -67,7 +67,7 @@ internal static class PilotParameterIdentityFixture
                 .WhereElementIsNotElementType().Cast<FamilyInstance>().First();
             using (var tx = new Transaction(doc, "TEST ONLY parameter identity bindings")) {
                 tx.Start();
-                Bind(instanceGuid, "TEST ONLY 유효폭", SpecTypeId.Length, false, false); Bind(typeId, "TEST ONLY Width", SpecTypeId.Length, true, false);
+                Bind(instanceGuid, "TEST ONLY 유효폭", SpecTypeId.Length, false, false); Bind(typeGuid, "TEST ONLY Width", SpecTypeId.Length, true, false);
                 Bind(unitGuid, "TEST ONLY Area", SpecTypeId.Area, false, false); Bind(emptyGuid, "TEST ONLY Empty", SpecTypeId.String.Text, false, false);
                 // These bindings keep their exact names so the extractor finds them by name. The
                 // other bindings get the run id appended so they cannot collide with existing
@@ -82,7 +82,7 @@ internal static class PilotParameterIdentityFixture
                 // internal units. An area value is stored on purpose to trigger the unit mismatch
                 // checked below.
                 door.get_Parameter(instanceGuid).Set(UnitUtils.ConvertToInternalUnits(1, UnitTypeId.Meters));
-                door.Symbol.get_Parameter(typeId).Set(UnitUtils.ConvertToInternalUnits(2, UnitTypeId.Meters));
+                door.Symbol.get_Parameter(typeGuid).Set(UnitUtils.ConvertToInternalUnits(2, UnitTypeId.Meters));
                 door.get_Parameter(unitGuid).Set(UnitUtils.ConvertToInternalUnits(3, UnitTypeId.SquareMeters));
                 door.Symbol.get_Parameter(widthGuid).Set(UnitUtils.ConvertToInternalUnits(0.8, UnitTypeId.Meters));
                 door.Symbol.get_Parameter(intrusionGuid).Set(UnitUtils.ConvertToInternalUnits(0.05, UnitTypeId.Meters));
@@ -109,7 +109,7 @@ internal static class PilotParameterIdentityFixture
                 });
             }
             Map("test.identity.length", instanceGuid, "instance", "length");
-            Map("test.identity.length", typeId, "type", "length");
+            Map("test.identity.length", typeGuid, "type", "length");
             Map("test.identity.unit", unitGuid, "instance", "length");
             Map("test.identity.empty", emptyGuid, "instance", "text");
             var model = RevitExtractor.Extract(doc, context.PhaseName, profile);
@@ -135,25 +135,25 @@ internal static class PilotParameterIdentityFixture
             Measurement Resolve(string measure) => new MappedMeasureResolver(null).Resolve(
                 new MeasureRequest { MeasureId = measure, Subject = subject },
                 new EvaluationContext { Model = model, Project = context, Package = package, Profile = profile });
-            var valid = Resolve("test.identity.length");
+            var conflicting = Resolve("test.identity.length");
             var unit = Resolve("test.identity.unit");
             var empty = Resolve("test.identity.empty");
             // The length measure is mapped to two GUIDs holding 1 m on the instance and 2 m on the
             // type, so it must resolve as a conflict. The unit measure is mapped as length, yet
             // its parameter holds an area. The text parameter is bound but never set.
-            if (valid.Quality != MeasurementQuality.Conflicting || !valid.Reasons.Contains("ValueConflict") ||
+            if (conflicting.Quality != MeasurementQuality.Conflicting || !conflicting.Reasons.Contains("ValueConflict") ||
                 !unit.Reasons.Contains("UnitMismatch") || !empty.Reasons.Contains("EmptyValue")) {
                 throw new InvalidOperationException("Parameter conflict/unit/empty result mismatch");
             }
             // Dropping the type mapping leaves only the instance GUID, so the same measure must
             // now resolve exactly to 1 m and report that GUID as its identity.
-            profile.Maps.RemoveAll(m => m.SharedParamGuid == typeId.ToString());
+            profile.Maps.RemoveAll(m => m.SharedParamGuid == typeGuid.ToString());
             var exact = Resolve("test.identity.length");
             if (exact.Quality != MeasurementQuality.Validated || exact.ParameterIdentity != instanceGuid.ToString() ||
                 Math.Abs((exact.Value ?? -1) - 1) > 1e-9) {
                 throw new InvalidOperationException("Explicit instance GUID failed");
             }
-            File.WriteAllText(output, Newtonsoft.Json.JsonConvert.SerializeObject(new { valid = true, door = subject, exact, conflict = valid, unit, empty, declaredWidth, entrance, automatic }, Newtonsoft.Json.Formatting.Indented));
+            File.WriteAllText(output, Newtonsoft.Json.JsonConvert.SerializeObject(new { valid = true, door = subject, exact, conflict = conflicting, unit, empty, declaredWidth, entrance, automatic }, Newtonsoft.Json.Formatting.Indented));
         }
         finally {
             // The nested finally closes the copy without saving even if restoring the setting

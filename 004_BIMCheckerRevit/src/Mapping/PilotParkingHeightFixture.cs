@@ -16,7 +16,7 @@ namespace BIMChecker.Revit.Mapping;
 /// </summary>
 internal static class PilotParkingHeightFixture
 {
-    private static string Drop => Path.Combine(
+    private static string FixtureFolder => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "GarneviaRevitPilot", "law-fixtures");
 
@@ -26,8 +26,8 @@ internal static class PilotParkingHeightFixture
         // because the steps below add elements and parameters to it.
         if (!doc.Title.StartsWith("basic_sample2_fixture"))
             throw new InvalidOperationException("Isolated fixture required");
-        var sourcePointer = Path.Combine(Drop, "held-parking-source.txt");
-        var definitions = Path.Combine(Drop, "held14-definitions.json");
+        var sourcePointer = Path.Combine(FixtureFolder, "held-parking-source.txt");
+        var definitions = Path.Combine(FixtureFolder, "held14-definitions.json");
         if (!File.Exists(sourcePointer) || !File.Exists(definitions))
             return new JObject { ["test_only"] = true,
                 ["not_available"] = "parking source or definitions were not supplied" };
@@ -44,7 +44,7 @@ internal static class PilotParkingHeightFixture
         // The base definitions file is read first, then overlays in ordinal name order, which
         // fixes which overlay wins for the rule.
         var files = new[] { definitions }.Concat(
-            Directory.GetFiles(Drop, "held-overlay-*.json").OrderBy(f => f, StringComparer.Ordinal));
+            Directory.GetFiles(FixtureFolder, "held-overlay-*.json").OrderBy(f => f, StringComparer.Ordinal));
         foreach (var file in files)
         {
             var overlay = JObject.Parse(File.ReadAllText(file).TrimStart('\uFEFF'));

@@ -42,8 +42,8 @@ internal static class PilotRoomFixture
         }
         ExtractModel snap = RevitExtractor.Extract(fixture, phaseName, package.Profiles[0]);
         var issues = snap.RoomDiagnostics!;
-        void ok(long id, string code) { if(!issues.Any(d=>d.Key.ElementId==id && d.Code==code)) throw new InvalidOperationException("ROOM diagnostic differs: "+id+"/"+code+": "+string.Join(",", issues.Select(d=>d.Key.ElementId+"/"+d.Code))); }
-        ok(unplaced,"Unplaced"); ok(notEnclosed,"NotEnclosed"); ok(excluded,"PhaseExcluded");
+        void ExpectDiagnostic(long id, string code) { if(!issues.Any(d=>d.Key.ElementId==id && d.Code==code)) throw new InvalidOperationException("ROOM diagnostic differs: "+id+"/"+code+": "+string.Join(",", issues.Select(d=>d.Key.ElementId+"/"+d.Code))); }
+        ExpectDiagnostic(unplaced,"Unplaced"); ExpectDiagnostic(notEnclosed,"NotEnclosed"); ExpectDiagnostic(excluded,"PhaseExcluded");
         // Either room of the overlapping pair may carry the Redundant code, so both ids are
         // accepted.
         if(!issues.Any(d=>(d.Key.ElementId==existing.Id.Value || d.Key.ElementId==duplicateId) && d.Code=="Redundant")) throw new InvalidOperationException("Redundant ROOM not diagnosed");

@@ -26,8 +26,8 @@ internal static class PilotStairFixture
             var source = document.GetElement(stair.Key.UniqueId) as Stairs ?? throw new InvalidOperationException("Stair source missing");
             // Resolves a level parameter to the level's UniqueId, or null when the parameter or
             // element is missing, so a missing level only matches a null key.
-            string Lv(Autodesk.Revit.DB.BuiltInParameter parameter) => document.GetElement(source.get_Parameter(parameter)?.AsElementId() ?? Autodesk.Revit.DB.ElementId.InvalidElementId)?.UniqueId;
-            if (stair.BaseLevelKey?.UniqueId != Lv(Autodesk.Revit.DB.BuiltInParameter.STAIRS_BASE_LEVEL_PARAM) || stair.TopLevelKey?.UniqueId != Lv(Autodesk.Revit.DB.BuiltInParameter.STAIRS_TOP_LEVEL_PARAM) ||
+            string LevelUniqueId(Autodesk.Revit.DB.BuiltInParameter parameter) => document.GetElement(source.get_Parameter(parameter)?.AsElementId() ?? Autodesk.Revit.DB.ElementId.InvalidElementId)?.UniqueId;
+            if (stair.BaseLevelKey?.UniqueId != LevelUniqueId(Autodesk.Revit.DB.BuiltInParameter.STAIRS_BASE_LEVEL_PARAM) || stair.TopLevelKey?.UniqueId != LevelUniqueId(Autodesk.Revit.DB.BuiltInParameter.STAIRS_TOP_LEVEL_PARAM) ||
                 stair.Runs.Count != source.GetStairsRuns().Count || stair.LandingKeys.Count != source.GetStairsLandings().Count) throw new InvalidOperationException("Stair source topology differs");
             foreach (var run in stair.Runs)
             {

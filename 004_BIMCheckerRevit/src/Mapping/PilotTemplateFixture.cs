@@ -19,7 +19,7 @@ internal static class PilotTemplateFixture
 {
     public static JArray Run(UIApplication app, string folder)
     {
-        string dialogId = null;
+        string warning = null;
         var results = new JArray();
         // Templates are read from the shared Autodesk template folder for the running Revit
         // version.
@@ -77,10 +77,10 @@ internal static class PilotTemplateFixture
                     copy.Regenerate();
                     // Single() demands exactly one unoccupied circuit whose interior point lies
                     // inside the square.
-                    var plan = copy.get_PlanTopology(level, phase).Circuits.Cast<PlanCircuit>().Single(c => !c.IsRoomLocated && c.GetPointInside().U > 0 && c.GetPointInside().U < side && c.GetPointInside().V > 0 && c.GetPointInside().V < side);
+                    var circuit = copy.get_PlanTopology(level, phase).Circuits.Cast<PlanCircuit>().Single(c => !c.IsRoomLocated && c.GetPointInside().U > 0 && c.GetPointInside().U < side && c.GetPointInside().V > 0 && c.GetPointInside().V < side);
                     // An unplaced room is created first and then placed into the circuit.
                     var unplacedRoom = copy.Create.NewRoom(phase);
-                    var room = copy.Create.NewRoom(unplacedRoom, plan); room.Name = "TEST ONLY Bedroom";
+                    var room = copy.Create.NewRoom(unplacedRoom, circuit); room.Name = "TEST ONLY Bedroom";
                     room.get_Parameter(BuiltInParameter.ROOM_UPPER_LEVEL).Set(level.Id);
                     // The room's upper limit is the level plus 4 m, above the 2.8 m ceiling.
                     room.get_Parameter(BuiltInParameter.ROOM_UPPER_OFFSET).Set(side);
@@ -108,10 +108,10 @@ internal static class PilotTemplateFixture
                 if (reopened.ToJson() != savedJson) throw new InvalidOperationException("Template saved RVT settings roundtrip differs");
                 model = RevitExtractor.Extract(copy, phaseName);
                 roomInfo = model.Rooms.Single();
-                // A non-null dialogId means the saved inputs need user recheck; the saved
+                // A non-null warning means the saved inputs need user recheck; the saved
                 // fingerprint must still match the reopened model.
-                var inputs = reopened.RoomLegalInputs.Resolve(model, out dialogId);
-                if (dialogId != null || inputs.Count != 1) throw new InvalidOperationException("Template saved inputs need unexpected recheck: " + dialogId);
+                var inputs = reopened.RoomLegalInputs.Resolve(model, out warning);
+                if (warning != null || inputs.Count != 1) throw new InvalidOperationException("Template saved inputs need unexpected recheck: " + warning);
                 var package = new RulePackage();
                 string[] measures = { "room.legal_ceiling_height", "room.legal_daylight_ratio", "room.legal_ventilation_ratio" };
                 foreach (string id in measures) package.Measures.Add(new MeasureDefinition { MeasureId = id, Status = "verified", TargetCategory = "Rooms", CanonicalUnit = id == "room.legal_ceiling_height" ? "m" : "number", ValueType = id == "room.legal_ceiling_height" ? "length" : "number" });

@@ -96,7 +96,7 @@ namespace BIMChecker.Core.Checkers
             }
 
             // Items that were present and visible in the model but removed from the valid
-            // space aggregate (DISCUSSION 34). Shown here so the disclosure is unmissable next
+            // space aggregate. Shown here so the disclosure is unmissable next
             // to the readiness counts a reviewer reads first.
             if (run.RoomDiagnostics.Count > 0)
             {

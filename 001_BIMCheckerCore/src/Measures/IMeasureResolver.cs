@@ -58,8 +58,8 @@ namespace BIMChecker.Core.Measures
     }
 
     /// <summary>
-    /// What this element is, according to an UNCERTIFIED GKS guidance preset
-    /// (DISCUSSION 7c). A window or a curtain wall is a panel of transparent material (KS F ISO 52022-1
+    /// What this element is, according to an UNCERTIFIED GKS guidance preset.
+    /// A window or a curtain wall is a panel of transparent material (KS F ISO 52022-1
     /// 3.1.9 Defn); the two names are related by nothing in the classification hierarchy
     /// (ISO 12006-2:2022 Table A.1) or in the model's own identity keys, so this is
     /// rule-pack data, never a key guess inside the tool.

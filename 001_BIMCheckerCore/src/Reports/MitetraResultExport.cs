@@ -14,11 +14,10 @@ namespace BIMChecker.Core.Reports
 {
     /// <summary>
     /// Viewer 연계 결과 계약(bimchecker-mitetra-results-1). 규칙 로직은 Core에만 두고 UI는
-    /// measure_id 키로 값을 표시만 한다(구현_계획.md 18, 19.3).
+    /// measure_id 키로 값을 표시만 한다.
     /// 단위 규약: Viewer(glTF)와 Revit 사이의 단위 계약은 미터다. Revit 내부 단위
     /// (feet)를 쓰지 않는다. 위치·거리(m), 각도(deg), 면적(m²), 비율(0~1), ElementId(정수).
-    /// 호환성 원칙: 기존 필드를 바꾸거나 제거하지 않고, 새 필드는 추가만 한다
-    /// (구현_계획.md 19.6).
+    /// 호환성 원칙: 기존 필드를 바꾸거나 제거하지 않고, 새 필드는 추가만 한다.
     /// </summary>
     public static class MitetraResultExport
     {
@@ -379,7 +378,7 @@ namespace BIMChecker.Core.Reports
             return (string)JObject.Parse(json)["asset"]?["extras"]?["ModelGuid"];
         }
 
-        /// <summary>교차검증(구현_계획 8.2): 결과 파일의 모델 GUID 와 해당 .mitetra 가 기록한 GUID 대조 판정.</summary>
+        /// <summary>교차검증: 결과 파일의 모델 GUID 와 해당 .mitetra 가 기록한 GUID 대조 판정.</summary>
         public static MitetraIdentityReport IdentityCheck(JObject results, string mitetraModelGuid)
         {
             var resultsGuid = (string)results["identity"]?["model_guid"];

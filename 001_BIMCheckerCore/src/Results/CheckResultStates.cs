@@ -14,7 +14,7 @@ namespace BIMChecker.Core.Results
     public enum ExecutionState { Completed, Skipped, Error }
 
     /// <summary>
-    /// Three orthogonal axes (UX_DISCUSSION 13). Verdict = normative judgment;
+    /// Three orthogonal axes. Verdict = normative judgment;
     /// DisplayStatus = what the user sees; ReasonCodes = why.
     /// </summary>
     public enum Verdict { Pass, Fail, Undetermined, Manual }

@@ -2,7 +2,7 @@ namespace BIMChecker.Core.Results
 {
     /// <summary>
     /// The engineer's answer to a rule that is judged by engineering judgment, not by a
-    /// measurement (manual-review-redesign.md). Persisted with the assessment;
+    /// measurement. Persisted with the assessment;
     /// the user's place comes from the immutable run lineage and assessment binding, not from
     /// asking the same person to line up a model label.
     /// </summary>
@@ -19,7 +19,7 @@ namespace BIMChecker.Core.Results
 
     /// <summary>
     /// How a shared target moved between two recorded runs. Producing this requires both
-    /// runs, so it is a fact about the comparison (manual-review-redesign.md): before the
+    /// runs, so it is a fact about the comparison: before the
     /// second recorded run there is nothing to compare and no change has occurred.
     /// </summary>
     public enum RunChangeKind

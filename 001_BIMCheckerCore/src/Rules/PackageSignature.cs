@@ -5,7 +5,7 @@ using Newtonsoft.Json.Linq;
 
 namespace BIMChecker.Core.Rules
 {
-    /// <summary>패키지 서명 검증 결과. 신뢰 근거(ADR 0017)를 호출자에게 드러낸다 —
+    /// <summary>패키지 서명 검증 결과. 신뢰 근거를 호출자에게 드러낸다 —
     /// "우리가 존재한다는 이유로 신뢰"하는 검증이 아니다.</summary>
     public sealed class SignatureReport
     {
@@ -35,7 +35,7 @@ namespace BIMChecker.Core.Rules
     }
 
     /// <summary>
-    /// 규칙 패키지 서명 검증(ADR 0017 v1).
+    /// 규칙 패키지 서명 검증.
     /// DB 안의 체크섬은 표시값이었으므로, 패키지 파일의 원자적 교체본을 조작해도 무결성 검증이 통과했다.
     /// 발행자(책임자) 공개키로 돌리는 .sig 파일을 서명한 쪽만 넘기도록 한다 — 체크섬은 감사 기록으로만 남는다.
     /// </summary>

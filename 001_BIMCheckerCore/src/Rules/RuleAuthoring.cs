@@ -6,7 +6,7 @@ using Newtonsoft.Json;
 namespace BIMChecker.Core.Rules
 {
     /// <summary>
-    /// "실제 계산에 쓰일 파라미터"를 모델에서 찾아낸 후보(ADR 0016 E-1) — ADR 0015 E2/ADR 0016의
+    /// "실제 계산에 쓰일 파라미터"를 모델에서 찾아낸 후보 —
     /// "지목을 돕는 참고"로만 쓰인다. 후보를 고르거나 붙이는 동작은 사람 몫이고,
     /// 이 모듈은 계산·화면과 섞지 않는다.
     /// </summary>
@@ -16,7 +16,7 @@ namespace BIMChecker.Core.Rules
         public string SharedGuid { get; set; }
         public string BuiltIn { get; set; }
         public string Category { get; set; } = "";
-        /// <summary>"instance" 또는 "type" — 판정에 중요(ADR 0015 E1을 거스르는 지목은 없다).</summary>
+        /// <summary>"instance" 또는 "type" — 판정에 중요.</summary>
         public string ApplyTo { get; set; } = "instance";
         /// <summary>String/Double/Integer/YesNo/ElementId — 판정을 구분해 읽을 수 있어야 뜻이 있다.</summary>
         public string ValueKind { get; set; } = "";
@@ -34,9 +34,9 @@ namespace BIMChecker.Core.Rules
             $"{SourceDocument}{(LinkPath.Length == 0 ? " (호스트)" : " (링크 " + LinkPath + ")")}";
 
         /// <summary>
-        /// 후보를 측정항목·공용 규칙 원본에 쓰는 지목 형태로 정리한다(ADR 0016 F 5.3 — 후보만으로 저장하지 않는다).
+        /// 후보를 측정항목·공용 규칙 원본에 쓰는 지목 형태로 정리한다(후보만으로 저장하지 않는다).
         /// 여기서 무엇을 저장하지는 않는다 — 저장은 측정항목/규칙 정의 쪽(<see cref="RuleAuthoringStore"/> +
-        /// <see cref="PackageStore"/>)이 하고, 미리보기는 사람이 검수한다(ADR 0016 F 5.7).
+        /// <see cref="PackageStore"/>)이 하고, 미리보기는 사람이 검수한다.
         /// </summary>
         public void Apply(MeasureMap map)
         {
@@ -69,10 +69,10 @@ namespace BIMChecker.Core.Rules
     }
 
     /// <summary>
-    /// 검수 전 규칙 세트(ADR 0016 E-2 완성) — install 산출물이 아니라 저작 UI의 작업 형식이다.
+    /// 검수 전 규칙 세트 — install 산출물이 아니라 저작 UI의 작업 형식이다.
     /// 로컬의 <c>preview_rules.json</c>에 쓰이며 운영 패키지가 아니므로 표준 규칙 아래로 병합하지 않고,
-    /// 저작 도구 밖에서는 칩이나 굵은 마크처럼 읽히지 않게 비주얼을 주지 않는다(ADR 0016 F 5.5).
-    /// 그렇다 해도 문서 창·Create 모델에는 올리지 않는다 — 읽을 도구를 만들기 전까지는 쓰이지 않는 파일(ADR 0016 D).
+    /// 저작 도구 밖에서는 칩이나 굵은 마크처럼 읽히지 않게 비주얼을 주지 않는다.
+    /// 그렇다 해도 문서 창·Create 모델에는 올리지 않는다 — 읽을 도구를 만들기 전까지는 쓰이지 않는 파일.
     /// </summary>
     public sealed class PreviewRuleSet
     {

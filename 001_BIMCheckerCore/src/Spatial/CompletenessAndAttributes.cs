@@ -8,7 +8,7 @@ using Newtonsoft.Json;
 namespace BIMChecker.Core.Spatial
 {
     /// <summary>
-    /// 입력별 추출 완전성(설계 D-07/D-10). <see cref="SpatialInputs.Declare"/> 로 완전성을 선언하지 않은
+    /// 입력별 추출 완전성. <see cref="SpatialInputs.Declare"/> 로 완전성을 선언하지 않은
     /// 입력이나 일부 누락(= Partial) 입력은 Calculated 로 두지 않고 Estimated/Missing 으로 강등한다.
     /// </summary>
     public sealed class InputCompletenessEntry
@@ -21,7 +21,7 @@ namespace BIMChecker.Core.Spatial
 
     public static class SpatialInputs
     {
-        // 계약 입력 키(설계 §3).
+        // 계약 입력 키.
         public const string Spaces = "Spaces";
         public const string Openings = "Openings";
         public const string Obstacles = "Obstacles";
@@ -33,7 +33,7 @@ namespace BIMChecker.Core.Spatial
 
         /// <summary>
         /// 입력의 현재 상태(계약: <see cref="InputState"/>). 추출·합성 어느 쪽이든 현재 상태는 오직 Inputs 사전에서만 읽는다.
-        /// <c>List == null</c> 은 "미추출"이라는 <b>읽기 규약</b>이다 — 그 자체가 데이터 마련이 아니다(교차-1 수정).
+        /// <c>List == null</c> 은 "미추출"이라는 <b>읽기 규약</b>이다 — 그 자체가 데이터 마련이 아니다.
         /// 완전성이 선언됐어도 목록이 null 이면 <c>NotExtracted</c> 로 본다.
         /// </summary>
         public static InputState StateOf(SpatialSnapshot snapshot, string input, string scopeKey = null)
@@ -45,7 +45,7 @@ namespace BIMChecker.Core.Spatial
             return e?.State ?? InputState.NotExtracted;
         }
 
-        /// <summary>입력 목록이 null 인지(미추출)를 입력 키별로 알려 준다(교차-1 수정).</summary>
+        /// <summary>입력 목록이 null 인지(미추출)를 입력 키별로 알려 준다.</summary>
         public static bool ListIsNull(SpatialSnapshot snapshot, string input)
         {
             if (snapshot == null) return true;
@@ -174,11 +174,11 @@ namespace BIMChecker.Core.Spatial
     }
 
     /// <summary>
-    /// 개구부 방화 성능 분류(설계 D-04·D-09). "0h"/"0" 은 성능 표지가 없는 부정으로 본다 — 교차-4 수정.
+    /// 개구부 방화 성능 분류. "0h"/"0" 은 성능 표지가 없는 부정으로 본다.
     /// </summary>
     public static class FireAttributes
     {
-        // 명시적 부정/부재 표지(부분 일치가 아니라 전체 일치) — 긍정 판정보다 먼저 본다(교차-5 수정).
+        // 명시적 부정/부재 표지(부분 일치가 아니라 전체 일치) — 긍정 판정보다 먼저 본다.
         private static readonly string[] NegatedTokens =
         {
             "0", "0h", "0hr", "0시간", "0분", "없음", "무", "해당없음", "해당 없음", "미적용",
@@ -198,7 +198,7 @@ namespace BIMChecker.Core.Spatial
             foreach (var n in NegatedTokens)
                 if (string.Equals(t, n, StringComparison.OrdinalIgnoreCase))
                     return RatingClass.Negated;
-            // 부정 수치: 0 으로만 된 값(단위 h / 시간 / 분 / min 은 붙어도 되고 없어도 된다)은 부정으로 본다(시행-2 수정).
+            // 부정 수치: 0 으로만 된 값(단위 h / 시간 / 분 / min 은 붙어도 되고 없어도 된다)은 부정으로 본다.
             var tn = t.Replace(" ", "");
             // Spaces are removed first, so "0 h" and "0.0 시간" are also negations.
             if (Regex.IsMatch(tn, @"^0+(?:\.0+)?\s*(?:h|hr|hrs|시간|분|min)?$", RegexOptions.IgnoreCase))
@@ -210,8 +210,8 @@ namespace BIMChecker.Core.Spatial
         }
 
         /// <summary>
-        /// 등급 상태를 종합한다(설계 §5.6). verified 값(true/false/미입력)과 등급 분류로 4상태 중 하나: 확인/부정/충돌/알 수 없음.
-        /// 부정 표지도 충돌로 본다(교차-5 수정).
+        /// 등급 상태를 종합한다. verified 값(true/false/미입력)과 등급 분류로 4상태 중 하나: 확인/부정/충돌/알 수 없음.
+        /// 부정 표지도 충돌로 본다.
         /// </summary>
         public static FireStatus Classify(bool? verified, string rating)
         {
@@ -250,7 +250,7 @@ namespace BIMChecker.Core.Spatial
     }
 
     /// <summary>
-    /// 수직 필터(설계 §5.1·§10.1). 높이가 있는 장애물·부속 요소는 (1) 소속 공간/레벨 키,
+    /// 수직 필터. 높이가 있는 장애물·부속 요소는 (1) 소속 공간/레벨 키,
     /// (2) 높이 구간 vs 보행 구간([바닥, 바닥+2.1m]), (3) 형상 Z 순서로 관련성을 판단한다.
     /// Z 가 없는 객체를 바닥 높이로 가정하지 않는다. 판단 근거(<c>note</c>)를 남긴다.
     /// </summary>
@@ -279,7 +279,7 @@ namespace BIMChecker.Core.Spatial
             double b = bottom ?? double.NegativeInfinity;
             double t = top ?? double.PositiveInfinity;
             // An inverted range is treated as no range, so later Z checks can still decide.
-            if (t < b) { decided = false; return Relevance.Unknown; } // 뒤집힌 구간(상단이 하단보다 낮음)은 구간 키가 아니다(시행-4 수정)
+            if (t < b) { decided = false; return Relevance.Unknown; } // 뒤집힌 구간(상단이 하단보다 낮음)은 구간 키가 아니다
             // The lower edge allows FloorTolerance below the floor; for floor 0 an obstacle
             // spanning [-0.5, -0.25] is included, and one spanning [-0.5, -0.35] is not.
             bool overlap = b <= bandTop && t >= floor - FloorTolerance;
@@ -330,7 +330,7 @@ namespace BIMChecker.Core.Spatial
             return Relevance.Unknown;
         }
 
-        /// <summary>기기·소화 장치 1건의 공간 관련성. 설치 높이(MountHeight)를 높이 구간으로 본다(시행-5 수정).</summary>
+        /// <summary>기기·소화 장치 1건의 공간 관련성. 설치 높이(MountHeight)를 높이 구간으로 본다.</summary>
         public static Relevance Device(SpaceGeometry space, DevicePoint d, out string note)
         {
             note = "";

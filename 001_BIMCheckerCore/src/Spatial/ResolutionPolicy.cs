@@ -5,7 +5,7 @@ using Newtonsoft.Json.Linq;
 namespace BIMChecker.Core.Spatial
 {
     /// <summary>
-    /// 해상도 정밀도 정책 (설계 D-06). 기본 해상도로는 <b>끊김(차단)으로 판정하지 않는다</b>.
+    /// 해상도 정밀도 정책. 기본 해상도로는 <b>끊김(차단)으로 판정하지 않는다</b>.
     /// 판정에 영향을 주는 결과(경로를 찾지 못해 해상도 탓일 수 있음 / 측정값이 기준값 경계에 걸림)만
     /// 해상도를 반으로 줄여 다시 계산한다. 재계산 횟수와 최소 해상도는 격자 설정을 따른다.
     /// </summary>
@@ -13,7 +13,7 @@ namespace BIMChecker.Core.Spatial
     {
         /// <summary>
         /// 계산기(<paramref name="compute"/>)를 정밀도를 올려 다시 부른다. 재계산이 예외/예상치 못한 null 을
-        /// 넘겨도 <b>이전 결과를 돌려주고 이유를 진단에 남긴다</b>(교차-1 수정).
+        /// 넘겨도 <b>이전 결과를 돌려주고 이유를 진단에 남긴다</b>.
         /// 측정값이 <paramref name="threshold"/>(기준값, 예: 통과 폭 800mm) 경계에 걸리면
         /// 결과에 <c>BoundaryUncertain</c> 을 덧붙여 수동 확인으로 올린다.
         /// </summary>
@@ -157,7 +157,7 @@ namespace BIMChecker.Core.Spatial
         }
 
         /// <summary>
-        /// 계산 결과의 비정상 수치(NaN/Infinity)를 <b>결과로 내지 않는다</b>(교차-2 수정).
+        /// 계산 결과의 비정상 수치(NaN/Infinity)를 <b>결과로 내지 않는다</b>.
         /// NaN 이 value 로 들어가면 비교식이 모두 false 가 되어 Inconclusive/Info 로 통과하므로, 확인 불가(Missing)로 돌린다.
         /// </summary>
         public static void Sanitize(SpatialResult r)

@@ -126,7 +126,7 @@ namespace BIMChecker.Core.Spatial
         }
 
         /// <summary>
-        /// 경계로 격자를 만든다. 셀 수가 한도를 넘으면 <b>예외</b>(축소한 것처럼 결과를 내지 않는다, 시행-7 수정).
+        /// 경계로 격자를 만든다. 셀 수가 한도를 넘으면 <b>예외</b>(축소한 것처럼 결과를 내지 않는다).
         /// </summary>
         public static SpaceRaster Build(SpaceGeometry space, double resolution,
                                         IList<List<Pt>> obstaclePolys = null, int maxCells = 0)
@@ -134,7 +134,7 @@ namespace BIMChecker.Core.Spatial
             // Invalid input to Build returns null instead of throwing, while non-finite
             // coordinates throw below.
             if (space == null || !space.HasPolygon || resolution <= 0 || double.IsNaN(resolution) || double.IsInfinity(resolution)) return null;
-            // 비정상 좌표 정책(교차-2 수정): 공간 경계/장애물의 NaN·Infinity 는 입력 계약 위반이므로 예외로 즉시 드러낸다.
+            // 비정상 좌표 정책: 공간 경계/장애물의 NaN·Infinity 는 입력 계약 위반이므로 예외로 즉시 드러낸다.
             foreach (var p in space.Boundary)
                 if (!SpatialGeometry.AllFinite(p))
                     throw new SpatialInputException($"공간 {space.Key} 경계에 비정상 좌표(NaN/Infinity)가 있습니다.");

@@ -5,8 +5,8 @@ namespace BIMChecker.Core.Spatial
 {
     public enum InputRequirement { Required, Supporting }
 
-    /// <summary>Whether a rule's inputs were extracted for a run (input status axis,
-    /// UX_DISCUSSION 12 R-STA-2). Evidence of completeness only comes from this
+    /// <summary>Whether a rule's inputs were extracted for a run (input status axis).
+    /// Evidence of completeness only comes from this
     /// categorized extraction; never inferred from a guide-list query.</summary>
     public enum InputState { NotExtracted, Partial, Complete }
 

@@ -222,8 +222,7 @@ namespace BIMChecker.Core.Checkers
                             || rule.MeasureId == "room.legal_ventilation_ratio" && target.IsVentilationRequired == true)
                         && !target.TargetSources[targetMeasureId].StartsWith("자동 추정"))
                     {
-                        var src = target.TargetSources[targetMeasureId];
-                        var migrated = src == "저장된 사용자 지정";
+                        var migrated = target.TargetSources[targetMeasureId] == "저장된 사용자 지정";
                         // 채광·환기 대상이 명시되면 거실 대상 근거도 그 지정으로 맞춘다.
                         if (migrated || target.TargetSources["habitable"].StartsWith("자동 추정"))
                         {
@@ -482,8 +481,7 @@ namespace BIMChecker.Core.Checkers
             var elementConditions = rule.Precondition?["element_conditions"];
             if (elementConditions != null)
             {
-                conditionMatch = ElementConditions.Evaluate(elementConditions, subject, ctx, out var evidence);
-                conditionEvidence = evidence;
+                conditionMatch = ElementConditions.Evaluate(elementConditions, subject, ctx, out conditionEvidence);
                 // An element condition can narrow applicability only, to NotApplies or Unknown. It
                 // cannot raise it.
                 if (conditionMatch == false) app = Applicability.NotApplies;

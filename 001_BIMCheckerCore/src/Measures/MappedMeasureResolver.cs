@@ -76,11 +76,11 @@ namespace BIMChecker.Core.Measures
                     // Missing result final.
                     if (previous != null && first.Any(map => !MappingPolicy.CanFallback(map, previous))) return previous;
                     var result = Evaluate(first);
-                    attempts.Add(new JObject { ["priority"] = priorityGroup.Key, ["quality"] = result.Quality.ToString(), ["reasons"] = JArray.FromObject(result.Reasons), ["fallback_ids"] = JArray.FromObject(first.Where(m => ((Newtonsoft.Json.Linq.JToken)m.Fallback)?.HasValues ?? false).Select(m => (string)m.Fallback["id"])) });
+                    attempts.Add(new JObject { ["priority"] = priorityGroup.Key, ["quality"] = result.Quality.ToString(), ["reasons"] = JArray.FromObject(result.Reasons), ["fallback_ids"] = JArray.FromObject(first.Where(m => m.Fallback?.HasValues ?? false).Select(m => (string)m.Fallback["id"])) });
                     // Evidence is cloned before the attempt log is added, so a cached or shared
                     // evidence object is not modified.
-                    result.Evidence = result.Evidence == null ? new JObject() : (JObject)((JToken)result.Evidence).DeepClone();
-                    result.Evidence["mapping_attempts"] = ((JToken)attempts).DeepClone();
+                    result.Evidence = result.Evidence == null ? new JObject() : (JObject)result.Evidence.DeepClone();
+                    result.Evidence["mapping_attempts"] = attempts.DeepClone();
                     if (result.Quality != MeasurementQuality.Missing || result.Reasons.Any(reason => reason != "NoMapping" && reason != "EmptyValue")) return result;
                     previous = result;
                 }

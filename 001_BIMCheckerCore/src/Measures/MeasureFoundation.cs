@@ -229,7 +229,7 @@ namespace BIMChecker.Core.Measures
             // value stands alone.
             var hasBounds = numerator.LowerBound is not null
                 || denominator.LowerBound is not null;
-            var result = new Measurement
+            return new Measurement
             {
                 MeasureId = request.MeasureId,
                 SubjectKey = "project",
@@ -253,7 +253,6 @@ namespace BIMChecker.Core.Measures
                     ["ratio_scale"] = "1.0 = 100%"
                 }
             };
-            return result;
         }
 
         /// <summary>

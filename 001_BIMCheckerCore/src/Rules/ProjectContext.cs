@@ -232,8 +232,7 @@ namespace BIMChecker.Core.Rules
                     string.Join(", ", placedNumeric.Where(s => FloorNumber(s.Name) == null).Select(s => s.Name));
                 return;
             }
-            var floorLevels = placedNumeric;
-            var groups = floorLevels.GroupBy(s => FloorNumber(s.Name).Value).ToList();
+            var groups = placedNumeric.GroupBy(s => FloorNumber(s.Name).Value).ToList();
             // The same floor number appearing at elevations more than 0.6 m apart suggests
             // separate buildings or segments, so no count is given.
             if (groups.Any(g => g.Max(s => s.ElevationMeters) - g.Min(s => s.ElevationMeters) > 0.6))
@@ -244,10 +243,10 @@ namespace BIMChecker.Core.Rules
             // With no placed levels both counts stay null, not zero.
             result.FloorsAbove = groups.Count > 0 ? groups.Count(g => g.Key > 0) : (int?)null;
             result.FloorsBelow = groups.Count > 0 ? groups.Count(g => g.Key < 0) : (int?)null;
-            result.FloorsSource = floorLevels.Count == 0
+            result.FloorsSource = placedNumeric.Count == 0
                 ? "층 이름과 배치된 건축 요소로 확인되는 층 없음: 전체 층수 직접 확인"
                 : "현재 호스트의 배치 요소가 있는 층: " +
-                  string.Join(", ", floorLevels.Select(s => s.Name)) + "; 원본 건물의 전체 층수와 다를 수 있음";
+                  string.Join(", ", placedNumeric.Select(s => s.Name)) + "; 원본 건물의 전체 층수와 다를 수 있음";
         }
 
         /// <summary>공식 산정으로 채우지 못한 항목만 참고 추정합니다. 모두 원 위치에 기원문과 참고 분류를 남깁니다.</summary>

@@ -375,11 +375,10 @@ namespace BIMChecker.Core.Reports.Pdf
         {
             var output = new MemoryStream();
             int n = tables.Count;
-            int searchRange = 1, log = 0;
+            int searchRange = 1, entrySelector = 0;
             // searchRange is the largest power of two ≤ n, times 16. For n = 11: searchRange 128,
             // entrySelector 3, rangeShift 176 − 128 = 48.
-            while (searchRange * 2 <= n) { searchRange *= 2; log++; }
-            int entrySelector = log;
+            while (searchRange * 2 <= n) { searchRange *= 2; entrySelector++; }
             searchRange *= 16;
             int rangeShift = n * 16 - searchRange;
             var dir = new byte[12];

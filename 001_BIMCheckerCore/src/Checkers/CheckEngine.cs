@@ -115,8 +115,8 @@ namespace BIMChecker.Core.Checkers
                 result.Verdict = Verdict.Undetermined;
                 result.Message += " (검수 전 규칙: 확정 판정 아님)";
             }
-            if (!result.ReasonCodes.Contains("PreviewRuleNotReviewed"))
-                result.ReasonCodes.Add("PreviewRuleNotReviewed");
+            if (!result.ReasonCodes.Contains(PreviewRules.ReasonCode))
+                result.ReasonCodes.Add(PreviewRules.ReasonCode);
             return result;
         }
 

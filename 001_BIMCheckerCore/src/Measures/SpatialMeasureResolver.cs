@@ -70,7 +70,7 @@ namespace BIMChecker.Core.Measures {
                     // Requires exactly one confirmed compartment group with evidence, at least one
                     // space, and every listed space present in the snapshot.
                     case "S-04.Compartment": { string id = (string)p["compartment_id"]; var groups = snapshot.CompartmentScopes.Where(g => g.Key == id && g.Confirmed && !string.IsNullOrWhiteSpace(g.Evidence)).ToList(); return groups.Count != 1 || groups[0].SpaceKeys.Count == 0 || groups[0].SpaceKeys.Any(k => snapshot.FindSpace(k) == null) ? Fail("MissingRelation", "방화구획 소속 공간·확인 근거가 필요합니다.") : CompartmentCalculator.Compute(snapshot, groups[0].SpaceKeys, grid, id); }
-                    case "S-06.Penetration": return PenetrationCalculator.Compute(snapshot, grid, 0.5, null, null);
+                    case "S-06.Penetration": return PenetrationCalculator.Compute(snapshot, grid, PenetrationCalculator.DefaultMatchTolerance, null, null);
                     default: return Fail("NoMapping", "등록 계산기 없음");
                 }
             }, new GridSpec { Resolution = resolution }, limit, 0d);

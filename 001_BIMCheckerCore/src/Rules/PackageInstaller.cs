@@ -248,7 +248,7 @@ namespace BIMChecker.Core.Rules
             // Only counts leftover staging folders and never deletes them, keeping this check
             // read-only.
             int staging = Directory.Exists(packagesFolder)
-                ? Directory.GetDirectories(packagesFolder, ".staging-*").Length : 0;
+                ? Directory.GetDirectories(packagesFolder, StagingPrefix + "*").Length : 0;
             if (staging > 0)
                 report.Steps.Add($"남은 격리 폴더 {staging}개(이전 갱신이 도중에 끊긴 흔적). 설치기 재실행 시 정리됩니다.");
             report.CurrentLatest = RulePackageLocator.FindLatest(packagesFolder);

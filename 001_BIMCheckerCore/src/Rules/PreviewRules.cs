@@ -31,7 +31,7 @@ namespace BIMChecker.Core.Rules
                 File.ReadAllText(path, Encoding.UTF8).TrimStart('\uFEFF'),
                 RulePackage.SerializerSettings);
             if (set == null) throw new InvalidDataException("검수 전 규칙 파일을 읽을 수 없습니다.");
-            if (set.Kind != "preview_rules") throw new InvalidDataException("검수 전 규칙 파일이 아닙니다.");
+            if (set.Kind != PreviewRuleSet.KindValue) throw new InvalidDataException("검수 전 규칙 파일이 아닙니다.");
             // Checks run in order and the first failure throws, so a file with any reviewed,
             // TEST-prefixed or duplicated rule is rejected whole.
             if (set.Rules.Count == 0) throw new InvalidDataException("검수 전 규칙이 0개입니다.");

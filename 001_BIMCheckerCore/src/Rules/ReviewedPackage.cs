@@ -23,7 +23,7 @@ namespace BIMChecker.Core.Rules
             if (!pkg.IsRelease) problems.Add("검수 연결이 없는 개발·시험 패키지입니다. DB에서 --release 로 생성한 운영 패키지를 선택해 주세요.");
             // A null Release also fails here, because a null SourceKind never equals
             // "operational".
-            if (pkg.Release?.SourceKind != "operational") problems.Add("운영 DB에서 생성한 패키지가 아닙니다. 합성 시험 또는 출처 미확인 패키지는 적용할 수 없습니다.");
+            if (pkg.Release?.SourceKind != PackageReleaseInfo.SourceOperational) problems.Add("운영 DB에서 생성한 패키지가 아닙니다. 합성 시험 또는 출처 미확인 패키지는 적용할 수 없습니다.");
             if (pkg.Rules.Count == 0) problems.Add("검수 완료 규칙이 0개입니다. 규칙 버전과 측정항목의 검수 기록을 준비한 후 패키지를 다시 생성해 주세요.");
             if (pkg.Rules.Any(r => r.RuleId.StartsWith("TEST-", StringComparison.OrdinalIgnoreCase))) problems.Add("TEST 규칙이 포함되어 있어 실제 법규 검사에 사용할 수 없습니다.");
             if (pkg.OverlappingRuleIds().Count > 0) problems.Add("동일 규칙의 버전 유효기간이 겹칩니다. 패키지를 다시 검수해 주세요.");
@@ -72,13 +72,13 @@ namespace BIMChecker.Core.Rules
                 // checksum is checked, which proves integrity but not who published it.
                 if (File.Exists(trustPath))
                 {
-                    rep.Verification.Mode = "signed";
+                    rep.Verification.Mode = SignatureReport.ModeSigned;
                     using var pub = PackageSignature.ImportTrust(trustPath, out var trustLabel);
                     rep.Verification.TrustLabel = trustLabel;
                     pkg = PackageSignature.LoadVerified(path, PackageSignature.SignaturePathFor(path), pub);
                     // A test-only trust key still verifies the signature, but the package is
                     // marked unusable for real checks.
-                    if (rep.Verification.TrustLabel?.IndexOf("TEST ONLY", StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (rep.Verification.TrustLabel?.IndexOf(PackageSignature.TestOnlyLabel, StringComparison.OrdinalIgnoreCase) >= 0)
                         rep.Errors.Add("시험용 공개키(TEST ONLY)로 검증한 패키지는 실제 법규 검사에 적용할 수 없습니다.");
                 }
                 else

@@ -30,7 +30,7 @@ namespace BIMChecker.Core.Spatial
         /// <param name="matchTolerance">교차점·폴리라인 끝점과 보호 장치 배치점의 최대 거리(m).</param>
         /// <param name="runKeys">설비 경로 필터(null/빈 컬렉션 = 전체).</param>
         /// <param name="barrierKeys">경계 요소 필터(null/빈 컬렉션 = 전체).</param>
-        public static SpatialResult Compute(SpatialSnapshot snapshot, GridSpec spec, double matchTolerance = 0.5,
+        public static SpatialResult Compute(SpatialSnapshot snapshot, GridSpec spec, double matchTolerance = DefaultMatchTolerance,
             IEnumerable<string> runKeys = null, IEnumerable<string> barrierKeys = null)
         {
             spec = spec ?? new GridSpec();

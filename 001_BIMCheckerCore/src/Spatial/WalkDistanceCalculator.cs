@@ -190,7 +190,7 @@ namespace BIMChecker.Core.Spatial
                 var destKind = graph.IsDoorNode(destNode) ? "door" : "space";
 
                 // 보행거리 오차: 이동 비용 상대오차(2.8%) × 거리 + 이산화 경계 오차(격자크기 × √2).
-                var errorBound = 0.028 * worst + resolution * Math.Sqrt(2);
+                var errorBound = WalkGraph.GridOverestimateRatio * worst + resolution * Math.Sqrt(2);
 
                 result.Value = Math.Round(worst, 6);
                 result.ErrorBound = Math.Round(errorBound, 6);

@@ -217,12 +217,12 @@ namespace BIMChecker.Core.Checkers
                     var targetInputMissing = savedTarget != null && savedTarget.Confirmed && roomInput == null;
                     ctx.RoomTargetHints.TryGetValue(r.Key.ToString(), out var readHint);
                     var target = RoomTargetSuggestion.Resolve(r, roomInput, readHint);
-                    var targetMeasureId = rule.MeasureId == "room.legal_daylight_ratio" ? "daylight" : "ventilation";
+                    var targetSourceKey = rule.MeasureId == "room.legal_daylight_ratio" ? "daylight" : "ventilation";
                     if ((rule.MeasureId == "room.legal_daylight_ratio" && target.IsDaylightRequired == true
                             || rule.MeasureId == "room.legal_ventilation_ratio" && target.IsVentilationRequired == true)
-                        && !target.TargetSources[targetMeasureId].StartsWith("자동 추정"))
+                        && !target.TargetSources[targetSourceKey].StartsWith("자동 추정"))
                     {
-                        var migrated = target.TargetSources[targetMeasureId] == "저장된 사용자 지정";
+                        var migrated = target.TargetSources[targetSourceKey] == "저장된 사용자 지정";
                         // 채광·환기 대상이 명시되면 거실 대상 근거도 그 지정으로 맞춘다.
                         if (migrated || target.TargetSources["habitable"].StartsWith("자동 추정"))
                         {
@@ -314,7 +314,7 @@ namespace BIMChecker.Core.Checkers
                     Add(reasons, "EmptyValue"), "대상 필터에 필요한 속성 누락");
                 yield break;
             }
-            var subjects_ = subjects.Where(x => x.match == true || (individually && x.match == null)).Select(x => x.e).ToList();
+            var matchedSubjects = subjects.Where(x => x.match == true || (individually && x.match == null)).Select(x => x.e).ToList();
 
             // 중복 요소 제거는 BIM 요소 identity(요소 키)만 쓴다.
             if ((rule.Operator is "exists" or "not_exists") || rule.Aggregation == "distinct_count")
@@ -334,27 +334,27 @@ namespace BIMChecker.Core.Checkers
                     yield return DefinitionError(rule, "존재·개수 집계 범위 또는 중복 제거 기준 미지원");
                     yield break;
                 }
-                var resolvedScopes = ScopeResolver.TryResolve(
-                    ctx.Model, scope, subjects.Select(x => x.e), out var scopeScopes, out var scopeReason);
-                if (!resolvedScopes)
+                var resolved = ScopeResolver.TryResolve(
+                    ctx.Model, scope, subjects.Select(x => x.e), out var scopes, out var scopeReason);
+                if (!resolved)
                 {
                     yield return New(rule, app, DataState.Missing, Verdict.Undetermined, ExecutionState.Skipped, Add(reasons, "MissingRelation"), scopeReason); yield break;
                 }
-                foreach (var scopeScope in scopeScopes)
+                foreach (var resolvedScope in scopes)
                 {
                     // Each scope is checked for completeness separately. An incomplete scope gives
                     // its own skipped row, and the other scopes still run.
-                    if (ctx.Model.Completeness.Get(scopeScope.Key, targetCat, ctx.Model, rule.Domain) != CompletenessState.Complete)
+                    if (ctx.Model.Completeness.Get(resolvedScope.Key, targetCat, ctx.Model, rule.Domain) != CompletenessState.Complete)
                     {
                         var incomplete = New(rule, app, DataState.Missing, Verdict.Undetermined, ExecutionState.Skipped,
                             Add(reasons, "ScopeIncomplete"), $"대상 카테고리의 모델링 범위 확인 필요: {targetCat}");
-                        incomplete.ScopeKey = scopeScope.Key;
-                        incomplete.SubjectKey = scopeScope.Key;
+                        incomplete.ScopeKey = resolvedScope.Key;
+                        incomplete.SubjectKey = resolvedScope.Key;
                         yield return incomplete;
                         continue;
                     }
-                    var elementsInScope = scopeScope.Elements
-                        .Where(e => subjects_.Contains(e))
+                    var elementsInScope = resolvedScope.Elements
+                        .Where(e => matchedSubjects.Contains(e))
                         .ToList();
                     // Counting by distinct element key stops an element that reaches a scope twice
                     // from being counted twice.
@@ -362,8 +362,8 @@ namespace BIMChecker.Core.Checkers
                     var count = new BIMChecker.Core.Measures.Measurement
                     {
                         MeasureId = rule.MeasureId,
-                        SubjectKey = scopeScope.Key,
-                        ScopeKey = scopeScope.Key,
+                        SubjectKey = resolvedScope.Key,
+                        ScopeKey = resolvedScope.Key,
                         Value = keys.Count,
                         Unit = "ea",
                         Quality = MeasurementQuality.Validated,
@@ -388,8 +388,8 @@ namespace BIMChecker.Core.Checkers
                         if (!existenceSatisfied && rule.Operator == "exists") evaluated.ReasonCodes.Add("RequiredElementAbsent");
                     }
                     else evaluated = Evaluate(rule, ctx, resolver, app, reasons, null, count);
-                    evaluated.ScopeKey = scopeScope.Key;
-                    evaluated.SubjectKey = scopeScope.Key;
+                    evaluated.ScopeKey = resolvedScope.Key;
+                    evaluated.SubjectKey = resolvedScope.Key;
                     evaluated.ElementIds = elementsInScope.Select(e => e.Key.HostElementId).Where(x => x > 0).Distinct().ToList();
                     yield return evaluated;
                 }
@@ -397,7 +397,7 @@ namespace BIMChecker.Core.Checkers
             }
             if (scope is "element" or "room")
             {
-                if (subjects_.Count == 0)
+                if (matchedSubjects.Count == 0)
                 {
                     yield return New(rule, app, DataState.Missing, Verdict.Undetermined, ExecutionState.Skipped,
                         Add(reasons, targetCat == "Rooms" ? "NoRoom" : "ScopeIncomplete"), "필터에 맞는 대상 없음: " + targetCat);
@@ -406,7 +406,7 @@ namespace BIMChecker.Core.Checkers
                 // 정책이 summary면 적용조건 값이 하나도 선언되지 않은 요소를 한 줄로 묶어 보고한다.
                 var summarizeUndeclared = rule.ExecPolicy?["undeclared_rows"]?.ToString() == "summary";
                 var undeclared = new List<CheckResult>();
-                foreach (var subject in subjects_)
+                foreach (var subject in matchedSubjects)
                 {
                     // Subjects are found by reference, so two elements with equal keys never share
                     // a match state.

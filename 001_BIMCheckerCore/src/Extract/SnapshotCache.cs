@@ -93,7 +93,7 @@ namespace BIMChecker.Core.Extract
 
             // The factory runs without the lock, so two callers with the same key can both build.
             // Only the first one stores its result.
-            var json2 = JsonConvert.SerializeObject(factory());
+            var builtJson = JsonConvert.SerializeObject(factory());
             lock (_gate)
             {
                 // If an invalidation ran while building, the result is returned but not cached, so
@@ -103,14 +103,14 @@ namespace BIMChecker.Core.Extract
                     while (_entries.Count >= 4) _entries.Remove(_order.Dequeue());
                     // Eviction is first-in-first-out with at most 4 entries; reads do not refresh
                     // an entry's position.
-                    _entries.Add(key, json2);
+                    _entries.Add(key, builtJson);
                     _order.Enqueue(key);
                 }
             }
             reused = false;
             // This returns a copy parsed from JSON, not the factory's own object, so a fresh build
             // and a reused one look alike.
-            return JsonConvert.DeserializeObject<ExtractModel>(json2);
+            return JsonConvert.DeserializeObject<ExtractModel>(builtJson);
         }
     }
 }

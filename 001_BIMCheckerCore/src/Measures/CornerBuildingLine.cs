@@ -84,7 +84,7 @@ public static class CornerBuildingLine {
   // Setback per road: under 90 degrees it is 4 m when both roads are 6 m or wider, 2 m when both
   // are narrower, else 3; from 90 degrees up it is 3 m only when both are at least 6 m, else 2.
   // Example: 60 degrees, 7 m and 5 m roads gives 3 m on each ray.
-  double D(double own,double other)=>angle<90?(own>=6&&other>=6?4:own<6&&other<6?2:3):(own>=6&&other>=6?3:2);
+  double Setback(double own,double other)=>angle<90?(own>=6&&other>=6?4:own<6&&other<6?2:3):(own>=6&&other>=6?3:2);
   // Table case 1-4 for angles under 90 degrees and 5-8 otherwise, plus 2 when this road is under 6
   // m and 1 when the other road is; a 7 m road meeting a 5 m road at 60 degrees is case 2 for the
   // first and case 3 for the second.
@@ -92,18 +92,18 @@ public static class CornerBuildingLine {
   // Angles within 1e-7 of 90 or 120 are snapped so rounding noise cannot move a corner across a
   // table boundary; 120 degrees or more has no table row, so it returns null.
   if(System.Math.Abs(angle-90)<1e-07)angle=90;if(System.Math.Abs(angle-120)<1e-07)angle=120;if(angle<1e-8||angle>=120)return null;
-  double da=D(wa,wb),db=D(wb,wa);
+  double da=Setback(wa,wb),db=Setback(wb,wa);
   return new CornerLineResult{AngleDegrees=angle,SetbackA=da,SetbackB=db,CaseA=Case(wa,wb),CaseB=Case(wb,wa),
    Start=new Pt{X=data.Intersection.X+ax*da,Y=data.Intersection.Y+ay*da},End=new Pt{X=data.Intersection.X+bx*db,Y=data.Intersection.Y+by*db}};
  }
  public static double? Encroachment(CornerRoadData data,CornerLineResult line,IEnumerable<Pt> vertices){
   var list=vertices.ToList();if(list.Count==0||list.Any(p=>!Point(p))||!Point(line.Start)||!Point(line.End))return null;
   double dx=line.End.X-line.Start.X,dy=line.End.Y-line.Start.Y,len=System.Math.Sqrt(dx*dx+dy*dy);if(!Finite(len)||len<1e-8)return null;
-  double Sq(Pt p)=>(dx*(p.Y-line.Start.Y)-dy*(p.X-line.Start.X))/len;
-  double cornerSide=Sq(data.Intersection);if(!Finite(cornerSide)||System.Math.Abs(cornerSide)<1e-8)return null;
+  double Signed(Pt p)=>(dx*(p.Y-line.Start.Y)-dy*(p.X-line.Start.X))/len;
+  double cornerSide=Signed(data.Intersection);if(!Finite(cornerSide)||System.Math.Abs(cornerSide)<1e-8)return null;
   // Depth is the largest signed distance on the intersection's side of the cut-off line; vertices
   // on the far side give negative values, which are clamped to zero.
-  double depth=list.Max(p=>Sq(p)*System.Math.Sign(cornerSide));
+  double depth=list.Max(p=>Signed(p)*System.Math.Sign(cornerSide));
   return Finite(depth)?System.Math.Max(0,depth):null;
  }
  public static bool OutsideTable(CornerRoadData data){

@@ -17,7 +17,7 @@ namespace BIMChecker.Core.Measures {
         public ProjectContext Project { get; set; } = new ProjectContext();
         public RulePackage Package { get; set; } = new RulePackage();
         public Rules.MappingProfile Profile { get; set; }
-        public Dictionary<string, (bool? Island, string Boundary)> RoomTargetHints { get; set; } = new Dictionary<string, (bool?, string)>();
+        public Dictionary<string, (bool? Value, string Evidence)> RoomTargetHints { get; set; } = new Dictionary<string, (bool?, string)>();
         public Dictionary<string, bool> PanelOpeningInputs { get; set; } = new Dictionary<string, bool>();
         public Dictionary<string, Relations.RoomLegalInput> RoomLegalInputs { get; set; } = new Dictionary<string, Relations.RoomLegalInput>();
         readonly Dictionary<string, Measurement> _cache = new Dictionary<string, Measurement>();

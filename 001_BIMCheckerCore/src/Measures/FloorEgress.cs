@@ -49,13 +49,13 @@ public static class FloorEgress
     }
     public static Measurement ResolveDirectStairs(MeasureRequest request,EvaluationContext context)
     {
-        var b=Measurement.Missing(DirectStairs,request.Subject?.Key.ToString() ?? "project",ReasonCodeMissingRelation);
-        b.Unit="ea"; b.Source=MeasurementSource.Relation; b.CalculatorId="floor_direct_stair_shafts"; b.CalculatorVersion="1.0"; b.SnapshotId=context.Model.SnapshotId;
-        if(request.Subject is not FloorInfo floor) return b;
+        var result=Measurement.Missing(DirectStairs,request.Subject?.Key.ToString() ?? "project",ReasonCodeMissingRelation);
+        result.Unit="ea"; result.Source=MeasurementSource.Relation; result.CalculatorId="floor_direct_stair_shafts"; result.CalculatorVersion="1.0"; result.SnapshotId=context.Model.SnapshotId;
+        if(request.Subject is not FloorInfo floor) return result;
         // Egress floors are those whose confirmed flag equals exactly 1; with none, the count
         // stays Missing.
         var eligible=new HashSet<string>(context.Model.Floors.Where(f=>Fact(f,EgressFlag,"number",context)==1).Select(f=>f.Key.ToString()));
-        if(eligible.Count==0){b.Reasons=new(){"EgressFloorNotConfirmed"};return b;}
+        if(eligible.Count==0){result.Reasons=new(){"EgressFloorNotConfirmed"};return result;}
         var start=floor.Key.ToString(); var graph=StairFloorGraph.Build(context.Model); var located=new List<(StairFloorReference reference,double x,double y)>(); var unresolved=new List<string>();
         foreach(var reference in graph.References){var points=context.Model.Stairs.Single(s=>s.Key.ToString()==reference.StairKey).Runs.SelectMany(r=>r.ProjectedPath).SelectMany(p=>p).ToList();
             // A stair with no projected points or a non-finite coordinate is listed as unresolved
@@ -82,9 +82,9 @@ public static class FloorEgress
             // an egress floor.
             if(reaches&&servesFloor)confirmed++;
             shafts.Add(new JObject{["stairs"]=new JArray(refs.Select(e=>e.StairKey)),["x"]=Math.Round(located[group.First()].x,3),["y"]=Math.Round(located[group.First()].y,3),["serves_floor"]=servesFloor,["reaches_egress_floor"]=reaches&&servesFloor});}
-        b.Value=confirmed;b.RawValue=confirmed;b.RawUnit="ea";b.Quality=MeasurementQuality.Estimated;b.Reasons=new(){"StairShaftGroupingAndEnclosureUnreviewed"};
-        b.SourceElementKeys=located.Select(l=>l.reference.StairKey).Concat(new[]{start}).Distinct().ToList();
-        b.Evidence=new JObject{["shafts"]=shafts,["egress_floors"]=new JArray(eligible),["shaft_radius_m"]=ShaftRadiusMeters,["unresolved_stairs"]=new JArray(graph.UnresolvedStairs.Concat(unresolved)),["note"]="평면 위치가 겹치는 계단을 한 계단실로 묶어 피난층까지 끊김 없이 이어지는 계단실 수를 센 참고값. 가위형 계단, 구획·내화 성능, 실제 통행 가능 여부는 확인하지 않습니다."};
-        return b;
+        result.Value=confirmed;result.RawValue=confirmed;result.RawUnit="ea";result.Quality=MeasurementQuality.Estimated;result.Reasons=new(){"StairShaftGroupingAndEnclosureUnreviewed"};
+        result.SourceElementKeys=located.Select(l=>l.reference.StairKey).Concat(new[]{start}).Distinct().ToList();
+        result.Evidence=new JObject{["shafts"]=shafts,["egress_floors"]=new JArray(eligible),["shaft_radius_m"]=ShaftRadiusMeters,["unresolved_stairs"]=new JArray(graph.UnresolvedStairs.Concat(unresolved)),["note"]="평면 위치가 겹치는 계단을 한 계단실로 묶어 피난층까지 끊김 없이 이어지는 계단실 수를 센 참고값. 가위형 계단, 구획·내화 성능, 실제 통행 가능 여부는 확인하지 않습니다."};
+        return result;
     }
 }

@@ -70,13 +70,13 @@ namespace BIMChecker.Core.Measures
                     // A condition that cannot be evaluated stops resolution instead of being
                     // treated as false.
                     if (conditions.Any(item => !item.applies.HasValue)) return Missing("ApplicabilityUnknown");
-                    var first = conditions.Where(item => item.applies == true).Select(item => item.map).ToList();
-                    if (first.Count == 0) { attempts.Add(new JObject { ["priority"] = priorityGroup.Key, ["condition"] = "false" }); continue; }
+                    var applicableMaps = conditions.Where(item => item.applies == true).Select(item => item.map).ToList();
+                    if (applicableMaps.Count == 0) { attempts.Add(new JObject { ["priority"] = priorityGroup.Key, ["condition"] = "false" }); continue; }
                     // A map that forbids falling back past the previous result makes that earlier
                     // Missing result final.
-                    if (previous != null && first.Any(map => !MappingPolicy.CanFallback(map, previous))) return previous;
-                    var result = Evaluate(first);
-                    attempts.Add(new JObject { ["priority"] = priorityGroup.Key, ["quality"] = result.Quality.ToString(), ["reasons"] = JArray.FromObject(result.Reasons), ["fallback_ids"] = JArray.FromObject(first.Where(m => m.Fallback?.HasValues ?? false).Select(m => (string)m.Fallback["id"])) });
+                    if (previous != null && applicableMaps.Any(map => !MappingPolicy.CanFallback(map, previous))) return previous;
+                    var result = Evaluate(applicableMaps);
+                    attempts.Add(new JObject { ["priority"] = priorityGroup.Key, ["quality"] = result.Quality.ToString(), ["reasons"] = JArray.FromObject(result.Reasons), ["fallback_ids"] = JArray.FromObject(applicableMaps.Where(m => m.Fallback?.HasValues ?? false).Select(m => (string)m.Fallback["id"])) });
                     // Evidence is cloned before the attempt log is added, so a cached or shared
                     // evidence object is not modified.
                     result.Evidence = result.Evidence == null ? new JObject() : (JObject)result.Evidence.DeepClone();
@@ -89,13 +89,13 @@ namespace BIMChecker.Core.Measures
                 return RoomLegalAutomatic.Resolve(request, context) ?? DimensionValues.Automatic(request, context) ?? previous ?? Missing("NoMapping");
             });
             Measurement Missing(string reason) => Measurement.Missing(request.MeasureId, subject, reason);
-            Measurement Evaluate(List<MeasureMap> first)
+            Measurement Evaluate(List<MeasureMap> applicableMaps)
             {
                 // A calculator map is keyed by the calculator id; the guard and the return below must agree.
-                if (first.Any(m => m.ValueKind == "computed"))
+                if (applicableMaps.Any(m => m.ValueKind == "computed"))
                 {
                     // A computed map must be alone in its priority group.
-                    if (first.Count != 1) return Missing("RuleDefinitionError");
+                    if (applicableMaps.Count != 1) return Missing("RuleDefinitionError");
                     var builtIn = _builtIn as BuiltInMeasureResolver;
                     // The result is copied before MappingVersion is set, so the resolver's own
                     // measurement is left unchanged.
@@ -103,11 +103,11 @@ namespace BIMChecker.Core.Measures
                     computed.MappingVersion = context.Profile.Version;
                     return computed.Quality == MeasurementQuality.Missing
                         ? computed
-                        : (computed.CalculatorId == first[0].Formula ? computed : Missing("RuleDefinitionError"));
+                        : (computed.CalculatorId == applicableMaps[0].Formula ? computed : Missing("RuleDefinitionError"));
                 }
                 if (request.Subject == null) return Missing("NoMapping");
                 // One parameter matched by several maps counts once because of Distinct.
-                var samples = first.SelectMany(map => request.Subject.Parameters.Where(p => Matches(map, p))).Distinct().ToList();
+                var samples = applicableMaps.SelectMany(map => request.Subject.Parameters.Where(p => Matches(map, p))).Distinct().ToList();
                 if (samples.Count == 0) return Missing("NoMapping");
                 var values = new List<double>();
                 bool text = definition.ValueType == "text";
@@ -131,18 +131,18 @@ namespace BIMChecker.Core.Measures
                 }
                 // A name-based map is ambiguous when several parameters on the same side carry
                 // that name; a GUID or built-in identity cannot cause this.
-                bool ambiguous = first.Any(map => !string.IsNullOrEmpty(map.ParameterName)
+                bool ambiguous = applicableMaps.Any(map => !string.IsNullOrEmpty(map.ParameterName)
                     && request.Subject.Parameters.Where(p => Matches(map, p)).GroupBy(p => p.ApplyTo).Any(g => g.Count() > 1));
                 // Numbers differing by more than 1e-9 in canonical units, or texts differing apart
                 // from letter case, downgrade the result to ConsistentOnly.
                 bool conflict = ambiguous || (text ? samples.Select(p => p.Text).Distinct(StringComparer.OrdinalIgnoreCase).Count() > 1 : values.Any(v => Math.Abs(v - values[0]) > 1e-9));
-                var first0 = samples[0];
+                var firstSample = samples[0];
                 var measurement = new Measurement { MeasureId = definition.MeasureId, SubjectKey = subject, SnapshotId = context.Model.SnapshotId,
-                    ParameterIdentity = ambiguous ? null : first0.SharedGuid ?? first0.BuiltIn ?? first0.Name, MappingVersion = context.Profile.Version,
+                    ParameterIdentity = ambiguous ? null : firstSample.SharedGuid ?? firstSample.BuiltIn ?? firstSample.Name, MappingVersion = context.Profile.Version,
                     CalculatorId = "mapped_parameter", CalculatorVersion = "1.0",
-                    Source = first0.SharedGuid != null ? MeasurementSource.SharedParameter : first0.BuiltIn != null ? MeasurementSource.BuiltIn : MeasurementSource.MappedParameter,
-                    Quality = conflict ? MeasurementQuality.Conflicting : MeasurementQuality.Validated, Value = text ? (double?)null : values[0], TextValue = text ? first0.Text : null, Unit = definition.CanonicalUnit,
-                    RawValue = first0.RawValue, RawUnit = first0.RawUnit, SourceElementKeys = { subject },
+                    Source = firstSample.SharedGuid != null ? MeasurementSource.SharedParameter : firstSample.BuiltIn != null ? MeasurementSource.BuiltIn : MeasurementSource.MappedParameter,
+                    Quality = conflict ? MeasurementQuality.Conflicting : MeasurementQuality.Validated, Value = text ? (double?)null : values[0], TextValue = text ? firstSample.Text : null, Unit = definition.CanonicalUnit,
+                    RawValue = firstSample.RawValue, RawUnit = firstSample.RawUnit, SourceElementKeys = { subject },
                     Evidence = new JObject { ["parameters"] = JArray.FromObject(samples) } };
                 if (conflict) measurement.Reasons.Add(ambiguous ? "AmbiguousParameter" : "ValueConflict");
                 return measurement;

@@ -20,7 +20,7 @@ namespace BIMChecker.Core.Measures
             var list = new List<ModelParameter>();
             // Appends one entry to the list. The onType flag chooses a type parameter (true) or an
             // instance parameter (false) for the Revit category.
-            void q(string group, string category, bool onType, ModelParameterKind kind, string name,
+            void Add(string group, string category, bool onType, ModelParameterKind kind, string name,
                 string label)
             {
                 list.Add(new ModelParameter
@@ -43,65 +43,65 @@ namespace BIMChecker.Core.Measures
 
             // ① 소방관 진입창 —진입창 지정·표식·하단 높이는 인스턴스, 유리 크기·구성은 타입
             foreach (var parameter in new[] { "BIMChecker_IsFirefighterAccessWindow", "BIMChecker_FirefighterWindowOnGuardedBalcony" })
-                q("firefighter_window", "Windows", false, ModelParameterKind.YesNo, parameter,
+                Add("firefighter_window", "Windows", false, ModelParameterKind.YesNo, parameter,
                     FlagLabel(parameter));
             // The triangle and strike diameters and the sill height vary per window, so they sit
             // on the instance. Glass size and panes below are shared by the window type.
             foreach (var parameter in new[] { "BIMChecker_FirefighterTriangleDiameter", "BIMChecker_FirefighterStrikeDiameter", "BIMChecker_FirefighterSillHeightFromFinishedFloor" })
-                q("firefighter_window", "Windows", false, ModelParameterKind.Length, parameter,
+                Add("firefighter_window", "Windows", false, ModelParameterKind.Length, parameter,
                     NumberLabel(parameter));
             foreach (var parameter in new[] { "BIMChecker_FirefighterGlassWidth", "BIMChecker_FirefighterGlassHeight" })
-                q("firefighter_window", "Windows", true, ModelParameterKind.Length, parameter,
+                Add("firefighter_window", "Windows", true, ModelParameterKind.Length, parameter,
                     NumberLabel(parameter));
             // The pane count allows 1 to 3, matching the three sets of per-pane parameters created
             // in the loop below.
-            q("firefighter_window", "Windows", true, ModelParameterKind.Integer,
+            Add("firefighter_window", "Windows", true, ModelParameterKind.Integer,
                 "BIMChecker_GlassPaneCount", "개별 유리판 수(1~3)");
             // Builds one set of kind, thickness, film and film-thickness parameters for each pane
             // index, e.g. BIMChecker_GlassPane2Kind.
             for (var i = 1; i <= 3; i++)
             {
-                q("firefighter_window", "Windows", true, ModelParameterKind.Text,
+                Add("firefighter_window", "Windows", true, ModelParameterKind.Text,
                     $"BIMChecker_GlassPane{i}Kind", $"유리판 {i} 종류(Float, Tempered, HeatStrengthened)");
-                q("firefighter_window", "Windows", true, ModelParameterKind.Length,
+                Add("firefighter_window", "Windows", true, ModelParameterKind.Length,
                     $"BIMChecker_GlassPane{i}Thickness", $"유리판 {i} 두께");
-                q("firefighter_window", "Windows", true, ModelParameterKind.YesNo,
+                Add("firefighter_window", "Windows", true, ModelParameterKind.YesNo,
                     $"BIMChecker_GlassPane{i}HasFilm", $"유리판 {i} 비산방지필름 부착");
-                q("firefighter_window", "Windows", true, ModelParameterKind.Length,
+                Add("firefighter_window", "Windows", true, ModelParameterKind.Length,
                     $"BIMChecker_GlassPane{i}FilmThickness", $"유리판 {i} 필름 두께");
             }
 
             // ② 바닥난방(최하층 바닥 등 단열) —부위 구분은 인스턴스, 깊이·요구성은 타입
             foreach (var parameter in new[] { "BIMChecker_IsHeatedFloor", "BIMChecker_HeatingInsulationPositionExempt" })
-                q("floor_heating", "Floors", false, ModelParameterKind.YesNo, parameter,
+                Add("floor_heating", "Floors", false, ModelParameterKind.YesNo, parameter,
                     FlagLabel(parameter));
             // Kept as free text, so readers must match the listed values Interfloor, LowestDirect
             // and LowestIndirect themselves.
-            q("floor_heating", "Floors", false, ModelParameterKind.Text, "BIMChecker_HeatedFloorPart",
+            Add("floor_heating", "Floors", false, ModelParameterKind.Text, "BIMChecker_HeatedFloorPart",
                 "바닥 부위(Interfloor, LowestDirect, LowestIndirect)");
-            q("floor_heating", "Floors", true, ModelParameterKind.Length, "BIMChecker_HeatingUndersideDepth",
+            Add("floor_heating", "Floors", true, ModelParameterKind.Length, "BIMChecker_HeatingUndersideDepth",
                 "바닥 상면에서 난방배관·발열선 하부까지 깊이");
-            q("floor_heating", "Floors", true, ModelParameterKind.Length, "BIMChecker_SlabTopDepth",
+            Add("floor_heating", "Floors", true, ModelParameterKind.Length, "BIMChecker_SlabTopDepth",
                 "바닥 상면에서 구조 슬래브 상단까지 깊이");
             // The label says that leaving this blank falls back to the table value.
-            q("floor_heating", "Floors", true, ModelParameterKind.HeatTransferCoefficient,
+            Add("floor_heating", "Floors", true, ModelParameterKind.HeatTransferCoefficient,
                 "BIMChecker_RequiredFloorU",
                 "요구 열관류율(비우면 별표1에서 선택)");
 
             // ③ 부설주차장 —구분·총대수·유효높이는 인스턴스 값
             foreach (var parameter in new[] { "BIMChecker_IsAttachedParking", "BIMChecker_IsParkingStall",
                          "BIMChecker_IsSelfPropelledParking", "BIMChecker_AttachedParkingExemptionRecognized" })
-                q("attached_parking", "Parking", false, ModelParameterKind.YesNo, parameter,
+                Add("attached_parking", "Parking", false, ModelParameterKind.YesNo, parameter,
                     FlagLabel(parameter));
-            q("attached_parking", "Parking", false, ModelParameterKind.Integer,
+            Add("attached_parking", "Parking", false, ModelParameterKind.Integer,
                 "BIMChecker_ParkingFacilityTotalSpaces", NumberLabel("BIMChecker_ParkingFacilityTotalSpaces"));
-            q("attached_parking", "Parking", false, ModelParameterKind.Length,
+            Add("attached_parking", "Parking", false, ModelParameterKind.Length,
                 "BIMChecker_ParkingClearHeight", "주차부분 유효높이");
 
             // ④ 대지·도로·건축선·일조 —대지경계선·모퉁이 도로·미달도로 기준선을 Revit 요소로 지정
             foreach (var signal in AdditionalMeasureInputs.ConditionFlags.Where(f =>
                          f.ElementCategory == "Project"))
-                q("site_road", "Project", false, ModelParameterKind.YesNo,
+                Add("site_road", "Project", false, ModelParameterKind.YesNo,
                     signal.CurrentParameter, signal.DisplayName);
             // Road and setback lengths are single project-wide values. Per-corner and per-line
             // references follow.
@@ -114,47 +114,47 @@ namespace BIMChecker.Core.Measures
                 ("BIMChecker_AdjacentLotSetback", "인접대지경계선 이격거리"),
                 ("BIMChecker_RoadRequiredWidth", "미달도로의 소요 너비"),
             })
-                q("site_road", "Project", false, ModelParameterKind.Length, key, label);
+                Add("site_road", "Project", false, ModelParameterKind.Length, key, label);
             for (var i = 1; i <= 4; i++)
             {
                 // Corner 1 has no suffix and later corners use their index, e.g.
                 // BIMChecker_CornerRoadA, then BIMChecker_CornerRoadA2.
                 var suffix = i == 1 ? "" : i.ToString();
-                q("site_road", "Project", false, ModelParameterKind.Text,
+                Add("site_road", "Project", false, ModelParameterKind.Text,
                     $"BIMChecker_CornerRoadA{suffix}", $"모퉁이 {i} 도로경계선 A(ModelCurve UniqueId)");
-                q("site_road", "Project", false, ModelParameterKind.Text,
+                Add("site_road", "Project", false, ModelParameterKind.Text,
                     $"BIMChecker_CornerRoadB{suffix}", $"모퉁이 {i} 도로경계선 B(ModelCurve UniqueId)");
-                q("site_road", "Project", false, ModelParameterKind.Length,
+                Add("site_road", "Project", false, ModelParameterKind.Length,
                     $"BIMChecker_CornerRoadWidthA{suffix}", $"모퉁이 {i} 도로 A 너비");
-                q("site_road", "Project", false, ModelParameterKind.Length,
+                Add("site_road", "Project", false, ModelParameterKind.Length,
                     $"BIMChecker_CornerRoadWidthB{suffix}", $"모퉁이 {i} 도로 B 너비");
             }
             // Text parameters hold a ModelCurve UniqueId, not geometry, so the curve is resolved
             // from the model when read.
-            q("site_road", "Project", false, ModelParameterKind.Text,
+            Add("site_road", "Project", false, ModelParameterKind.Text,
                 "BIMChecker_RoadDatumCurve",
                 "미달도로 기준선(중심선 또는 반대쪽 경계선, ModelCurve UniqueId)");
-            q("site_road", "Project", false, ModelParameterKind.Text,
+            Add("site_road", "Project", false, ModelParameterKind.Text,
                 "BIMChecker_RoadSiteSideRay", "대지 방향 표시선(끝점 1이 대지 쪽, ModelCurve UniqueId)");
-            q("site_road", "Project", false, ModelParameterKind.YesNo,
+            Add("site_road", "Project", false, ModelParameterKind.YesNo,
                 "BIMChecker_RoadOppositeSideFixed", "도로 반대쪽에 경사지·하천·철도 등이 있음");
             // The north lot lines use the same naming as the corners: BIMChecker_NorthLotLine,
             // then BIMChecker_NorthLotLine2 to BIMChecker_NorthLotLine4.
             for (var i = 1; i <= 4; i++)
-                q("site_road", "Project", false, ModelParameterKind.Text,
+                Add("site_road", "Project", false, ModelParameterKind.Text,
                     "BIMChecker_NorthLotLine" + (i == 1 ? "" : i.ToString()),
                     $"정북 방향 인접 대지경계선 {i}(ModelCurve UniqueId)");
-            q("site_road", "Project", false, ModelParameterKind.Number,
+            Add("site_road", "Project", false, ModelParameterKind.Number,
                 "BIMChecker_RooftopAreaRatio", NumberLabel("BIMChecker_RooftopAreaRatio"));
 
             // ⑤ 층별 직통계단 —층수·피난층 여부·세대수·면적은 레벨 값
-            q("floor_egress", "Levels", false, ModelParameterKind.Integer, "BIMChecker_StoryNumber",
+            Add("floor_egress", "Levels", false, ModelParameterKind.Integer, "BIMChecker_StoryNumber",
                 NumberLabel("BIMChecker_StoryNumber"));
-            q("floor_egress", "Levels", false, ModelParameterKind.YesNo, "BIMChecker_IsEgressFloor",
+            Add("floor_egress", "Levels", false, ModelParameterKind.YesNo, "BIMChecker_IsEgressFloor",
                 FlagLabel("BIMChecker_IsEgressFloor"));
-            q("floor_egress", "Levels", false, ModelParameterKind.Integer,
+            Add("floor_egress", "Levels", false, ModelParameterKind.Integer,
                 "BIMChecker_FloorHouseholdCount", NumberLabel("BIMChecker_FloorHouseholdCount"));
-            q("floor_egress", "Levels", false, ModelParameterKind.Area,
+            Add("floor_egress", "Levels", false, ModelParameterKind.Area,
                 "BIMChecker_FloorHabitableArea", NumberLabel("BIMChecker_FloorHabitableArea"));
 
             return list;

@@ -149,21 +149,21 @@ namespace BIMChecker.Core.Measures
         {
             // Starts from a Missing value with full metadata, so every early return still reports
             // calculator, unit and snapshot.
-            var value = Measurement.Missing(request.MeasureId, "project",
+            var result = Measurement.Missing(request.MeasureId, "project",
                 "NorthLotLineMissing");
-            value.Unit = high ? "number" : "m";
-            value.CalculatorId = high ? HighCalculator : LowCalculator;
-            value.CalculatorVersion = "1.0";
-            value.Source = MeasurementSource.Geometry;
-            value.SnapshotId = context.Model.SnapshotId;
+            result.Unit = high ? "number" : "m";
+            result.CalculatorId = high ? HighCalculator : LowCalculator;
+            result.CalculatorVersion = "1.0";
+            result.Source = MeasurementSource.Geometry;
+            result.SnapshotId = context.Model.SnapshotId;
             var data = context.Model.ProjectQuantities?.NorthDaylight;
             if (data == null)
-                return value;
-            value.Evidence = new JObject { ["north"] = JObject.FromObject(data) };
+                return result;
+            result.Evidence = new JObject { ["north"] = JObject.FromObject(data) };
             if (data.Issues.Count > 0)
             {
-                value.Reasons = new List<string>(data.Issues);
-                return value;
+                result.Reasons = new List<string>(data.Issues);
+                return result;
             }
             var footprint = BuildingFootprint.Build(context.Model, out var footprintReason);
             if (footprint == null)
@@ -171,14 +171,14 @@ namespace BIMChecker.Core.Measures
                 // The generic missing-geometry reason is suppressed, which leaves
                 // NorthLotLineMissing as the only reason.
                 if (footprintReason != "BuildingFootprintGeometryMissing")
-                    value.Reasons = new List<string> { footprintReason };
-                return value;
+                    result.Reasons = new List<string> { footprintReason };
+                return result;
             }
             var distances = Distances(data, footprint, out var uncovered);
             if (distances == null)
             {
-                value.Reasons = new List<string> { "NorthLotLineOrGroundLevelInvalid" };
-                return value;
+                result.Reasons = new List<string> { "NorthLotLineOrGroundLevelInvalid" };
+                return result;
             }
             // Parts at exactly 10 m go to the low check. Each vertex is checked by exactly one of
             // the two measures.
@@ -188,12 +188,12 @@ namespace BIMChecker.Core.Measures
             // no part falls in this height band.
             if (parts.Count == 0)
             {
-                value.Reasons = new List<string>
+                result.Reasons = new List<string>
                 {
                     distances.Count == 0 ? "NorthLotLineNotFacingBuilding"
                         : high ? "NoPartAboveTenMetres" : "NoPartAtOrBelowTenMetres",
                 };
-                return value;
+                return result;
             }
             // 건축령 제86조 제2항은 인접 대지경계선과 건축물의 각 부분 사이 수평거리의 최솟값으로 검사합니다.
             // 최저 안전 여유가 기준을 충족하지 못하면 이를 포함한 전체 부분이 기준을 충족하지 못한다고 판단합니다.
@@ -202,27 +202,27 @@ namespace BIMChecker.Core.Measures
             var measured = high ? governing.Distance / (governing.Height / 2.0) : governing.Distance;
             if (!UnitConverter.IsFinite(measured))
             {
-                value.Reasons = new List<string> { "NorthDaylightNonFinite" };
-                return value;
+                result.Reasons = new List<string> { "NorthDaylightNonFinite" };
+                return result;
             }
             // Replaces any earlier reasons, so the review note is always the first reason on a
             // measured value.
-            value.Reasons = new List<string> { "FloorAndWallProjectionOnlyLegalLotLineUnreviewed" };
+            result.Reasons = new List<string> { "FloorAndWallProjectionOnlyLegalLotLineUnreviewed" };
             if (measured < 0)
             {
                 // A negative t from a line south of the vertex is reported as 0 with an extra
                 // reason, rather than as a negative distance.
                 measured = 0; // 경계선이 건축물 뒤쪽(=남쪽) — 음수 거리
-                value.Reasons.Add("BuildingBeyondNorthLotLine");
+                result.Reasons.Add("BuildingBeyondNorthLotLine");
             }
-            value.Value = measured;
-            value.RawValue = measured;
-            value.RawUnit = value.Unit;
-            value.Quality = MeasurementQuality.Estimated;
+            result.Value = measured;
+            result.RawValue = measured;
+            result.RawUnit = result.Unit;
+            result.Quality = MeasurementQuality.Estimated;
             // Merges lot-line and footprint element keys without duplicates, keeping lot-line keys
             // first.
-            value.SourceElementKeys = data.SourceKeys.Concat(footprint.SourceKeys).Distinct().ToList();
-            value.Evidence["governing_part"] = new JObject
+            result.SourceElementKeys = data.SourceKeys.Concat(footprint.SourceKeys).Distinct().ToList();
+            result.Evidence["governing_part"] = new JObject
             {
                 ["height_m"] = Math.Round(governing.Height, 4),
                 ["north_distance_m"] = Math.Round(governing.Distance, 4),
@@ -230,11 +230,11 @@ namespace BIMChecker.Core.Measures
                 ["x"] = Math.Round(governing.Point.X, 3),
                 ["y"] = Math.Round(governing.Point.Y, 3),
             };
-            value.Evidence["parts_checked"] = parts.Count;
-            value.Evidence["parts_without_north_line"] = uncovered;
-            value.Evidence["footprint"] = footprint.Evidence;
-            value.Evidence["note"] = "지상 바닥 상면·벽체 상단의 꼭짓점에서 진북 방향으로 지정 경계선까지 잰 참고값. 지붕·돌출부, 실제 지표면, 조례로 정한 거리는 별도 검수.";
-            return value;
+            result.Evidence["parts_checked"] = parts.Count;
+            result.Evidence["parts_without_north_line"] = uncovered;
+            result.Evidence["footprint"] = footprint.Evidence;
+            result.Evidence["note"] = "지상 바닥 상면·벽체 상단의 꼭짓점에서 진북 방향으로 지정 경계선까지 잰 참고값. 지붕·돌출부, 실제 지표면, 조례로 정한 거리는 별도 검수.";
+            return result;
         }
     }
 }

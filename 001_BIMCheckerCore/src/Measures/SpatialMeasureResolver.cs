@@ -62,10 +62,10 @@ namespace BIMChecker.Core.Measures {
                     case "S-02.WalkDistance": return WalkDistanceCalculator.Compute(snapshot, subject, grid);
                     case "S-03.ClearHeight": return ClearHeightCalculator.Compute(snapshot, subject, grid);
                     case "S-05.Coverage": {
-                        JToken device = p["device_kind"]; bool deviceNot = device?.Type != JTokenType.String;
+                        JToken device = p["device_kind"]; bool deviceKindInvalid = device?.Type != JTokenType.String;
                         // Enum.TryParse also accepts numeric strings. IsDefined rejects numbers
                         // that are not named policies.
-                        if (!deviceNot && !string.IsNullOrWhiteSpace((string)p["device_kind"]) && Number(p["coverage_limit_m"], out double cover) && cover > 0) { JToken policyNot = p["coverage_policy"]; if (policyNot?.Type == JTokenType.String && System.Enum.TryParse<CoveragePolicy>((string)p["coverage_policy"], out var policy) && System.Enum.IsDefined(typeof(CoveragePolicy), policy)) return CoverageCalculator.Compute(snapshot, new[] { subject }, (string)p["device_kind"], cover, policy, grid); }
+                        if (!deviceKindInvalid && !string.IsNullOrWhiteSpace((string)p["device_kind"]) && Number(p["coverage_limit_m"], out double cover) && cover > 0) { JToken policyToken = p["coverage_policy"]; if (policyToken?.Type == JTokenType.String && System.Enum.TryParse<CoveragePolicy>((string)p["coverage_policy"], out var policy) && System.Enum.IsDefined(typeof(CoveragePolicy), policy)) return CoverageCalculator.Compute(snapshot, new[] { subject }, (string)p["device_kind"], cover, policy, grid); }
                         return Fail("RuleDefinitionError", "설비 종류·거리 한도·커버리지 정책 검수 필요"); }
                     // Requires exactly one confirmed compartment group with evidence, at least one
                     // space, and every listed space present in the snapshot.

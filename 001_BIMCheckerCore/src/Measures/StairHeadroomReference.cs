@@ -20,11 +20,11 @@ public static class StairHeadroomReference {
             .ToList();
         // Landing faces lying wholly more than 1 mm below their declared walking elevation are
         // excluded as walking surfaces; their count and part keys are reported in the evidence.
-        var walking = walkingTriangles
+        var excludedLandings = walkingTriangles
             .Where(f => IsLandingWithElevation(f) && UnitConverter.IsFinite(f.WalkingElevation!.Value)
                 && new[] { f.A, f.B, f.C }.All(p => p.Z < f.WalkingElevation.Value - 0.001))
             .ToList();
-        var candidates = walkingTriangles.Except(walking).ToList();
+        var candidates = walkingTriangles.Except(excludedLandings).ToList();
         // An empty candidate set or more than 10000 faces gives null rather than a partial result.
         if (candidates.Count == 0 || candidates.Count > 10000) return null;
         // A remaining landing face with a non-finite elevation, or any vertex more than 1 mm off
@@ -79,8 +79,8 @@ public static class StairHeadroomReference {
             SnapshotId=model.SnapshotId, CalculatorId="Stair.WalkingFaces.VerticalClearance.Reference",CalculatorVersion="1.2",
             SourceElementKeys=keys.OrderBy(k=>k).ToList(), Reasons={self>0?"StairSelfGeometryNearContact":(hits==0?"StairOverheadNotDetected":"StairFinishAndSamplingUnconfirmed")},
             Evidence=new Newtonsoft.Json.Linq.JObject { ["sample_count"]=total, ["overhead_hit_count"]=hits, ["coverage_ratio"]=(double)hits/total,
-                ["excluded_landing_face_count"]=walking.Count,
-                ["excluded_landing_part_keys"]=new Newtonsoft.Json.Linq.JArray(walking.Select(f=>f.PartKey).Distinct()),
+                ["excluded_landing_face_count"]=excludedLandings.Count,
+                ["excluded_landing_part_keys"]=new Newtonsoft.Json.Linq.JArray(excludedLandings.Select(f=>f.PartKey).Distinct()),
                 ["landing_plane_tolerance_m"]=0.001,
                 ["self_near_contact_count"]=self, ["raw_sample_minimum_m"]=hits>0?minClearance:null,
                 ["self_contact_guard_m"]=0.05, ["note"]="디딤판·계단참 모델 표면에서 상부 면까지 수직거리의 표본 최소값. 미검출 구간은 무제한 높이로 대체하지 않음. 마감·좁은 장애물·미모델링 요소 확인 필요; 법정 최소높이 확정값 아님." } };

@@ -39,17 +39,17 @@ namespace BIMChecker.Core.Relations
             var devices = new List<DeviceInfo>();
             foreach (var relation in relations)
             {
-                var device = model.Devices.Where(d => d.Key.ToString() == relation.DeviceKey).ToList();
-                if (device.Count != 1) return missing("MissingRelation");
+                var matches = model.Devices.Where(d => d.Key.ToString() == relation.DeviceKey).ToList();
+                if (matches.Count != 1) return missing("MissingRelation");
                 // Relations pointing at devices of another kind are skipped, but an unknown or
                 // ambiguous device key fails the whole count.
-                if (device[0].Kind != kind) continue;
+                if (matches[0].Kind != kind) continue;
                 // A device assigned twice to the same room is rejected, so it can never be counted
                 // double.
                 if (!relation.Confirmed || string.IsNullOrWhiteSpace(relation.Evidence)
                     || relations.Count(r => r.DeviceKey == relation.DeviceKey) != 1)
                     return missing("MissingRelation");
-                devices.Add(device[0]);
+                devices.Add(matches[0]);
             }
             return new Measurement
             {

@@ -37,10 +37,10 @@ public static class ExcelReport
         {
             // A result whose rule id and version match no rule in the package still gets a row,
             // with an empty title and law reference.
-            var r2=archive.Package.Rules.FirstOrDefault(x=>x.RuleId==result.RuleId&&x.Version==result.RuleVersion);
+            var rule=archive.Package.Rules.FirstOrDefault(x=>x.RuleId==result.RuleId&&x.Version==result.RuleVersion);
             // Measurements are written with "R" under the invariant culture so they read back the
             // same on any locale; a text value is used only when there is no numeric value.
-            rows.Add(new[]{result.Status.ToString(),result.RuleId,result.RuleVersion.ToString(),r2?.Title??"",result.SubjectKey??"",result.Verdict.ToString(),result.ProvisionalVerdict?.ToString()??"",result.Measurement?.Value?.ToString("R",System.Globalization.CultureInfo.InvariantCulture)??result.Measurement?.TextValue??"",result.Measurement?.Unit??"",result.Measurement?.Quality.ToString()??"",string.Join(", ",result.ReasonCodes),result.Message??"",r2?.LawReference??""});
+            rows.Add(new[]{result.Status.ToString(),result.RuleId,result.RuleVersion.ToString(),rule?.Title??"",result.SubjectKey??"",result.Verdict.ToString(),result.ProvisionalVerdict?.ToString()??"",result.Measurement?.Value?.ToString("R",System.Globalization.CultureInfo.InvariantCulture)??result.Measurement?.TextValue??"",result.Measurement?.Unit??"",result.Measurement?.Quality.ToString()??"",string.Join(", ",result.ReasonCodes),result.Message??"",rule?.LawReference??""});
         }
         Write("xl/worksheets/sheet1.xml",Sheet(rows));
         var info=new List<string[]>{new[]{"항목","값"},new[]{"Run ID",archive.Run.RunId},new[]{"문서",archive.Snapshot.Project.Title},new[]{"검토 시각",archive.Run.StartedAt.ToString("O")},new[]{"기준일",archive.Run.BaseDate.ToString("yyyy-MM-dd")},new[]{"패키지",archive.Run.PackageId},new[]{"프로필",archive.Run.ProfileName??"일반"},new[]{"엔진",archive.Run.EngineVersion}};

@@ -85,18 +85,18 @@ public static class MitetraModelDatabase
     {
         // The size is checked before SQLite opens the file; 256 MiB is 268,435,456 bytes.
         var info=new FileInfo(path); if(info.Length>MaximumBytes)throw new InvalidDataException("검토용 모델 DB 크기 한도를 초과했습니다.");
-        var t=new Dictionary<string,string>(StringComparer.Ordinal);
+        var payloads=new Dictionary<string,string>(StringComparer.Ordinal);
         using(var c=Open(path,true))
         using(var command=c.CreateCommand()){
             command.CommandText="PRAGMA user_version";if(Convert.ToInt32(command.ExecuteScalar())!=1)throw new InvalidDataException("지원하지 않는 모델 DB 버전입니다.");
             command.CommandText="SELECT name,json,sha256 FROM model_payload";using var r=command.ExecuteReader();
             // Unknown names, repeated names, and checksum mismatches all reject the whole file.
-            while(r.Read()){var name=r.GetString(0);var json=r.GetString(1);if(!Names.Contains(name)||t.ContainsKey(name)||Hash(Encoding.UTF8.GetBytes(json))!=r.GetString(2))throw new InvalidDataException("검토 데이터 항목 또는 체크섬이 잘못되었습니다.");t.Add(name,json);}
+            while(r.Read()){var name=r.GetString(0);var json=r.GetString(1);if(!Names.Contains(name)||payloads.ContainsKey(name)||Hash(Encoding.UTF8.GetBytes(json))!=r.GetString(2))throw new InvalidDataException("검토 데이터 항목 또는 체크섬이 잘못되었습니다.");payloads.Add(name,json);}
         }
         // All five items, including profile, must be there; with the duplicate check above, this
         // means exactly one row per name.
-        if(t.Count!=Names.Length)throw new InvalidDataException("검토 데이터 필수 항목이 누락되었습니다.");
-        var data=new MitetraModelData{Manifest=JsonConvert.DeserializeObject<JObject>(t["manifest"],Settings)!,Snapshot=JsonConvert.DeserializeObject<ExtractModel>(t["snapshot"],Settings)!,Context=JsonConvert.DeserializeObject<ProjectContext>(t["context"],Settings)!,Measurements=JsonConvert.DeserializeObject<JArray>(t["measurements"],Settings)!,Profile=JsonConvert.DeserializeObject<MappingProfile>(t["profile"],Settings)!};Validate(data);return data;
+        if(payloads.Count!=Names.Length)throw new InvalidDataException("검토 데이터 필수 항목이 누락되었습니다.");
+        var data=new MitetraModelData{Manifest=JsonConvert.DeserializeObject<JObject>(payloads["manifest"],Settings)!,Snapshot=JsonConvert.DeserializeObject<ExtractModel>(payloads["snapshot"],Settings)!,Context=JsonConvert.DeserializeObject<ProjectContext>(payloads["context"],Settings)!,Measurements=JsonConvert.DeserializeObject<JArray>(payloads["measurements"],Settings)!,Profile=JsonConvert.DeserializeObject<MappingProfile>(payloads["profile"],Settings)!};Validate(data);return data;
     }
     public static void BindVisualFiles(string databasePath,IEnumerable<string> paths)
     {

@@ -262,8 +262,8 @@ namespace BIMChecker.Core.Reports
                 if (!hasModelFile)
                     throw new InvalidDataException(".mitetra 안에 .gltf/.glb 가 없습니다: " + mitetraPath);
                 // The results entry is appended after all model entries.
-                var out2 = zout.CreateEntry(EntryName, CompressionLevel.Optimal);
-                using (var sw = new StreamWriter(out2.Open(), new UTF8Encoding(false)))
+                var resultsEntry = zout.CreateEntry(EntryName, CompressionLevel.Optimal);
+                using (var sw = new StreamWriter(resultsEntry.Open(), new UTF8Encoding(false)))
                     sw.Write(results.ToString(Formatting.None));
             }
         }

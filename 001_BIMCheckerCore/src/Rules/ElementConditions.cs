@@ -62,7 +62,7 @@ public static class ElementConditions
                 return null;
             }
             // A one-measure package pins the canonical unit to the one this condition asks for.
-            var context2 = new EvaluationContext
+            var unitContext = new EvaluationContext
             {
                 Model = context.Model,
                 Project = context.Project,
@@ -71,18 +71,18 @@ public static class ElementConditions
             var request = new MeasureRequest { Subject = subject, MeasureId = measureId };
             var value = ProjectConditionFacts.Handles(measureId)
                 ? ProjectConditionFacts.Resolve(measureId, context)
-                : DimensionValues.User(request, context2);
+                : DimensionValues.User(request, unitContext);
             // The automatic lookup runs only after the user-entered value is missing, and falls
             // back to project quantities when there is no subject.
             if (value == null && !ProjectConditionFacts.Handles(measureId))
             {
-                var q = subject ?? context.Model.ProjectQuantities;
-                var dimensions = q == null ? null : new Operand
+                var source = subject ?? context.Model.ProjectQuantities;
+                var operand = source == null ? null : new Operand
                 {
-                    Key = q.Key,
-                    Dimensions = q.Dimensions.Concat(q.ConditionFacts ?? new List<Measurement>()).ToList()
+                    Key = source.Key,
+                    Dimensions = source.Dimensions.Concat(source.ConditionFacts ?? new List<Measurement>()).ToList()
                 };
-                value = DimensionValues.Automatic(new MeasureRequest { Subject = dimensions, MeasureId = measureId }, context2);
+                value = DimensionValues.Automatic(new MeasureRequest { Subject = operand, MeasureId = measureId }, unitContext);
             }
             samples.Add(value == null
                 ? JObject.FromObject(new { measure_id = measureId, reason = "EmptyValue" })

@@ -30,7 +30,7 @@ namespace BIMChecker.Core.Spatial
             // A null spec falls back to the default grid, and its resolution is read before the
             // try block so both failure paths can report it.
             spec = spec ?? new GridSpec();
-            double c = spec.EffectiveResolution;
+            double resolution = spec.EffectiveResolution;
 
             try
             {
@@ -53,12 +53,12 @@ namespace BIMChecker.Core.Spatial
                     Unit = "m",
                     CalculatorId = CalculatorId,
                     CalculatorVersion = Version,
-                    Resolution = c,
+                    Resolution = resolution,
                     Source = MeasurementSource.Geometry,
                 };
                 result.AddSource(spaceKey);
 
-                SpaceRaster raster = SpaceRaster.Build(space, c, null, spec.MaxCells);
+                SpaceRaster raster = SpaceRaster.Build(space, resolution, null, spec.MaxCells);
                 // A null raster or one with no in-region cells means the outline collapsed. The
                 // result returns with no Value and no overhead evidence.
                 if (raster == null || raster.InRegionCount == 0)
@@ -245,7 +245,7 @@ namespace BIMChecker.Core.Spatial
                 SpatialInputs.Apply(result, snapshot, "Overheads",
                     InputRequirement.Required, spaceKey);
                 result.Diagnostics.Add(string.Format("격자 {0:0.###}m, 최소 유효높이 {1:0.###}m (바닥 표고 {2:0.###}m 기준), 원인 {3} {4}.",
-                                                     c, minVal, floorElev,
+                                                     resolution, minVal, floorElev,
                                                      allOverheads[minIdx].Kind, allOverheads[minIdx].Key));
                 // Every kept overhead is listed as a source, including ones that never set a cell
                 // or the minimum.
@@ -285,7 +285,7 @@ namespace BIMChecker.Core.Spatial
                 // 한도 초과는 고정 코드로 닫는다.
                 SpatialResult limited = SpatialResult.Missing(MeasureId, spaceKey, CalculatorId, Version, "m",
                     "CalculationError", "자원 한도: " + ex.Message);
-                limited.Resolution = c;
+                limited.Resolution = resolution;
                 limited.Evidence["resource_limit"] = true;
                 return limited;
             }
@@ -293,7 +293,7 @@ namespace BIMChecker.Core.Spatial
             {
                 SpatialResult failed = SpatialResult.Missing(MeasureId, spaceKey, CalculatorId, Version, "m",
                     "CalculationError", "유효높이 계산 중 오류: " + ex.Message);
-                failed.Resolution = c;
+                failed.Resolution = resolution;
                 return failed;
             }
         }

@@ -147,15 +147,15 @@ namespace BIMChecker.Core.Spatial
                 var gapsJson = new JArray();
                 var barrierKeys = new HashSet<string>();
                 var doorKeys = new HashSet<string>();
-                var kindByBarrier = new JObject();
+                var fireStatusByBarrier = new JObject();
                 var excludedBarrierKeys = new List<string>();
                 int exteriorSamples = 0;
                 int gapSamples = 0;
                 int holeSamples = 0;
-                int conflictLen = 0;
-                int unratedLen = 0;
-                int negatedLen = 0;
-                int unknownLen = 0;
+                int conflictSamples = 0;
+                int unratedSamples = 0;
+                int negatedSamples = 0;
+                int unknownScopeBarriers = 0;
                 double calculatedArea = 0;
 
                 foreach (var m in members)
@@ -174,9 +174,9 @@ namespace BIMChecker.Core.Spatial
                             continue;
                         }
                         // 높이 정보가 없는 경계도 평가하되 결과는 추정 품질로 내립니다.
-                        if (scope == Relevance.Unknown) unknownLen++;
+                        if (scope == Relevance.Unknown) unknownScopeBarriers++;
                         perimeters.Add(b);
-                        kindByBarrier[b.Key] = b.FireStatus.ToString();
+                        fireStatusByBarrier[b.Key] = b.FireStatus.ToString();
                     }
 
                     foreach (var poly in m.Boundary)
@@ -229,9 +229,9 @@ namespace BIMChecker.Core.Spatial
                                     // so they never open a gap run. Holes are reported per opening
                                     // in holesJson instead.
                                     if (kind == "hole") { holeSamples++; kind = null; }
-                                    else if (kind == "unrated_barrier") unratedLen++;
-                                    else if (kind == "negated_barrier") negatedLen++;
-                                    else if (kind == "conflicting_barrier") conflictLen++;
+                                    else if (kind == "unrated_barrier") unratedSamples++;
+                                    else if (kind == "negated_barrier") negatedSamples++;
+                                    else if (kind == "conflicting_barrier") conflictSamples++;
                                     else if (kind == "no_barrier") gapSamples++;
                                 }
                                 // 같은 종류·같은 경계로 이어진 샘플은 하나의 틈 구간으로 묶습니다.
@@ -289,7 +289,7 @@ namespace BIMChecker.Core.Spatial
                 // Closure requires no runs of any kind (gap, unrated, negated or conflicting) and
                 // no non-fire-door openings on the boundary.
                 bool closed = gapsJson.Count == 0 && holes.Count == 0;
-                bool hasConflict = conflictLen > 0 || conflictDoorKeys.Count > 0;
+                bool hasConflict = conflictSamples > 0 || conflictDoorKeys.Count > 0;
                 // The area is reported even when the boundary is open. Quality and reasons tell
                 // consumers whether to rely on it.
                 result.Value = Math.Round(calculatedArea, 6);
@@ -301,12 +301,12 @@ namespace BIMChecker.Core.Spatial
                     result.AddReason("MissingRelation");
                     if (gapSamples > 0)
                         result.Diagnostics.Add($"경계 틈: 방화 경계로 덮이지 않은 구간 약 {gapSamples * sample:0.##}m (샘플 {gapSamples}개).");
-                    if (unratedLen > 0)
-                        result.Diagnostics.Add($"방화 성능 미확인 경계: 검증 플래그 없이 등급 문자열만 있거나 속성이 없는 구간 약 {unratedLen * sample:0.##}m.");
-                    if (negatedLen > 0)
-                        result.Diagnostics.Add($"방화 성능 부정 경계(IsFireBarrier=false 또는 등급 0/없음) 구간 약 {negatedLen * sample:0.##}m.");
-                    if (conflictLen > 0)
-                        result.Diagnostics.Add($"방화 속성 충돌 경계(false 와 양의 등급, 또는 true 와 부정 등급) 구간 약 {conflictLen * sample:0.##}m.");
+                    if (unratedSamples > 0)
+                        result.Diagnostics.Add($"방화 성능 미확인 경계: 검증 플래그 없이 등급 문자열만 있거나 속성이 없는 구간 약 {unratedSamples * sample:0.##}m.");
+                    if (negatedSamples > 0)
+                        result.Diagnostics.Add($"방화 성능 부정 경계(IsFireBarrier=false 또는 등급 0/없음) 구간 약 {negatedSamples * sample:0.##}m.");
+                    if (conflictSamples > 0)
+                        result.Diagnostics.Add($"방화 속성 충돌 경계(false 와 양의 등급, 또는 true 와 부정 등급) 구간 약 {conflictSamples * sample:0.##}m.");
                     if (holes.Count > 0)
                         result.Diagnostics.Add($"검증된 방화문이 아닌 개구부 {holes.Count}개가 구획 경계에 있습니다: {string.Join(", ", holes.Select(h => h.Key))}");
                     result.Diagnostics.Add("경계 누락으로 구획 면적을 확정할 수 없습니다(수동 확인 필요).");
@@ -332,11 +332,11 @@ namespace BIMChecker.Core.Spatial
                     result.AddReason("MissingGeometry");
                     result.Diagnostics.Add($"겹치는 공간 {overlaps.Count}쌍이 있어 면적 합산을 확정할 수 없습니다.");
                 }
-                if (unknownLen > 0)
+                if (unknownScopeBarriers > 0)
                 {
                     SpatialInputs.Downgrade(result, BIMChecker.Core.Measures.MeasurementQuality.Estimated);
                     result.AddReason("EstimatedValue");
-                    result.Diagnostics.Add($"층·높이 소속이 불명한 경계 {unknownLen}건을 포함했습니다(레벨 키 또는 높이 구간 필요).");
+                    result.Diagnostics.Add($"층·높이 소속이 불명한 경계 {unknownScopeBarriers}건을 포함했습니다(레벨 키 또는 높이 구간 필요).");
                 }
 
                 // Barriers and openings are required inputs, and spaces are supporting. Their
@@ -351,13 +351,13 @@ namespace BIMChecker.Core.Spatial
                 result.Evidence["space_keys"] = new JArray(keys);
                 result.Evidence["barrier_keys"] = new JArray(barrierKeys);
                 result.Evidence["fire_door_keys"] = new JArray(doorKeys);
-                result.Evidence["barrier_fire_status"] = kindByBarrier;
+                result.Evidence["barrier_fire_status"] = fireStatusByBarrier;
                 result.Evidence["excluded_barrier_keys"] = new JArray(excludedBarrierKeys);
                 result.Evidence["overlapping_spaces"] = overlaps;
                 result.Evidence["exterior_length"] = Math.Round(exteriorSamples * sample, 3);
                 // The gap length includes unrated, negated and conflicting runs, but not hole
                 // samples.
-                result.Evidence["gap_length"] = Math.Round((gapSamples + unratedLen + negatedLen + conflictLen) * sample, 3);
+                result.Evidence["gap_length"] = Math.Round((gapSamples + unratedSamples + negatedSamples + conflictSamples) * sample, 3);
                 result.Evidence["hole_length"] = Math.Round(holeSamples * sample, 3);
                 result.Evidence["sample_spacing"] = sample;
                 // Runs are only detected where midpoint samples fall outside every snap band, so

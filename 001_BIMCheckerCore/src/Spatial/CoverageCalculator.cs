@@ -98,11 +98,11 @@ namespace BIMChecker.Core.Spatial
                     {
                         // A device excluded from one room may still match a later room; the flag
                         // only records that some candidate rejected it on level or height grounds.
-                        var rel = VerticalScope.Device(sp, d, out var id);
+                        var rel = VerticalScope.Device(sp, d, out var note);
                         if (rel == Relevance.Excluded)
                         {
                             // 층이 분명히 다른 장치 — 비슷한 좌표의 다른 층 공간을 끼워 넣지 않는다.
-                            if (id.Contains("레벨") || id.Contains("높이")) nearButOtherLevel = true;
+                            if (note.Contains("레벨") || note.Contains("높이")) nearButOtherLevel = true;
                             continue;
                         }
                         bool inside = SpatialGeometry.PointInRegion(d.Location.X, d.Location.Y, sp.Boundary);
@@ -314,11 +314,11 @@ namespace BIMChecker.Core.Spatial
                 result.Evidence["error_basis"] = "경계 셀 수 × 셀 면적 / 4";
                 return result;
             }
-            catch (SpatialLimitException sex)
+            catch (SpatialLimitException ex)
             {
                 // Resource-limit failures are marked separately in the evidence, so callers can
                 // tell them apart from other calculation errors.
-                var r = SpatialResult.Missing(MeasureId, subject, CalculatorId, Version, "m2", "CalculationError", "자원 한도: " + sex.Message);
+                var r = SpatialResult.Missing(MeasureId, subject, CalculatorId, Version, "m2", "CalculationError", "자원 한도: " + ex.Message);
                 r.Resolution = resolution;
                 r.Evidence["resource_limit"] = true;
                 return r;

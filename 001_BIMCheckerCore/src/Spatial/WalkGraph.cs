@@ -140,13 +140,13 @@ namespace BIMChecker.Core.Spatial
                     // 레벨이 다른 두 공간을 잇는 문은 평면 거리로 엮지 않는다.
                     if (!string.IsNullOrEmpty(op.FromSpaceKey) && !string.IsNullOrEmpty(op.ToSpaceKey))
                     {
-                        var a0 = snapshot.FindSpace(op.FromSpaceKey);
-                        var b0 = snapshot.FindSpace(op.ToSpaceKey);
+                        var fromSpace = snapshot.FindSpace(op.FromSpaceKey);
+                        var toSpace = snapshot.FindSpace(op.ToSpaceKey);
                         // The door is set aside only when both spaces are found and both levels
                         // are known and differ. If a level is missing, the door is linked as if on
                         // one level.
-                        if (a0 != null && b0 != null && !string.IsNullOrEmpty(a0.LevelKey) && !string.IsNullOrEmpty(b0.LevelKey)
-                            && a0.LevelKey != b0.LevelKey) { g.CrossLevelDoorKeys.Add(op.Key); continue; }
+                        if (fromSpace != null && toSpace != null && !string.IsNullOrEmpty(fromSpace.LevelKey) && !string.IsNullOrEmpty(toSpace.LevelKey)
+                            && fromSpace.LevelKey != toSpace.LevelKey) { g.CrossLevelDoorKeys.Add(op.Key); continue; }
                     }
 
                     g.LinkDoor(op, op.FromSpaceKey, op.ToSpaceKey, snap);
@@ -419,8 +419,8 @@ namespace BIMChecker.Core.Spatial
                 }
                 // Door links are held only in _extraEdges, so a door node is reached solely
                 // through these edges.
-                if (_extraEdges.TryGetValue(u, out var ex))
-                    foreach (var e in ex)
+                if (_extraEdges.TryGetValue(u, out var edges))
+                    foreach (var e in edges)
                     {
                         if (done[e.Key]) continue;
                         double nd = du + e.Value;

@@ -68,10 +68,10 @@ namespace BIMChecker.Core.Spatial
                     foreach (var ob in snapshot.Obstacles)
                     {
                         if (ob?.Footprint == null || ob.Footprint.Count < 3) continue;
-                        SpatialGeometry.Bounds(ob.Footprint, out double omnx, out double omny, out double omxx, out double omxy);
+                        SpatialGeometry.Bounds(ob.Footprint, out double obMinX, out double obMinY, out double obMaxX, out double obMaxY);
                         // Obstacles whose bounding box misses the outer boundary's box are skipped
                         // without a relevance check or evidence entry.
-                        if (omxx < minX || omnx > maxX || omxy < minY || omny > maxY) continue;
+                        if (obMaxX < minX || obMinX > maxX || obMaxY < minY || obMinY > maxY) continue;
                         var relevance = VerticalScope.Obstacle(space, ob, out string why);
                         relationEvidence.Add(new JObject { ["key"] = ob.Key, ["relevance"] = relevance.ToString(), ["note"] = why });
                         if (relevance == Relevance.Excluded) continue;
@@ -99,17 +99,17 @@ namespace BIMChecker.Core.Spatial
                 // Snapping never uses less than one cell, even when the configured tolerance is
                 // smaller.
                 double snapTol = Math.Max(res, spec.OpeningSnapTolerance);
-                var path = SpaceRaster.Build(space, res, obstaclePolys, spec.MaxCells);
-                if (path == null || path.WalkableCount == 0)
+                var raster = SpaceRaster.Build(space, res, obstaclePolys, spec.MaxCells);
+                if (raster == null || raster.WalkableCount == 0)
                 {
                     result.AddReason("MissingGeometry");
                     result.Diagnostics.Add("격자화된 통행 셀이 없습니다(폴리곤 퇴화 또는 전부 장애물).");
-                    if (path != null && path.InRegionCount > 0)
+                    if (raster != null && raster.InRegionCount > 0)
                         result.Diagnostics.Add($"해상도 {res:0.###}m 이하의 좁은 통로는 격자에 잡히지 않을 수 있습니다(정밀 재계산 대상).");
                     // True only when some cells were inside the region and the grid is still
                     // coarser than the finest refinement resolution. The 1e-12 absorbs float noise
                     // in the comparison.
-                    result.Evidence["path_missing_may_be_resolution"] = path != null && path.InRegionCount > 0 && res > spec.MaxRefinementResolution + 1e-12;
+                    result.Evidence["path_missing_may_be_resolution"] = raster != null && raster.InRegionCount > 0 && res > spec.MaxRefinementResolution + 1e-12;
                     return result;
                 }
 
@@ -122,14 +122,14 @@ namespace BIMChecker.Core.Spatial
                 walls = SubtractOpenings(walls, new[] { startOpening, endOpening }, snapTol);
                 foreach (var poly in obstaclePolys) AddLoop(walls, poly);
 
-                int n = path.CellCount;
+                int n = raster.CellCount;
                 double[] width = new double[n];
                 for (int i = 0; i < n; i++)
                 {
                     // Blocked cells get NaN so they never enter a width comparison.
-                    if (!path.Walkable[i]) { width[i] = double.NaN; continue; }
-                    int col = path.ColOf(i), row = path.RowOf(i);
-                    double d = MinDist(path.CenterX(col), path.CenterY(row), walls, out _, out _);
+                    if (!raster.Walkable[i]) { width[i] = double.NaN; continue; }
+                    int col = raster.ColOf(i), row = raster.RowOf(i);
+                    double d = MinDist(raster.CenterX(col), raster.CenterY(row), walls, out _, out _);
                     // Half-width is the distance to the nearest wall or obstacle edge, so the
                     // clear width is twice that.
                     width[i] = 2 * d;
@@ -137,10 +137,10 @@ namespace BIMChecker.Core.Spatial
 
                 // Tries a tight 0.75-cell band first, then the wider snap tolerance, so snapping
                 // only widens when needed.
-                var startCells = path.CellsNearSegment(startOpening.Start, startOpening.End, res * 0.75);
-                if (startCells.Count == 0) startCells = path.CellsNearSegment(startOpening.Start, startOpening.End, snapTol);
-                var endCells = path.CellsNearSegment(endOpening.Start, endOpening.End, res * 0.75);
-                if (endCells.Count == 0) endCells = path.CellsNearSegment(endOpening.Start, endOpening.End, snapTol);
+                var startCells = raster.CellsNearSegment(startOpening.Start, startOpening.End, res * 0.75);
+                if (startCells.Count == 0) startCells = raster.CellsNearSegment(startOpening.Start, startOpening.End, snapTol);
+                var endCells = raster.CellsNearSegment(endOpening.Start, endOpening.End, res * 0.75);
+                if (endCells.Count == 0) endCells = raster.CellsNearSegment(endOpening.Start, endOpening.End, snapTol);
                 if (startCells.Count == 0 || endCells.Count == 0)
                 {
                     result.AddReason("MissingRelation");
@@ -148,17 +148,17 @@ namespace BIMChecker.Core.Spatial
                     return result;
                 }
 
-                // userDist = 경로상 최소 폭(병목폭). 병목폭을 최대화하는 다익스트라(우선순위는 음수 폭).
-                var userDist = new double[n];
+                // routeWidth = 경로상 최소 폭(병목폭). 병목폭을 최대화하는 다익스트라(우선순위는 음수 폭).
+                var routeWidth = new double[n];
                 var prev = new int[n];
                 var done = new bool[n];
-                for (int i = 0; i < n; i++) { userDist[i] = double.NegativeInfinity; prev[i] = -1; }
+                for (int i = 0; i < n; i++) { routeWidth[i] = double.NegativeInfinity; prev[i] = -1; }
                 var endSet = new bool[n];
                 foreach (var c in endCells) endSet[c] = true;
                 var heap = new MinHeap();
                 // The heap is a min-heap, so widths are pushed negated and the widest open route
                 // comes out first. A start cell's route width starts at its own width.
-                foreach (var s in startCells) { userDist[s] = width[s]; heap.Push(s, -width[s]); }
+                foreach (var s in startCells) { routeWidth[s] = width[s]; heap.Push(s, -width[s]); }
                 int found = -1;
                 while (heap.Count > 0)
                 {
@@ -170,23 +170,23 @@ namespace BIMChecker.Core.Spatial
                     // Stops at the first end cell popped. Pop order is widest first, so no other
                     // end cell can be reached by a wider route.
                     if (endSet[cur]) { found = cur; break; }
-                    int curCol = path.ColOf(cur), curRow = path.RowOf(cur);
+                    int curCol = raster.ColOf(cur), curRow = raster.RowOf(cur);
                     for (int d = 0; d < 8; d++)
                     {
                         int nc = curCol + Dx[d], nr = curRow + Dy[d];
-                        if (nc < 0 || nr < 0 || nc >= path.Cols || nr >= path.Rows) continue;
-                        int next = path.Index(nc, nr);
-                        if (!path.Walkable[next] || done[next]) continue;
+                        if (nc < 0 || nr < 0 || nc >= raster.Cols || nr >= raster.Rows) continue;
+                        int next = raster.Index(nc, nr);
+                        if (!raster.Walkable[next] || done[next]) continue;
                         // A diagonal step needs both side neighbours walkable, so the route cannot
                         // pass through the corner between two blocked cells. Those indices are in
                         // range because the diagonal target already passed the bounds check.
-                        if (d >= 4 && (!path.Walkable[path.Index(curCol + Dx[d], curRow)] || !path.Walkable[path.Index(curCol, curRow + Dy[d])]))
+                        if (d >= 4 && (!raster.Walkable[raster.Index(curCol + Dx[d], curRow)] || !raster.Walkable[raster.Index(curCol, curRow + Dy[d])]))
                             continue; // 대각 이동 시 코너커팅 금지
                         // A route's width is its narrowest cell, so extending it can only keep or
                         // lower the width. Example: a route at 1.2 stepping into a 0.9 cell
                         // becomes 0.9.
-                        double cand = Math.Min(userDist[cur], width[next]);
-                        if (cand > userDist[next]) { userDist[next] = cand; prev[next] = cur; heap.Push(next, -cand); }
+                        double cand = Math.Min(routeWidth[cur], width[next]);
+                        if (cand > routeWidth[next]) { routeWidth[next] = cand; prev[next] = cur; heap.Push(next, -cand); }
                     }
                 }
                 result.Evidence["swing_polygons"] = swingEvidence;
@@ -218,7 +218,7 @@ namespace BIMChecker.Core.Spatial
                     // Keeps every cell that ties the route minimum within 1e-9, not just the first
                     // one.
                     if (width[c] > bestWidth + 1e-9) continue;
-                    var pt = path.Center(c);
+                    var pt = raster.Center(c);
                     MinDist(pt.X, pt.Y, walls, out double npx, out double npy);
                     double oppositeX, oppositeY;
                     FindOppositePoint(pt.X, pt.Y, npx, npy, walls, out oppositeX, out oppositeY);
@@ -236,7 +236,7 @@ namespace BIMChecker.Core.Spatial
                         segEndY = oppositeY;
                     }
                 }
-                var bottleneck = path.Center(firstBottleneck);
+                var bottleneck = raster.Center(firstBottleneck);
                 // 병목 원인 귀속: 구간 양 끝점 각각의 최근접 장애물(개구부 회전반경 포함) → 병목점 주변 순
                 string causeKey = NearestObstacleKey(segStartX, segStartY, obstaclePolys, obstacleKeys, res)
                                ?? NearestObstacleKey(segEndX, segEndY, obstaclePolys, obstacleKeys, res)
@@ -245,7 +245,7 @@ namespace BIMChecker.Core.Spatial
                 var cellWidths = new JArray();
                 foreach (int c in pathCells)
                 {
-                    pts.Add(path.Center(c));
+                    pts.Add(raster.Center(c));
                     cellWidths.Add(Math.Round(width[c], 4));
                 }
 
@@ -306,7 +306,7 @@ namespace BIMChecker.Core.Spatial
                 if (unknownHeightObstacles > 0) { SpatialInputs.Downgrade(result, MeasurementQuality.Estimated); result.AddReason("EstimatedValue"); result.Diagnostics.Add($"소속·높이가 불명한 장애물 {unknownHeightObstacles}개를 보수적으로 포함했습니다(층·공간 키 또는 높이 구간 필요)."); }
                 SpatialInputs.Apply(result, snapshot, "Obstacles", InputRequirement.Supporting, spaceKey);
                 if (includeDoorSwing) SpatialInputs.Apply(result, snapshot, "Openings", InputRequirement.Supporting, spaceKey);
-                result.Diagnostics.Add($"격자 {res:0.###}m, 통행 셀 {path.WalkableCount}개, 병목 폭 {bestWidth:0.###}m (오차 ±{result.ErrorBound:0.###}m).");
+                result.Diagnostics.Add($"격자 {res:0.###}m, 통행 셀 {raster.WalkableCount}개, 병목 폭 {bestWidth:0.###}m (오차 ±{result.ErrorBound:0.###}m).");
 
                 result.Evidence["bottleneck_width"] = Math.Round(bestWidth, 4);
                 result.Evidence["bottleneck_point"] = SpatialGeometry.PointJson(bottleneck);
@@ -325,7 +325,7 @@ namespace BIMChecker.Core.Spatial
                 result.Evidence["start_opening_key"] = startOpeningKey;
                 result.Evidence["end_opening_key"] = endOpeningKey;
                 result.Evidence["obstacle_keys"] = new JArray(obstacleKeys);
-                result.Evidence["cell_count"] = path.WalkableCount;
+                result.Evidence["cell_count"] = raster.WalkableCount;
                 result.Evidence["opening_nominal_widths"] = new JObject { [startOpeningKey] = Math.Round(startOpening.Width, 4), [endOpeningKey] = Math.Round(endOpening.Width, 4) };
                 result.Evidence["opening_clear_widths"] = new JObject { [startOpeningKey] = startOpening.ClearWidth, [endOpeningKey] = endOpening.ClearWidth };
                 return result;

@@ -148,8 +148,8 @@ static class ProjectEstimator
             : rawUse is not null ? $"{buildingUseSource}: '{rawUse}'의 세부 용도를 직접 선택"
             : rooms.Any(r => IsResidential(r.Name)) ? "주거 공간 검출. 현재 모델을 건물로 검토하되 법규 용도는 직접 선택"
             : "프로젝트 정보에 건축물 용도 없음: 직접 선택";
-        // Passing buildingUseSource is "" tells the fallback that no use parameter exists at all, which is
-        // different from one that exists but is blank or conflicting.
+        // Passing buildingUseSource is "" tells the fallback that no use parameter exists at all,
+        // which is different from one that exists but is blank or conflicting.
         ProjectEstimatePolicy.ApplyRoomFallbacks(rooms.Select(r => r.Name), ToM2(rooms.Sum(r => r.Area)), e, noNetRoomArea, ambiguousIds, buildingUseSource is "");
 
         // 내화구조는 벽/슬래브 이름이나 재료명으로 추측하지 않는다. 설계자가 기록한 프로젝트 정보만 사용한다.

@@ -260,7 +260,8 @@ namespace BIMChecker.Revit.UI
             _scanCandidates = scanCandidates;
             _extractScopes = extractScopes;
             DocTitle.Text = docTitle;
-            // The package must be loaded before FillProjectConditions, which takes the sido list from _pkg.
+            // The package must be loaded before FillProjectConditions, which takes the sido list from
+            // _pkg.
             LoadPackage();
             FillProjectConditions();
             // 저장본에서 추정값으로 표시된 항목은 현재 입력값을 자동 입력값으로 기억한다.
@@ -271,8 +272,8 @@ namespace BIMChecker.Revit.UI
                 if (Context.Estimated.Contains(ContextKey(k))) _autoInputs[k] = InputValue(k);
             }
             FillReviewSettings();
-            // Subscribed after FillProjectConditions sets the initial phase, so loading does not trigger
-            // Phase_Changed and clear the saved flags and scopes.
+            // Subscribed after FillProjectConditions sets the initial phase, so loading does not
+            // trigger Phase_Changed and clear the saved flags and scopes.
             CbPhase.SelectionChanged += Phase_Changed;
             UpdateRoomLegalStatus();
         }
@@ -284,8 +285,8 @@ namespace BIMChecker.Revit.UI
             CbPhase.SelectedItem = _est.ActivePhase;
             CbUse.ItemsSource = ProjectContext.BuildingUses;
             CbUse.Text = Context.BuildingUse ?? "";
-            // The empty-code "(선택)" entry lets a null JurisdictionCode select something; ReadProjectConditions
-            // turns the empty code back into null.
+            // The empty-code "(선택)" entry lets a null JurisdictionCode select something;
+            // ReadProjectConditions turns the empty code back into null.
             var sidos = new List<JurisdictionInfo> { new JurisdictionInfo { Code = "", Name = "(선택)" } };
             var pkgSido = (_pkg?.Jurisdictions ?? new List<JurisdictionInfo>()).Where(j => j.Level == "sido").ToList();
             // Package jurisdictions take the place of the built-in list; the two are never merged.
@@ -423,8 +424,8 @@ namespace BIMChecker.Revit.UI
         {
             UseAllEstimates_Click(this, new RoutedEventArgs());
             Save_Click(this, new RoutedEventArgs());
-            // Test hook: Saved stays false when ReadProjectConditions rejects input, and the status text then
-            // holds the validation message.
+            // Test hook: Saved stays false when ReadProjectConditions rejects input, and the status text
+            // then holds the validation message.
             if (!Saved) throw new InvalidOperationException("Settings validation failed: " + StatusText.Text);
         }
 
@@ -716,7 +717,8 @@ namespace BIMChecker.Revit.UI
             CbProfile.ItemsSource = names;
             // Falls back to the generic profile when the saved name is not in the package.
             CbProfile.SelectedItem = names.Contains(Context.ProfileName ?? "") ? Context.ProfileName : names[0];
-            // Removing before adding keeps a single subscription however often FillReviewSettings runs.
+            // Removing before adding keeps a single subscription however often FillReviewSettings
+            // runs.
             CbProfile.SelectionChanged -= Profile_Changed;
             CbProfile.SelectionChanged += Profile_Changed;
             // Called directly because setting the selection before subscribing raises no event for

@@ -80,5 +80,21 @@ namespace BIMChecker.Tests
             Assert.Equal(1, Count(FirefighterWindow.FloatPaneCount));
             Assert.Equal(1, Count(FirefighterWindow.StrengthenedPaneCount));
         }
+
+        [Fact]
+        public void CoverageRatio_ReadsTheExtractedAreas_AndLeavesDuplicatesToTheAutomaticChoice()
+        {
+            var site = new ProjectQuantityInfo { Key = new ElementKey { DocumentId = "doc", UniqueId = "P" },
+                Dimensions = { Dim("building.footprint_area", 400, "m2"), Dim("site.area", 1000, "m2") } };
+            Measurement Coverage() => new BuiltInMeasureResolver().Resolve(new MeasureRequest { MeasureId = "building.coverage_ratio" },
+                new EvaluationContext { Model = new ExtractModel { ProjectQuantities = site },
+                    Package = new BIMChecker.Core.Rules.RulePackage { Measures = { new MeasureDefinition { MeasureId = "building.coverage_ratio", CanonicalUnit = "ratio" } } } });
+            var clean = Coverage();
+            Assert.Equal(0.4, clean.Value.Value, 9);
+            Assert.Equal(MeasurementQuality.Validated, clean.Quality);
+            // A second, flagged site area beside the clean one is not taken just for coming first.
+            site.Dimensions.Insert(1, new Measurement { MeasureId = "site.area", Unit = "m2", Quality = MeasurementQuality.Missing, Reasons = { "SiteBoundaryOpen" } });
+            Assert.Equal(0.4, Coverage().Value.Value, 9);
+        }
     }
 }

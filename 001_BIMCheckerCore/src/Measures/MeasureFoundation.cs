@@ -257,7 +257,7 @@ namespace BIMChecker.Core.Measures
 
         /// <summary>
         /// Lookup order is a user-entered value first, then a single extracted project quantity
-        /// that has reasons and is neither Estimated nor Reference, then automatic derivation. The
+        /// that has no reasons and is Validated, then automatic derivation. The
         /// one-measure package makes the lookup treat the id as an area in m2.
         /// </summary>
         private static Measurement? Read(string id, EvaluationContext context)
@@ -268,9 +268,8 @@ namespace BIMChecker.Core.Measures
             if (manual is not null) return manual;
             var extracted = context.Model.ProjectQuantities?.Dimensions
                 .Where(d => d.MeasureId == id).ToList();
-            var usable = extracted?.FirstOrDefault(d => d.Reasons.Any()
-                && d.Quality != MeasurementQuality.Estimated
-                && d.Quality != MeasurementQuality.Validated);
+            var usable = extracted?.Count == 1 ? extracted.FirstOrDefault(d => !d.Reasons.Any()
+                && d.Quality == MeasurementQuality.Validated) : null;
             if (usable is not null) return ProfileEditorService.Copy(usable);
             return DimensionValues.Automatic(request, c);
         }
